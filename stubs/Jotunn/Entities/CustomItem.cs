@@ -1,0 +1,11 @@
+// Stand-in for the Jotunn mod library: CustomItem.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Jotunn.Entities
+{
+    public partial class CustomItem
+    {
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the Jotunn mod library: CommandManager.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Jotunn.Managers
+{
+    public partial class CommandManager
+    {
+    }
+}
