@@ -6,5 +6,77 @@ namespace UnityEngine
 {
     public static partial class Random
     {
+        private static System.Random s_rng = new System.Random();
+
+        public static void InitState(int seed)
+        {
+            s_rng = new System.Random(seed);
+        }
+
+        // In [0, 1] inclusive.
+        public static float value => (float)(s_rng.Next(0, 16777217) / 16777216.0);
+
+        // Max exclusive.
+        public static int Range(int minInclusive, int maxExclusive)
+        {
+            if (maxExclusive <= minInclusive)
+            {
+                return minInclusive;
+            }
+            return s_rng.Next(minInclusive, maxExclusive);
+        }
+
+        // Both ends inclusive.
+        public static float Range(float minInclusive, float maxInclusive)
+        {
+            return minInclusive + (maxInclusive - minInclusive) * value;
+        }
+
+        public static Vector3 insideUnitSphere
+        {
+            get
+            {
+                while (true)
+                {
+                    var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
+                    if (v.sqrMagnitude <= 1f)
+                    {
+                        return v;
+                    }
+                }
+            }
+        }
+
+        public static Vector3 onUnitSphere
+        {
+            get
+            {
+                while (true)
+                {
+                    var v = insideUnitSphere;
+                    if (v.sqrMagnitude > 1e-6f)
+                    {
+                        return v.normalized;
+                    }
+                }
+            }
+        }
+
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                while (true)
+                {
+                    var v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
+                    if (v.sqrMagnitude <= 1f)
+                    {
+                        return v;
+                    }
+                }
+            }
+        }
+
+        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

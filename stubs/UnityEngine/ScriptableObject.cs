@@ -6,5 +6,14 @@ namespace UnityEngine
 {
     public partial class ScriptableObject : Object
     {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Lifecycle.Call(so, "Awake");
+            Lifecycle.Call(so, "OnEnable");
+            return so;
+        }
     }
 }

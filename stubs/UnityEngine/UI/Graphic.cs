@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace UnityEngine.UI
 {
-    public partial class Graphic : MonoBehaviour
+    public partial class Graphic : UnityEngine.EventSystems.UIBehaviour
     {
     }
 }

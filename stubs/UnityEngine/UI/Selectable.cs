@@ -1,0 +1,10 @@
+// Stand-in for the Unity engine: Selectable.
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public partial class Selectable : UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the Unity engine: YieldInstruction.
+namespace UnityEngine
+{
+    public class YieldInstruction
+    {
+    }
+}
