@@ -1,10 +1,13 @@
 // Stand-in for the Unity engine: AnimationEvent.
-using System;
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public partial class AnimationEvent
     {
+        public string functionName { get; set; } = "";
+        public float time { get; set; }
+        public string stringParameter { get; set; } = "";
+        public float floatParameter { get; set; }
+        public int intParameter { get; set; }
+        public Object objectReferenceParameter { get; set; }
     }
 }

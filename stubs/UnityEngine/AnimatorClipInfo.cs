@@ -1,10 +1,9 @@
 // Stand-in for the Unity engine: AnimatorClipInfo.
-using System;
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public partial struct AnimatorClipInfo
     {
+        public AnimationClip clip { get; set; }
+        public float weight { get; set; }
     }
 }

@@ -1,10 +1,11 @@
 // Stand-in for the Unity engine: AnimatorControllerParameterType.
-using System;
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public enum AnimatorControllerParameterType
     {
+        Float = 1,
+        Int = 3,
+        Bool = 4,
+        Trigger = 9
     }
 }

@@ -6,5 +6,13 @@ namespace UnityEngine
 {
     public partial class Collider : Component
     {
+        public bool enabled { get; set; } = true;
+        public bool isTrigger { get; set; }
+
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
+
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
     }
 }

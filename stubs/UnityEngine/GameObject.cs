@@ -99,6 +99,16 @@ namespace UnityEngine
                 }
                 return Transform.Replace(this, componentType);
             }
+            foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                {
+                    if (needed != null && GetComponent(needed) == null)
+                    {
+                        AddComponent(needed);
+                    }
+                }
+            }
             Component c = Component.CreateFor(this, componentType);
             if (activeInHierarchy)
             {

@@ -1,10 +1,9 @@
 // Stand-in for the Unity engine: MeshCollider.
-using System;
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public partial class MeshCollider : Collider
     {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
     }
 }

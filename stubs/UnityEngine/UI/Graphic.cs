@@ -1,11 +1,13 @@
 // Stand-in for the Unity engine: Graphic.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public partial class Graphic : UnityEngine.EventSystems.UIBehaviour
+    public partial class Graphic : UIBehaviour
     {
+        public virtual Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public virtual Material material { get; set; }
+        public RectTransform rectTransform => transform as RectTransform;
     }
 }

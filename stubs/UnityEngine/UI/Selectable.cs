@@ -6,5 +6,6 @@ namespace UnityEngine.UI
     public partial class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
     }
 }

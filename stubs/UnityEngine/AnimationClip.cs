@@ -1,0 +1,10 @@
+// Stand-in for the Unity engine: AnimationClip.
+namespace UnityEngine
+{
+    public partial class AnimationClip : Object
+    {
+        public float length { get; set; } = 1f;
+        public float frameRate { get; set; } = 30f;
+        public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the Unity engine: LightType.
+namespace UnityEngine
+{
+    public enum LightType
+    {
+        Spot = 0,
+        Directional = 1,
+        Point = 2,
+    }
+}
