@@ -1,11 +1,12 @@
-// Stand-in for the Jotunn mod library: ConsoleCommand.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-
+// Stand-in for the Jotunn mod library: ConsoleCommand (a console command a mod adds).
 namespace Jotunn.Entities
 {
     public abstract partial class ConsoleCommand
     {
+        public abstract string Name { get; }
+
+        public abstract string Help { get; }
+
+        public abstract void Run(string[] args);
     }
 }
