@@ -18,7 +18,7 @@ namespace Jotunn.Managers
             {
                 if (customGUIFront == null)
                 {
-                    customGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform), typeof(Canvas));
+                    customGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform));
                     Object.DontDestroyOnLoad(customGUIFront);
                 }
                 return customGUIFront;
