@@ -1,5 +1,7 @@
 // Stand-in for the Jotunn mod library: ItemManager (mods' items, recipes and status effects; hands them to ObjectDB).
+using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Jotunn.Entities;
 using UnityEngine;
 
@@ -100,17 +102,25 @@ namespace Jotunn.Managers
         internal void HandOn()
         {
             ObjectDB db = ObjectDB.instance;
+            bool itemsAdded = false;
             foreach (CustomItem item in Items)
             {
                 PrefabManager.AddToScene(item.ItemPrefab);
                 if (db != null && !db.m_items.Contains(item.ItemPrefab))
                 {
                     db.m_items.Add(item.ItemPrefab);
+                    itemsAdded = true;
                 }
             }
             if (db == null)
             {
                 return;
+            }
+            if (itemsAdded)
+            {
+                // The game rebuilds its item lookups from m_items.
+                typeof(ObjectDB).GetMethod("UpdateRegisters", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+                    null, Type.EmptyTypes, null)?.Invoke(db, null);
             }
             foreach (CustomStatusEffect se in StatusEffects)
             {
