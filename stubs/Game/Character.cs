@@ -1,8 +1,517 @@
-// Stand-in for the game's own assembly: Character.
+// Stand-in for the game's own assembly: Character (any living creature: health, damage, status effects).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Character : MonoBehaviour, IDestructible, Hoverable
 {
+    public enum Faction
+    {
+        Players,
+        AnimalsVeg,
+        ForestMonsters,
+        Undead,
+        Demon,
+        MountainMonsters,
+        SeaMonsters,
+        PlainsMonsters,
+        Boss,
+        MistlandsMonsters,
+        Dverger
+    }
+
+    private static readonly List<Character> s_characters = new List<Character>();
+
+    // Speed of the debug fly mode (read by reflection with GetValue(null), so static).
+    public static float m_debugFlySpeed = 20f;
+
+    public string m_name = "";
+    public string m_group = "";
+    public Faction m_faction = Faction.AnimalsVeg;
+    public bool m_boss;
+    public bool m_flying;
+    public bool m_tolerateWater = true;
+    public float m_health = 10f;
+    public float m_walkSpeed = 1f;
+    public float m_runSpeed = 7f;
+    public float m_swimSpeed = 2f;
+    public float m_flySlowSpeed = 5f;
+    public float m_flyFastSpeed = 12f;
+    public float m_flyTurnSpeed = 12f;
+    public float m_jumpForce = 10f;
+    public float m_regenAllHPTime;
+    public float m_enemyAdrenalineMultiplier = 1f;
+    public HitData.DamageModifiers m_damageModifiers;
+    public EffectList m_hitEffects = new EffectList();
+    public EffectList m_deathEffects = new EffectList();
+    public EffectList m_flyingContinuousEffect = new EffectList();
+    public Transform m_eye;
+
+    public GameObject m_visual;
+    public Animator m_animator;
+    public ZSyncAnimation m_zanim;
+    public ZNetView m_nview;
+    public Rigidbody m_body;
+    public Vector3 m_moveDir;
+    public Vector3 m_lookDir;
+    public Vector3 m_currentVel;
+    public bool m_run;
+    public bool m_blocking;
+    public bool m_crouching;
+    public float m_lastHit;
+
+    protected SEMan m_seman;
+    protected float m_maxHealth;
+    protected float m_currentHealth;
+    protected bool m_dead;
+    protected bool m_tamed;
+    protected int m_level = 1;
+    protected bool m_onGround = true;
+    protected bool m_swimming;
+    protected bool m_staggering;
+    protected bool m_inDodge;
+    protected float m_lastNoise;
+
+    public virtual void Awake()
+    {
+        if (m_seman == null)
+        {
+            m_seman = new SEMan(this, m_nview);
+        }
+        if (m_maxHealth <= 0f)
+        {
+            m_maxHealth = m_health;
+            m_currentHealth = m_health;
+        }
+        if (!s_characters.Contains(this))
+        {
+            s_characters.Add(this);
+        }
+    }
+
+    public virtual void OnDestroy()
+    {
+        s_characters.Remove(this);
+    }
+
+    public virtual void FixedUpdate()
+    {
+        if (m_dead)
+        {
+            return;
+        }
+        GetSEMan().Update(Time.fixedDeltaTime);
+    }
+
+    public static List<Character> GetAllCharacters()
+    {
+        s_characters.RemoveAll(c => c == null);
+        return s_characters;
+    }
+
+    public SEMan GetSEMan()
+    {
+        if (m_seman == null)
+        {
+            m_seman = new SEMan(this, m_nview);
+        }
+        return m_seman;
+    }
+
+    public ZDOID GetZDOID()
+    {
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    }
+
+    public bool IsOwner()
+    {
+        return m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
+    }
+
+    public virtual bool IsPlayer()
+    {
+        return false;
+    }
+
+    public string GetHoverText()
+    {
+        return m_name;
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    // ---- health ----
+
+    public float GetHealth()
+    {
+        return m_currentHealth;
+    }
+
+    public virtual float GetMaxHealth()
+    {
+        return m_maxHealth;
+    }
+
+    public void SetMaxHealth(float health)
+    {
+        m_maxHealth = health;
+        if (m_currentHealth > m_maxHealth)
+        {
+            m_currentHealth = m_maxHealth;
+        }
+    }
+
+    public void SetHealth(float health)
+    {
+        m_currentHealth = Mathf.Clamp(health, 0f, GetMaxHealth());
+        if (m_currentHealth <= 0f)
+        {
+            OnDeath();
+        }
+    }
+
+    public float GetHealthPercentage()
+    {
+        float max = GetMaxHealth();
+        return max > 0f ? m_currentHealth / max : 0f;
+    }
+
+    public void Heal(float hp, bool showText = true)
+    {
+        if (hp <= 0f || m_dead)
+        {
+            return;
+        }
+        m_currentHealth = Mathf.Min(m_currentHealth + hp, GetMaxHealth());
+    }
+
+    public bool IsDead()
+    {
+        return m_dead;
+    }
+
+    public virtual void OnDeath()
+    {
+        if (m_dead)
+        {
+            return;
+        }
+        m_dead = true;
+        m_currentHealth = 0f;
+    }
+
+    // ---- damage ----
+
+    public void Damage(HitData hit)
+    {
+        if (hit == null || m_dead)
+        {
+            return;
+        }
+        RPC_Damage(0L, hit);
+    }
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (m_dead)
+        {
+            return;
+        }
+        Character attacker = hit.GetAttacker();
+        if (attacker != null && attacker.IsPlayer() && IsPlayer() && attacker != this)
+        {
+            // no PvP in the stand-in unless both are enabled
+            if (!(attacker is Player a && a.IsPVPEnabled()) || !(this is Player b && b.IsPVPEnabled()))
+            {
+                return;
+            }
+        }
+        if (this is Humanoid humanoid && humanoid.BlockAttack(hit, attacker))
+        {
+            return;
+        }
+        m_lastHit = Time.time;
+        HitData.DamageModifiers mods = GetDamageModifiers(null);
+        HitData.DamageModifier mod = HitData.DamageModifier.Normal;
+        hit.m_damage.ApplyModifiers(mods);
+        BaseAI ai = GetBaseAI();
+        if (ai != null && attacker != null)
+        {
+            ai.OnDamaged(hit.GetTotalDamage(), attacker);
+        }
+        GetSEMan().OnDamaged(hit, attacker);
+        ApplyDamage(hit, true, true, mod);
+    }
+
+    public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
+    {
+        if (m_dead || hit == null)
+        {
+            return;
+        }
+        float total = hit.GetTotalDamage();
+        if (total <= 0f)
+        {
+            return;
+        }
+        m_currentHealth -= total;
+        if (m_currentHealth <= 0f)
+        {
+            m_currentHealth = 0f;
+            OnDeath();
+        }
+    }
+
+    public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
+    {
+        HitData.DamageModifiers mods = m_damageModifiers.Clone();
+        GetSEMan().ApplyDamageMods(ref mods);
+        return mods;
+    }
+
+    public BaseAI GetBaseAI()
+    {
+        return GetComponent<BaseAI>();
+    }
+
+    // ---- stamina and eitr (creatures have plenty; Player keeps real pools) ----
+
+    public virtual bool HaveStamina(float amount = 0f)
+    {
+        return true;
+    }
+
+    public virtual void UseStamina(float v)
+    {
+    }
+
+    public virtual bool HaveEitr(float amount = 0f)
+    {
+        return true;
+    }
+
+    public virtual void UseEitr(float eitr)
+    {
+    }
+
+    public bool TryUseEitr(float eitrUse = 0f)
+    {
+        if (eitrUse <= 0f)
+        {
+            return true;
+        }
+        if (!HaveEitr(eitrUse))
+        {
+            return false;
+        }
+        UseEitr(eitrUse);
+        return true;
+    }
+
+    public virtual void AddEitr(float v)
+    {
+    }
+
+    public virtual float GetEitr()
+    {
+        return 0f;
+    }
+
+    public virtual float GetMaxEitr()
+    {
+        return 0f;
+    }
+
+    public virtual void AddAdrenaline(float v)
+    {
+    }
+
+    // ---- skills ----
+
+    public virtual Skills GetSkills()
+    {
+        return null;
+    }
+
+    public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+    }
+
+    public float GetSkillLevel(Skills.SkillType skill)
+    {
+        Skills skills = GetSkills();
+        return skills != null ? skills.GetSkillLevel(skill) : 0f;
+    }
+
+    public float GetSkillFactor(Skills.SkillType skill)
+    {
+        Skills skills = GetSkills();
+        return skills != null ? skills.GetSkillFactor(skill) : 0f;
+    }
+
+    public float GetRandomSkillFactor(Skills.SkillType skill)
+    {
+        Skills skills = GetSkills();
+        return skills != null ? skills.GetRandomSkillFactor(skill) : 0.5f;
+    }
+
+    // ---- messages ----
+
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showToAll = false)
+    {
+        if (MessageHud.instance != null)
+        {
+            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        }
+        else
+        {
+            System.Console.WriteLine("[" + type + "] " + msg);
+        }
+    }
+
+    // ---- state ----
+
+    public int GetLevel()
+    {
+        return m_level;
+    }
+
+    public void SetLevel(int level)
+    {
+        m_level = Math.Max(1, level);
+    }
+
+    public bool IsTamed()
+    {
+        return m_tamed;
+    }
+
+    public void SetTamed(bool tamed)
+    {
+        m_tamed = tamed;
+    }
+
+    public bool IsBoss()
+    {
+        return m_boss;
+    }
+
+    public bool IsOnGround()
+    {
+        return m_onGround;
+    }
+
+    public bool IsFlying()
+    {
+        return m_flying;
+    }
+
+    public bool IsSwimming()
+    {
+        return m_swimming;
+    }
+
+    public bool IsStaggering()
+    {
+        return m_staggering;
+    }
+
+    public bool InDodge()
+    {
+        return m_inDodge;
+    }
+
+    public bool IsBlocking()
+    {
+        return m_blocking;
+    }
+
+    public bool IsCrouching()
+    {
+        return m_crouching;
+    }
+
+    public virtual bool InAttack()
+    {
+        return false;
+    }
+
+    public virtual bool IsEncumbered()
+    {
+        return false;
+    }
+
+    public virtual bool IsSitting()
+    {
+        return false;
+    }
+
+    public virtual bool IsAttached()
+    {
+        return false;
+    }
+
+    public Vector3 GetVelocity()
+    {
+        return m_body != null ? m_body.linearVelocity : m_currentVel;
+    }
+
+    public Vector3 GetCenterPoint()
+    {
+        return transform.position + Vector3.up;
+    }
+
+    public Vector3 GetEyePoint()
+    {
+        return m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
+    }
+
+    public Vector3 GetLookDir()
+    {
+        return m_lookDir == Vector3.zero ? transform.forward : m_lookDir;
+    }
+
+    public virtual float GetRunSpeedFactor()
+    {
+        return 1f;
+    }
+
+    public void SetRun(bool run)
+    {
+        m_run = run;
+    }
+
+    public void Jump(bool force = false)
+    {
+    }
+
+    public void AddNoise(float range)
+    {
+        m_lastNoise = Mathf.Max(m_lastNoise, range);
+    }
+
+    // ---- movement hooks (nothing is simulated: these only exist to be patched) ----
+
+    public void AddRootMotion(ref Vector3 vel)
+    {
+    }
+
+    public void ApplyRootMotion(ref Vector3 vel)
+    {
+    }
+
+    public void UpdateFlying(float dt)
+    {
+    }
+
+    public void UpdateSwimming(float dt)
+    {
+    }
+
+    public void UpdateDebugFly(float dt)
+    {
+    }
 }

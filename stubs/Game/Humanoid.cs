@@ -1,8 +1,314 @@
-// Stand-in for the game's own assembly: Humanoid.
+// Stand-in for the game's own assembly: Humanoid (a character with an inventory, equipment and attacks).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Humanoid : Character
 {
+    [Serializable]
+    public class ItemSet
+    {
+        public string m_name = "";
+        public GameObject[] m_items = new GameObject[0];
+    }
+
+    [Serializable]
+    public class RandomItem
+    {
+        public GameObject m_prefab;
+        public float m_chance = 0.5f;
+    }
+
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomArmor = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
+    public ItemSet[] m_randomSets = new ItemSet[0];
+    public RandomItem[] m_randomItems = new RandomItem[0];
+    public ItemDrop m_unarmedWeapon;
+    public EffectList m_consumeItemEffects = new EffectList();
+    public EffectList m_equipEffects = new EffectList();
+
+    public ItemDrop.ItemData m_rightItem;
+    public ItemDrop.ItemData m_leftItem;
+    public ItemDrop.ItemData m_chestItem;
+    public ItemDrop.ItemData m_legItem;
+    public ItemDrop.ItemData m_helmetItem;
+    public ItemDrop.ItemData m_shoulderItem;
+    public ItemDrop.ItemData m_utilityItem;
+    public ItemDrop.ItemData m_hiddenRightItem;
+    public ItemDrop.ItemData m_hiddenLeftItem;
+    public string m_beardItem = "";
+    public string m_hairItem = "";
+
+    public Attack m_currentAttack;
+    public bool m_currentAttackIsSecondary;
+    public VisEquipment m_visEquipment;
+
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+
+    public ItemDrop.ItemData RightItem
+    {
+        get { return m_rightItem; }
+    }
+
+    public ItemDrop.ItemData LeftItem
+    {
+        get { return m_leftItem; }
+    }
+
+    public override void Awake()
+    {
+        base.Awake();
+        if (m_visEquipment == null)
+        {
+            m_visEquipment = GetComponent<VisEquipment>();
+        }
+    }
+
+    public Inventory GetInventory()
+    {
+        return m_inventory;
+    }
+
+    public ItemDrop.ItemData GetCurrentWeapon()
+    {
+        if (m_rightItem != null && m_rightItem.IsWeapon())
+        {
+            return m_rightItem;
+        }
+        if (m_leftItem != null && m_leftItem.IsWeapon() && m_leftItem.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Shield)
+        {
+            return m_leftItem;
+        }
+        return m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null;
+    }
+
+    // ---- equipment ----
+
+    public bool IsItemEquiped(ItemDrop.ItemData item)
+    {
+        return item != null && item.m_equipped;
+    }
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null || item.m_shared == null)
+        {
+            return false;
+        }
+        if (IsItemEquiped(item))
+        {
+            return true;
+        }
+        switch (item.m_shared.m_itemType)
+        {
+            case ItemDrop.ItemData.ItemType.Shield:
+                UnequipItem(m_leftItem, false);
+                m_leftItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Chest:
+                UnequipItem(m_chestItem, false);
+                m_chestItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Legs:
+                UnequipItem(m_legItem, false);
+                m_legItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Helmet:
+                UnequipItem(m_helmetItem, false);
+                m_helmetItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Shoulder:
+                UnequipItem(m_shoulderItem, false);
+                m_shoulderItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Utility:
+                UnequipItem(m_utilityItem, false);
+                m_utilityItem = item;
+                break;
+            default:
+                UnequipItem(m_rightItem, false);
+                m_rightItem = item;
+                break;
+        }
+        item.m_equipped = true;
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null)
+        {
+            return;
+        }
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_chestItem == item) m_chestItem = null;
+        if (m_legItem == item) m_legItem = null;
+        if (m_helmetItem == item) m_helmetItem = null;
+        if (m_shoulderItem == item) m_shoulderItem = null;
+        if (m_utilityItem == item) m_utilityItem = null;
+        if (m_hiddenRightItem == item) m_hiddenRightItem = null;
+        if (m_hiddenLeftItem == item) m_hiddenLeftItem = null;
+        item.m_equipped = false;
+    }
+
+    public void UnequipAllItems()
+    {
+        UnequipItem(m_rightItem, false);
+        UnequipItem(m_leftItem, false);
+        UnequipItem(m_chestItem, false);
+        UnequipItem(m_legItem, false);
+        UnequipItem(m_helmetItem, false);
+        UnequipItem(m_shoulderItem, false);
+        UnequipItem(m_utilityItem, false);
+    }
+
+    public void HideHandItems(bool onlyRightHand = false, bool animation = true)
+    {
+        if (m_rightItem != null)
+        {
+            m_hiddenRightItem = m_rightItem;
+            m_rightItem = null;
+        }
+        if (!onlyRightHand && m_leftItem != null)
+        {
+            m_hiddenLeftItem = m_leftItem;
+            m_leftItem = null;
+        }
+    }
+
+    public void ShowHandItems(bool onlyRightHand = false, bool animation = true)
+    {
+        if (m_hiddenRightItem != null)
+        {
+            m_rightItem = m_hiddenRightItem;
+            m_hiddenRightItem = null;
+        }
+        if (!onlyRightHand && m_hiddenLeftItem != null)
+        {
+            m_leftItem = m_hiddenLeftItem;
+            m_hiddenLeftItem = null;
+        }
+    }
+
+    // Puts the default items (and one random set, if any) into the inventory and equips them.
+    public void GiveDefaultItems()
+    {
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            GiveDefaultItem(prefab);
+        }
+        if (m_randomSets != null && m_randomSets.Length > 0)
+        {
+            ItemSet set = m_randomSets[UnityEngine.Random.Range(0, m_randomSets.Length)];
+            foreach (GameObject prefab in set.m_items)
+            {
+                GiveDefaultItem(prefab);
+            }
+        }
+    }
+
+    private void GiveDefaultItem(GameObject prefab)
+    {
+        if (prefab == null)
+        {
+            return;
+        }
+        ItemDrop.ItemData item = m_inventory.AddItem(prefab, 1) ? m_inventory.GetItem(prefab.name) : null;
+        if (item != null && item.IsEquipable())
+        {
+            EquipItem(item, false);
+        }
+    }
+
+    // ---- using and consuming ----
+
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (inventory == null)
+        {
+            inventory = m_inventory;
+        }
+        if (item == null || !inventory.ContainsItem(item))
+        {
+            return;
+        }
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
+        {
+            ConsumeItem(inventory, item);
+        }
+        else if (item.IsEquipable())
+        {
+            if (IsItemEquiped(item))
+            {
+                UnequipItem(item);
+            }
+            else
+            {
+                EquipItem(item);
+            }
+        }
+    }
+
+    public virtual bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        if (inventory == null || item == null || !inventory.ContainsItem(item))
+        {
+            return false;
+        }
+        if (item.m_shared.m_consumeStatusEffect != null)
+        {
+            GetSEMan().AddStatusEffect(item.m_shared.m_consumeStatusEffect, true);
+        }
+        inventory.RemoveOneItem(item);
+        return true;
+    }
+
+    // ---- combat ----
+
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        if (InAttack() || IsDead())
+        {
+            return false;
+        }
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null)
+        {
+            return false;
+        }
+        Attack attack = secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
+        if (attack == null)
+        {
+            return false;
+        }
+        Attack current = attack.Clone();
+        if (!current.Start(this, m_body, m_zanim, null, null, weapon, m_currentAttack, 0f, 0f))
+        {
+            return false;
+        }
+        m_currentAttack = current;
+        m_currentAttackIsSecondary = secondaryAttack;
+        return true;
+    }
+
+    public void OnAttackTrigger()
+    {
+        if (m_currentAttack != null)
+        {
+            m_currentAttack.OnAttackTrigger();
+        }
+    }
+
+    public override bool InAttack()
+    {
+        return m_currentAttack != null && !m_currentAttack.IsDone();
+    }
+
+    public bool BlockAttack(HitData hit, Character attacker)
+    {
+        return false;
+    }
 }

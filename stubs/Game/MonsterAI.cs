@@ -1,8 +1,90 @@
-// Stand-in for the game's own assembly: MonsterAI.
+// Stand-in for the game's own assembly: MonsterAI (the brain of a monster that hunts, follows and can be tamed).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 public partial class MonsterAI : BaseAI
 {
+    public float m_alertRange = 9999f;
+    public float m_maxChaseDistance;
+    public bool m_attackPlayerObjects = true;
+    public bool m_enableHuntPlayer;
+    public bool m_fleeIfNotAlerted;
+    public float m_fleeIfLowHealth;
+    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
+    public bool m_sleeping;
+    public bool m_circulateWhileCharging;
+    public float m_minAttackInterval;
+
+    public GameObject m_follow;
+
+    public override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt))
+        {
+            return false;
+        }
+        if (m_character == null || m_character.IsDead())
+        {
+            return true;
+        }
+        UpdateSleep(dt);
+        if (m_sleeping)
+        {
+            return true;
+        }
+        UpdateTarget(dt);
+        if (m_follow != null && m_targetCreature == null)
+        {
+            Follow(m_follow, dt);
+        }
+        return true;
+    }
+
+    public void UpdateSleep(float dt)
+    {
+    }
+
+    public void UpdateTarget(float dt)
+    {
+        if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_targetCreature)))
+        {
+            m_targetCreature = null;
+        }
+        if (m_targetCreature == null && IsAlerted())
+        {
+            m_targetCreature = FindEnemy();
+        }
+    }
+
+    public Character GetTargetCreature()
+    {
+        return m_targetCreature;
+    }
+
+    public void SetTarget(Character target)
+    {
+        m_targetCreature = target;
+    }
+
+    public GameObject GetFollowTarget()
+    {
+        return m_follow;
+    }
+
+    public void SetFollowTarget(GameObject go)
+    {
+        m_follow = go;
+    }
+
+    public void MakeTame()
+    {
+        if (m_character != null)
+        {
+            m_character.SetTamed(true);
+        }
+        SetAlerted(false);
+        m_targetCreature = null;
+        m_targetStatic = null;
+    }
 }

@@ -1,8 +1,867 @@
-// Stand-in for the game's own assembly: Player.
+// Stand-in for the game's own assembly: Player (the human-controlled character: food, stamina, eitr, building).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Player : Humanoid
 {
+    public class Food
+    {
+        public string m_name = "";
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+        public float m_health;
+        public float m_stamina;
+        public float m_eitr;
+
+        public bool CanEatAgain()
+        {
+            return m_item == null || m_time < m_item.m_shared.m_foodBurnTime / 2f;
+        }
+    }
+
+    public enum RequirementMode
+    {
+        CanBuild,
+        IsKnown,
+        CanAlmostBuild
+    }
+
+    public enum PlacementStatus
+    {
+        Valid,
+        Invalid,
+        BlockedbyPlayer,
+        NoBuildZone,
+        PrivateZone,
+        MoreSpace,
+        NoTeleportArea,
+        ExtensionMissingStation,
+        WrongBiome,
+        NeedCultivated,
+        NeedDirt,
+        NotInDungeon
+    }
+
+    public static Player m_localPlayer;
+    private static readonly List<Player> s_players = new List<Player>();
+
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+    public float m_baseHP = 25f;
+    public float m_baseStamina = 50f;
+    public float m_staminaRegen = 6f;
+    public float m_staminaRegenDelay = 1f;
+    public float m_eitrRegen = 2f;
+    public float m_eitrRegenDelay = 1f;
+    public float m_maxCarryWeight = 300f;
+    public float m_maxAirAltitude = -10000f;
+    public int m_maxFoods = 3;
+    public bool m_debugFly;
+    public bool m_godMode;
+    public bool m_underRoof;
+    public bool m_attached;
+    public bool m_attachedToShip;
+    public bool m_teleporting;
+    public bool m_inCutscene;
+    public bool m_sleeping;
+    public bool m_inInterior;
+    public bool m_inShelter;
+    public bool m_pvp;
+    public float m_foodRegenTimer;
+    public float m_eitrRegenTimer;
+    public float m_staminaRegenTimer;
+    public GameObject m_placementGhost;
+    public int m_placeRotation;
+    public float m_scrollCurrAmount;
+    public PlacementStatus m_placementStatus;
+    public Piece m_hoveringPiece;
+    public GameObject m_hovering;
+    public Character m_hoveringCreature;
+    public Piece m_buildPiece;
+    public List<Piece> m_buildPieces = new List<Piece>();
+    public HashSet<string> m_knownRecipes = new HashSet<string>();
+    public HashSet<string> m_knownMaterial = new HashSet<string>();
+    public Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
+    public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
+    public List<Food> m_foods = new List<Food>();
+    public Skills m_skills;
+
+    protected float m_stamina = 50f;
+    protected float m_maxStamina = 50f;
+    protected float m_eitr;
+    protected float m_maxEitr;
+    protected long m_playerID = 1L;
+    protected string m_playerName = "Player";
+
+    public override void Awake()
+    {
+        base.Awake();
+        m_faction = Faction.Players;
+        if (m_skills == null)
+        {
+            m_skills = GetComponent<Skills>();
+        }
+        if (m_skills == null)
+        {
+            m_skills = gameObject.AddComponent<Skills>();
+        }
+        m_skills.m_player = this;
+        if (!s_players.Contains(this))
+        {
+            s_players.Add(this);
+        }
+        UpdateFood(0f, true);
+        m_currentHealth = GetMaxHealth();
+        m_stamina = m_maxStamina;
+        m_eitr = m_maxEitr;
+    }
+
+    public override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+        if (m_localPlayer == this)
+        {
+            m_localPlayer = null;
+        }
+    }
+
+    // Called when the player has been placed in the world (the host calls it after spawning).
+    public void OnSpawned()
+    {
+        if (m_nview == null || !m_nview.IsValid() || m_nview.IsOwner())
+        {
+            m_localPlayer = this;
+        }
+    }
+
+    public void Update()
+    {
+    }
+
+    public override void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        base.FixedUpdate();
+        if (IsDead())
+        {
+            return;
+        }
+        UpdateFood(dt, false);
+        UpdateStats(dt);
+    }
+
+    public void LateUpdate()
+    {
+    }
+
+    public static List<Player> GetAllPlayers()
+    {
+        s_players.RemoveAll(p => p == null);
+        return s_players;
+    }
+
+    public static Player GetClosestPlayer(Vector3 point, float maxRange)
+    {
+        Player best = null;
+        float bestDistance = maxRange;
+        foreach (Player player in GetAllPlayers())
+        {
+            float distance = Vector3.Distance(player.transform.position, point);
+            if (distance < bestDistance)
+            {
+                bestDistance = distance;
+                best = player;
+            }
+        }
+        return best;
+    }
+
+    public override bool IsPlayer()
+    {
+        return true;
+    }
+
+    public long GetPlayerID()
+    {
+        return m_playerID;
+    }
+
+    public string GetPlayerName()
+    {
+        return m_playerName;
+    }
+
+    public void SetPlayerID(long playerID, string name)
+    {
+        m_playerID = playerID;
+        m_playerName = name;
+    }
+
+    public override Skills GetSkills()
+    {
+        return m_skills;
+    }
+
+    public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+        if (m_skills != null)
+        {
+            m_skills.RaiseSkill(skill, value);
+        }
+    }
+
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showToAll = false)
+    {
+        if (this != m_localPlayer && m_localPlayer != null)
+        {
+            return;
+        }
+        base.Message(type, msg, amount, icon, showToAll);
+    }
+
+    public override void OnDeath()
+    {
+        base.OnDeath();
+        ClearFood();
+    }
+
+    // ---- food ----
+
+    public List<Food> GetFoods()
+    {
+        return m_foods;
+    }
+
+    public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        if (item == null || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable)
+        {
+            return false;
+        }
+        if (item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f)
+        {
+            return CanEat(item, true);
+        }
+        return true;
+    }
+
+    public bool CanEat(ItemDrop.ItemData item, bool showMessages)
+    {
+        foreach (Food food in m_foods)
+        {
+            if (food.m_item.m_shared.m_name == item.m_shared.m_name)
+            {
+                if (food.CanEatAgain())
+                {
+                    return true;
+                }
+                if (showMessages)
+                {
+                    Message(MessageHud.MessageType.Center, "$msg_nomore " + item.m_shared.m_name);
+                }
+                return false;
+            }
+        }
+        if (m_foods.Count < m_maxFoods)
+        {
+            return true;
+        }
+        foreach (Food food in m_foods)
+        {
+            if (food.CanEatAgain())
+            {
+                return true;
+            }
+        }
+        if (showMessages)
+        {
+            Message(MessageHud.MessageType.Center, "$msg_isfull");
+        }
+        return false;
+    }
+
+    public override bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        if (item == null || !CanConsumeItem(item))
+        {
+            return false;
+        }
+        if (item.m_shared.m_food > 0f || item.m_shared.m_foodStamina > 0f || item.m_shared.m_foodEitr > 0f)
+        {
+            if (!EatFood(item))
+            {
+                return false;
+            }
+        }
+        return base.ConsumeItem(inventory, item, checkWorldLevel);
+    }
+
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        if (item == null || !CanEat(item, false))
+        {
+            return false;
+        }
+        foreach (Food food in m_foods)
+        {
+            if (food.m_item.m_shared.m_name == item.m_shared.m_name)
+            {
+                if (!food.CanEatAgain())
+                {
+                    return false;
+                }
+                food.m_time = item.m_shared.m_foodBurnTime;
+                food.m_health = item.m_shared.m_food;
+                food.m_stamina = item.m_shared.m_foodStamina;
+                food.m_eitr = item.m_shared.m_foodEitr;
+                UpdateFood(0f, true);
+                return true;
+            }
+        }
+        if (m_foods.Count >= m_maxFoods)
+        {
+            Food oldest = null;
+            foreach (Food food in m_foods)
+            {
+                if (food.CanEatAgain() && (oldest == null || food.m_time < oldest.m_time))
+                {
+                    oldest = food;
+                }
+            }
+            if (oldest == null)
+            {
+                return false;
+            }
+            m_foods.Remove(oldest);
+        }
+        Food added = new Food();
+        added.m_name = item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name;
+        added.m_item = item;
+        added.m_time = item.m_shared.m_foodBurnTime;
+        added.m_health = item.m_shared.m_food;
+        added.m_stamina = item.m_shared.m_foodStamina;
+        added.m_eitr = item.m_shared.m_foodEitr;
+        m_foods.Add(added);
+        UpdateFood(0f, true);
+        return true;
+    }
+
+    public void UpdateFood(float dt, bool forceUpdate)
+    {
+        m_foodRegenTimer += dt;
+        foreach (Food food in m_foods)
+        {
+            food.m_time -= dt;
+            float left = food.m_item.m_shared.m_foodBurnTime > 0f ? Mathf.Clamp01(food.m_time / food.m_item.m_shared.m_foodBurnTime) : 0f;
+            food.m_health = food.m_item.m_shared.m_food * left;
+            food.m_stamina = food.m_item.m_shared.m_foodStamina * left;
+            food.m_eitr = food.m_item.m_shared.m_foodEitr * left;
+        }
+        bool removed = m_foods.RemoveAll(f => f.m_time <= 0f) > 0;
+        float hp;
+        float stamina;
+        float eitr;
+        GetTotalFoodValue(out hp, out stamina, out eitr);
+        SetMaxHealth(hp);
+        m_maxStamina = stamina;
+        m_maxEitr = eitr;
+        if (m_stamina > m_maxStamina)
+        {
+            m_stamina = m_maxStamina;
+        }
+        if (m_eitr > m_maxEitr)
+        {
+            m_eitr = m_maxEitr;
+        }
+        if (m_foodRegenTimer >= 10f)
+        {
+            m_foodRegenTimer = 0f;
+            float regen = 0f;
+            foreach (Food food in m_foods)
+            {
+                regen += food.m_item.m_shared.m_foodRegen;
+            }
+            if (regen > 0f)
+            {
+                float multiplier = 1f;
+                GetSEMan().ModifyHealthRegen(ref multiplier);
+                Heal(regen * multiplier, true);
+            }
+        }
+    }
+
+    public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
+    {
+        hp = m_baseHP;
+        stamina = m_baseStamina;
+        eitr = 0f;
+        foreach (Food food in m_foods)
+        {
+            hp += food.m_health;
+            stamina += food.m_stamina;
+            eitr += food.m_eitr;
+        }
+    }
+
+    public bool RemoveOneFood()
+    {
+        if (m_foods.Count == 0)
+        {
+            return false;
+        }
+        m_foods.RemoveAt(UnityEngine.Random.Range(0, m_foods.Count));
+        UpdateFood(0f, true);
+        return true;
+    }
+
+    public void ClearFood()
+    {
+        m_foods.Clear();
+        UpdateFood(0f, true);
+    }
+
+    // ---- stamina and eitr ----
+
+    private void UpdateStats(float dt)
+    {
+        m_staminaRegenTimer -= dt;
+        if (m_staminaRegenTimer <= 0f && m_stamina < m_maxStamina)
+        {
+            float multiplier = 1f;
+            GetSEMan().ModifyStaminaRegen(ref multiplier);
+            m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * multiplier * dt);
+        }
+        m_eitrRegenTimer -= dt;
+        if (m_eitrRegenTimer <= 0f && m_eitr < m_maxEitr)
+        {
+            float multiplier = 1f;
+            GetSEMan().ModifyEitrRegen(ref multiplier);
+            m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eitrRegen * multiplier * dt);
+        }
+    }
+
+    public float GetStamina()
+    {
+        return m_stamina;
+    }
+
+    public float GetMaxStamina()
+    {
+        return m_maxStamina;
+    }
+
+    public float GetStaminaPercentage()
+    {
+        return m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
+    }
+
+    public void AddStamina(float v)
+    {
+        m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
+    }
+
+    public override bool HaveStamina(float amount = 0f)
+    {
+        return m_godMode || m_stamina > amount;
+    }
+
+    public override void UseStamina(float v)
+    {
+        if (v <= 0f || m_godMode)
+        {
+            return;
+        }
+        m_stamina = Mathf.Max(0f, m_stamina - v);
+        m_staminaRegenTimer = m_staminaRegenDelay;
+    }
+
+    public override float GetEitr()
+    {
+        return m_eitr;
+    }
+
+    public override float GetMaxEitr()
+    {
+        return m_maxEitr;
+    }
+
+    public float GetEitrPercentage()
+    {
+        return m_maxEitr > 0f ? m_eitr / m_maxEitr : 0f;
+    }
+
+    public override void AddEitr(float v)
+    {
+        m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
+    }
+
+    public override bool HaveEitr(float amount = 0f)
+    {
+        return m_godMode || m_eitr > amount;
+    }
+
+    public override void UseEitr(float v)
+    {
+        if (v <= 0f)
+        {
+            return;
+        }
+        RPC_UseEitr(0L, v);
+    }
+
+    public void RPC_UseEitr(long sender, float v)
+    {
+        if (v <= 0f || m_godMode)
+        {
+            return;
+        }
+        m_eitr = Mathf.Max(0f, m_eitr - v);
+        m_eitrRegenTimer = m_eitrRegenDelay;
+    }
+
+    // ---- armour and carrying ----
+
+    public float GetBodyArmor()
+    {
+        float armor = 0f;
+        ItemDrop.ItemData[] worn = { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem };
+        foreach (ItemDrop.ItemData item in worn)
+        {
+            if (item != null)
+            {
+                armor += item.GetArmor();
+            }
+        }
+        GetSEMan().ModifyArmor(ref armor);
+        return armor;
+    }
+
+    public float GetMaxCarryWeight()
+    {
+        float weight = m_maxCarryWeight;
+        GetSEMan().ModifyMaxCarryWeight(m_maxCarryWeight, ref weight);
+        return weight;
+    }
+
+    public override bool IsEncumbered()
+    {
+        return m_inventory.GetTotalWeight() > GetMaxCarryWeight();
+    }
+
+    // ---- state ----
+
+    public bool IsPVPEnabled()
+    {
+        return m_pvp;
+    }
+
+    public void SetPVP(bool enabled)
+    {
+        m_pvp = enabled;
+    }
+
+    public bool InGodMode()
+    {
+        return m_godMode;
+    }
+
+    public bool InDebugFlyMode()
+    {
+        return m_debugFly;
+    }
+
+    public bool IsDebugFlying()
+    {
+        return m_debugFly && m_flying;
+    }
+
+    public bool IsTeleporting()
+    {
+        return m_teleporting;
+    }
+
+    public bool InCutscene()
+    {
+        return m_inCutscene;
+    }
+
+    public bool IsSleeping()
+    {
+        return m_sleeping;
+    }
+
+    public bool InInterior()
+    {
+        return m_inInterior;
+    }
+
+    public bool InShelter()
+    {
+        return m_inShelter;
+    }
+
+    public override bool IsAttached()
+    {
+        return m_attached;
+    }
+
+    public bool IsAttachedToShip()
+    {
+        return m_attached && m_attachedToShip;
+    }
+
+    public Heightmap.Biome GetCurrentBiome()
+    {
+        return m_currentBiome;
+    }
+
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (IsTeleporting())
+        {
+            return false;
+        }
+        transform.position = pos;
+        transform.rotation = rot;
+        return true;
+    }
+
+    public bool AlwaysRotateCamera()
+    {
+        return false;
+    }
+
+    public bool TakeInput()
+    {
+        return !IsDead() && !InCutscene() && !IsTeleporting();
+    }
+
+    public GameObject GetHoverObject()
+    {
+        return m_hovering;
+    }
+
+    public Piece GetHoveringPiece()
+    {
+        return m_hoveringPiece;
+    }
+
+    public void UpdateHover()
+    {
+    }
+
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        if (go == null || InAttack())
+        {
+            return false;
+        }
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
+
+    public void StartEmote(string emote, bool oneshot = true)
+    {
+    }
+
+    public void ActivateGuardianPower()
+    {
+    }
+
+    public void OnSwimming(Vector3 targetVel, float dt)
+    {
+    }
+
+    public void UpdateEnvStatusEffects(float dt)
+    {
+    }
+
+    public void UpdateEvents()
+    {
+    }
+
+    public void Save()
+    {
+    }
+
+    // ---- input ----
+
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
+    {
+        m_moveDir = movedir;
+        m_run = run;
+        m_crouching = crouch;
+        if (jump)
+        {
+            Jump();
+        }
+        if (attack || attackHold)
+        {
+            StartAttack(null, false);
+        }
+        else if (secondaryAttack || secondaryAttackHold)
+        {
+            StartAttack(null, true);
+        }
+    }
+
+    public void PlayerAttackInput(float dt)
+    {
+    }
+
+    // ---- building ----
+
+    public bool InPlaceMode()
+    {
+        return m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null;
+    }
+
+    public Piece GetSelectedPiece()
+    {
+        return m_buildPiece;
+    }
+
+    public void SetSelectedPiece(Piece piece)
+    {
+        m_buildPiece = piece;
+    }
+
+    public void AddKnownPiece(Piece piece)
+    {
+        if (piece != null)
+        {
+            m_knownRecipes.Add(piece.m_name);
+        }
+    }
+
+    public void UpdateAvailablePiecesList()
+    {
+    }
+
+    public bool IsKnownMaterial(string name)
+    {
+        return m_knownMaterial.Contains(name);
+    }
+
+    public void AddKnownItem(ItemDrop.ItemData item)
+    {
+        if (item != null)
+        {
+            m_knownMaterial.Add(item.m_shared.m_name);
+        }
+    }
+
+    public bool HaveRequirements(Piece piece, RequirementMode mode)
+    {
+        if (piece == null)
+        {
+            return false;
+        }
+        if (m_godMode || piece.m_resources == null)
+        {
+            return true;
+        }
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            if (req.m_resItem == null)
+            {
+                continue;
+            }
+            if (mode == RequirementMode.IsKnown)
+            {
+                if (!m_knownMaterial.Contains(req.m_resItem.m_itemData.m_shared.m_name))
+                {
+                    return false;
+                }
+            }
+            else if (m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount)
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        if (requirements == null)
+        {
+            return;
+        }
+        foreach (Piece.Requirement req in requirements)
+        {
+            if (req.m_resItem != null)
+            {
+                int amount = req.GetAmount(qualityLevel) * multiplier;
+                if (amount > 0)
+                {
+                    m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, amount, itemQuality);
+                }
+            }
+        }
+    }
+
+    public void GetAvailableRecipes(ref List<Recipe> available)
+    {
+        if (available == null)
+        {
+            available = new List<Recipe>();
+        }
+        if (ObjectDB.instance == null)
+        {
+            return;
+        }
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe != null && recipe.m_enabled && recipe.m_item != null)
+            {
+                available.Add(recipe);
+            }
+        }
+    }
+
+    public bool TryPlacePiece(Piece piece)
+    {
+        if (piece == null || !HaveRequirements(piece, RequirementMode.CanBuild))
+        {
+            return false;
+        }
+        Vector3 position = m_placementGhost != null ? m_placementGhost.transform.position : transform.position + transform.forward * 2f;
+        Quaternion rotation = m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation;
+        if (!PlacePiece(piece, position, rotation, true, true))
+        {
+            return false;
+        }
+        ConsumeResources(piece.m_resources, 0);
+        return true;
+    }
+
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool spawnEffects)
+    {
+        if (piece == null)
+        {
+            return false;
+        }
+        GameObject placed = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
+        Piece placedPiece = placed.GetComponent<Piece>();
+        if (placedPiece != null)
+        {
+            placedPiece.SetCreator(GetPlayerID());
+        }
+        return true;
+    }
+
+    public void SetupPlacementGhost()
+    {
+    }
+
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+    }
+
+    public void UpdatePlacement(bool takeInput, float dt)
+    {
+    }
 }

@@ -1,8 +1,54 @@
-// Stand-in for the game's own assembly: PlayerCustomizaton.
+// Stand-in for the game's own assembly: PlayerCustomizaton (the hair/beard picker, also the barber's).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 public partial class PlayerCustomizaton : MonoBehaviour
 {
+    private static bool s_barberGuiVisible;
+
+    public TMPro.TMP_Text m_selectedHair;
+    public TMPro.TMP_Text m_selectedBeard;
+    public RectTransform m_beardPanel;
+    public GameObject m_barberGui;
+
+    public static bool IsBarberGuiVisible()
+    {
+        return s_barberGuiVisible;
+    }
+
+    public void ShowBarberGui()
+    {
+        s_barberGuiVisible = true;
+    }
+
+    public void HideBarberGui()
+    {
+        s_barberGuiVisible = false;
+    }
+
+    public void Update()
+    {
+    }
+
+    public void OnHairLeft()
+    {
+    }
+
+    public void OnHairRight()
+    {
+    }
+
+    public void OnBeardLeft()
+    {
+    }
+
+    public void OnBeardRight()
+    {
+    }
+
+    public void OnCancel()
+    {
+        HideBarberGui();
+    }
 }

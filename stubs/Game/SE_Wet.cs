@@ -1,8 +1,12 @@
-// Stand-in for the game's own assembly: SE_Wet.
+// Stand-in for the game's own assembly: SE_Wet (the "Wet" status effect).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 public partial class SE_Wet : SE_Stats
 {
+    public override void Setup(Character character)
+    {
+        base.Setup(character);
+    }
 }

@@ -1,8 +1,141 @@
-// Stand-in for the game's own assembly: StatusEffect.
+// Stand-in for the game's own assembly: StatusEffect (a timed effect on a character, kept by its SEMan).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 public partial class StatusEffect : ScriptableObject
 {
+    public string m_name = "";
+    public string m_category = "";
+    public string m_tooltip = "";
+    public Sprite m_icon;
+    public float m_ttl;
+    public float m_cooldown;
+    public string m_startMessage = "";
+    public string m_stopMessage = "";
+    public string m_repeatMessage = "";
+    public float m_repeatInterval;
+    public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
+    public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
+    public EffectList m_startEffects = new EffectList();
+    public EffectList m_stopEffects = new EffectList();
+
+    public Character m_character;
+    public float m_time;
+
+    // Set by SEMan from the added effect's name, so the clone answers to the same hash.
+    internal int m_nameHash;
+
+    public int NameHash()
+    {
+        if (m_nameHash == 0)
+        {
+            m_nameHash = name.GetStableHashCode();
+        }
+        return m_nameHash;
+    }
+
+    public StatusEffect Clone()
+    {
+        StatusEffect clone = UnityEngine.Object.Instantiate(this);
+        clone.name = name;
+        clone.m_nameHash = NameHash();
+        return clone;
+    }
+
+    public virtual void Setup(Character character)
+    {
+        m_character = character;
+        if (!string.IsNullOrEmpty(m_startMessage) && character != null)
+        {
+            character.Message(m_startMessageType, m_startMessage);
+        }
+    }
+
+    public virtual void UpdateStatusEffect(float dt)
+    {
+        m_time += dt;
+    }
+
+    public virtual bool IsDone()
+    {
+        return m_ttl > 0f && m_time >= m_ttl;
+    }
+
+    public virtual void Stop()
+    {
+        if (!string.IsNullOrEmpty(m_stopMessage) && m_character != null)
+        {
+            m_character.Message(m_stopMessageType, m_stopMessage);
+        }
+    }
+
+    public virtual void ResetTime()
+    {
+        m_time = 0f;
+    }
+
+    public float GetRemaningTime()
+    {
+        return m_ttl > 0f ? Mathf.Max(0f, m_ttl - m_time) : 0f;
+    }
+
+    public float GetDuration()
+    {
+        return m_time;
+    }
+
+    public virtual string GetTooltipString()
+    {
+        return m_tooltip;
+    }
+
+    public virtual string GetIconText()
+    {
+        return m_ttl > 0f ? ((int)GetRemaningTime()).ToString() : "";
+    }
+
+    public virtual void OnDamaged(HitData hit, Character attacker)
+    {
+    }
+
+    public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData)
+    {
+    }
+
+    public virtual void ModifyHealthRegen(ref float regenMultiplier)
+    {
+    }
+
+    public virtual void ModifyStaminaRegen(ref float staminaRegen)
+    {
+    }
+
+    public virtual void ModifyEitrRegen(ref float eitrRegen)
+    {
+    }
+
+    public virtual void ModifyArmor(ref float armor)
+    {
+    }
+
+    public virtual void ModifyArmorMods(ref float armor)
+    {
+    }
+
+    public virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit)
+    {
+    }
+
+    public virtual void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse)
+    {
+    }
+
+    public virtual void ModifySpeed(float baseSpeed, ref float speed)
+    {
+    }
+
+    public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers)
+    {
+    }
 }

@@ -1,8 +1,72 @@
-// Stand-in for the game's own assembly: Tameable.
+// Stand-in for the game's own assembly: Tameable (a creature that can be tamed, fed and commanded).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Tameable : MonoBehaviour, Interactable
+public partial class Tameable : MonoBehaviour, Interactable, Hoverable
 {
+    public float m_fedDuration = 30f;
+    public float m_tamingTime = 1800f;
+    public bool m_startsTamed;
+    public bool m_commandable;
+    public float m_unsummonDistance;
+    public EffectList m_tamedEffect = new EffectList();
+    public EffectList m_sootheEffect = new EffectList();
+    public EffectList m_petEffect = new EffectList();
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+
+    private bool m_following;
+
+    public string GetHoverText()
+    {
+        Character character = GetComponent<Character>();
+        string name = character != null ? character.m_name : gameObject.name;
+        if (character != null && character.IsTamed())
+        {
+            return name + (m_commandable ? (m_following ? " (following)" : " (staying)") : "");
+        }
+        return name;
+    }
+
+    public string GetHoverName()
+    {
+        Character character = GetComponent<Character>();
+        return character != null ? character.m_name : gameObject.name;
+    }
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold)
+        {
+            return false;
+        }
+        Character character = GetComponent<Character>();
+        if (character == null || !character.IsTamed() || !m_commandable)
+        {
+            return false;
+        }
+        Command(user);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+
+    // Toggles between following the user and staying put.
+    public void Command(Humanoid user, bool message = true)
+    {
+        MonsterAI ai = GetComponent<MonsterAI>();
+        if (ai == null)
+        {
+            return;
+        }
+        m_following = ai.GetFollowTarget() == null;
+        ai.SetFollowTarget(m_following && user != null ? user.gameObject : null);
+        if (message && user != null)
+        {
+            user.Message(MessageHud.MessageType.Center, GetHoverName() + (m_following ? " $hud_tamefollow" : " $hud_tamestay"));
+        }
+    }
 }
