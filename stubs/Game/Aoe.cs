@@ -96,7 +96,7 @@ public partial class Aoe : MonoBehaviour, IProjectile
         hit.m_statusEffect = m_statusEffect;
         hit.m_hitCollider = collider;
         hit.SetAttacker(m_owner);
-        destructible.Damage(hit);
+        Projectile.DamageTarget(destructible, hit);
         return true;
     }
 }

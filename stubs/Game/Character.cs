@@ -456,7 +456,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     public Vector3 GetVelocity()
     {
-        return m_body != null ? m_body.linearVelocity : m_currentVel;
+        return m_currentVel;
     }
 
     public Vector3 GetCenterPoint()

@@ -321,7 +321,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         {
             return;
         }
-        SharedData shared = item.m_itemData.m_shared;
+        ItemData.SharedData shared = item.m_itemData.m_shared;
         item.m_itemData = item.m_itemData.Clone();
         item.m_itemData.m_shared = shared;
     }

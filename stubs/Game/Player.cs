@@ -658,8 +658,7 @@ public partial class Player : Humanoid
         {
             return false;
         }
-        Interactable interactable = go.GetComponentInParent<Interactable>();
-        return interactable != null && interactable.Interact(this, hold, alt);
+        return InteractWith(go.GetComponentInParent<Interactable>(), hold, alt);
     }
 
     public void StartEmote(string emote, bool oneshot = true)

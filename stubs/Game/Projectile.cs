@@ -113,7 +113,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
             hit.m_blockable = m_blockable;
             hit.m_hitCollider = collider;
             hit.SetAttacker(m_owner);
-            destructible.Damage(hit);
+            DamageTarget(destructible, hit);
         }
         if (m_aoe > 0f)
         {
