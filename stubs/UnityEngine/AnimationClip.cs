@@ -4,7 +4,7 @@ namespace UnityEngine
     public partial class AnimationClip : Object
     {
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 30f;
+        public bool isLooping { get; set; }
         public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
     }
 }

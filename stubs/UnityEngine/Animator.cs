@@ -24,6 +24,10 @@ namespace UnityEngine
         public bool keepAnimatorStateOnDisable { get; set; }
         public Vector3 deltaPosition => Vector3.zero;
 
+        public int layerCount => 1;
+
+        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "";
+
         public AnimatorControllerParameter[] parameters =>
             runtimeAnimatorController != null ? runtimeAnimatorController.m_parameters.ToArray() : new AnimatorControllerParameter[0];
 
@@ -45,8 +49,6 @@ namespace UnityEngine
         public void SetTrigger(int id) => m_triggers.Add(id);
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => m_triggers.Remove(id);
-        public bool IsTriggerSet(string name) => m_triggers.Contains(StringToHash(name));
-
         public void SetBool(string name, bool value) => m_bools[StringToHash(name)] = value;
         public void SetBool(int id, bool value) => m_bools[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));

@@ -21,13 +21,5 @@ namespace UnityEngine
         public void Play() => isPlaying = clip != null;
 
         public void Stop() => isPlaying = false;
-
-        public void PlayOneShot(AudioClip clip)
-        {
-        }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-        }
     }
 }

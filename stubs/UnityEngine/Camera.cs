@@ -18,7 +18,5 @@ namespace UnityEngine
                 return null;
             }
         }
-
-        public float fieldOfView { get; set; } = 60f;
     }
 }

@@ -104,9 +104,6 @@ namespace UnityEngine
         public Component GetComponentInParent(Type type) => m_gameObject.GetComponentInParent(type, false);
         public T[] GetComponentsInParent<T>() => m_gameObject.GetComponentsInParent<T>(false);
         public T[] GetComponentsInParent<T>(bool includeInactive) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-
-        public void SendMessage(string methodName) => m_gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_gameObject.SendMessage(methodName, value);
     }
 
     // Component searches through the tree.

@@ -44,7 +44,7 @@ namespace UnityEngine
         // LateUpdate, end-of-frame coroutines and timed destroys.
         public static void Step()
         {
-            double dt = FrameSeconds * Time.timeScale;
+            double dt = FrameSeconds;
             s_time += dt;
             s_unscaledTime += FrameSeconds;
             Time.frameCount++;
@@ -130,7 +130,6 @@ namespace UnityEngine
             Time.frameCount = 0;
             Time.deltaTime = FrameSeconds;
             Time.unscaledDeltaTime = FrameSeconds;
-            Time.timeScale = 1f;
             Input.ResetState();
             ExceptionCount = 0;
         }

@@ -66,10 +66,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isStatic { get; set; }
-
-        public SceneManagement.Scene scene => default(SceneManagement.Scene);
-
         public void SetActive(bool value)
         {
             if (m_destroyed || m_activeSelf == value)
@@ -266,10 +262,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void SendMessage(string methodName) => Lifecycle.SendMessage(this, methodName, null, false);
-
-        public void SendMessage(string methodName, object value) => Lifecycle.SendMessage(this, methodName, value, true);
-
         // ---- finding ----
 
         // Finds an active GameObject by name, or by path "a/b/c" from a root ("/a/b" anchors at a root).
@@ -311,23 +303,6 @@ namespace UnityEngine
                 }
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (GameObject go in FindLive<GameObject>(typeof(GameObject), false))
-            {
-                if (go.m_tag == tag)
-                {
-                    return go;
-                }
-            }
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            return FindLive<GameObject>(typeof(GameObject), false).FindAll(g => g.m_tag == tag).ToArray();
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)

@@ -21,13 +21,6 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
-
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
-
-        public static Vector3 mousePosition { get; set; }
-
         internal static void Press(KeyCode key)
         {
             s_pendingRelease.Remove(key);

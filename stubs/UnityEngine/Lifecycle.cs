@@ -51,65 +51,10 @@ namespace UnityEngine
             }
         }
 
-        public static object CallReturning(object target, string name)
-        {
-            MethodInfo m = Find(target.GetType(), name);
-            if (m == null)
-            {
-                Debug.LogError("Method '" + name + "' not found on " + target.GetType().Name);
-                return null;
-            }
-            try
-            {
-                return m.Invoke(target, null);
-            }
-            catch (TargetInvocationException e)
-            {
-                LogException(e.InnerException ?? e);
-                return null;
-            }
-        }
-
         public static void LogException(Exception e)
         {
             EngineHost.ExceptionCount++;
             Debug.LogException(e);
-        }
-
-        public static void SendMessage(GameObject go, string methodName, object value, bool withValue)
-        {
-            foreach (Component c in go.m_components.ToArray())
-            {
-                if (!(c is MonoBehaviour) || c.m_destroyed)
-                {
-                    continue;
-                }
-                for (Type t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                {
-                    MethodInfo m = null;
-                    foreach (MethodInfo mi in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        int n = mi.GetParameters().Length;
-                        if (mi.Name == methodName && (n == 0 || (n == 1 && withValue)))
-                        {
-                            m = mi;
-                            break;
-                        }
-                    }
-                    if (m != null)
-                    {
-                        try
-                        {
-                            m.Invoke(c, m.GetParameters().Length == 1 ? new[] { value } : null);
-                        }
-                        catch (TargetInvocationException e)
-                        {
-                            LogException(e.InnerException ?? e);
-                        }
-                        break;
-                    }
-                }
-            }
         }
 
         // Awake (once) then OnEnable, for a component on an active GameObject.

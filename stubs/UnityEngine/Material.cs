@@ -52,12 +52,6 @@ namespace UnityEngine
             set => SetTexture("_MainTex", value);
         }
 
-        public string[] shaderKeywords
-        {
-            get => new List<string>(m_keywords).ToArray();
-            set => m_keywords = new HashSet<string>(value ?? new string[0]);
-        }
-
         // True if the property has a value on this material or its shader declares it.
         public bool HasProperty(string name)
         {
@@ -109,8 +103,6 @@ namespace UnityEngine
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
 
         public void SetOverrideTag(string tag, string val) => m_tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => m_tags.TryGetValue(tag, out string v) ? v : "";
-
         public void CopyPropertiesFromMaterial(Material mat)
         {
             m_colors = new Dictionary<string, Color>(mat.m_colors);

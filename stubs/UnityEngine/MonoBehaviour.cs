@@ -10,8 +10,6 @@ namespace UnityEngine
         internal bool m_awoken;
         internal bool m_started;
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null)
@@ -26,12 +24,6 @@ namespace UnityEngine
             return EngineHost.StartCoroutine(this, routine);
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var routine = Lifecycle.CallReturning(this, methodName) as IEnumerator;
-            return routine == null ? null : StartCoroutine(routine);
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null)
@@ -42,8 +34,6 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine) => EngineHost.StopCoroutines(this, c => c.m_root == routine);
 
-        public void StopCoroutine(string methodName) => EngineHost.StopCoroutines(this, c => c.m_methodName == methodName);
-
         public void StopAllCoroutines() => EngineHost.StopCoroutines(this, c => true);
 
         public void Invoke(string methodName, float time) => EngineHost.AddInvoke(this, methodName, time, -1f);
@@ -53,11 +43,5 @@ namespace UnityEngine
         public void CancelInvoke() => EngineHost.CancelInvokes(this, null);
 
         public void CancelInvoke(string methodName) => EngineHost.CancelInvokes(this, methodName);
-
-        public bool IsInvoking() => EngineHost.IsInvoking(this, null);
-
-        public bool IsInvoking(string methodName) => EngineHost.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

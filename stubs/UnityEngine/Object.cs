@@ -35,8 +35,6 @@ namespace UnityEngine
             set => m_objectName = value ?? "";
         }
 
-        public HideFlags hideFlags { get; set; }
-
         public int GetInstanceID() => m_instanceId;
 
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -302,11 +300,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindLive<T>(typeof(T), false).ToArray();
 
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            return FindLive<T>(typeof(T), findObjectsInactive == FindObjectsInactive.Include).ToArray();
-        }
-
         public static T FindObjectOfType<T>() where T : Object
         {
             var all = FindLive<T>(typeof(T), false);
@@ -318,10 +311,6 @@ namespace UnityEngine
             var all = FindLive<T>(typeof(T), includeInactive);
             return all.Count > 0 ? all[0] : null;
         }
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 
     internal sealed class ReferenceComparer : IEqualityComparer<Object>

@@ -8,11 +8,6 @@ namespace UnityEngine
     {
         private static System.Random s_rng = new System.Random();
 
-        public static void InitState(int seed)
-        {
-            s_rng = new System.Random(seed);
-        }
-
         // In [0, 1] inclusive.
         public static float value => (float)(s_rng.Next(0, 16777217) / 16777216.0);
 
@@ -47,21 +42,6 @@ namespace UnityEngine
             }
         }
 
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = insideUnitSphere;
-                    if (v.sqrMagnitude > 1e-6f)
-                    {
-                        return v.normalized;
-                    }
-                }
-            }
-        }
-
         public static Vector2 insideUnitCircle
         {
             get
@@ -76,7 +56,5 @@ namespace UnityEngine
                 }
             }
         }
-
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

@@ -19,8 +19,6 @@ namespace UnityEngine
 
         public Vector3 angularVelocity { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
-        public float mass { get; set; } = 1f;
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
 
@@ -30,19 +28,9 @@ namespace UnityEngine
             set => transform.position = value;
         }
 
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
         public Vector3 GetPointVelocity(Vector3 worldPoint) => m_velocity + Vector3.Cross(angularVelocity, worldPoint - transform.position);
 
         public void WakeUp()
-        {
-        }
-
-        public void Sleep()
         {
         }
 

@@ -50,38 +50,6 @@ namespace UnityEngine
             m_pixels = (Color32[])colors.Clone();
         }
 
-        public Color[] GetPixels()
-        {
-            var result = new Color[m_pixels.Length];
-            for (int i = 0; i < result.Length; i++)
-            {
-                result[i] = m_pixels[i];
-            }
-            return result;
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length != m_pixels.Length)
-            {
-                throw new ArgumentException("Array size must be width * height.");
-            }
-            for (int i = 0; i < colors.Length; i++)
-            {
-                m_pixels[i] = colors[i];
-            }
-        }
-
-        public Color GetPixel(int x, int y) => PixelAt(x, y);
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height)
-            {
-                m_pixels[y * width + x] = color;
-            }
-        }
-
         // Bilinear sample at normalized coordinates (clamped at the edges).
         public Color GetPixelBilinear(float u, float v)
         {
@@ -127,12 +95,6 @@ namespace UnityEngine
         }
 
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) => ReadPixels(source, destX, destY);
-
-        public bool Reinitialize(int width, int height)
-        {
-            Resize(width, height);
-            return true;
-        }
 
         // Reads a PNG header (size from the IHDR chunk). Pixel data is not decoded: the texture takes the size
         // and stays blank. Returns false for bytes that are not a PNG.
