@@ -91,6 +91,9 @@ public static class AswidConfig
     /// Bat-form flight. FreeBatFlight and BatFlightRule feed UsesFreeBatFlight; the speeds, hover
     /// time and stamina costs that follow describe the stamina-flight mode.
     /// </summary>
+    public static ConfigEntry<bool> BatFormAggro = null!;
+    public static ConfigEntry<bool> BatFormVulnerable = null!;
+    public static ConfigEntry<float> BatFormFlightSpeed = null!;
     public static ConfigEntry<bool> FreeBatFlight = null!;
     /// <summary>
     /// Typed with the nested BatFlightRuleMode enum. BepInEx stores an enum entry in the file by
@@ -334,6 +337,13 @@ public static class AswidConfig
         // Strength runs from 0 to 3, and the text calls 1 about four degrees of roll.
         SeaCameraSwayStrength = config.Bind("Aswid - Running Water", "Camera Sway Strength", 1f,
             new ConfigDescription("How far the camera rolls. 1 is about 4 degrees. Local.", new AcceptableValueRange<float>(0f, 3f)));
+
+        BatFormAggro = config.Bind("Aswid - Bat Form", "Monsters Notice The Bat", true,
+            new ConfigDescription("Lets monsters see, hear and wake up for a player in Bat Form. Vanilla refuses to notice anyone flying on the debug-fly flag, which is the flag the form uses - turn this off to go back to a bat nothing ever looks at."));
+        BatFormVulnerable = config.Bind("Aswid - Bat Form", "The Bat Can Be Hurt", true,
+            new ConfigDescription("Lets damage land on a player in Bat Form. Same cause as the setting above: vanilla drops every hit on a debug-flying character. Turn this off for a bat that is noticed and chased but cannot be killed."));
+        BatFormFlightSpeed = config.Bind("Aswid - Bat Form", "Flight Speed", 1f,
+            new ConfigDescription("How fast the bat flies, as a multiplier on the game's own flight speed (20 m/s, and 2.5x that while the run key is held). 1 is untouched, 2 is twice as fast, 0.5 is half. Local only - it changes how your own bat moves, not anyone else's.", new AcceptableValueRange<float>(0.25f, 3f)));
 
         // Player-side toggle, read only through UsesFreeBatFlight when the rule is PlayerChoice.
         FreeBatFlight = config.Bind("Aswid - Bat Form", "Free Bat Flight", false,

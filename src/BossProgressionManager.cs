@@ -25,6 +25,12 @@ namespace RacesOfValheim
         /// </summary>
         public const int MinState = 1;
         public const int MaxState = 8;
+        /// <summary>Named progression states.</summary>
+        public static class ProgressionState
+        {
+            public const int Queen = 7;
+        }
+
         private const string PersonalStateKey  = "RacesOfValheim_PersonalState";
         private const string PersonalModeKey   = "RacesOfValheim_PersonalMode";
 

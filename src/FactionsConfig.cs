@@ -13,9 +13,13 @@ namespace RacesOfValheim
     public static ConfigEntry<bool> HostilityEnabled;
     public static ConfigEntry<bool> MerchantsEnabled;
     public static ConfigEntry<float> GrudgeDuration;
+    public static ConfigEntry<bool> GrudgeSpreadEnabled;
+    public static ConfigEntry<float> GrudgeSpreadRange;
     public static bool Hostility => HostilityEnabled?.Value ?? true;
     public static bool Merchants => MerchantsEnabled?.Value ?? true;
     public static float GrudgeSeconds => GrudgeDuration?.Value ?? 60f;
+    public static bool GrudgeSpreads => GrudgeSpreadEnabled?.Value ?? true;
+    public static float GrudgeSpreadMeters => GrudgeSpreadRange?.Value ?? 20f;
 
     public static void Bind(ConfigFile config)
     {
@@ -40,6 +44,13 @@ namespace RacesOfValheim
           "The grudge is per attacker and per creature, on whichever machine runs that creature's AI. " +
           "0 restores the old absolute truce.",
           new AcceptableValueRange<float>(0f, 600f)));
+      GrudgeSpreadEnabled = config.Bind("Factions", "Faction grudge spreads", true,
+        new ConfigDescription(
+          "A struck creature drags the rest of its kind nearby into its grudge against the player who hit it."));
+      GrudgeSpreadRange = config.Bind("Factions", "Faction grudge spread range", 20f,
+        new ConfigDescription(
+          "Meters around the struck creature within which its kin join the grudge.",
+          new AcceptableValueRange<float>(0f, 100f)));
       MerchantsEnabled = config.Bind("Factions", "Faction merchants", true,
         new ConfigDescription(
           "Certain mobs of your own faction can be traded with - 'E - Talk' opens a shop where you sell " +

@@ -48,6 +48,7 @@ namespace RacesOfValheim
             ButlerConfig.Bind(Config);
             RaceClawsConfig.Bind(Config);
             FactionsConfig.Bind(Config);
+            DebugConfig.Bind(Config);
             ConfigSync.Apply(Config);
 
             harmony.PatchAll();

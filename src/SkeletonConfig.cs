@@ -1,4 +1,5 @@
 using BepInEx.Configuration;
+using UnityEngine;
 
 namespace RacesOfValheim
 {
@@ -50,6 +51,24 @@ namespace RacesOfValheim
         /// <summary>Whether Skeleton players wear the skeleton body; a client preference like the one above.</summary>
         public static ConfigEntry<bool> BodyModelEnabled;
 
+        /// <summary>Whether the skeleton shows its helmet; published to other players through the ZDO.</summary>
+        public static ConfigEntry<bool> ShowHelmet;
+
+        /// <summary>Whether the Raise Dead icon is shown while summoning on kill is on.</summary>
+        public static ConfigEntry<bool> RaiseDeadIcon;
+
+        // ---- Diet and effort ----
+
+        /// <summary>When on, food gives health and stamina as for the living; when off, the tier does.</summary>
+        public static ConfigEntry<bool> EatsMortalFood;
+
+        /// <summary>When on, stamina is spent and comes from the tier; when off, nothing is spent.</summary>
+        public static ConfigEntry<bool> FeelsFatigue;
+
+        // ---- Keybinds ----
+
+        public static ConfigEntry<KeyboardShortcut> SummonToggleKey;
+
         public static void Bind(ConfigFile config)
         {
             AutoStunCooldown = config.Bind("Skeleton - Passive Combat", "Auto Stun Cooldown", 5f,
@@ -86,6 +105,18 @@ namespace RacesOfValheim
                 new ConfigDescription("Whether the burning-skull effect (worn from tier 5+) renders at all. A client-side preference: disabling it stops you from seeing it on yourself and on every other skeleton you look at, but does not change what other players see."));
             BodyModelEnabled = config.Bind("Skeleton - Visuals", "Body Model Enabled", true,
                 new ConfigDescription("Whether Skeleton players wear the skeleton body. Turn it off if you use a player model mod (EnhancedValheimVRM and the like): Skeletons then keep the vanilla viking body, so the replacement model shows without bones clipping through it. Abilities are unchanged. Client-side, like the option above: it applies to every Skeleton you see, yourself included, and changes nothing for other players."));
+            ShowHelmet = config.Bind("Skeleton - Visuals", "Show Helmet", false,
+                new ConfigDescription("Whether your skeleton shows the helmet it wears. Other players see your choice."));
+            RaiseDeadIcon = config.Bind("Skeleton - Visuals", "Raise Dead Icon", true,
+                new ConfigDescription("Shows the Raise Dead icon while summoning on kill is unlocked and switched on."));
+
+            EatsMortalFood = config.Bind("Skeleton - Diet", "Eats Mortal Food", false,
+                new ConfigDescription("On: the skeleton eats, and food gives health and stamina as for the living. Off: food is refused and health comes from the progression tier."));
+            FeelsFatigue = config.Bind("Skeleton - Diet", "Feels Fatigue", false,
+                new ConfigDescription("On: stamina is spent, and without food it comes from the progression tier. Off: nothing spends stamina."));
+
+            SummonToggleKey = config.Bind("Skeleton - Keybinds", "Summon On Kill Toggle", new KeyboardShortcut(KeyCode.G),
+                new ConfigDescription("Switches summoning on kill on and off, once the tier unlocks it."));
         }
     }
 }

@@ -42,6 +42,8 @@ public static class TrentaConfig
     public static float PurpleRainRadius => TrentaConfigManagement.PurpleRainRadius.Value;
     public static float PurpleRainHealAmount => TrentaConfigManagement.PurpleRainHealAmount.Value;
     public static float PurpleRainPoisonDamage => TrentaConfigManagement.PurpleRainPoisonDamage.Value;
+    public static float PurpleRainHealFor(Player player) => PurpleRainHealAmount;
+    public static float PurpleRainPoisonFor(Player player) => PurpleRainPoisonDamage;
     public static float LastStandMaxArmorBonus => TrentaConfigManagement.LastStandMaxArmorBonus.Value;
     public static float ThornsReflectPercent => TrentaConfigManagement.ThornsReflectPercent.Value;
     

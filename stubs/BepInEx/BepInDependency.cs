@@ -1,11 +1,16 @@
-// Stand-in for the BepInEx plugin loader: BepInDependency.
+// Stand-in for the BepInEx plugin loader: the attribute that names a plugin another needs.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
 
 namespace BepInEx
 {
-    public sealed partial class BepInDependency : System.Attribute
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed partial class BepInDependency : Attribute
     {
+        public string DependencyGUID { get; }
+
+        public BepInDependency(string DependencyGUID)
+        {
+            this.DependencyGUID = DependencyGUID;
+        }
     }
 }

@@ -1,11 +1,20 @@
-// Stand-in for the BepInEx plugin loader: BepInPlugin.
+// Stand-in for the BepInEx plugin loader: the attribute that names a plugin.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
 
 namespace BepInEx
 {
-    public sealed partial class BepInPlugin : System.Attribute
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed partial class BepInPlugin : Attribute
     {
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = System.Version.Parse(Version);
+        }
     }
 }
