@@ -1,8 +1,10 @@
 // Stand-in for the game's own assembly: Hoverable.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public partial interface Hoverable
 {
+    string GetHoverText();
+
+    string GetHoverName();
 }

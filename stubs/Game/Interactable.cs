@@ -1,8 +1,10 @@
 // Stand-in for the game's own assembly: Interactable.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public partial interface Interactable
 {
+    bool Interact(Humanoid user, bool hold, bool alt);
+
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
