@@ -6,7 +6,6 @@ using UnityEngine;
 public partial class Container : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Container";
-    public Sprite m_bkg;
     public int m_width = 3;
     public int m_height = 2;
     public GameObject m_open;
@@ -17,7 +16,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 
     private void Awake()
     {
-        m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
+        m_inventory = WorldHit.NewInventory(m_name, m_width, m_height);
     }
 
     public Inventory GetInventory()

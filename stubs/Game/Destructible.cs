@@ -58,11 +58,11 @@ public partial class Destructible : MonoBehaviour, IDestructible
         {
             return;
         }
-        if (hit.m_toolTier < m_minToolTier)
+        if (WorldHit.ToolTier(hit) < m_minToolTier)
         {
             return;
         }
-        float health = GetHealth() - hit.GetTotalDamage();
+        float health = GetHealth() - WorldHit.Total(hit);
         SetHealth(health);
         if (health <= 0f)
         {

@@ -4,7 +4,13 @@ using UnityEngine;
 
 public partial interface Hoverable
 {
-    string GetHoverText();
+    string GetHoverText()
+    {
+        return "";
+    }
 
-    string GetHoverName();
+    string GetHoverName()
+    {
+        return "";
+    }
 }

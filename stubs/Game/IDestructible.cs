@@ -4,5 +4,7 @@ using UnityEngine;
 
 public partial interface IDestructible
 {
-    void Damage(HitData hit);
+    void Damage(HitData hit)
+    {
+    }
 }

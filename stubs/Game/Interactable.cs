@@ -4,7 +4,13 @@ using UnityEngine;
 
 public partial interface Interactable
 {
-    bool Interact(Humanoid user, bool hold, bool alt);
+    bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        return false;
+    }
 
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
 }

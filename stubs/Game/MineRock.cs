@@ -60,7 +60,7 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
 
     public void Damage(HitData hit)
     {
-        int index = GetAreaIndex(hit.m_hitCollider);
+        int index = GetAreaIndex(WorldHit.HitCollider(hit));
         if (index < 0)
         {
             return;
@@ -80,12 +80,12 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
             return;
         }
         GameObject area = root.GetChild(hitAreaIndex).gameObject;
-        if (!area.activeSelf || hit.m_toolTier < m_minToolTier)
+        if (!area.activeSelf || WorldHit.ToolTier(hit) < m_minToolTier)
         {
             return;
         }
         string key = "Health" + hitAreaIndex.ToString();
-        float health = GetAreaHealth(key) - hit.m_damage.m_pickaxe;
+        float health = GetAreaHealth(key) - WorldHit.Damage(hit, "m_pickaxe");
         SetAreaHealth(key, health);
         if (health > 0f)
         {

@@ -48,7 +48,7 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 
     public void Damage(HitData hit)
     {
-        int index = GetAreaIndex(hit.m_hitCollider);
+        int index = GetAreaIndex(WorldHit.HitCollider(hit));
         if (index < 0)
         {
             return;
@@ -73,11 +73,11 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
             return false;
         }
         GameObject area = transform.GetChild(hitAreaIndex).gameObject;
-        if (!area.activeSelf || hit.m_toolTier < m_minToolTier)
+        if (!area.activeSelf || WorldHit.ToolTier(hit) < m_minToolTier)
         {
             return false;
         }
-        float damage = hit.m_damage.m_pickaxe;
+        float damage = WorldHit.Damage(hit, "m_pickaxe");
         if (damage <= 0f)
         {
             return false;

@@ -127,7 +127,7 @@ public partial class Piece : StaticTarget
             ItemDrop itemDrop = drop.GetComponent<ItemDrop>();
             if (itemDrop != null)
             {
-                itemDrop.m_itemData.m_stack = amount;
+                WorldHit.SetStack(itemDrop, amount);
             }
         }
     }

@@ -25,11 +25,11 @@ public partial class TreeLog : MonoBehaviour, IDestructible
         {
             return;
         }
-        if (hit.m_toolTier < m_minToolTier || hit.m_damage.m_chop <= 0f)
+        if (WorldHit.ToolTier(hit) < m_minToolTier || WorldHit.Damage(hit, "m_chop") <= 0f)
         {
             return;
         }
-        float health = GetHealth() - hit.m_damage.m_chop;
+        float health = GetHealth() - WorldHit.Damage(hit, "m_chop");
         if (m_nview != null && m_nview.IsValid())
         {
             m_nview.GetZDO().Set(ZDOVars.s_health, health);

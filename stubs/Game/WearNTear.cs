@@ -16,7 +16,6 @@ public partial class WearNTear : MonoBehaviour, IDestructible
 
     public float m_health = 100f;
     public MaterialType m_materialType;
-    public HitData.DamageModifiers m_damages;
     public bool m_noRoofWear = true;
     public bool m_noSupportWear = true;
     public GameObject m_new;
@@ -78,7 +77,7 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         {
             return;
         }
-        ApplyDamage(hit.GetTotalDamage());
+        ApplyDamage(WorldHit.Total(hit));
     }
 
     // Negative damage heals, up to the full health.
