@@ -16,7 +16,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 
     private void Awake()
     {
-        m_inventory = WorldHit.NewInventory(m_name, m_width, m_height);
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
     }
 
     public Inventory GetInventory()

@@ -58,11 +58,11 @@ public partial class Destructible : MonoBehaviour, IDestructible
         {
             return;
         }
-        if (WorldHit.ToolTier(hit) < m_minToolTier)
+        if (hit.m_toolTier < m_minToolTier)
         {
             return;
         }
-        float health = GetHealth() - WorldHit.Total(hit);
+        float health = GetHealth() - hit.GetTotalDamage();
         SetHealth(health);
         if (health <= 0f)
         {

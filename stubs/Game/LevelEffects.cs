@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly: LevelEffects (the look of each creature star level; nothing is drawn).
+// Stand-in for the game's own assembly: LevelEffects (how a creature looks at each star level; nothing is drawn).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -6,7 +6,7 @@ using UnityEngine;
 public partial class LevelEffects : MonoBehaviour
 {
     [Serializable]
-    public partial class LevelSetup
+    public class LevelSetup
     {
         public float m_scale = 1f;
         public float m_hue;
@@ -14,7 +14,10 @@ public partial class LevelEffects : MonoBehaviour
         public float m_value;
         public bool m_setEmissiveColor;
         public Color m_emissiveColor = Color.white;
+        public GameObject m_enableObject;
     }
 
+    public Renderer m_mainRender;
+    public GameObject m_baseEnableObject;
     public List<LevelSetup> m_levelSetups = new List<LevelSetup>();
 }

@@ -66,7 +66,7 @@ public partial class ObjectDB : MonoBehaviour
     {
         foreach (StatusEffect se in m_StatusEffects)
         {
-            if (se != null && se.name.GetStableHashCode() == nameHash)
+            if (se != null && se.NameHash() == nameHash)
             {
                 return se;
             }

@@ -127,7 +127,7 @@ public partial class Piece : StaticTarget
             ItemDrop itemDrop = drop.GetComponent<ItemDrop>();
             if (itemDrop != null)
             {
-                WorldHit.SetStack(itemDrop, amount);
+                itemDrop.m_itemData.m_stack = amount;
             }
         }
     }

@@ -1,16 +1,15 @@
-// Stand-in for the game's own assembly: StringExtensionMethods (a stable string hash, the same every run).
+// Stand-in for the game's own assembly: StringExtensionMethods (a string hash that is the same on every run).
 using System;
 
 public static partial class StringExtensionMethods
 {
-    // FNV-1a over the UTF-16 code units: deterministic, unlike string.GetHashCode.
+    // 32-bit FNV-1a over the UTF-16 code units: deterministic, unlike string.GetHashCode.
     public static int GetStableHashCode(this string str)
     {
         if (str == null)
         {
             return 0;
         }
-
         unchecked
         {
             uint hash = 2166136261u;

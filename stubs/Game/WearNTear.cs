@@ -16,6 +16,7 @@ public partial class WearNTear : MonoBehaviour, IDestructible
 
     public float m_health = 100f;
     public MaterialType m_materialType;
+    public HitData.DamageModifiers m_damages;
     public bool m_noRoofWear = true;
     public bool m_noSupportWear = true;
     public GameObject m_new;
@@ -77,7 +78,9 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         {
             return;
         }
-        ApplyDamage(WorldHit.Total(hit));
+        HitData.DamageTypes damage = hit.m_damage;
+        damage.ApplyModifiers(m_damages);
+        ApplyDamage(damage.GetTotalDamage());
     }
 
     // Negative damage heals, up to the full health.
