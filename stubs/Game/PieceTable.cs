@@ -1,4 +1,5 @@
-// Stand-in for the game's own assembly: PieceTable members the Jotunn stand-in needs (until the owner's are on main).
+// Stand-in for the game's own assembly: PieceTable (the pieces a build tool offers).
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly: Heightmap members the actor stand-ins need (until the owner's are on main).
+// Stand-in for the game's own assembly: Heightmap (its Biome flags).
 using System;
 using UnityEngine;
 
