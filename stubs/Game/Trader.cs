@@ -62,6 +62,33 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
         Say(m_randomTalk, "Talk");
     }
 
+    public string GetHoverText()
+    {
+        return Localization.instance.Localize(m_name);
+    }
+
+    public string GetHoverName()
+    {
+        return Localization.instance.Localize(m_name);
+    }
+
+    // Opens the trade window on this trader.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || StoreGui.instance == null)
+        {
+            return false;
+        }
+        StoreGui.instance.Show(this);
+        Say(m_randomStartTrade, "Talk");
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+
     // The goods on offer right now: every item of m_items.
     public List<TradeItem> GetAvailableItems()
     {
