@@ -708,49 +708,4 @@ namespace RacesOfValheim
             activeRules = null;
         }
     }
-
-    /// <summary>
-    /// Cooldown after a form reverts; announces when the form is ready again.
-    /// </summary>
-    public class SE_FormCooldown : StatusEffect
-    {
-        public override void Stop()
-        {
-            base.Stop();
-            if (Player.m_localPlayer != null)
-            {
-                Player.m_localPlayer.Message(MessageHud.MessageType.Center,
-                    ModText.Get("rov_msg_fenrir_ready", new object[] { m_name }));
-            }
-        }
-    }
-
-    /// <summary>
-    /// Fenrir's standing curse status. Its fall damage, speed and jump modifiers follow the
-    /// current boss progression state.
-    /// </summary>
-    public class SE_FenrirCurse : SE_Stats
-    {
-        public override void Setup(Character character)
-        {
-            base.Setup(character);
-            
-            // Set the persistent profile custom data flag for the local player.
-            if (character == Player.m_localPlayer)
-            {
-                Player.m_localPlayer.m_customData["FenrirCurse_Active"] = "true";
-            }
-        }
-
-        public override void UpdateStatusEffect(float dt)
-        {
-            base.UpdateStatusEffect(dt);
-
-            // Per-progression-stage fall damage, speed and jump.
-            int progressionState = BossProgressionManager.GetCurrentProgressionState();
-            m_fallDamageModifier = FenrirProgression.GetFallDamageModifier(progressionState);
-            m_speedModifier      = FenrirProgression.GetSpeedModifier(progressionState);
-            m_jumpModifier       = new Vector3(0f, FenrirProgression.GetJumpModifier(progressionState), 0f);
-        }
-    }
 }
