@@ -438,38 +438,4 @@ namespace RacesOfValheim
             }
         }
     }
-    
-    [HarmonyPatch(typeof(Player), "Update")]
-    public static class Aswid_PlayerUpdate_Patch
-    {
-        public static void Postfix(Player __instance)
-        {
-            if (__instance == null) return;
-
-            var nview = __instance.GetComponent<ZNetView>();
-            if (nview != null && nview.IsValid() && nview.GetZDO().GetString("RacesOfValheim_Race", "Human") == "Aswid")
-            {
-                if (__instance == Player.m_localPlayer && RaceInput.Allowed && RaceInput.IsDownIgnoringHeldKeys(AswidConfig.ToggleDevourKey.Value))
-                {
-                    AswidRace.DevourEnabled = !AswidRace.DevourEnabled;
-                    AswidRace.AuraEnabled = AswidRace.DevourEnabled;
-                    string state = ModText.Get(AswidRace.DevourEnabled ? "rov_msg_aswid_aura_enabled" : "rov_msg_aswid_aura_disabled");
-                    __instance.Message(MessageHud.MessageType.Center, state);
-                }
-
-                AswidProgression.AswidRules rules = AswidProgression.GetRules(BossProgressionManager.GetCurrentProgressionState());
-                if (AswidRace.Instance != null && !AswidRace.Instance.IsTransformed)
-                {
-                    if (rules != null && rules.HasSurtlingForm)
-                    {
-                        __instance.transform.localScale = new Vector3(1.1f, 1.1f, 1.1f);
-                    }
-                    else
-                    {
-                        __instance.transform.localScale = Vector3.one;
-                    }
-                }
-            }
-        }
-    }
 }
