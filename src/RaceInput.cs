@@ -121,6 +121,13 @@ namespace RacesOfValheim
             return true;
         }
 
+        /// <summary>
+        /// Mouse buttons of the three form attacks, as AttackDown and AttackHeld take them.
+        /// </summary>
+        public const int PrimaryAttack = 0;
+        public const int SecondaryAttack = 1;
+        public const int ThirdAttack = 2;
+
         public static bool AttackDown(int mouseButton)
         {
             // No attacks while the radial or build mode owns the mouse.
