@@ -5,7 +5,7 @@ namespace RacesOfValheim
 {
     public static class TrolFarmingHelper
     {
-        public static void ApplyTrolUnarmedToolBuff(HitData hit, bool isTree)
+        public static void ApplyTrolUnarmedToolBuff(HitData hit, bool isTreeOrLog)
         {
             if (hit == null) return;
 
@@ -16,7 +16,7 @@ namespace RacesOfValheim
                 ItemDrop.ItemData rightItem = rightItemField.Value;
                 
                 if (rightItem != null && rightItem.m_dropPrefab != null && 
-                    rightItem.m_dropPrefab.name.StartsWith("TrolWeapon_") && isTree)
+                    rightItem.m_dropPrefab.name.StartsWith("TrolWeapon_") && isTreeOrLog)
                 {
                     hit.m_toolTier = 10;
                     hit.m_damage.m_chop = 9999f;
@@ -36,7 +36,7 @@ namespace RacesOfValheim
                         
                         float damageBonus = state * TrolConfig.UnarmedFarmingDamageBonusPerState.Value;
                         
-                        if (isTree)
+                        if (isTreeOrLog)
                         {
                             hit.m_damage.m_chop = hit.m_damage.m_blunt + damageBonus;
                             Player.m_localPlayer.RaiseSkill(Skills.SkillType.WoodCutting, 1f);
