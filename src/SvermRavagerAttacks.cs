@@ -16,7 +16,15 @@ namespace RacesOfValheim
         {
             public string Trigger;
             public HitData.DamageTypes Damage;
+            public float Angle;
+            public float PushForce;
+            public int ToolTier;
+            // The item's shared data itself, for its start, hit and trigger effects.
+            public ItemDrop.ItemData.SharedData Shared;
         }
+
+        // The damage one hit of the profile deals: the item's own damage as read.
+        public static HitData.DamageTypes DamageFor(Player player, Profile profile) => profile.Damage;
 
         static Profile bite, ram, slam, taunt;
         static bool read;
@@ -60,7 +68,9 @@ namespace RacesOfValheim
                 return default;
             }
 
-            var p = new Profile { Trigger = shared.m_attack?.m_attackAnimation ?? "", Damage = shared.m_damages };
+            var p = new Profile { Trigger = shared.m_attack?.m_attackAnimation ?? "", Damage = shared.m_damages,
+                Angle = shared.m_attack?.m_attackAngle ?? 0f, PushForce = shared.m_attackForce,
+                ToolTier = shared.m_toolTier, Shared = shared };
             Logger.LogInfo($"[Sverm] Ravager Strain reads '{p.Trigger}' off '{sourcePrefabName}' - {DumpDamage(p.Damage)}.");
             return p;
         }
