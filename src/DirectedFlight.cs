@@ -1,29 +1,79 @@
+/*
+ * The directed flight shared by the flying forms (the Skadi dragons and the Aswid bat). A form
+ * registers itself with DirectedFlight while it exists and gives its own speeds, hover time and
+ * stamina costs through IDirectedFlyer. W or S is powered flight: it costs the form's powered
+ * stamina each second and, when the form cannot power (too heavy, or out of stamina), the form
+ * can only hover out its last beat and glide down. Sprint costs its own stamina on top, liftoff
+ * out of water is always free, and a cost of 0 is free.
+ */
 using System;
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
 namespace RacesOfValheim
 {
+    /// <summary>
+    /// A form that flies under the shared directed flight, read every frame.
+    /// </summary>
+    public interface IDirectedFlyer
+    {
+        bool IsFlying { get; }
+        /// <summary>Time of the last powered beat; the hover time counts from it.</summary>
+        float LastPoweredTime { get; set; }
+        float TurnSpeed { get; }
+        float GlideSpeed { get; }
+        float BoostSpeed { get; }
+        float SprintSpeed { get; }
+        float ReverseSpeed { get; }
+        float LiftoffSpeed { get; }
+        float HoverSeconds { get; }
+        float PoweredStaminaPerSecond { get; }
+        float SprintStaminaPerSecond { get; }
+        /// <summary>False when the form may not power its flight (W or S) at all.</summary>
+        bool CanPower { get; }
+    }
+
+    /// <summary>
+    /// The local player's registered flying forms.
+    /// </summary>
+    public static class DirectedFlight
+    {
+        private static readonly List<IDirectedFlyer> flyers = new List<IDirectedFlyer>();
+
+        public static void Register(IDirectedFlyer flyer)
+        {
+            if (flyer != null && !flyers.Contains(flyer)) flyers.Add(flyer);
+        }
+
+        public static void Unregister(IDirectedFlyer flyer)
+        {
+            flyers.Remove(flyer);
+        }
+
+        /// <summary>The last registered form that is flying now, or null.</summary>
+        public static IDirectedFlyer Flying
+        {
+            get
+            {
+                for (int i = flyers.Count - 1; i >= 0; i--)
+                    if (flyers[i].IsFlying) return flyers[i];
+                return null;
+            }
+        }
+    }
+
     // =====================================================================
     //  DIRECTED FLIGHT
-    //  While the local player's drake form is flying, the move direction
+    //  While the local player's flying form is flying, the move direction
     //  and fly speed are chosen from the held keys / stick: liftoff when
     //  swimming, reverse, boost (with stamina-paid sprint), hover shortly
     //  after powered movement or on the ground, and otherwise a descending
     //  glide along the flat look heading.
     // =====================================================================
     [HarmonyPatch(typeof(Character), "UpdateFlying")]
-    public static class SkadiDirectedFlightPatch
+    public static class DirectedFlightPatch
     {
-        private static float TURN_SPEED => SkadiConfig.FlightTurnSpeed.Value;
-        private static float GLIDE_SPEED => SkadiConfig.FlightGlideSpeed.Value;
-        private static float BOOST_SPEED => SkadiConfig.FlightBoostSpeed.Value;
-        private static float SPRINT_SPEED => SkadiConfig.FlightSprintSpeed.Value;
-        private static float REVERSE_SPEED => SkadiConfig.FlightReverseSpeed.Value;
-        private static float LIFTOFF_SPEED => SkadiConfig.FlightLiftoffSpeed.Value;
-        private static float HOVER_SECONDS => SkadiConfig.FlightHoverSeconds.Value;
-        private static float SPRINT_STAMINA_PER_SECOND => SkadiConfig.FlightSprintStaminaPerSecond.Value;
-
         private const float DESCENT_SLOPE = 0.4f;
         // Fraction of planar look heading blended into the liftoff exit vector.
         private const float LIFTOFF_HEADING_BLEND = 0.35f;
@@ -39,8 +89,8 @@ namespace RacesOfValheim
                 ? new object[] { true }
                 : null;
 
-        /// <summary>True while Skadi is flying in reverse in drake form.
-        /// Cleared whenever the drake form is not flying.</summary>
+        /// <summary>True while the local player's flying form flies in reverse.
+        /// Cleared whenever no form is flying.</summary>
         public static bool Reversing { get; private set; }
 
         private static float JoyLeftStickY()
@@ -54,8 +104,8 @@ namespace RacesOfValheim
             if (__instance != Player.m_localPlayer)
                 return;
 
-            var drakeBehavior = DrakeFormBehavior.Active;
-            if (drakeBehavior == null || !drakeBehavior.IsFlying)
+            IDirectedFlyer flyer = DirectedFlight.Flying;
+            if (flyer == null)
             {
                 Reversing = false;
                 return; // vanilla's own flight stays untouched
@@ -69,42 +119,45 @@ namespace RacesOfValheim
             bool rawBackward = allowed && (Input.GetKey(KeyCode.S) || stickY < -StickThreshold);
             // Forward always wins when both read held.
             bool backward = rawBackward && !forward;
+            // W or S is powered flight: a form that may not power, or cannot pay for it, glides.
+            if ((forward || backward) && !(flyer.CanPower && TrySpendStamina(flyer.PoweredStaminaPerSecond * dt)))
+                forward = backward = false;
             bool sprint = allowed && (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) || ZInput.GetButton("JoyRun"));
             bool onGround = __instance.IsOnGround();
             bool swimming = __instance.IsSwimming();
             Reversing = backward;
             self.Field("m_run").SetValue(false);
-            self.Field("m_flyTurnSpeed").SetValue(TURN_SPEED);
+            self.Field("m_flyTurnSpeed").SetValue(flyer.TurnSpeed);
 
             if (forward || backward || onGround || swimming)
-                drakeBehavior.LastPoweredTime = Time.time;
+                flyer.LastPoweredTime = Time.time;
 
             Vector3 dir = lookDir; // no held key at all: aim wherever the camera points
             float speed;
             if (swimming)
             {
                 dir = (Vector3.up + FlatHeading(__instance, lookDir) * LIFTOFF_HEADING_BLEND).normalized; // mostly straight up, so looking down does not aim the exit back into the water
-                speed = LIFTOFF_SPEED;
+                speed = flyer.LiftoffSpeed;
             }
             else if (backward)
             {
                 dir = -lookDir;
-                speed = REVERSE_SPEED;
+                speed = flyer.ReverseSpeed;
             }
             else if (forward)
             {
-                speed = BOOST_SPEED;
-                if (sprint && TrySpendSprintStamina(dt))
-                    speed = SPRINT_SPEED;
+                speed = flyer.BoostSpeed;
+                if (sprint && TrySpendStamina(flyer.SprintStaminaPerSecond * dt))
+                    speed = flyer.SprintSpeed;
             }
-            else if (onGround || Time.time - drakeBehavior.LastPoweredTime < HOVER_SECONDS)
+            else if (onGround || Time.time - flyer.LastPoweredTime < flyer.HoverSeconds)
             {
                 speed = 0f; // hover
             }
             else
             {
                 dir = (FlatHeading(__instance, lookDir) + Vector3.down * DESCENT_SLOPE).normalized;
-                speed = GLIDE_SPEED;
+                speed = flyer.GlideSpeed;
             }
 
             self.Field("m_moveDir").SetValue(dir);
@@ -123,11 +176,11 @@ namespace RacesOfValheim
             return flat.normalized;
         }
 
-        private static bool TrySpendSprintStamina(float dt)
+        private static bool TrySpendStamina(float cost)
         {
+            if (cost <= 0f) return true; // a cost of 0 is free
             var player = Player.m_localPlayer;
             if (player == null) return false;
-            float cost = SPRINT_STAMINA_PER_SECOND * dt;
             if (!player.HaveStamina(cost)) return false;
             player.UseStamina(cost);
             return true;
@@ -138,12 +191,12 @@ namespace RacesOfValheim
 
     // =====================================================================
     //  WATER-SURFACE FLIGHT
-    //  While the local player's drake form is flying, the swimming update
+    //  While the local player's flying form is flying, the swimming update
     //  is replaced by the flying update, so directed flight keeps working
     //  at the water surface.
     // =====================================================================
     [HarmonyPatch(typeof(Character), "UpdateSwimming")]
-    public static class SkadiWaterFlightPatch
+    public static class DirectedWaterFlightPatch
     {
         private static readonly System.Reflection.MethodInfo UpdateFlyingMethod =
             AccessTools.Method(typeof(Character), "UpdateFlying");
@@ -153,8 +206,8 @@ namespace RacesOfValheim
             if (__instance != Player.m_localPlayer)
                 return true;
 
-            var drakeBehavior = DrakeFormBehavior.Active;
-            if (drakeBehavior == null || !drakeBehavior.IsFlying)
+            IDirectedFlyer flyer = DirectedFlight.Flying;
+            if (flyer == null)
                 return true; // vanilla's own surface swim stays untouched
 
             if (UpdateFlyingMethod == null)
