@@ -849,7 +849,7 @@ namespace RacesOfValheim
 
         private void TryTransformWithRules(AswidProgression.FormRules rules)
         {
-            if (rules == null || rules.Form == AswidProgression.FormMode.None)
+            if (rules == null || rules.Form == AswidProgression.FormType.None)
                 return;
 
             // Bat and mist forms exclude each other; mist is checked first, so the bat key does
