@@ -1,6 +1,6 @@
 using System;
 using HarmonyLib;
-using Text = ModText;
+using Text = RacesOfValheim.ModText;
 using UnityEngine;
 
 namespace RacesOfValheim

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using HarmonyLib;
-using Text = ModText;
+using Text = RacesOfValheim.ModText;
 using UnityEngine;
 
 namespace RacesOfValheim
