@@ -5,7 +5,6 @@ using System.Text;
 using HarmonyLib;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using RacesOfValheim.Boss;
 using UnityEngine;
 
 namespace RacesOfValheim
