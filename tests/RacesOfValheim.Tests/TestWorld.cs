@@ -1,0 +1,26 @@
+using HarmonyLib;
+using UnityEngine;
+
+namespace RacesOfValheim.Tests
+{
+    // Starts the stand-in world afresh with one local player, the plugin's patches applied as in the game.
+    internal static class TestWorld
+    {
+        private static bool patched;
+
+        public static Player Start()
+        {
+            if (!patched)
+            {
+                new Harmony("RacesOfValheim.Tests").PatchAll(typeof(ModText).Assembly);
+                patched = true;
+            }
+            EngineHost.Reset();
+            GameHost.StopWorld();
+            GameHost.StartWorld();
+            var player = new GameObject("Player").AddComponent<Player>();
+            player.OnSpawned();
+            return player;
+        }
+    }
+}
