@@ -39,6 +39,7 @@ public partial class Attack
     public float m_attackOffset;
     public float m_attackAngle = 90f;
     public float m_attackRayWidth;
+    public float m_attackRayWidthCharExtra;
     public string m_attackOriginJoint = "";
     public bool m_multiHit = true;
     public bool m_hitTerrain = true;

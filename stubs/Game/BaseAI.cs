@@ -136,6 +136,11 @@ public partial class BaseAI : MonoBehaviour
         return m_alerted;
     }
 
+    public void Alert()
+    {
+        SetAlerted(true);
+    }
+
     public void SetAlerted(bool alert)
     {
         m_alerted = alert;

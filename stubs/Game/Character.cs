@@ -32,6 +32,8 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public bool m_flying;
     public bool m_tolerateWater = true;
     public float m_health = 10f;
+    public float m_speed = 10f;
+    public float m_acceleration = 1f;
     public float m_walkSpeed = 1f;
     public float m_runSpeed = 7f;
     public float m_swimSpeed = 2f;
@@ -74,9 +76,27 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual void Awake()
     {
-        if (m_seman == null)
+        // Runtime state is this instance's own, never a copy of the prefab's.
+        if (m_nview == null)
         {
-            m_seman = new SEMan(this, m_nview);
+            m_nview = GetComponent<ZNetView>();
+        }
+        m_seman = new SEMan(this, m_nview);
+        if (m_body == null)
+        {
+            m_body = GetComponent<Rigidbody>();
+        }
+        if (m_zanim == null)
+        {
+            m_zanim = GetComponent<ZSyncAnimation>();
+        }
+        if (m_animator == null)
+        {
+            m_animator = GetComponentInChildren<Animator>();
+        }
+        if (m_visual == null && m_animator != null)
+        {
+            m_visual = m_animator.gameObject;
         }
         if (m_maxHealth <= 0f)
         {
@@ -129,6 +149,11 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     public virtual bool IsPlayer()
+    {
+        return false;
+    }
+
+    public virtual bool IsPVPEnabled()
     {
         return false;
     }
@@ -456,7 +481,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     public Vector3 GetVelocity()
     {
-        return m_currentVel;
+        return m_body != null ? m_body.linearVelocity : m_currentVel;
     }
 
     public Vector3 GetCenterPoint()

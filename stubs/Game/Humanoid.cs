@@ -43,6 +43,8 @@ public partial class Humanoid : Character
 
     public Attack m_currentAttack;
     public bool m_currentAttackIsSecondary;
+    // Seconds since the block was raised; -1 when not blocking.
+    public float m_blockTimer = -1f;
     public VisEquipment m_visEquipment;
 
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
@@ -60,6 +62,7 @@ public partial class Humanoid : Character
     public override void Awake()
     {
         base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);
         if (m_visEquipment == null)
         {
             m_visEquipment = GetComponent<VisEquipment>();
@@ -85,6 +88,24 @@ public partial class Humanoid : Character
     }
 
     // ---- equipment ----
+
+    // Shows the equipped items on the VisEquipment (hashes of their prefabs' names).
+    public void SetupEquipment()
+    {
+        if (m_visEquipment == null)
+        {
+            return;
+        }
+        m_visEquipment.SetHelmetItem(VisualHash(m_helmetItem));
+        m_visEquipment.SetChestItem(VisualHash(m_chestItem));
+        m_visEquipment.SetLegItem(VisualHash(m_legItem));
+        m_visEquipment.UpdateVisuals();
+    }
+
+    private static int VisualHash(ItemDrop.ItemData item)
+    {
+        return item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
+    }
 
     public bool IsItemEquiped(ItemDrop.ItemData item)
     {

@@ -226,6 +226,12 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return m_shared.m_value * m_stack;
         }
 
+        public string GetTooltip(int stackOverride = -1)
+        {
+            int stack = stackOverride >= 0 ? stackOverride : m_stack;
+            return m_shared.m_description + "\n$item_weight: " + (m_shared.m_weight * stack).ToString("0.0");
+        }
+
         public HitData.DamageTypes GetDamage()
         {
             return GetDamage(m_quality, m_worldLevel);

@@ -55,6 +55,8 @@ public partial class Player : Humanoid
     public float m_eitrRegen = 2f;
     public float m_eitrRegenDelay = 1f;
     public float m_maxCarryWeight = 300f;
+    public float m_maxInteractDistance = 5f;
+    public float m_scrollAmountThreshold = 0.1f;
     public float m_maxAirAltitude = -10000f;
     public int m_maxFoods = 3;
     public bool m_debugFly;
@@ -62,6 +64,10 @@ public partial class Player : Humanoid
     public bool m_underRoof;
     public bool m_attached;
     public bool m_attachedToShip;
+    public Transform m_attachPoint;
+    public Vector3 m_detachOffset;
+    public Ship m_standingOnShip;
+    public Ship m_controlledShip;
     public bool m_teleporting;
     public bool m_inCutscene;
     public bool m_sleeping;
@@ -538,6 +544,12 @@ public partial class Player : Humanoid
         return armor;
     }
 
+    // Sum of the attack stamina modifiers of the worn items (none in the stand-in's item data).
+    public float GetEquipmentAttackStaminaModifier()
+    {
+        return 0f;
+    }
+
     public float GetMaxCarryWeight()
     {
         float weight = m_maxCarryWeight;
@@ -552,7 +564,7 @@ public partial class Player : Humanoid
 
     // ---- state ----
 
-    public bool IsPVPEnabled()
+    public override bool IsPVPEnabled()
     {
         return m_pvp;
     }
@@ -610,6 +622,45 @@ public partial class Player : Humanoid
     public bool IsAttachedToShip()
     {
         return m_attached && m_attachedToShip;
+    }
+
+    // Sits the player on the attach point until AttachStop (nothing is animated).
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
+    {
+        m_attached = true;
+        m_attachedToShip = onShip;
+        m_attachPoint = attachPoint;
+        m_detachOffset = detachOffset;
+        if (attachPoint != null)
+        {
+            transform.position = attachPoint.position;
+            transform.rotation = attachPoint.rotation;
+        }
+    }
+
+    public void AttachStop()
+    {
+        if (!m_attached)
+        {
+            return;
+        }
+        if (m_attachPoint != null)
+        {
+            transform.position = m_attachPoint.TransformPoint(m_detachOffset);
+        }
+        m_attached = false;
+        m_attachedToShip = false;
+        m_attachPoint = null;
+    }
+
+    public Ship GetStandingOnShip()
+    {
+        return m_standingOnShip;
+    }
+
+    public Ship GetControlledShip()
+    {
+        return m_controlledShip;
     }
 
     public Heightmap.Biome GetCurrentBiome()

@@ -7,7 +7,8 @@ public partial class PlayerCustomizaton : MonoBehaviour
 {
     private static bool s_barberGuiVisible;
 
-    // m_selectedHair and m_selectedBeard (TMP_Text) come with the engine stand-in's TMPro.
+    public TMPro.TMP_Text m_selectedHair;
+    public TMPro.TMP_Text m_selectedBeard;
     public RectTransform m_beardPanel;
     public GameObject m_barberGui;
 

@@ -14,6 +14,7 @@ public partial class SE_Stats : StatusEffect
     public float m_fallDamageModifier;
     public float m_maxMaxFallSpeed;
     public float m_runStaminaDrainModifier;
+    public float m_staminaDrainPerSec;
     public float m_jumpStaminaUseModifier;
     public float m_attackStaminaUseModifier;
     public float m_addMaxCarryWeight;
@@ -50,9 +51,16 @@ public partial class SE_Stats : StatusEffect
             hit.m_damage.m_damage = -m_healthOverTime / duration * dt;
             m_character.ApplyDamage(hit, false, false);
         }
-        if (m_staminaOverTime != 0f && m_character is Player p)
+        if (m_character is Player p)
         {
-            p.AddStamina(m_staminaOverTime * dt);
+            if (m_staminaOverTime != 0f)
+            {
+                p.AddStamina(m_staminaOverTime * dt);
+            }
+            if (m_staminaDrainPerSec > 0f)
+            {
+                p.UseStamina(m_staminaDrainPerSec * dt);
+            }
         }
         if (m_eitrOverTime != 0f)
         {

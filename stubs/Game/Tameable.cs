@@ -54,6 +54,24 @@ public partial class Tameable : MonoBehaviour, Interactable, Hoverable
         return false;
     }
 
+    public void Tame()
+    {
+        Character character = GetComponent<Character>();
+        if (character == null || character.IsTamed())
+        {
+            return;
+        }
+        MonsterAI ai = GetComponent<MonsterAI>();
+        if (ai != null)
+        {
+            ai.MakeTame();
+        }
+        else
+        {
+            character.SetTamed(true);
+        }
+    }
+
     // Toggles between following the user and staying put.
     public void Command(Humanoid user, bool message = true)
     {

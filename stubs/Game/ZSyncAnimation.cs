@@ -17,17 +17,33 @@ public partial class ZSyncAnimation : MonoBehaviour
 
     public void SetTrigger(string name)
     {
+        if (m_animator != null)
+        {
+            m_animator.SetTrigger(name);
+        }
     }
 
     public void SetBool(string name, bool value)
     {
+        if (m_animator != null)
+        {
+            m_animator.SetBool(name, value);
+        }
     }
 
     public void SetFloat(string name, float value)
     {
+        if (m_animator != null)
+        {
+            m_animator.SetFloat(name, value);
+        }
     }
 
     public void SetSpeed(float speed)
     {
+        if (m_animator != null)
+        {
+            m_animator.speed = speed;
+        }
     }
 }
