@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Destructible (health on the ZDO; destroyed at zero, leaving its drops).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -43,6 +44,7 @@ public partial class Destructible : MonoBehaviour, IDestructible
         m_healthLocal = health;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_destroyed)
@@ -52,6 +54,7 @@ public partial class Destructible : MonoBehaviour, IDestructible
         RPC_Damage(ZDOMan.GetSessionID(), hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_destroyed || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()))

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: DropTable (weighted random drops).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -31,6 +32,7 @@ public partial class DropTable
     }
 
     // Draws that many drops by weight; each drop adds its stack of the item.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<GameObject> GetDropList(int amount)
     {
         List<GameObject> result = new List<GameObject>();

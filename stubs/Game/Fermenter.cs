@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Fermenter. One brew at a time, timed on world time; tapped by RPC.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -57,6 +58,7 @@ public partial class Fermenter : MonoBehaviour, Hoverable, Interactable
     }
 
     // Seconds the current brew has fermented; -1 when empty.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private double GetFermentationTime()
     {
         if (m_content == 0)

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: HoverText (a plain hover text).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,6 +8,7 @@ public partial class HoverText : MonoBehaviour, Hoverable
 {
     public string m_text = "";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         return m_text;

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: MineRock (a deposit of hit areas, each with its own health on the ZDO).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -58,6 +59,7 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
         return -1;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         int index = GetAreaIndex(hit.m_hitCollider);
@@ -68,6 +70,7 @@ public partial class MineRock : MonoBehaviour, IDestructible, Hoverable
         RPC_Hit(ZDOMan.GetSessionID(), hit, index);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Hit(long sender, HitData hit, int hitAreaIndex)
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: MineRock5 (a deposit whose child areas each have health on the ZDO).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -46,6 +47,7 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
         return -1;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         int index = GetAreaIndex(hit.m_hitCollider);
@@ -66,6 +68,7 @@ public partial class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     }
 
     // True when the area took damage.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool DamageArea(int hitAreaIndex, HitData hit)
     {
         if (hitAreaIndex < 0 || hitAreaIndex >= transform.childCount)

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: ObjectDB, the registry of items, recipes and status effects.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -28,6 +29,7 @@ public partial class ObjectDB : MonoBehaviour
     }
 
     // Rebuilds the hash lookup; two items whose names hash alike make it throw, as in the game.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateRegisters()
     {
         m_itemByHash.Clear();

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Piece (a buildable piece, its cost and its creator).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -36,6 +37,7 @@ public partial class Piece : StaticTarget
         public bool m_upgraderResource;
 
         // The amount for that quality level: level 1 costs m_amount, higher levels m_amountPerLevel each.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetAmount(int qualityLevel)
         {
             if (qualityLevel <= 1)
@@ -82,6 +84,7 @@ public partial class Piece : StaticTarget
         s_allPieces.Remove(this);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCreator(long uid)
     {
         m_creator = uid;
@@ -106,6 +109,7 @@ public partial class Piece : StaticTarget
     }
 
     // Puts the recoverable cost back into the world as item drops beside the piece.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropResources()
     {
         if (m_resources == null)

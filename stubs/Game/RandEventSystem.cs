@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: RandEventSystem. Keeps the raid list and works out from the players' data where a raid may start; no raid starts by itself.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -26,6 +27,7 @@ public partial class RandEventSystem : MonoBehaviour
     }
 
     // Rebuilds the per-player data from what the players published (here: the local player).
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RefreshPlayerEventData()
     {
         m_playerEventData.Clear();
@@ -37,6 +39,7 @@ public partial class RandEventSystem : MonoBehaviour
         RetrievePlayerEventData(ZNet.instance.m_serverSyncedPlayerData, player.transform.position);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RetrievePlayerEventData(Dictionary<string, string> playerData, Vector3 position)
     {
         if (playerData == null)
@@ -53,6 +56,7 @@ public partial class RandEventSystem : MonoBehaviour
     }
 
     // The positions of the players for whom this event is possible.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<Vector3> GetValidEventPoints(RandomEvent ev)
     {
         List<Vector3> points = new List<Vector3>();

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Ship. Its speed setting and sail force are kept; it does not float or move here.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -34,11 +35,13 @@ public partial class Ship : MonoBehaviour
     }
 
     // The sail opens with the speed setting.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateSail()
     {
         m_sailSize = m_speed == Speed.Full ? 1f : m_speed == Speed.Half ? 0.5f : 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private Vector3 GetSailForce(float sailSize, float dt)
     {
         Vector3 target = transform.forward * (m_sailForceFactor * sailSize);

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: TreeBase (a standing tree: chop damage lowers its health on the ZDO; felled, it leaves its log and drops).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -20,6 +21,7 @@ public partial class TreeBase : MonoBehaviour, IDestructible
         m_healthLocal = m_health;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_destroyed || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()))

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: TreeLog (a felled log: chop damage lowers its health on the ZDO; at zero it leaves its drops).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -19,6 +20,7 @@ public partial class TreeLog : MonoBehaviour, IDestructible
         m_healthLocal = m_health;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (m_destroyed || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()))

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: WearNTear (a piece's health, kept on its ZDO; at zero the piece breaks).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -63,11 +64,13 @@ public partial class WearNTear : MonoBehaviour, IDestructible
         return m_health > 0f ? Mathf.Clamp01(GetHealth() / m_health) : 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         RPC_Damage(ZDOMan.GetSessionID(), hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
@@ -84,6 +87,7 @@ public partial class WearNTear : MonoBehaviour, IDestructible
     }
 
     // Negative damage heals, up to the full health.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ApplyDamage(float damage)
     {
         float health = GetHealth();

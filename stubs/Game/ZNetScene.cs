@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: ZNetScene, the registry of network prefabs (by name and by hash) and of live instances.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -123,6 +124,7 @@ public partial class ZNetScene : MonoBehaviour
     }
 
     // Drops the entries whose objects are gone.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveObjects()
     {
         List<ZDO> gone = null;
