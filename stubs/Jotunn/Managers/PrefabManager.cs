@@ -68,7 +68,6 @@ namespace Jotunn.Managers
             Instance.HandOn();
             ItemManager.Instance.HandOn();
             PieceManager.Instance.HandOn();
-            CommandManager.Instance.HandOn();
             LocalizationManager.HandOn();
         }
 
