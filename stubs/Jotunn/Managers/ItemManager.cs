@@ -119,8 +119,15 @@ namespace Jotunn.Managers
             if (itemsAdded)
             {
                 // The game rebuilds its item lookups from m_items.
-                typeof(ObjectDB).GetMethod("UpdateRegisters", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
-                    null, Type.EmptyTypes, null)?.Invoke(db, null);
+                try
+                {
+                    typeof(ObjectDB).GetMethod("UpdateRegisters", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+                        null, Type.EmptyTypes, null)?.Invoke(db, null);
+                }
+                catch (TargetInvocationException e)
+                {
+                    Logger.LogError("ObjectDB.UpdateRegisters failed: " + e.InnerException);
+                }
             }
             foreach (CustomStatusEffect se in StatusEffects)
             {
