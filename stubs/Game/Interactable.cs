@@ -1,8 +1,16 @@
 // Stand-in for the game's own assembly: Interactable.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public partial interface Interactable
 {
+    bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        return false;
+    }
+
+    bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
 }
