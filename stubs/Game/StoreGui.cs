@@ -1,5 +1,7 @@
 // Stand-in for the game's own assembly: StoreGui, the trade window. Nothing is drawn: Show opens it for a trader,
-// FillList lists the trader's goods to standard output, Hide closes it.
+// FillList lists the trader's goods to standard output, Hide closes it. Unless set up otherwise, Awake builds the
+// window's parts as a plain object tree: the item list root, an inactive row template (icon, name, a coin image
+// holding the price, a Button and a UITooltip), the tooltip anchor, the sell button and the coin text.
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -27,6 +29,40 @@ public partial class StoreGui : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        if (m_listRoot == null)
+        {
+            BuildWindow();
+        }
+    }
+
+    private void BuildWindow()
+    {
+        m_listRoot = NewRect("ItemList", transform, new Vector2(300f, 500f));
+        m_itemlistBaseSize = m_listRoot.rect.height;
+
+        RectTransform row = NewRect("ItemElement", transform, new Vector2(280f, 60f));
+        row.gameObject.AddComponent<Button>();
+        row.gameObject.AddComponent<UITooltip>();
+        NewRect("icon", row, new Vector2(40f, 40f)).gameObject.AddComponent<Image>();
+        NewRect("name", row, new Vector2(160f, 30f)).gameObject.AddComponent<TMP_Text>();
+        RectTransform coin = NewRect("coin_bkg", row, new Vector2(60f, 30f));
+        coin.gameObject.AddComponent<Image>();
+        NewRect("price", coin, new Vector2(60f, 30f)).gameObject.AddComponent<TMP_Text>();
+        row.gameObject.SetActive(false);
+        m_listElement = row.gameObject;
+
+        m_tooltipAnchor = NewRect("TooltipAnchor", transform, new Vector2(0f, 0f));
+        m_sellButton = NewRect("SellButton", transform, new Vector2(100f, 40f)).gameObject.AddComponent<Button>();
+        m_coinText = NewRect("coins", transform, new Vector2(100f, 30f)).gameObject.AddComponent<TMP_Text>();
+    }
+
+    private static RectTransform NewRect(string name, Transform parent, Vector2 size)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        var rect = (RectTransform)go.transform;
+        rect.sizeDelta = size;
+        return rect;
     }
 
     private void OnDestroy()
@@ -59,6 +95,11 @@ public partial class StoreGui : MonoBehaviour
         }
         m_trader = trader;
         m_visible = true;
+        if (m_coinPrefab == null && ObjectDB.instance != null)
+        {
+            GameObject coins = ObjectDB.instance.GetItemPrefab("Coins");
+            m_coinPrefab = coins != null ? coins.GetComponent<ItemDrop>() : null;
+        }
         m_selectedItem = null;
         System.Console.WriteLine("[store] " + Localization.instance.Localize(trader.m_name));
         FillList();
