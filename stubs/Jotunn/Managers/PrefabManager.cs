@@ -40,10 +40,11 @@ namespace Jotunn.Managers
         }
 
         // The host calls this when the game's content is ready: the event fires, then everything the
-        // mods registered is handed to the game.
+        // mods registered is handed to the game (after the whole pass, so pieces and recipes find the
+        // items made later in it). Content added after this is handed on at once.
         public static void RaiseVanillaPrefabsAvailable()
         {
-            VanillaPrefabsAvailable = true;
+            VanillaPrefabsAvailable = false;
             Action handlers = OnVanillaPrefabsAvailable;
             if (handlers != null)
             {
@@ -59,6 +60,7 @@ namespace Jotunn.Managers
                     }
                 }
             }
+            VanillaPrefabsAvailable = true;
             HandOnAll();
         }
 
