@@ -230,11 +230,15 @@ public partial class SEMan
         }
     }
 
-    public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse)
+    public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true)
     {
         foreach (StatusEffect se in m_statusEffects)
         {
             se.ModifyAttackStaminaUsage(baseStaminaUse, ref staminaUse);
+        }
+        if (minZero && staminaUse < 0f)
+        {
+            staminaUse = 0f;
         }
     }
 

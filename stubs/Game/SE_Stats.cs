@@ -22,6 +22,10 @@ public partial class SE_Stats : StatusEffect
     public float m_armorMultiplier = 1f;
     public float m_healthOverTime;
     public float m_healthOverTimeDuration;
+    public float m_healthOverTimeInterval = 5f;
+    private float m_healthOverTimeTimer;
+    private float m_healthOverTimeTicksLeft;
+    private float m_healthOverTimePerTick;
     public float m_staminaOverTime;
     public float m_eitrOverTime;
     public Skills.SkillType m_raiseSkill;
@@ -30,6 +34,15 @@ public partial class SE_Stats : StatusEffect
     public override void Setup(Character character)
     {
         base.Setup(character);
+        // Health over time comes in equal ticks, one per interval, across the duration.
+        if (m_healthOverTime != 0f)
+        {
+            float duration = m_healthOverTimeDuration > 0f ? m_healthOverTimeDuration : m_ttl;
+            float interval = m_healthOverTimeInterval > 0f ? m_healthOverTimeInterval : 1f;
+            m_healthOverTimeTicksLeft = Mathf.Max(1f, Mathf.Floor(duration / interval));
+            m_healthOverTimePerTick = m_healthOverTime / m_healthOverTimeTicksLeft;
+            m_healthOverTimeTimer = 0f;
+        }
     }
 
     public override void UpdateStatusEffect(float dt)
@@ -39,17 +52,25 @@ public partial class SE_Stats : StatusEffect
         {
             return;
         }
-        if (m_healthOverTime > 0f)
+        if (m_healthOverTimeTicksLeft > 0f)
         {
-            float duration = m_healthOverTimeDuration > 0f ? m_healthOverTimeDuration : (m_ttl > 0f ? m_ttl : 1f);
-            m_character.Heal(m_healthOverTime / duration * dt, false);
-        }
-        else if (m_healthOverTime < 0f)
-        {
-            HitData hit = new HitData();
-            float duration = m_healthOverTimeDuration > 0f ? m_healthOverTimeDuration : (m_ttl > 0f ? m_ttl : 1f);
-            hit.m_damage.m_damage = -m_healthOverTime / duration * dt;
-            m_character.ApplyDamage(hit, false, false);
+            m_healthOverTimeTimer += dt;
+            float interval = m_healthOverTimeInterval > 0f ? m_healthOverTimeInterval : 1f;
+            while (m_healthOverTimeTimer >= interval && m_healthOverTimeTicksLeft > 0f)
+            {
+                m_healthOverTimeTimer -= interval;
+                m_healthOverTimeTicksLeft -= 1f;
+                if (m_healthOverTimePerTick > 0f)
+                {
+                    m_character.Heal(m_healthOverTimePerTick, true);
+                }
+                else
+                {
+                    HitData hit = new HitData();
+                    hit.m_damage.m_damage = -m_healthOverTimePerTick;
+                    m_character.ApplyDamage(hit, true, false);
+                }
+            }
         }
         if (m_character is Player p)
         {
