@@ -1,6 +1,5 @@
-// Stand-in for the game's own assembly: Procreation (tamed creatures breeding offspring; nothing breeds here).
+// Stand-in for the game's own assembly: Procreation (a tame creature's breeding; nothing breeds here).
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Procreation : MonoBehaviour
