@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Aoe (an area that damages what is inside it).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -43,6 +44,7 @@ public partial class Aoe : MonoBehaviour, IProjectile
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ShouldHit(Collider collider)
     {
         GameObject hitObject = Projectile.FindHitObject(collider);
@@ -72,6 +74,7 @@ public partial class Aoe : MonoBehaviour, IProjectile
     }
 
     // Deals the area's damage to what the collider belongs to; true if something was hit.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnHit(Collider collider, Vector3 hitPoint)
     {
         if (!ShouldHit(collider))

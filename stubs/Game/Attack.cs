@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Attack (one weapon attack: its animation, costs, range and what it spawns).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -78,6 +79,7 @@ public partial class Attack
 
     // Starts the attack if the character can pay its costs; nothing is animated, so the hit is dealt
     // when OnAttackTrigger is called.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
     {
         m_character = character;
@@ -109,6 +111,7 @@ public partial class Attack
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetAttackStamina()
     {
         if (m_attackStamina <= 0f)
@@ -123,11 +126,13 @@ public partial class Attack
         return use;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetAttackEitr()
     {
         return m_attackEitr;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetAttackHealth()
     {
         float health = m_attackHealth;
@@ -138,6 +143,7 @@ public partial class Attack
         return health;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAttackTrigger()
     {
         switch (m_attackType)
@@ -155,10 +161,12 @@ public partial class Attack
         m_done = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoAreaAttack()
     {
     }

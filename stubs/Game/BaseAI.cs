@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: BaseAI (a creature's brain: who it hates, where it goes).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -38,6 +39,7 @@ public partial class BaseAI : MonoBehaviour
     }
 
     // Two characters are enemies when their factions are, unless one is tamed and the other a player.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
         if (a == null || b == null || a == b)
@@ -71,6 +73,7 @@ public partial class BaseAI : MonoBehaviour
         return IsEnemy(fa, fb);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private static bool IsEnemy(Character.Faction a, Character.Faction b)
     {
         if (a == b)
@@ -88,6 +91,7 @@ public partial class BaseAI : MonoBehaviour
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsEnemy(Character other)
     {
         return IsEnemy(m_character, other);
@@ -113,6 +117,7 @@ public partial class BaseAI : MonoBehaviour
         return best;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Character FindEnemy()
     {
         return m_character != null ? FindClosestEnemy(m_character, transform.position, m_viewRange) : null;
@@ -123,6 +128,7 @@ public partial class BaseAI : MonoBehaviour
         return m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDamaged(float damage, Character attacker)
     {
         if (attacker != null)
@@ -159,6 +165,7 @@ public partial class BaseAI : MonoBehaviour
         m_moving = false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Follow(GameObject go, float dt)
     {
         if (go != null)

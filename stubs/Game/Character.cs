@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Character (any living creature: health, damage, status effects).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -74,6 +75,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     protected bool m_inDodge;
     protected float m_lastNoise;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Awake()
     {
         // Runtime state is this instance's own, never a copy of the prefab's.
@@ -218,6 +220,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return m_dead;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
         if (m_dead)
@@ -230,6 +233,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     // ---- damage ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (hit == null || m_dead)
@@ -239,6 +243,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         RPC_Damage(0L, hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_dead)
@@ -271,6 +276,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         ApplyDamage(hit, true, true, mod);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (m_dead || hit == null)
@@ -290,6 +296,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
         HitData.DamageModifiers mods = m_damageModifiers.Clone();
@@ -322,6 +329,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryUseEitr(float eitrUse = 0f)
     {
         if (eitrUse <= 0f)
@@ -499,20 +507,24 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return m_lookDir == Vector3.zero ? transform.forward : m_lookDir;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual float GetRunSpeedFactor()
     {
         return 1f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetRun(bool run)
     {
         m_run = run;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Jump(bool force = false)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddNoise(float range)
     {
         m_lastNoise = Mathf.Max(m_lastNoise, range);
@@ -520,22 +532,27 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     // ---- movement hooks (nothing is simulated: these only exist to be patched) ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddRootMotion(ref Vector3 vel)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyRootMotion(ref Vector3 vel)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateFlying(float dt)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSwimming(float dt)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateDebugFly(float dt)
     {
     }

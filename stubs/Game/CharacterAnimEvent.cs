@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: CharacterAnimEvent (relays animation events to its character).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -16,6 +17,7 @@ public partial class CharacterAnimEvent : MonoBehaviour
         m_footStep = GetComponentInParent<FootStep>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate()
     {
     }

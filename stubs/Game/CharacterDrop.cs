@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: CharacterDrop (what a creature drops when it dies).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -20,6 +21,7 @@ public partial class CharacterDrop : MonoBehaviour
     public Vector3 m_spawnOffset = Vector3.zero;
     public List<Drop> m_drops = new List<Drop>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
         List<KeyValuePair<GameObject, int>> result = new List<KeyValuePair<GameObject, int>>();

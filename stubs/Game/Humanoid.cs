@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Humanoid (a character with an inventory, equipment and attacks).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -112,6 +113,7 @@ public partial class Humanoid : Character
         return item != null && item.m_equipped;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || item.m_shared == null)
@@ -157,6 +159,7 @@ public partial class Humanoid : Character
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null)
@@ -186,6 +189,7 @@ public partial class Humanoid : Character
         UnequipItem(m_utilityItem, false);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HideHandItems(bool onlyRightHand = false, bool animation = true)
     {
         if (m_rightItem != null)
@@ -246,6 +250,7 @@ public partial class Humanoid : Character
 
     // ---- using and consuming ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (inventory == null)
@@ -273,6 +278,7 @@ public partial class Humanoid : Character
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (inventory == null || item == null || !inventory.ContainsItem(item))
@@ -289,6 +295,7 @@ public partial class Humanoid : Character
 
     // ---- combat ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         if (InAttack() || IsDead())
@@ -315,6 +322,7 @@ public partial class Humanoid : Character
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAttackTrigger()
     {
         if (m_currentAttack != null)
@@ -328,6 +336,7 @@ public partial class Humanoid : Character
         return m_currentAttack != null && !m_currentAttack.IsDone();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool BlockAttack(HitData hit, Character attacker)
     {
         return false;

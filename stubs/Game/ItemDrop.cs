@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: ItemDrop (an item lying in the world, and the item data it carries).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -221,6 +222,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return m_shared.m_weight * m_stack;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetValue()
         {
             return m_shared.m_value * m_stack;
@@ -232,11 +234,13 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return m_shared.m_description + "\n$item_weight: " + (m_shared.m_weight * stack).ToString("0.0");
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public HitData.DamageTypes GetDamage()
         {
             return GetDamage(m_quality, m_worldLevel);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public HitData.DamageTypes GetDamage(int quality, float worldLevel)
         {
             HitData.DamageTypes damages = m_shared.m_damages.Clone();

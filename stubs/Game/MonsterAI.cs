@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: MonsterAI (the brain of a monster that hunts, follows and can be tamed).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -18,6 +19,7 @@ public partial class MonsterAI : BaseAI
 
     public GameObject m_follow;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt))
@@ -41,10 +43,12 @@ public partial class MonsterAI : BaseAI
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSleep(float dt)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateTarget(float dt)
     {
         if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_targetCreature)))

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Player (the human-controlled character: food, stamina, eitr, building).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -100,6 +101,7 @@ public partial class Player : Humanoid
     protected long m_playerID = 1L;
     protected string m_playerName = "Player";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Awake()
     {
         base.Awake();
@@ -134,6 +136,7 @@ public partial class Player : Humanoid
     }
 
     // Called when the player has been placed in the world (the host calls it after spawning).
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned()
     {
         if (m_nview == null || !m_nview.IsValid() || m_nview.IsOwner())
@@ -142,10 +145,12 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
@@ -158,6 +163,7 @@ public partial class Player : Humanoid
         UpdateStats(dt);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateUpdate()
     {
     }
@@ -218,6 +224,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showToAll = false)
     {
         if (this != m_localPlayer && m_localPlayer != null)
@@ -227,6 +234,7 @@ public partial class Player : Humanoid
         base.Message(type, msg, amount, icon, showToAll);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDeath()
     {
         base.OnDeath();
@@ -240,6 +248,7 @@ public partial class Player : Humanoid
         return m_foods;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (item == null || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable)
@@ -288,6 +297,7 @@ public partial class Player : Humanoid
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (item == null || !CanConsumeItem(item))
@@ -304,6 +314,7 @@ public partial class Player : Humanoid
         return base.ConsumeItem(inventory, item, checkWorldLevel);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EatFood(ItemDrop.ItemData item)
     {
         if (item == null || !CanEat(item, false))
@@ -354,6 +365,7 @@ public partial class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateFood(float dt, bool forceUpdate)
     {
         m_foodRegenTimer += dt;
@@ -398,6 +410,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
         hp = m_baseHP;
@@ -411,6 +424,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveOneFood()
     {
         if (m_foods.Count == 0)
@@ -422,6 +436,7 @@ public partial class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ClearFood()
     {
         m_foods.Clear();
@@ -473,6 +488,7 @@ public partial class Player : Humanoid
         return m_godMode || m_stamina > amount;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UseStamina(float v)
     {
         if (v <= 0f || m_godMode)
@@ -503,11 +519,13 @@ public partial class Player : Humanoid
         m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool HaveEitr(float amount = 0f)
     {
         return m_godMode || m_eitr > amount;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UseEitr(float v)
     {
         if (v <= 0f)
@@ -529,6 +547,7 @@ public partial class Player : Humanoid
 
     // ---- armour and carrying ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetBodyArmor()
     {
         float armor = 0f;
@@ -550,6 +569,7 @@ public partial class Player : Humanoid
         return 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMaxCarryWeight()
     {
         float weight = m_maxCarryWeight;
@@ -579,11 +599,13 @@ public partial class Player : Humanoid
         return m_godMode;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool InDebugFlyMode()
     {
         return m_debugFly;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsDebugFlying()
     {
         return m_debugFly && m_flying;
@@ -679,6 +701,7 @@ public partial class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AlwaysRotateCamera()
     {
         return false;
@@ -699,10 +722,12 @@ public partial class Player : Humanoid
         return m_hoveringPiece;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateHover()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(GameObject go, bool hold, bool alt)
     {
         if (go == null || InAttack())
@@ -712,32 +737,39 @@ public partial class Player : Humanoid
         return InteractWith(go.GetComponentInParent<Interactable>(), hold, alt);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartEmote(string emote, bool oneshot = true)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActivateGuardianPower()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSwimming(Vector3 targetVel, float dt)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEnvStatusEffects(float dt)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEvents()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save()
     {
     }
 
     // ---- input ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         m_moveDir = movedir;
@@ -757,6 +789,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerAttackInput(float dt)
     {
     }
@@ -803,6 +836,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
         if (piece == null)
@@ -853,6 +887,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetAvailableRecipes(ref List<Recipe> available)
     {
         if (available == null)
@@ -872,6 +907,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece)
     {
         if (piece == null || !HaveRequirements(piece, RequirementMode.CanBuild))
@@ -888,6 +924,7 @@ public partial class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool spawnEffects)
     {
         if (piece == null)
@@ -903,10 +940,12 @@ public partial class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupPlacementGhost()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
     }

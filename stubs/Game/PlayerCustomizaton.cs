@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: PlayerCustomizaton (the hair/beard picker, also the barber's).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,6 +18,7 @@ public partial class PlayerCustomizaton : MonoBehaviour
         return s_barberGuiVisible;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowBarberGui()
     {
         s_barberGuiVisible = true;
@@ -27,26 +29,32 @@ public partial class PlayerCustomizaton : MonoBehaviour
         s_barberGuiVisible = false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHairLeft()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHairRight()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnBeardLeft()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnBeardRight()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnCancel()
     {
         HideBarberGui();

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Projectile (a thrown or shot object that hits what it meets).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -37,6 +38,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public ItemDrop.ItemData m_ammo;
     public bool m_didHit;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
         m_owner = owner;
@@ -73,6 +75,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
         return collider.gameObject;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsValidTarget(IDestructible destr)
     {
         Character character = destr as Character;
@@ -92,6 +95,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
     }
 
     // Deals the projectile's damage to what the collider belongs to.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
         if (m_didHit)
@@ -123,10 +127,12 @@ public partial class Projectile : MonoBehaviour, IProjectile
         m_didHit = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoAOE(Vector3 hitPoint, ref bool hitCharacter)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnOnHit(GameObject go, Collider collider, Vector3 normal)
     {
         if (m_spawnOnHit != null && UnityEngine.Random.value <= m_spawnOnHitChance)

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: SEMan (the list of status effects on one character).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -23,12 +24,14 @@ public partial class SEMan
         m_nview = nview;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<StatusEffect> GetStatusEffects()
     {
         return m_statusEffects;
     }
 
     // Adds a copy of the given effect (or restarts the one already there) and returns the copy.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
         if (statusEffect == null)
@@ -51,6 +54,7 @@ public partial class SEMan
     }
 
     // Adds the registered effect with that name hash (from ObjectDB).
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, short itemWorldLevel = 0)
     {
         if (nameHash == 0)
@@ -74,6 +78,7 @@ public partial class SEMan
         return AddStatusEffect(registered, resetTime, itemLevel, skillLevel);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveStatusEffect(int nameHash, bool quiet = false)
     {
         StatusEffect se = GetStatusEffect(nameHash);
@@ -84,6 +89,7 @@ public partial class SEMan
         return RemoveStatusEffect(se, quiet);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveStatusEffect(StatusEffect se, bool quiet = false)
     {
         if (se == null || !m_statusEffects.Contains(se))
@@ -189,6 +195,7 @@ public partial class SEMan
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ModifyHealthRegen(ref float regenMultiplier)
     {
         foreach (StatusEffect se in m_statusEffects)

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Skills (a player's skill levels, raised by use).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -74,6 +75,7 @@ public partial class Skills : MonoBehaviour
         return skill;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RaiseSkill(SkillType skillType, float factor = 1f)
     {
         if (skillType == SkillType.None)
@@ -105,6 +107,7 @@ public partial class Skills : MonoBehaviour
         return low + (factor - low) * UnityEngine.Random.value;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LowerAllSkills(float factor)
     {
         foreach (Skill skill in m_skillData.Values)

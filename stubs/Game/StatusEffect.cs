@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: StatusEffect (a timed effect on a character, kept by its SEMan).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -43,6 +44,7 @@ public partial class StatusEffect : ScriptableObject
         return clone;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Setup(Character character)
     {
         m_character = character;

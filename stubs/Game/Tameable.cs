@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Tameable (a creature that can be tamed, fed and commanded).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,6 +18,7 @@ public partial class Tameable : MonoBehaviour, Interactable, Hoverable
 
     private bool m_following;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         Character character = GetComponent<Character>();

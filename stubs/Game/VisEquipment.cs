@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: VisEquipment (what a character visibly wears; nothing is drawn).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -60,11 +61,13 @@ public partial class VisEquipment : MonoBehaviour
         UpdateVisuals();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateVisuals()
     {
         UpdateColors();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateColors()
     {
     }
@@ -109,6 +112,7 @@ public partial class VisEquipment : MonoBehaviour
         m_currentLegItemHash = hash;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetHairEquipped(int hash)
     {
         if (m_currentHairItemHash == hash)
@@ -128,6 +132,7 @@ public partial class VisEquipment : MonoBehaviour
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SetBeardEquipped(int hash)
     {
         if (m_currentBeardItemHash == hash)
@@ -148,6 +153,7 @@ public partial class VisEquipment : MonoBehaviour
     }
 
     // Puts a copy of the item's model (its "attach" child, else the whole prefab) on the joint.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject AttachItem(int itemHash, int variant, Transform joint, bool enableEquipEffects = true, bool backAttach = false)
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemHash) : null;

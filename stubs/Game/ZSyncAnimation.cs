@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: ZSyncAnimation (animator parameters shared over the network).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,6 +16,7 @@ public partial class ZSyncAnimation : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetTrigger(string name)
     {
         if (m_animator != null)
