@@ -20,6 +20,11 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
         m_allStations.Remove(this);
     }
 
+    internal static void ForgetAll()
+    {
+        m_allStations.Clear();
+    }
+
     // A station of that name whose build range holds the point.
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {

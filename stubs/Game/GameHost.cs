@@ -27,7 +27,7 @@ public static class GameHost
         ZoneSystem.instance.AddLocation("StartTemple", PlayerProfile.m_originalSpawnPoint);
     }
 
-    // Destroys the singletons and forgets every ZDO.
+    // Destroys the singletons and forgets every ZDO and the lists of live pieces, stations and locations.
     public static void StopWorld()
     {
         if (s_main != null)
@@ -45,5 +45,8 @@ public static class GameHost
         ZRoutedRpc.instance = null;
         ZDOMan.instance = null;
         WorldGenerator.instance = null;
+        Piece.ForgetAll();
+        CraftingStation.ForgetAll();
+        Location.ForgetAll();
     }
 }

@@ -21,6 +21,11 @@ public partial class Location : MonoBehaviour
         s_allLocations.Remove(this);
     }
 
+    internal static void ForgetAll()
+    {
+        s_allLocations.Clear();
+    }
+
     public float GetMaxRadius()
     {
         return Mathf.Max(m_exteriorRadius, m_interiorRadius);

@@ -84,6 +84,11 @@ public partial class Piece : StaticTarget
         s_allPieces.Remove(this);
     }
 
+    internal static void ForgetAll()
+    {
+        s_allPieces.Clear();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCreator(long uid)
     {
