@@ -99,7 +99,7 @@ public partial class Aoe : MonoBehaviour, IProjectile
         hit.m_statusEffect = m_statusEffect;
         hit.m_hitCollider = collider;
         hit.SetAttacker(m_owner);
-        Projectile.DamageTarget(destructible, hit);
+        destructible.Damage(hit);
         return true;
     }
 }

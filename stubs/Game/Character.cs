@@ -140,14 +140,29 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return m_seman;
     }
 
+    // The ZNetView, looked up again if it was added after this component.
+    protected ZNetView NView
+    {
+        get
+        {
+            if (m_nview == null)
+            {
+                m_nview = GetComponent<ZNetView>();
+            }
+            return m_nview;
+        }
+    }
+
     public ZDOID GetZDOID()
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+        ZNetView nview = NView;
+        return nview != null && nview.IsValid() ? nview.GetZDO().m_uid : ZDOID.None;
     }
 
     public bool IsOwner()
     {
-        return m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
+        ZNetView nview = NView;
+        return nview == null || !nview.IsValid() || nview.IsOwner();
     }
 
     public virtual bool IsPlayer()
@@ -229,6 +244,30 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         m_dead = true;
         m_currentHealth = 0f;
+        if (IsPlayer())
+        {
+            return;
+        }
+        // A creature drops its loot where it stands and is removed.
+        CharacterDrop drop = GetComponent<CharacterDrop>();
+        if (drop != null)
+        {
+            foreach (KeyValuePair<GameObject, int> pair in drop.GenerateDropList())
+            {
+                for (int i = 0; i < pair.Value; i++)
+                {
+                    UnityEngine.Object.Instantiate(pair.Key, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+                }
+            }
+        }
+        if (ZNetScene.instance != null)
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
+        else
+        {
+            UnityEngine.Object.Destroy(gameObject);
+        }
     }
 
     // ---- damage ----

@@ -139,7 +139,8 @@ public partial class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned()
     {
-        if (m_nview == null || !m_nview.IsValid() || m_nview.IsOwner())
+        ZNetView nview = NView;
+        if (nview == null || !nview.IsValid() || nview.IsOwner())
         {
             m_localPlayer = this;
         }
@@ -734,7 +735,8 @@ public partial class Player : Humanoid
         {
             return false;
         }
-        return InteractWith(go.GetComponentInParent<Interactable>(), hold, alt);
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        return interactable != null && interactable.Interact(this, hold, alt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -117,7 +117,7 @@ public partial class Projectile : MonoBehaviour, IProjectile
             hit.m_blockable = m_blockable;
             hit.m_hitCollider = collider;
             hit.SetAttacker(m_owner);
-            DamageTarget(destructible, hit);
+            destructible.Damage(hit);
         }
         if (m_aoe > 0f)
         {
