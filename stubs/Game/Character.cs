@@ -306,6 +306,10 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         HitData.DamageModifiers mods = GetDamageModifiers(null);
         HitData.DamageModifier mod = HitData.DamageModifier.Normal;
         hit.m_damage.ApplyModifiers(mods);
+        if (this is Player player)
+        {
+            hit.m_damage.ApplyArmor(player.GetBodyArmor());
+        }
         BaseAI ai = GetBaseAI();
         if (ai != null && attacker != null)
         {
@@ -339,6 +343,10 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
         HitData.DamageModifiers mods = m_damageModifiers.Clone();
+        if (this is Humanoid humanoid)
+        {
+            humanoid.ApplyArmorDamageMods(ref mods);
+        }
         GetSEMan().ApplyDamageMods(ref mods);
         return mods;
     }

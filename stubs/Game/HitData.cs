@@ -99,6 +99,24 @@ public partial class HitData
             m_spirit += other.m_spirit * multiplier;
         }
 
+        // Armour soaks part of each typed damage (not the untyped m_damage): what is left is damage * 100 / (100 + armor).
+        public void ApplyArmor(float armor)
+        {
+            if (armor <= 0f)
+            {
+                return;
+            }
+            float factor = 100f / (100f + armor);
+            m_blunt *= factor;
+            m_slash *= factor;
+            m_pierce *= factor;
+            m_fire *= factor;
+            m_frost *= factor;
+            m_lightning *= factor;
+            m_poison *= factor;
+            m_spirit *= factor;
+        }
+
         // Scales each damage type by what the modifiers say about it.
         public void ApplyModifiers(DamageModifiers mods)
         {

@@ -103,6 +103,19 @@ public partial class Humanoid : Character
         m_visEquipment.UpdateVisuals();
     }
 
+    // The damage modifiers of the worn armour.
+    public void ApplyArmorDamageMods(ref HitData.DamageModifiers mods)
+    {
+        ItemDrop.ItemData[] worn = { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_leftItem };
+        foreach (ItemDrop.ItemData item in worn)
+        {
+            if (item != null)
+            {
+                mods.Apply(item.m_shared.m_damageModifiers);
+            }
+        }
+    }
+
     private static int VisualHash(ItemDrop.ItemData item)
     {
         return item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;

@@ -24,23 +24,19 @@ public partial class StatusEffect : ScriptableObject
     public Character m_character;
     public float m_time;
 
-    // Set by SEMan from the added effect's name, so the clone answers to the same hash.
-    internal int m_nameHash;
-
+    // Effects are known by the stable hash of their object name.
     public int NameHash()
     {
-        if (m_nameHash == 0)
-        {
-            m_nameHash = name.GetStableHashCode();
-        }
-        return m_nameHash;
+        return name.GetStableHashCode();
     }
 
+    // A copy with the same name (so the same hash), as SEMan keeps one per character.
     public StatusEffect Clone()
     {
         StatusEffect clone = UnityEngine.Object.Instantiate(this);
         clone.name = name;
-        clone.m_nameHash = NameHash();
+        clone.m_time = 0f;
+        clone.m_character = null;
         return clone;
     }
 
