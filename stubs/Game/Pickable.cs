@@ -13,6 +13,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
 
     private ZNetView m_nview;
     private bool m_picked;
+    private double m_pickedTime;
 
     private void Awake()
     {
@@ -20,6 +21,19 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             m_picked = m_nview.GetZDO().GetBool("picked", false);
+        }
+    }
+
+    // Grows back m_respawnTimeMinutes of world time after it was picked (never when that is 0).
+    private void Update()
+    {
+        if (!m_picked || m_respawnTimeMinutes <= 0f || ZNet.instance == null)
+        {
+            return;
+        }
+        if (ZNet.instance.GetTimeSeconds() - m_pickedTime >= m_respawnTimeMinutes * 60f)
+        {
+            SetPicked(false);
         }
     }
 
@@ -31,6 +45,10 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
     public void SetPicked(bool picked)
     {
         m_picked = picked;
+        if (picked && ZNet.instance != null)
+        {
+            m_pickedTime = ZNet.instance.GetTimeSeconds();
+        }
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
         {
             m_nview.GetZDO().Set("picked", picked);
