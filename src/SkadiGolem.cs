@@ -678,7 +678,10 @@ namespace RacesOfValheim
             {
                 Jotunn.Logger.LogWarning("[Skadi] No '" + SkadiGolem.GolemName
                     + "' in ZNetScene; nothing was cut.");
-                ZNetScene.instance.Destroy(gameObject);
+                if (ZNetScene.instance != null)
+                {
+                    ZNetScene.instance.Destroy(gameObject);
+                }
                 return;
             }
 
