@@ -23,22 +23,6 @@ public partial class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public bool HasEffects()
-    {
-        if (m_effectPrefabs == null)
-        {
-            return false;
-        }
-        foreach (EffectData data in m_effectPrefabs)
-        {
-            if (data.m_enabled && data.m_prefab != null)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
     // Spawns a copy of each enabled prefab at the position (under the parent when one is given).
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID ownerID = default(ZDOID))
     {

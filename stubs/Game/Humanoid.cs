@@ -191,17 +191,6 @@ public partial class Humanoid : Character
         item.m_equipped = false;
     }
 
-    public void UnequipAllItems()
-    {
-        UnequipItem(m_rightItem, false);
-        UnequipItem(m_leftItem, false);
-        UnequipItem(m_chestItem, false);
-        UnequipItem(m_legItem, false);
-        UnequipItem(m_helmetItem, false);
-        UnequipItem(m_shoulderItem, false);
-        UnequipItem(m_utilityItem, false);
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void HideHandItems(bool onlyRightHand = false, bool animation = true)
     {
@@ -214,20 +203,6 @@ public partial class Humanoid : Character
         {
             m_hiddenLeftItem = m_leftItem;
             m_leftItem = null;
-        }
-    }
-
-    public void ShowHandItems(bool onlyRightHand = false, bool animation = true)
-    {
-        if (m_hiddenRightItem != null)
-        {
-            m_rightItem = m_hiddenRightItem;
-            m_hiddenRightItem = null;
-        }
-        if (!onlyRightHand && m_hiddenLeftItem != null)
-        {
-            m_leftItem = m_hiddenLeftItem;
-            m_hiddenLeftItem = null;
         }
     }
 

@@ -30,11 +30,6 @@ public partial class Inventory
         return m_height;
     }
 
-    public string GetName()
-    {
-        return m_name;
-    }
-
     public List<ItemDrop.ItemData> GetAllItems()
     {
         return m_inventory;
@@ -43,11 +38,6 @@ public partial class Inventory
     public List<ItemDrop.ItemData> GetEquippedItems()
     {
         return m_inventory.FindAll(i => i.m_equipped);
-    }
-
-    public int NrOfItems()
-    {
-        return m_inventory.Count;
     }
 
     public float GetTotalWeight()
@@ -117,11 +107,6 @@ public partial class Inventory
             }
         }
         return new Vector2i(-1, -1);
-    }
-
-    public bool HaveEmptySlot()
-    {
-        return m_inventory.Count < m_width * m_height;
     }
 
     public int GetEmptySlots()

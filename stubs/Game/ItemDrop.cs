@@ -310,11 +310,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return false;
     }
 
-    public void SetStack(int stack)
-    {
-        m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize);
-    }
-
     // Gives a freshly spawned drop its own item data (the prefab's data is shared between copies).
     public static void OnCreateNew(GameObject go, bool doInitialSetup = false)
     {

@@ -66,11 +66,6 @@ public partial class MonsterAI : BaseAI
         return m_targetCreature;
     }
 
-    public void SetTarget(Character target)
-    {
-        m_targetCreature = target;
-    }
-
     public GameObject GetFollowTarget()
     {
         return m_follow;

@@ -206,12 +206,6 @@ public partial class Player : Humanoid
         return m_playerName;
     }
 
-    public void SetPlayerID(long playerID, string name)
-    {
-        m_playerID = playerID;
-        m_playerName = name;
-    }
-
     public override Skills GetSkills()
     {
         return m_skills;
@@ -474,11 +468,6 @@ public partial class Player : Humanoid
         return m_maxStamina;
     }
 
-    public float GetStaminaPercentage()
-    {
-        return m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
-    }
-
     public void AddStamina(float v)
     {
         m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
@@ -508,11 +497,6 @@ public partial class Player : Humanoid
     public override float GetMaxEitr()
     {
         return m_maxEitr;
-    }
-
-    public float GetEitrPercentage()
-    {
-        return m_maxEitr > 0f ? m_eitr / m_maxEitr : 0f;
     }
 
     public override void AddEitr(float v)
@@ -588,11 +572,6 @@ public partial class Player : Humanoid
     public override bool IsPVPEnabled()
     {
         return m_pvp;
-    }
-
-    public void SetPVP(bool enabled)
-    {
-        m_pvp = enabled;
     }
 
     public bool InGodMode()
@@ -808,11 +787,6 @@ public partial class Player : Humanoid
         return m_buildPiece;
     }
 
-    public void SetSelectedPiece(Piece piece)
-    {
-        m_buildPiece = piece;
-    }
-
     public void AddKnownPiece(Piece piece)
     {
         if (piece != null)
@@ -823,19 +797,6 @@ public partial class Player : Humanoid
 
     public void UpdateAvailablePiecesList()
     {
-    }
-
-    public bool IsKnownMaterial(string name)
-    {
-        return m_knownMaterial.Contains(name);
-    }
-
-    public void AddKnownItem(ItemDrop.ItemData item)
-    {
-        if (item != null)
-        {
-            m_knownMaterial.Add(item.m_shared.m_name);
-        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -25,9 +25,10 @@ public partial class SEMan
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    // A copy: what callers (the HUD among them) take out of it leaves the effects in place.
     public List<StatusEffect> GetStatusEffects()
     {
-        return m_statusEffects;
+        return new List<StatusEffect>(m_statusEffects);
     }
 
     // Adds a copy of the given effect (or restarts the one already there) and returns the copy.

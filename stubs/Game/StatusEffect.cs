@@ -78,19 +78,9 @@ public partial class StatusEffect : ScriptableObject
         return m_ttl > 0f ? Mathf.Max(0f, m_ttl - m_time) : 0f;
     }
 
-    public float GetDuration()
-    {
-        return m_time;
-    }
-
     public virtual string GetTooltipString()
     {
         return m_tooltip;
-    }
-
-    public virtual string GetIconText()
-    {
-        return m_ttl > 0f ? ((int)GetRemaningTime()).ToString() : "";
     }
 
     public virtual void OnDamaged(HitData hit, Character attacker)

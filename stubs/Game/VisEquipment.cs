@@ -72,19 +72,9 @@ public partial class VisEquipment : MonoBehaviour
     {
     }
 
-    public void SetModel(int index)
-    {
-        m_modelIndex = index;
-    }
-
     public void SetSkinColor(Vector3 color)
     {
         m_skinColor = color;
-    }
-
-    public void SetHairColor(Vector3 color)
-    {
-        m_hairColor = color;
     }
 
     public void SetHairItem(int hash)

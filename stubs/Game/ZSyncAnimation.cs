@@ -40,12 +40,4 @@ public partial class ZSyncAnimation : MonoBehaviour
             m_animator.SetFloat(name, value);
         }
     }
-
-    public void SetSpeed(float speed)
-    {
-        if (m_animator != null)
-        {
-            m_animator.speed = speed;
-        }
-    }
 }
