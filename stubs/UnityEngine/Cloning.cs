@@ -97,7 +97,7 @@ namespace UnityEngine
             }
         }
 
-        private static bool TryCopyValue(object value, Type fieldType, Dictionary<Object, Object> map, out object copy)
+        private static bool TryCopyValue(object value, Type fieldType, Dictionary<Object, Object> map, out object copy, int depth = 0)
         {
             copy = value;
             if (value is null)
@@ -119,10 +119,7 @@ namespace UnityEngine
                 {
                     for (int i = 0; i < clone.Length; i++)
                     {
-                        if (clone.GetValue(i) is Object e && map.TryGetValue(e, out Object me))
-                        {
-                            clone.SetValue(me, i);
-                        }
+                        clone.SetValue(CopyElement(clone.GetValue(i), map, depth), i);
                     }
                 }
                 copy = clone;
@@ -134,7 +131,7 @@ namespace UnityEngine
                 var list = (IList)Activator.CreateInstance(vt);
                 foreach (object e in (IList)value)
                 {
-                    list.Add(e is Object eo && map.TryGetValue(eo, out Object me) ? me : e);
+                    list.Add(CopyElement(e, map, depth));
                 }
                 copy = list;
                 return true;
@@ -144,7 +141,29 @@ namespace UnityEngine
                 // Dictionaries, sets and the like: the new component keeps its own.
                 return false;
             }
+            if (vt.IsClass && vt.IsSerializable && !(value is string) && depth < MaxDepth)
+            {
+                // A serializable plain class is copied with its contents, as the engine does, so a
+                // clone never shares it with its source.
+                copy = s_memberwiseClone.Invoke(value, null);
+                foreach (FieldInfo f in vt.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    if (f.IsInitOnly || f.IsNotSerialized || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+                    if (TryCopyValue(f.GetValue(value), f.FieldType, map, out object inner, depth + 1)) f.SetValue(copy, inner);
+                }
+            }
             return true;
+        }
+
+        private const int MaxDepth = 10;
+
+        private static readonly MethodInfo s_memberwiseClone =
+            typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        private static object CopyElement(object element, Dictionary<Object, Object> map, int depth)
+        {
+            if (element is Object eo) return map.TryGetValue(eo, out Object me) ? me : eo;
+            return TryCopyValue(element, element?.GetType() ?? typeof(object), map, out object copy, depth + 1) ? copy : element;
         }
     }
 }
