@@ -64,6 +64,7 @@ public partial class Attack
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
     private bool m_done;
+    private float m_startTime;
 
     public Attack Clone()
     {
@@ -77,8 +78,11 @@ public partial class Attack
         return m_weapon;
     }
 
+    // Seconds from the start of an attack to its hit (the animation event in the game).
+    public const float TriggerDelay = 0.3f;
+
     // Starts the attack if the character can pay its costs; nothing is animated, so the hit is dealt
-    // when OnAttackTrigger is called.
+    // when OnAttackTrigger is called (Humanoid calls it TriggerDelay seconds after the start).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
     {
@@ -108,7 +112,13 @@ public partial class Attack
             character.ApplyDamage(hit, false, false);
         }
         m_done = false;
+        m_startTime = Time.time;
         return true;
+    }
+
+    public float GetStartTime()
+    {
+        return m_startTime;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -146,6 +156,10 @@ public partial class Attack
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAttackTrigger()
     {
+        if (m_done)
+        {
+            return;
+        }
         switch (m_attackType)
         {
             case AttackType.Area:
@@ -153,22 +167,128 @@ public partial class Attack
                 break;
             case AttackType.Projectile:
             case AttackType.TriggerProjectile:
+                FireProjectile();
+                break;
+            case AttackType.None:
                 break;
             default:
                 DoMeleeAttack();
                 break;
         }
+        if (m_spawnOnTrigger != null && m_character != null)
+        {
+            GameObject spawned = UnityEngine.Object.Instantiate(m_spawnOnTrigger, m_character.transform.position, m_character.transform.rotation);
+            IProjectile projectile = spawned.GetComponent<IProjectile>();
+            if (projectile != null)
+            {
+                projectile.Setup(m_character, m_character.transform.forward, -1f, CreateHitData(), m_weapon, null);
+            }
+        }
         m_done = true;
+    }
+
+    // The hit this attack deals: the weapon's damage times the multiplier, from the attacker.
+    private HitData CreateHitData()
+    {
+        HitData hit = new HitData();
+        if (m_weapon != null)
+        {
+            hit.m_damage = m_weapon.GetDamage();
+            hit.m_toolTier = (short)m_weapon.m_shared.m_toolTier;
+            hit.m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier;
+            hit.m_backstabBonus = m_weapon.m_shared.m_backstabBonus;
+            hit.m_blockable = m_weapon.m_shared.m_blockable;
+            hit.m_dodgeable = m_weapon.m_shared.m_dodgeable;
+            hit.m_skill = m_weapon.m_shared.m_skillType;
+        }
+        hit.m_damage.Modify(m_damageMultiplier);
+        hit.SetAttacker(m_character);
+        if (m_character != null)
+        {
+            hit.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.Undefined;
+            m_character.GetSEMan().ModifyAttack(hit.m_skill, ref hit);
+        }
+        return hit;
+    }
+
+    // Hits every living character within reach: in front (within the attack angle) for melee, all
+    // around for an area attack. There are no colliders to sweep, so distance decides.
+    private int HitCharactersInReach(bool allAround)
+    {
+        if (m_character == null)
+        {
+            return 0;
+        }
+        Vector3 origin = m_character.transform.position;
+        Vector3 forward = m_character.transform.forward;
+        int hits = 0;
+        foreach (Character target in new List<Character>(Character.GetAllCharacters()))
+        {
+            if (target == null || target == m_character || target.IsDead())
+            {
+                continue;
+            }
+            if (!m_hitFriendly && !BaseAI.IsEnemy(m_character, target) && !(target.IsPlayer() && m_character.IsPlayer()))
+            {
+                continue;
+            }
+            Vector3 to = target.transform.position - origin;
+            to.y = 0f;
+            float reach = m_attackRange + 0.5f;
+            if (to.magnitude > reach)
+            {
+                continue;
+            }
+            if (!allAround && to.sqrMagnitude > 0.0001f && Vector3.Angle(forward, to) > m_attackAngle / 2f)
+            {
+                continue;
+            }
+            HitData hit = CreateHitData();
+            hit.m_point = target.GetCenterPoint();
+            hit.m_dir = to.sqrMagnitude > 0.0001f ? to.normalized : forward;
+            target.Damage(hit);
+            hits++;
+            if (!m_multiHit)
+            {
+                break;
+            }
+        }
+        if (hits > 0 && m_weapon != null)
+        {
+            m_character.RaiseSkill(m_weapon.m_shared.m_skillType, 1f);
+        }
+        return hits;
+    }
+
+    private void FireProjectile()
+    {
+        if (m_attackProjectile == null || m_character == null)
+        {
+            return;
+        }
+        Vector3 origin = m_character.GetEyePoint();
+        Vector3 dir = m_character.GetLookDir();
+        for (int i = 0; i < Math.Max(1, m_projectiles); i++)
+        {
+            GameObject spawned = UnityEngine.Object.Instantiate(m_attackProjectile, origin, Quaternion.LookRotation(dir));
+            IProjectile projectile = spawned.GetComponent<IProjectile>();
+            if (projectile != null)
+            {
+                projectile.Setup(m_character, dir * m_projectileVel, -1f, CreateHitData(), m_weapon, null);
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack()
     {
+        HitCharactersInReach(false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoAreaAttack()
     {
+        HitCharactersInReach(true);
     }
 
     public bool IsDone()

@@ -319,6 +319,16 @@ public partial class Humanoid : Character
         }
     }
 
+    // The attack's hit comes TriggerDelay seconds after its start, as the animation event would.
+    public override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        if (m_currentAttack != null && !m_currentAttack.IsDone() && Time.time - m_currentAttack.GetStartTime() >= Attack.TriggerDelay)
+        {
+            OnAttackTrigger();
+        }
+    }
+
     public override bool InAttack()
     {
         return m_currentAttack != null && !m_currentAttack.IsDone();
