@@ -22,6 +22,7 @@ namespace RacesOfValheim.Tests
             AlfarConfig.Bind(config);
             AlfarNexusConfig.Bind(config);
             AlfarPowerConfig.Bind(config);
+            AswidConfig.Bind(config);
             ButlerConfig.Bind(config);
             DebugConfig.Bind(config);
             DraughConfig.Bind(config);
@@ -29,10 +30,14 @@ namespace RacesOfValheim.Tests
             FactionsConfig.Bind(config);
             FenrirConfig.Bind(config);
             FurlingConfig.Bind(config);
+            RaceClawsConfig.Bind(config);
+            SkadiConfig.Bind(config);
             SkeletonConfig.Bind(config);
             SvermConfigManagement.Bind(config);
             TrentaConfigManagement.Bind(config);
             TrolConfig.Bind(config);
+            TrolsHammerConfig.Bind(config);
+            WarVultureConfig.Bind(config);
             return config;
         }
 
