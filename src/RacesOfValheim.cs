@@ -43,6 +43,7 @@ namespace RacesOfValheim
             SvermConfigManagement.Bind(Config);
             TrentaConfigManagement.Bind(Config);
             TrolConfig.Bind(Config);
+            TrolNose.Bind(Config);
             WarVultureConfig.Bind(Config);
             TrolsHammerConfig.Bind(Config);
             ButlerConfig.Bind(Config);
@@ -81,6 +82,9 @@ namespace RacesOfValheim
             Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new DumpAnimCommand());
 
             Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new EvilLaughCommand());
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new TrolPoseCommand());
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new TrolSoundCommand("trolsdeath", TrolSounds.Death));
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new TrolSoundCommand("trolsbuilding", TrolSounds.Building));
         }
 
         public static void ResetRace()

@@ -169,6 +169,7 @@ namespace RacesOfValheim
                     hd.m_damage.m_poison = TrentaConfig.PurpleRainPoisonDamage;
                     hd.SetAttacker(player);
                     hd.m_dir = Vector3.zero;
+                    hd.m_point = c.GetCenterPoint();
                     c.Damage(hd);
                 }
                 else

@@ -84,6 +84,7 @@ namespace RacesOfValheim
                 return;
             }
             _instance = this;
+            StartCoroutine(TrolSounds.Load());
         }
 
         /// <summary>

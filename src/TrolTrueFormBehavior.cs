@@ -21,6 +21,9 @@ namespace RacesOfValheim
         private float busySince = -1f;
         private GameObject heldLog;
         private string heldLogName;
+        private readonly TrolGuardPose guardPose = new TrolGuardPose();
+        private bool guarding;
+        private bool dodging;
 
         public bool IsAttacking { get { return isAttacking; } }
 
@@ -35,6 +38,8 @@ namespace RacesOfValheim
         private void OnDestroy()
         {
             TrolTrueFormModel.LocalAttacking = false;
+            TrolTrueFormModel.PublishGuard(Player.m_localPlayer, false);
+            TrolTrueFormModel.EndDodge();
         }
 
         // The model only replays triggers its controller declares, so discover them once.
@@ -82,6 +87,19 @@ namespace RacesOfValheim
                 StopAllCoroutines();
                 SetAttacking(false);
             }
+
+            // Blocking holds the guard pose (published for the remote copies); a roll plays the dodge state.
+            bool guard = !isAttacking && !player.IsDead() && player.IsBlocking() && !player.InDodge();
+            TrolTrueFormModel.PublishGuard(player, guard);
+            if (guard)
+                guardPose.Hold(anim, TrolTrueFormModel.GuardState, TrolTrueFormModel.GuardTime);
+            else if (guarding)
+                guardPose.Release(anim);
+            guarding = guard;
+            if (player.InDodge() && !dodging)
+                TrolTrueFormModel.PlayDodge(anim);
+            dodging = player.InDodge();
+            TrolTrueFormModel.TickDodge();
 
             if (isAttacking || player.IsDead())
                 return;

@@ -17,6 +17,8 @@ namespace RacesOfValheim
         private const string HolderName = "WarVultureMountModel";
         // Keeps the press that summoned the bird from also counting as a dismount.
         private const float ClickGuardSeconds = 0.6f;
+        // Height above the ground or water, in metres, at which the descent lets the rider go.
+        private const float LandingHeight = 0.6f;
 
         private Player player;
         private WarVultureRig rig;
@@ -208,7 +210,7 @@ namespace RacesOfValheim
             {
                 ground = Mathf.Max(ZoneSystem.instance.GetSolidHeight(position), ZoneSystem.instance.m_waterLevel);
             }
-            if (position.y - ground <= ClickGuardSeconds)
+            if (position.y - ground <= LandingHeight)
             {
                 Dismount();
                 return;
