@@ -176,21 +176,17 @@ public partial class Inventory
         }
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
-        item.m_stack = Math.Min(stack, item.m_shared.m_maxStackSize);
+        item.m_stack = stack;
         item.m_quality = quality;
         item.m_variant = variant;
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         item.m_pickedUp = pickedUp;
         item.m_durability = item.GetMaxDurability();
-        Vector2i slot = FindEmptySlot(true);
-        if (slot.x < 0)
+        if (!AddItem(item))
         {
             return null;
         }
-        item.m_gridPos = slot;
-        m_inventory.Add(item);
-        Changed();
         return item;
     }
 
