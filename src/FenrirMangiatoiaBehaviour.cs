@@ -234,7 +234,8 @@ namespace RacesOfValheim
                 return false;
             }
 
-            int stack = Mathf.Max(1, item.m_stack);
+            // Only the meat the trough still has room for is taken; the rest stays in the inventory.
+            int stack = Mathf.Clamp(Mathf.CeilToInt((400f - GetFeed()) / FenrirMangiatoia.FeedValue(prefabName)), 1, Mathf.Max(1, item.m_stack));
             user.Message(MessageHud.MessageType.Center, $"$msg_added {item.m_shared.m_name} x{stack}");
             inv.RemoveItem(item, stack);
             m_nview.InvokeRPC("RoV_FenrirFeed", prefabName, stack);

@@ -38,13 +38,16 @@ namespace RacesOfValheim
 
     /// <summary>
     /// Keeps attack triggers from firing on a character in a form, whatever started the attack.
+    /// The trigger is counted in FenrirForms.AttackEvents, which the form attacks wait for.
     /// </summary>
     [HarmonyPatch(typeof(Humanoid), "OnAttackTrigger")]
     public static class BlockPlayerAttackTriggerPatch
     {
         public static bool Prefix(Humanoid __instance)
         {
-            return !FenrirForms.LocalInForm(__instance);
+            if (!FenrirForms.LocalInForm(__instance)) return true;
+            FenrirForms.NotifyAttackTrigger();
+            return false;
         }
     }
 

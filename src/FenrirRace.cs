@@ -152,21 +152,10 @@ namespace RacesOfValheim
             {
                 Player.m_localPlayer.GetSEMan().RemoveStatusEffect("SE_FenrirCooldown".GetStableHashCode(), false);
                 Player.m_localPlayer.GetSEMan().RemoveStatusEffect("SE_CultistCooldown".GetStableHashCode(), false);
-                StatusEffect formNow = Player.m_localPlayer.GetSEMan().GetStatusEffect("SE_FenrirForm".GetStableHashCode());
-                if (formNow != null)
-                {
-                    formNow.m_ttl = 0f;
-                }
-                StatusEffect cultNow = Player.m_localPlayer.GetSEMan().GetStatusEffect("SE_CultistForm".GetStableHashCode());
-                if (cultNow != null)
-                {
-                    cultNow.m_ttl = 0f;
-                }
-                StatusEffect wolfNow = Player.m_localPlayer.GetSEMan().GetStatusEffect("SE_WolfForm".GetStableHashCode());
-                if (wolfNow != null)
-                {
-                    wolfNow.m_ttl = 0f;
-                }
+                // A ttl of 0 means no time limit, so the form effects are removed; the check below then reverts.
+                Player.m_localPlayer.GetSEMan().RemoveStatusEffect("SE_FenrirForm".GetStableHashCode(), false);
+                Player.m_localPlayer.GetSEMan().RemoveStatusEffect("SE_CultistForm".GetStableHashCode(), false);
+                Player.m_localPlayer.GetSEMan().RemoveStatusEffect("SE_WolfForm".GetStableHashCode(), false);
             }
             // Day starts: a night-bound form (or no form) arms the sun sickness and reverts.
             else if (!isNight && wasNight)
@@ -198,8 +187,15 @@ namespace RacesOfValheim
                 }
             }
 
-            if (!RaceInput.Allowed) return;
             int progressionState = BossProgressionManager.GetCurrentProgressionState();
+
+            // The eyes tell whether a form can be taken now, in the Cultist's hue when it can.
+            FenrirVisuals.SetReady(Player.m_localPlayer,
+                CanTake(FenrirProgression.GetJKeyRules(progressionState)) ? FenrirVisuals.ReadyState.Cultist
+                : CanTake(FenrirProgression.GetGKeyRules(progressionState)) || CanTake(FenrirProgression.GetHKeyRules(progressionState)) ? FenrirVisuals.ReadyState.Form
+                : FenrirVisuals.ReadyState.None);
+
+            if (!RaceInput.Allowed) return;
 
             // Three form keys, each with its own rules for the current progression state.
             if (RaceInput.IsDownIgnoringHeldKeys(FenrirConfig.WolfFormKey.Value))
@@ -273,6 +269,17 @@ namespace RacesOfValheim
 
             // Human → form.
             RunFormRoutine(TransformIntoWolfRoutine(rules));
+        }
+
+        /// <summary>
+        /// Whether TryTransformWithRules would let these rules transform now.
+        /// </summary>
+        private bool CanTake(FenrirProgression.FormRules rules)
+        {
+            if (rules == null || rules.Form == FenrirProgression.FormType.None) return false;
+            if (rules.NeedsNight && (sunSicknessTimer > 0f || !EnvMan.IsNight())) return false;
+            string cdSpell = rules.Form == FenrirProgression.FormType.Cultist ? "SE_CultistCooldown" : "SE_FenrirCooldown";
+            return rules.CooldownMinutes <= 0f || !Player.m_localPlayer.GetSEMan().HaveStatusEffect(cdSpell.GetStableHashCode());
         }
 
         /// <summary>
@@ -531,21 +538,23 @@ namespace RacesOfValheim
             Transform humanVisualTransform = Player.m_localPlayer.transform.Find("Visual");
             string creaturePrefabName = CreaturePrefabFor(rules.Form);
             GameObject formPrefab = PrefabManager.Cache.GetPrefab<GameObject>(creaturePrefabName);
-            
-            ZNetView zNetView = Player.m_localPlayer.GetComponent<ZNetView>();
-            if (zNetView != null && zNetView.IsValid())
-            {
-                zNetView.GetZDO().Set("RacesOfValheim_FenrirForm", creaturePrefabName);
-            }
 
             if (formPrefab != null && humanVisualTransform != null)
             {
+                // A prefab without a "Visual" gives no form: nothing is published or hidden.
+                Transform creatureVisualRoot = formPrefab.transform.Find("Visual");
+                if (creatureVisualRoot == null) { return; }
+
+                ZNetView zNetView = Player.m_localPlayer.GetComponent<ZNetView>();
+                if (zNetView != null && zNetView.IsValid())
+                {
+                    zNetView.GetZDO().Set("RacesOfValheim_FenrirForm", creaturePrefabName);
+                }
+
                 // Hide human visual locally immediately
                 PlayerVisualHider.Hide(humanVisualTransform, "fenrir-local-form");
 
                 // Instantiate cloned wolf visual on player root
-                Transform creatureVisualRoot = formPrefab.transform.Find("Visual");
-                if (creatureVisualRoot == null) { return; }
                 currentTransformation = Object.Instantiate(creatureVisualRoot.gameObject, Player.m_localPlayer.transform);
                 currentTransformation.transform.localPosition = Vector3.zero;
                 currentTransformation.transform.localRotation = Quaternion.identity;

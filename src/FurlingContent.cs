@@ -1015,6 +1015,8 @@ namespace RacesOfValheim
     {
         public static void RegisterStatusEffects()
         {
+            // Nothing of its own to register: the only effect the Furling code applies and looks up
+            // is the game's own "Burning" (FurlingFireAbility), by name.
         }
     }
 
