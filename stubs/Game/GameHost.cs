@@ -1,6 +1,9 @@
-// Stand-in for the game's own assembly: GameHost, the host's entry to start and stop the stand-in world.
+// Stand-in for the game's own assembly: GameHost, the host's entry to start and stop the stand-in world and to load
+// the placeholder vanilla content (VanillaPrefabs.txt).
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using UnityEngine;
 
 public static class GameHost
@@ -48,5 +51,391 @@ public static class GameHost
         Piece.ForgetAll();
         CraftingStation.ForgetAll();
         Location.ForgetAll();
+    }
+
+    // The placeholder vanilla prefabs, made once and kept under an inactive holder so they stay prefabs.
+    private static GameObject s_vanillaHolder;
+    private static readonly List<GameObject> s_vanillaPrefabs = new List<GameObject>();
+    private static readonly List<GameObject> s_vanillaItems = new List<GameObject>();
+    private static readonly List<StatusEffect> s_vanillaEffects = new List<StatusEffect>();
+    private static Mesh s_placeholderMesh;
+
+    // Makes a placeholder for each line of VanillaPrefabs.txt (name, kind, optional linked name) and registers them:
+    // every prefab in ZNetScene, items in ObjectDB.m_items, status effects in ObjectDB.m_StatusEffects. Call after
+    // StartWorld; the placeholders are made on the first call and registered again in each new world.
+    public static void LoadVanillaContent()
+    {
+        if (s_vanillaHolder == null)
+        {
+            BuildVanillaContent();
+        }
+        if (ZNetScene.instance != null)
+        {
+            foreach (GameObject prefab in s_vanillaPrefabs)
+            {
+                if (!ZNetScene.instance.m_prefabs.Contains(prefab))
+                {
+                    ZNetScene.instance.m_prefabs.Add(prefab);
+                }
+            }
+        }
+        if (ObjectDB.instance != null)
+        {
+            foreach (GameObject item in s_vanillaItems)
+            {
+                if (!ObjectDB.instance.m_items.Contains(item))
+                {
+                    ObjectDB.instance.m_items.Add(item);
+                }
+            }
+            foreach (StatusEffect se in s_vanillaEffects)
+            {
+                if (!ObjectDB.instance.m_StatusEffects.Contains(se))
+                {
+                    ObjectDB.instance.m_StatusEffects.Add(se);
+                }
+            }
+            ObjectDB.instance.UpdateRegisters();
+        }
+    }
+
+    private static void BuildVanillaContent()
+    {
+        s_vanillaHolder = new GameObject("_VanillaPrefabs");
+        s_vanillaHolder.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(s_vanillaHolder);
+        s_vanillaPrefabs.Clear();
+        s_vanillaItems.Clear();
+        s_vanillaEffects.Clear();
+        // One mesh for every placeholder's renderers: no vertices, a 1 m box as its bounds, so borrowed models measure.
+        s_placeholderMesh = new Mesh();
+        s_placeholderMesh.name = "VanillaPlaceholder";
+        s_placeholderMesh.bounds = new Bounds(new Vector3(0f, 0.5f, 0f), Vector3.one);
+
+        var links = new List<KeyValuePair<GameObject, string>>();
+        foreach (string[] entry in ReadVanillaList())
+        {
+            string name = entry[0];
+            string kind = entry[1];
+            string link = entry.Length > 2 ? entry[2] : null;
+            if (kind == "statuseffect")
+            {
+                s_vanillaEffects.Add(MakeStatusEffect(name, link));
+                continue;
+            }
+            GameObject go = MakeVanillaPrefab(name, kind, link);
+            s_vanillaPrefabs.Add(go);
+            if (go.GetComponent<ItemDrop>() != null)
+            {
+                s_vanillaItems.Add(go);
+            }
+            if (link != null)
+            {
+                links.Add(new KeyValuePair<GameObject, string>(go, link));
+            }
+        }
+
+        // Linked prefabs (a pickable's item, a plant's grown form, a staff's projectile...) once all exist.
+        foreach (KeyValuePair<GameObject, string> pair in links)
+        {
+            if (pair.Value.Contains(">"))
+            {
+                AddConversions(pair.Key, pair.Value);
+                continue;
+            }
+            GameObject target = s_vanillaPrefabs.Find(p => p.name == pair.Value);
+            if (target == null)
+            {
+                continue;
+            }
+            Pickable pickable = pair.Key.GetComponent<Pickable>();
+            if (pickable != null)
+            {
+                pickable.m_itemPrefab = target;
+            }
+            Plant plant = pair.Key.GetComponent<Plant>();
+            if (plant != null)
+            {
+                plant.m_grownPrefabs = new[] { target };
+            }
+            ItemDrop drop = pair.Key.GetComponent<ItemDrop>();
+            if (drop != null)
+            {
+                drop.m_itemData.m_shared.m_attack.m_attackProjectile = target;
+            }
+            Beehive hive = pair.Key.GetComponent<Beehive>();
+            if (hive != null)
+            {
+                hive.m_honeyItem = target.GetComponent<ItemDrop>();
+            }
+        }
+    }
+
+    // A smelter's or fermenter's conversions, "From>To,From>To".
+    private static void AddConversions(GameObject go, string list)
+    {
+        foreach (string pairText in list.Split(','))
+        {
+            string[] ends = pairText.Split('>');
+            GameObject from = s_vanillaPrefabs.Find(p => p.name == ends[0]);
+            GameObject to = s_vanillaPrefabs.Find(p => p.name == ends[1]);
+            if (from == null || to == null)
+            {
+                continue;
+            }
+            Smelter smelter = go.GetComponent<Smelter>();
+            if (smelter != null)
+            {
+                smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = from.GetComponent<ItemDrop>(), m_to = to.GetComponent<ItemDrop>() });
+            }
+            Fermenter fermenter = go.GetComponent<Fermenter>();
+            if (fermenter != null)
+            {
+                fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = from.GetComponent<ItemDrop>(), m_to = to.GetComponent<ItemDrop>() });
+            }
+        }
+    }
+
+    // The embedded list: one prefab a line, "name kind [link]"; '#' starts a comment.
+    private static IEnumerable<string[]> ReadVanillaList()
+    {
+        Assembly assembly = typeof(GameHost).Assembly;
+        using (Stream stream = assembly.GetManifestResourceStream("VanillaPrefabs.txt"))
+        using (var reader = new StreamReader(stream))
+        {
+            string line;
+            while ((line = reader.ReadLine()) != null)
+            {
+                int comment = line.IndexOf('#');
+                if (comment >= 0)
+                {
+                    line = line.Substring(0, comment);
+                }
+                string[] parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length >= 2)
+                {
+                    yield return parts;
+                }
+            }
+        }
+    }
+
+    private static StatusEffect MakeStatusEffect(string name, string type)
+    {
+        StatusEffect se = type == "SE_Wet" ? ScriptableObject.CreateInstance<SE_Wet>() : ScriptableObject.CreateInstance<SE_Stats>();
+        se.name = name;
+        se.m_name = "$se_" + name.ToLowerInvariant() + "_name";
+        se.m_icon = BlankSprite(name);
+        return se;
+    }
+
+    private static Sprite BlankSprite(string name)
+    {
+        var texture = new Texture2D(1, 1);
+        texture.name = name + "_icon";
+        return Sprite.Create(texture, new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+    }
+
+    private static GameObject Child(GameObject parent, string name)
+    {
+        var child = new GameObject(name);
+        child.transform.SetParent(parent.transform, false);
+        return child;
+    }
+
+    // A child holding a mesh renderer with the placeholder mesh.
+    private static GameObject MeshChild(GameObject parent, string name)
+    {
+        GameObject child = Child(parent, name);
+        child.AddComponent<MeshFilter>().sharedMesh = s_placeholderMesh;
+        child.AddComponent<MeshRenderer>();
+        return child;
+    }
+
+    private static GameObject MakeVanillaPrefab(string name, string kind, string link)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(s_vanillaHolder.transform, false);
+        string lower = name.ToLowerInvariant();
+        switch (kind)
+        {
+            case "vfx":
+            case "sfx":
+                break;
+            case "creature":
+            {
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Rigidbody>();
+                GameObject visual = Child(go, "Visual");
+                Animator animator = visual.AddComponent<Animator>();
+                GameObject body = Child(visual, "Body");
+                SkinnedMeshRenderer renderer = body.AddComponent<SkinnedMeshRenderer>();
+                renderer.sharedMesh = s_placeholderMesh;
+                renderer.rootBone = visual.transform;
+                Humanoid humanoid = go.AddComponent<Humanoid>();
+                humanoid.m_name = "$enemy_" + lower;
+                humanoid.m_faction = Character.Faction.ForestMonsters;
+                humanoid.m_visual = visual;
+                humanoid.m_animator = animator;
+                humanoid.m_eye = Child(go, "EyePos").transform;
+                go.AddComponent<ZSyncAnimation>();
+                go.AddComponent<MonsterAI>();
+                go.AddComponent<CharacterDrop>();
+                break;
+            }
+            case "pickable":
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Pickable>();
+                break;
+            case "projectile":
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Projectile>();
+                break;
+            case "plain":
+                go.AddComponent<ZNetView>();
+                break;
+            case "model":
+                go.AddComponent<ZNetView>();
+                MeshChild(go, "model");
+                break;
+            case "log":
+                go.AddComponent<ZNetView>();
+                MeshChild(go, "model");
+                go.AddComponent<TreeLog>();
+                break;
+            case "piece":
+            case "chest":
+            case "station":
+            case "smelter":
+            case "fermenter":
+            case "beehive":
+            case "plant":
+            case "ship":
+                MakePiece(go, name, lower, kind);
+                break;
+            default:
+                MakeItem(go, name, lower, kind);
+                break;
+        }
+        return go;
+    }
+
+    private static void MakePiece(GameObject go, string name, string lower, string kind)
+    {
+        go.AddComponent<ZNetView>();
+        Piece piece = go.AddComponent<Piece>();
+        piece.m_name = "$piece_" + lower;
+        piece.m_icon = BlankSprite(name);
+        if (kind == "plant")
+        {
+            go.AddComponent<Plant>().m_name = piece.m_name;
+            return;
+        }
+        GameObject visual = MeshChild(go, "New");
+        WearNTear wear = go.AddComponent<WearNTear>();
+        wear.m_new = visual;
+        switch (kind)
+        {
+            case "chest":
+                go.AddComponent<Container>().m_name = piece.m_name;
+                break;
+            case "station":
+                go.AddComponent<CraftingStation>().m_name = piece.m_name;
+                break;
+            case "smelter":
+                go.AddComponent<Smelter>().m_name = piece.m_name;
+                break;
+            case "fermenter":
+                go.AddComponent<Fermenter>().m_name = piece.m_name;
+                break;
+            case "beehive":
+                go.AddComponent<Beehive>().m_name = piece.m_name;
+                break;
+            case "ship":
+                go.AddComponent<Rigidbody>();
+                go.AddComponent<Ship>().m_floatCollider = go.AddComponent<BoxCollider>();
+                Child(go, "OnboardTrigger").AddComponent<BoxCollider>();
+                break;
+        }
+    }
+
+    private static void MakeItem(GameObject go, string name, string lower, string kind)
+    {
+        go.AddComponent<ZNetView>();
+        MeshChild(go, "attach");
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+        shared.m_name = "$item_" + lower;
+        shared.m_description = "$item_" + lower + "_description";
+        shared.m_icons = new[] { BlankSprite(name) };
+        drop.m_itemData.m_dropPrefab = go;
+        switch (kind)
+        {
+            case "item":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+                shared.m_maxStackSize = 50;
+                break;
+            case "trophy":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Trophy;
+                shared.m_maxStackSize = 20;
+                break;
+            case "food":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+                shared.m_maxStackSize = 20;
+                shared.m_food = 20f;
+                shared.m_foodStamina = 20f;
+                shared.m_foodBurnTime = 1200f;
+                shared.m_foodRegen = 1f;
+                break;
+            case "potion":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+                shared.m_maxStackSize = 10;
+                break;
+            case "weapon":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+                shared.m_skillType = Skills.SkillType.Clubs;
+                shared.m_damages.m_blunt = 10f;
+                shared.m_useDurability = true;
+                break;
+            case "bow":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+                shared.m_skillType = Skills.SkillType.Bows;
+                shared.m_animationState = ItemDrop.ItemData.AnimationState.Bow;
+                shared.m_damages.m_pierce = 10f;
+                shared.m_useDurability = true;
+                break;
+            case "staff":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+                shared.m_skillType = Skills.SkillType.ElementalMagic;
+                shared.m_animationState = ItemDrop.ItemData.AnimationState.Staves;
+                break;
+            case "helmet":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
+                shared.m_armor = 2f;
+                shared.m_useDurability = true;
+                break;
+            case "armor":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
+                shared.m_armor = 2f;
+                shared.m_useDurability = true;
+                break;
+            case "legs":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Legs;
+                shared.m_armor = 2f;
+                shared.m_useDurability = true;
+                break;
+            case "tool":
+            {
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+                shared.m_useDurability = true;
+                var table = new GameObject("_" + name + "PieceTable");
+                table.transform.SetParent(s_vanillaHolder.transform, false);
+                shared.m_buildPieces = table.AddComponent<PieceTable>();
+                s_vanillaPrefabs.Add(table);
+                break;
+            }
+            default:
+                throw new InvalidDataException("VanillaPrefabs.txt: unknown kind '" + kind + "' for " + name);
+        }
     }
 }
