@@ -1,0 +1,292 @@
+using System;
+using System.IO;
+using BepInEx.Configuration;
+using HarmonyLib;
+using Jotunn.Managers;
+using RacesOfValheim;
+using UnityEngine;
+using Xunit;
+
+namespace RacesOfValheim.Tests
+{
+    // The shared directed flight, Skadi's frost rules, the race claws and the golem seed.
+    public class SkadiFlightTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "rov-skadi-" + Guid.NewGuid().ToString("N"));
+        private readonly Flyer flyer = new Flyer();
+
+        public void Dispose()
+        {
+            DirectedFlight.Unregister(flyer);
+            BossProgressionManager.DebugState = -1;
+            EngineHost.Reset();
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+
+        private Player LocalPlayer(string race)
+        {
+            RaceTests.BindAll(new ConfigFile(Path.Combine(dir, "rov.cfg"), true));
+            return RaceTests.NetPlayer(race);
+        }
+
+        private sealed class Flyer : IDirectedFlyer
+        {
+            public bool Flies = true;
+            public bool Powers = true;
+            public bool IsFlying => Flies;
+            public float LastPoweredTime { get; set; }
+            public float TurnSpeed => 90f;
+            public float GlideSpeed => 4f;
+            public float BoostSpeed => 12f;
+            public float SprintSpeed => 20f;
+            public float ReverseSpeed => 3f;
+            public float LiftoffSpeed => 6f;
+            public float HoverSeconds => 1f;
+            public float PoweredStaminaPerSecond => 10f;
+            public float SprintStaminaPerSecond => 4f;
+            public bool CanPower => Powers;
+        }
+
+        private static void Hold(params KeyCode[] keys)
+        {
+            foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
+            {
+                if (Array.IndexOf(keys, key) < 0) EngineHost.ReleaseKey(key);
+            }
+            foreach (KeyCode key in keys)
+            {
+                EngineHost.PressKey(key);
+            }
+            EngineHost.Step();
+        }
+
+        [Fact]
+        public void DirectedFlightSteersTheLocalFlyerByTheHeldKeys()
+        {
+            Player player = LocalPlayer(null);
+            var self = Traverse.Create(player);
+            self.Field("m_onGround").SetValue(false);
+            player.m_lookDir = Vector3.forward;
+            DirectedFlight.Register(flyer);
+            EngineHost.Step();
+
+            // Nothing held, last beat long ago: a glide down along the heading.
+            flyer.LastPoweredTime = Time.time - 5f;
+            player.UpdateFlying(0.5f);
+            Assert.Equal(4f, player.m_flySlowSpeed);
+            Assert.Equal(90f, self.Field<float>("m_flyTurnSpeed").Value);
+            Assert.Equal(new Vector3(0f, -0.4f, 1f).normalized.y, player.m_moveDir.y, 3);
+
+            // W is powered flight: boost, paid with stamina; Shift sprints on top.
+            float stamina = player.GetStamina();
+            Hold(KeyCode.W);
+            player.UpdateFlying(0.5f);
+            Assert.Equal(12f, player.m_flySlowSpeed);
+            Assert.Equal(Vector3.forward, player.m_moveDir);
+            Assert.Equal(stamina - 5f, player.GetStamina(), 3);
+            Assert.Equal(Time.time, flyer.LastPoweredTime);
+            Hold(KeyCode.W, KeyCode.LeftShift);
+            player.UpdateFlying(0.5f);
+            Assert.Equal(20f, player.m_flySlowSpeed);
+            Assert.Equal(stamina - 12f, player.GetStamina(), 3);
+
+            // S flies in reverse, and the camera keeps the facing.
+            Hold(KeyCode.S);
+            player.UpdateFlying(0.5f);
+            Assert.Equal(3f, player.m_flySlowSpeed);
+            Assert.Equal(Vector3.back, player.m_moveDir);
+            Assert.True(DirectedFlightPatch.Reversing);
+            Assert.True(player.AlwaysRotateCamera());
+
+            // A flyer that may not power hovers out its last beat instead, then glides.
+            flyer.Powers = false;
+            player.UpdateFlying(0.5f);
+            Assert.False(DirectedFlightPatch.Reversing);
+            Assert.Equal(0f, player.m_flySlowSpeed);
+            EngineHost.Step(60);
+            player.UpdateFlying(0.5f);
+            Assert.Equal(4f, player.m_flySlowSpeed);
+
+            // Out of stamina, W does not power either.
+            flyer.Powers = true;
+            player.UseStamina(1000f);
+            Hold(KeyCode.W);
+            player.UpdateFlying(0.5f);
+            Assert.Equal(4f, player.m_flySlowSpeed);
+
+            // No flying form: the game's own flight is left alone.
+            flyer.Flies = false;
+            Hold(KeyCode.S);
+            player.m_flySlowSpeed = 7f;
+            player.UpdateFlying(0.5f);
+            Assert.Equal(7f, player.m_flySlowSpeed);
+            Assert.False(DirectedFlightPatch.Reversing);
+            Assert.False(player.AlwaysRotateCamera());
+        }
+
+        [Fact]
+        public void AFlyerOnTheWaterLiftsOffInsteadOfSwimming()
+        {
+            Player player = LocalPlayer(null);
+            var self = Traverse.Create(player);
+            self.Field("m_onGround").SetValue(false);
+            self.Field("m_swimming").SetValue(true);
+            player.m_lookDir = Vector3.down;
+            player.m_flySlowSpeed = 7f;
+
+            player.UpdateSwimming(0.5f);
+            Assert.Equal(7f, player.m_flySlowSpeed);
+
+            DirectedFlight.Register(flyer);
+            player.UpdateSwimming(0.5f);
+            Assert.Equal(6f, player.m_flySlowSpeed);
+            Assert.True(player.m_moveDir.y > 0.9f);
+        }
+
+        private static void AddStatusEffect(string name)
+        {
+            StatusEffect se = ScriptableObject.CreateInstance<StatusEffect>();
+            se.name = name;
+            ObjectDB.instance.m_StatusEffects.Add(se);
+        }
+
+        [Fact]
+        public void SkadiShrugsOffColdAndFreezingAsSheProgresses()
+        {
+            Player player = LocalPlayer("Skadi");
+            new GameObject("plugin").AddComponent<SkadiRace>();
+            AddStatusEffect("Cold");
+            AddStatusEffect("Freezing");
+            SEMan seman = player.GetSEMan();
+            int cold = "Cold".GetStableHashCode();
+            int freezing = "Freezing".GetStableHashCode();
+
+            BossProgressionManager.DebugState = 1;
+            seman.AddStatusEffect(cold, true);
+            seman.AddStatusEffect(freezing, true);
+            Assert.False(seman.HaveStatusEffect(cold));
+            Assert.True(seman.HaveStatusEffect(freezing));
+
+            // From state 4 a freezing place only makes her cold.
+            BossProgressionManager.DebugState = 4;
+            seman.AddStatusEffect(freezing, true);
+            Assert.False(seman.HaveStatusEffect(freezing));
+            Assert.True(seman.HaveStatusEffect(cold));
+
+            // Meanwhile the cold stays until she is immune to freezing; from state 6 freezing does
+            // not take hold at all.
+            seman.RemoveStatusEffect(cold, true);
+            Assert.True(seman.HaveStatusEffect(cold));
+            BossProgressionManager.DebugState = 6;
+            seman.RemoveStatusEffect(cold, true);
+            seman.AddStatusEffect(freezing, true);
+            Assert.False(seman.HaveStatusEffect(freezing));
+            Assert.False(seman.HaveStatusEffect(cold));
+
+            // Anyone else feels the cold.
+            player.m_customData["Race"] = "Human";
+            seman.AddStatusEffect(cold, true);
+            Assert.True(seman.HaveStatusEffect(cold));
+        }
+
+        [Fact]
+        public void SkadisHitsCarryFrostByProgression()
+        {
+            Player player = LocalPlayer("Skadi");
+            new GameObject("plugin").AddComponent<SkadiRace>();
+            Character target = RaceTests.Monster("Troll", Vector3.zero);
+            BossProgressionManager.DebugState = 3;
+
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 1f;
+            hit.SetAttacker(player);
+            target.Damage(hit);
+
+            float bonus = SkadiConfig.BonusFrostDamagePerState.Value * 3f;
+            Assert.True(bonus > 0f);
+            Assert.Equal(1000f - 1f - bonus, target.GetHealth(), 3);
+
+            player.m_customData["Race"] = "Human";
+            hit = new HitData();
+            hit.m_damage.m_blunt = 1f;
+            hit.SetAttacker(player);
+            target.Damage(hit);
+            Assert.Equal(1000f - 2f - bonus, target.GetHealth(), 3);
+        }
+
+        private static GameObject ItemPrefab(string name, Action<ItemDrop.ItemData.SharedData> setup)
+        {
+            var go = new GameObject(name);
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            drop.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed;
+            setup(drop.m_itemData.m_shared);
+            ObjectDB.instance.m_items.Add(go);
+            return go;
+        }
+
+        [Fact]
+        public void GrowClawsIssuesTheRacesClawsForTheirTimeAndTheyStrikeAsSlash()
+        {
+            Player player = LocalPlayer("Fenrir");
+            RaceClawsConfig.DurationSeconds.Value = 10f;
+            ItemPrefab("FistFenrirClaw", s => { });
+            ItemPrefab("FistBjornClaw", s => { s.m_damages.m_slash = 20f; s.m_damagesPerLevel.m_slash = 5f; });
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            FenrirClaws.Instance.EnsureRegistered(); // as FenrirRace.CreateModAssets does
+            BossProgressionManager.DebugState = 1;
+
+            // The saved race counts when the ZDO still says Human.
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Human");
+            Assert.Same(FenrirClaws.Instance, RaceClawSet.For(player));
+
+            Hold(KeyCode.K);
+            Hold();
+            ItemDrop.ItemData claws = FenrirClaws.Instance.Find(player.GetInventory());
+            Assert.NotNull(claws);
+            Assert.True(player.IsItemEquiped(claws));
+            Assert.True(player.GetSEMan().HaveStatusEffect("SE_FenrirCursedClawsActive".GetStableHashCode()));
+
+            // An unarmed hit becomes slash: 35 reference damage at 35% in state 1.
+            Character target = RaceTests.Monster("Boar", Vector3.zero);
+            var hit = new HitData { m_skill = Skills.SkillType.Unarmed };
+            hit.m_damage.m_blunt = 5f;
+            hit.SetAttacker(player);
+            target.Damage(hit);
+            Assert.Equal(1000f - 35f * 0.35f, target.GetHealth(), 3);
+
+            // They retract when the time is up, and their buff goes with them.
+            EngineHost.Step(520);
+            Assert.Null(FenrirClaws.Instance.Find(player.GetInventory()));
+            Assert.False(player.GetSEMan().HaveStatusEffect("SE_FenrirCursedClawsActive".GetStableHashCode()));
+
+            // Other races grow none.
+            player.m_customData["Race"] = "Skadi";
+            Assert.Null(RaceClawSet.For(player));
+            Hold(KeyCode.K);
+            Hold();
+            Assert.Null(FenrirClaws.Instance.Find(player.GetInventory()));
+        }
+
+        [Fact]
+        public void ASeedWithNothingToRaiseIsRemovedWithoutFault()
+        {
+            LocalPlayer("Skadi");
+            var seed = new GameObject("SkadiCrystalGolemSeed");
+            seed.AddComponent<ZNetView>();
+            seed.AddComponent<SkadiGolemSeed>();
+            EngineHost.Step();
+            Assert.True(seed == null);
+
+            // Without a ZNetScene there is nothing to raise from, and nothing to remove it with.
+            var orphan = new GameObject("SkadiCrystalGolemSeed");
+            orphan.AddComponent<ZNetView>();
+            orphan.AddComponent<SkadiGolemSeed>();
+            ZNetScene.instance = null;
+            int faults = EngineHost.ExceptionCount;
+            EngineHost.Step();
+            Assert.Equal(faults, EngineHost.ExceptionCount);
+        }
+    }
+}
