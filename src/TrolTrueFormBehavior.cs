@@ -21,6 +21,9 @@ namespace RacesOfValheim
         private float busySince = -1f;
         private GameObject heldLog;
         private string heldLogName;
+        private readonly TrolGuardPose guardPose = new TrolGuardPose();
+        private bool guarding;
+        private bool dodging;
 
         public bool IsAttacking { get { return isAttacking; } }
 
@@ -35,6 +38,8 @@ namespace RacesOfValheim
         private void OnDestroy()
         {
             TrolTrueFormModel.LocalAttacking = false;
+            TrolTrueFormModel.PublishGuard(Player.m_localPlayer, false);
+            TrolTrueFormModel.EndDodge();
         }
 
         // The model only replays triggers its controller declares, so discover them once.
@@ -82,6 +87,19 @@ namespace RacesOfValheim
                 StopAllCoroutines();
                 SetAttacking(false);
             }
+
+            // Blocking holds the guard pose (published for the remote copies); a roll plays the dodge state.
+            bool guard = !isAttacking && !player.IsDead() && player.IsBlocking() && !player.InDodge();
+            TrolTrueFormModel.PublishGuard(player, guard);
+            if (guard)
+                guardPose.Hold(anim, TrolTrueFormModel.GuardState, TrolTrueFormModel.GuardTime);
+            else if (guarding)
+                guardPose.Release(anim);
+            guarding = guard;
+            if (player.InDodge() && !dodging)
+                TrolTrueFormModel.PlayDodge(anim);
+            dodging = player.InDodge();
+            TrolTrueFormModel.TickDodge();
 
             if (isAttacking || player.IsDead())
                 return;
@@ -223,174 +241,6 @@ namespace RacesOfValheim
                 return;
 
             item.m_durability = Mathf.Max(0f, item.m_durability - TrolConfig.LogWeaponDurabilityDrainPerHit.Value);
-        }
-    }
-
-    internal static class TrolTrueFormHit
-    {
-        private const string FormLabel = "Troll";
-        private const string SlamAoeFallback = "troll_groundslam_aoe";
-        private const string CraterPrefab = "digg_v3";
-
-        private static readonly int Mask = LayerMask.GetMask(
-            "Default", "static_solid", "Default_small", "piece",
-            "piece_nonsolid", "terrain", "character", "character_net", "character_ghost",
-            "hitbox", "character_noenv", "vehicle");
-
-        private static readonly int GroundMask = LayerMask.GetMask(
-            "terrain", "Default", "static_solid", "piece");
-
-        // The slam spawns the weapon's trigger Aoe (or the troll's ground slam Aoe)
-        // at its seat in front of the body; terrain there gets a crater.
-        public static int Slam(Player player, TrolTrueFormModel.Profile profile, float costumeScale)
-        {
-            float range = Mathf.Max(2f, profile.Range * costumeScale * TrolConfig.TrueFormAttackReach.Value);
-            Vector3 seat = player.transform.position + player.transform.forward * (range * 0.5f);
-
-            bool onTerrain = false;
-            RaycastHit ground;
-            if (Physics.Raycast(seat + Vector3.up * 3f, Vector3.down, out ground, 8f, GroundMask))
-            {
-                seat = ground.point;
-                onTerrain = ground.collider != null && ground.collider.GetComponent<Heightmap>() != null;
-            }
-
-            HitData.DamageTypes damage = TrolTrueFormModel.DamageFor(player, profile);
-            damage.m_chop = Mathf.Max(damage.m_chop, damage.m_blunt);
-            damage.m_pickaxe = Mathf.Max(damage.m_pickaxe, damage.m_blunt);
-
-            HitData hit = new HitData();
-            hit.m_damage = damage;
-            hit.m_pushForce = profile.PushForce;
-            hit.m_skill = Skills.SkillType.Clubs;
-            hit.m_toolTier = (short)profile.ToolTier;
-            hit.m_dodgeable = true;
-            hit.m_blockable = true;
-            hit.m_hitType = HitData.HitType.PlayerHit;
-            hit.SetAttacker(player);
-
-            profile.Shared.m_triggerEffect.Create(seat, player.transform.rotation, null, 1f, -1, default(ZDOID));
-            profile.Shared.m_hitTerrainEffect.Create(seat, Quaternion.identity, null, 1f, -1, default(ZDOID));
-
-            GameObject aoePrefab = profile.Shared.m_attack.m_spawnOnTrigger;
-            if (aoePrefab == null)
-                aoePrefab = PrefabManager.Cache.GetPrefab<GameObject>(SlamAoeFallback);
-
-            bool spawned = false;
-            if (aoePrefab != null)
-            {
-                GameObject instance = UnityEngine.Object.Instantiate(aoePrefab, seat, Quaternion.identity);
-                Aoe aoe = instance.GetComponent<Aoe>();
-                if (aoe != null)
-                {
-                    aoe.m_useAttackSettings = true;
-                    aoe.m_hitFriendly = false;
-                    aoe.m_hitOwner = false;
-                    aoe.m_hitProps = true;
-                    aoe.m_radius = Mathf.Max(aoe.m_radius, range * 0.6f);
-                    aoe.Setup(player, player.transform.forward, -1f, hit, null, null);
-                    spawned = true;
-                }
-                else
-                {
-                    UnityEngine.Object.Destroy(instance);
-                }
-            }
-
-            if (!spawned)
-                SphereHit(player, seat + Vector3.up, range * 0.7f, 180f, damage, profile);
-
-            if (TrolConfig.TrueFormSlamCrater.Value && onTerrain && PrivateArea.CheckAccess(seat, 0f, false, false))
-            {
-                GameObject crater = PrefabManager.Cache.GetPrefab<GameObject>(CraterPrefab);
-                if (crater != null)
-                    UnityEngine.Object.Instantiate(crater, seat, Quaternion.identity);
-            }
-
-            Jotunn.Logger.LogInfo(
-                string.Format("[Trol] Ground slam: aoe '{0}' spawned={1}, ", aoePrefab != null ? aoePrefab.name : "none", spawned) +
-                string.Format("range {0:0.0}, onTerrain={1}.", range, onTerrain));
-            return 1;
-        }
-
-        public static int Sweep(Player player, TrolTrueFormModel.Profile profile, float costumeScale)
-        {
-            Vector3 origin = player.transform.position;
-            Vector3 forward = player.transform.forward;
-            float range = Mathf.Max(2f, profile.Range * costumeScale * TrolConfig.TrueFormAttackReach.Value);
-            Vector3 center = origin + forward * (range * 0.55f) + Vector3.up * Mathf.Max(1f, profile.Height * costumeScale);
-            float radius = range * 0.6f + 0.75f;
-            float halfAngle = Mathf.Max(75f, profile.Angle * 0.5f);
-            return SphereHit(player, center, radius, halfAngle, TrolTrueFormModel.DamageFor(player, profile), profile);
-        }
-
-        private static int SphereHit(Player player, Vector3 center, float radius, float halfAngle, HitData.DamageTypes damage, TrolTrueFormModel.Profile profile)
-        {
-            Vector3 origin = player.transform.position;
-            Vector3 forward = player.transform.forward;
-            Collider[] colliders = Physics.OverlapSphere(center, radius, Mask);
-            FormMelee.LogSwing(FormLabel, colliders.Length);
-
-            HashSet<GameObject> struck = new HashSet<GameObject>();
-            int hits = 0;
-            foreach (Collider collider in colliders)
-            {
-                if (collider.gameObject == player.gameObject)
-                    continue;
-                if (collider.attachedRigidbody != null && collider.attachedRigidbody.gameObject == player.gameObject)
-                    continue;
-
-                IDestructible target = collider.GetComponentInParent<IDestructible>();
-                if (target == null)
-                    continue;
-
-                Character character = target as Character;
-                if (character != null && character == player)
-                    continue;
-
-                MonoBehaviour behaviour = target as MonoBehaviour;
-                GameObject owner = behaviour != null ? behaviour.gameObject : null;
-                if (owner != null && struck.Contains(owner))
-                    continue;
-
-                Vector3 point = collider.bounds.center;
-                Vector3 flat = point - origin;
-                flat.y = 0f;
-                float angle = flat.sqrMagnitude > 0.0001f ? Vector3.Angle(forward, flat) : 0f;
-
-                string blocker;
-                if (angle > halfAngle)
-                {
-                    FormMelee.LogMiss(FormLabel, collider, string.Format("outside the swing arc ({0:0} deg)", angle));
-                }
-                else if (!FormMelee.CanReach(player.GetEyePoint(), center, collider, target, out blocker))
-                {
-                    FormMelee.LogMiss(FormLabel, collider, "no clear line, blocked by '" + blocker + "'");
-                }
-                else
-                {
-                    HitData hit = new HitData();
-                    hit.m_damage = damage;
-                    hit.m_point = point;
-                    hit.m_dir = (point - origin).normalized;
-                    hit.m_pushForce = profile.PushForce;
-                    hit.m_skill = Skills.SkillType.Clubs;
-                    hit.m_toolTier = (short)profile.ToolTier;
-                    hit.m_dodgeable = true;
-                    hit.m_blockable = true;
-                    hit.m_hitType = HitData.HitType.PlayerHit;
-                    hit.SetAttacker(player);
-
-                    if (owner != null)
-                        struck.Add(owner);
-
-                    FormMelee.LogHit(FormLabel, target, damage.GetTotalDamage());
-                    target.Damage(hit);
-                    profile.Shared.m_hitEffect.Create(point, Quaternion.identity, null, 1f, -1, default(ZDOID));
-                    hits++;
-                }
-            }
-            return hits;
         }
     }
 }

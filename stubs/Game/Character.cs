@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Character (any living creature: health, damage, status effects).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -32,6 +33,8 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public bool m_flying;
     public bool m_tolerateWater = true;
     public float m_health = 10f;
+    public float m_speed = 10f;
+    public float m_acceleration = 1f;
     public float m_walkSpeed = 1f;
     public float m_runSpeed = 7f;
     public float m_swimSpeed = 2f;
@@ -72,11 +75,30 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     protected bool m_inDodge;
     protected float m_lastNoise;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Awake()
     {
-        if (m_seman == null)
+        // Runtime state is this instance's own, never a copy of the prefab's.
+        if (m_nview == null)
         {
-            m_seman = new SEMan(this, m_nview);
+            m_nview = GetComponent<ZNetView>();
+        }
+        m_seman = new SEMan(this, m_nview);
+        if (m_body == null)
+        {
+            m_body = GetComponent<Rigidbody>();
+        }
+        if (m_zanim == null)
+        {
+            m_zanim = GetComponent<ZSyncAnimation>();
+        }
+        if (m_animator == null)
+        {
+            m_animator = GetComponentInChildren<Animator>();
+        }
+        if (m_visual == null && m_animator != null)
+        {
+            m_visual = m_animator.gameObject;
         }
         if (m_maxHealth <= 0f)
         {
@@ -118,17 +140,37 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return m_seman;
     }
 
+    // The ZNetView, looked up again if it was added after this component.
+    protected ZNetView NView
+    {
+        get
+        {
+            if (m_nview == null)
+            {
+                m_nview = GetComponent<ZNetView>();
+            }
+            return m_nview;
+        }
+    }
+
     public ZDOID GetZDOID()
     {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+        ZNetView nview = NView;
+        return nview != null && nview.IsValid() ? nview.GetZDO().m_uid : ZDOID.None;
     }
 
     public bool IsOwner()
     {
-        return m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
+        ZNetView nview = NView;
+        return nview == null || !nview.IsValid() || nview.IsOwner();
     }
 
     public virtual bool IsPlayer()
+    {
+        return false;
+    }
+
+    public virtual bool IsPVPEnabled()
     {
         return false;
     }
@@ -193,6 +235,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return m_dead;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
         if (m_dead)
@@ -201,10 +244,35 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         m_dead = true;
         m_currentHealth = 0f;
+        if (IsPlayer())
+        {
+            return;
+        }
+        // A creature drops its loot where it stands and is removed.
+        CharacterDrop drop = GetComponent<CharacterDrop>();
+        if (drop != null)
+        {
+            foreach (KeyValuePair<GameObject, int> pair in drop.GenerateDropList())
+            {
+                for (int i = 0; i < pair.Value; i++)
+                {
+                    UnityEngine.Object.Instantiate(pair.Key, transform.position + Vector3.up * 0.5f, Quaternion.identity);
+                }
+            }
+        }
+        if (ZNetScene.instance != null)
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
+        else
+        {
+            UnityEngine.Object.Destroy(gameObject);
+        }
     }
 
     // ---- damage ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (hit == null || m_dead)
@@ -214,6 +282,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         RPC_Damage(0L, hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_dead)
@@ -237,6 +306,10 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         HitData.DamageModifiers mods = GetDamageModifiers(null);
         HitData.DamageModifier mod = HitData.DamageModifier.Normal;
         hit.m_damage.ApplyModifiers(mods);
+        if (this is Player player)
+        {
+            hit.m_damage.ApplyArmor(player.GetBodyArmor());
+        }
         BaseAI ai = GetBaseAI();
         if (ai != null && attacker != null)
         {
@@ -246,6 +319,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         ApplyDamage(hit, true, true, mod);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (m_dead || hit == null)
@@ -265,9 +339,14 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
         HitData.DamageModifiers mods = m_damageModifiers.Clone();
+        if (this is Humanoid humanoid)
+        {
+            humanoid.ApplyArmorDamageMods(ref mods);
+        }
         GetSEMan().ApplyDamageMods(ref mods);
         return mods;
     }
@@ -297,6 +376,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryUseEitr(float eitrUse = 0f)
     {
         if (eitrUse <= 0f)
@@ -456,7 +536,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     public Vector3 GetVelocity()
     {
-        return m_currentVel;
+        return m_body != null ? m_body.linearVelocity : m_currentVel;
     }
 
     public Vector3 GetCenterPoint()
@@ -474,20 +554,24 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         return m_lookDir == Vector3.zero ? transform.forward : m_lookDir;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual float GetRunSpeedFactor()
     {
         return 1f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetRun(bool run)
     {
         m_run = run;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Jump(bool force = false)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddNoise(float range)
     {
         m_lastNoise = Mathf.Max(m_lastNoise, range);
@@ -495,22 +579,27 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     // ---- movement hooks (nothing is simulated: these only exist to be patched) ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddRootMotion(ref Vector3 vel)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyRootMotion(ref Vector3 vel)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateFlying(float dt)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSwimming(float dt)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateDebugFly(float dt)
     {
     }

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Humanoid (a character with an inventory, equipment and attacks).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -43,6 +44,8 @@ public partial class Humanoid : Character
 
     public Attack m_currentAttack;
     public bool m_currentAttackIsSecondary;
+    // Seconds since the block was raised; -1 when not blocking.
+    public float m_blockTimer = -1f;
     public VisEquipment m_visEquipment;
 
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
@@ -60,6 +63,7 @@ public partial class Humanoid : Character
     public override void Awake()
     {
         base.Awake();
+        m_inventory = new Inventory("Inventory", null, 8, 4);
         if (m_visEquipment == null)
         {
             m_visEquipment = GetComponent<VisEquipment>();
@@ -86,11 +90,43 @@ public partial class Humanoid : Character
 
     // ---- equipment ----
 
+    // Shows the equipped items on the VisEquipment (hashes of their prefabs' names).
+    public void SetupEquipment()
+    {
+        if (m_visEquipment == null)
+        {
+            return;
+        }
+        m_visEquipment.SetHelmetItem(VisualHash(m_helmetItem));
+        m_visEquipment.SetChestItem(VisualHash(m_chestItem));
+        m_visEquipment.SetLegItem(VisualHash(m_legItem));
+        m_visEquipment.UpdateVisuals();
+    }
+
+    // The damage modifiers of the worn armour.
+    public void ApplyArmorDamageMods(ref HitData.DamageModifiers mods)
+    {
+        ItemDrop.ItemData[] worn = { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_leftItem };
+        foreach (ItemDrop.ItemData item in worn)
+        {
+            if (item != null)
+            {
+                mods.Apply(item.m_shared.m_damageModifiers);
+            }
+        }
+    }
+
+    private static int VisualHash(ItemDrop.ItemData item)
+    {
+        return item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
+    }
+
     public bool IsItemEquiped(ItemDrop.ItemData item)
     {
         return item != null && item.m_equipped;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || item.m_shared == null)
@@ -136,6 +172,7 @@ public partial class Humanoid : Character
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null)
@@ -154,17 +191,7 @@ public partial class Humanoid : Character
         item.m_equipped = false;
     }
 
-    public void UnequipAllItems()
-    {
-        UnequipItem(m_rightItem, false);
-        UnequipItem(m_leftItem, false);
-        UnequipItem(m_chestItem, false);
-        UnequipItem(m_legItem, false);
-        UnequipItem(m_helmetItem, false);
-        UnequipItem(m_shoulderItem, false);
-        UnequipItem(m_utilityItem, false);
-    }
-
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HideHandItems(bool onlyRightHand = false, bool animation = true)
     {
         if (m_rightItem != null)
@@ -176,20 +203,6 @@ public partial class Humanoid : Character
         {
             m_hiddenLeftItem = m_leftItem;
             m_leftItem = null;
-        }
-    }
-
-    public void ShowHandItems(bool onlyRightHand = false, bool animation = true)
-    {
-        if (m_hiddenRightItem != null)
-        {
-            m_rightItem = m_hiddenRightItem;
-            m_hiddenRightItem = null;
-        }
-        if (!onlyRightHand && m_hiddenLeftItem != null)
-        {
-            m_leftItem = m_hiddenLeftItem;
-            m_hiddenLeftItem = null;
         }
     }
 
@@ -225,6 +238,7 @@ public partial class Humanoid : Character
 
     // ---- using and consuming ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (inventory == null)
@@ -252,6 +266,7 @@ public partial class Humanoid : Character
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (inventory == null || item == null || !inventory.ContainsItem(item))
@@ -268,6 +283,7 @@ public partial class Humanoid : Character
 
     // ---- combat ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         if (InAttack() || IsDead())
@@ -294,6 +310,7 @@ public partial class Humanoid : Character
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAttackTrigger()
     {
         if (m_currentAttack != null)
@@ -302,11 +319,22 @@ public partial class Humanoid : Character
         }
     }
 
+    // The attack's hit comes TriggerDelay seconds after its start, as the animation event would.
+    public override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        if (m_currentAttack != null && !m_currentAttack.IsDone() && Time.time - m_currentAttack.GetStartTime() >= Attack.TriggerDelay)
+        {
+            OnAttackTrigger();
+        }
+    }
+
     public override bool InAttack()
     {
         return m_currentAttack != null && !m_currentAttack.IsDone();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool BlockAttack(HitData hit, Character attacker)
     {
         return false;

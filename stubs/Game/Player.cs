@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Player (the human-controlled character: food, stamina, eitr, building).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -55,6 +56,8 @@ public partial class Player : Humanoid
     public float m_eitrRegen = 2f;
     public float m_eitrRegenDelay = 1f;
     public float m_maxCarryWeight = 300f;
+    public float m_maxInteractDistance = 5f;
+    public float m_scrollAmountThreshold = 0.1f;
     public float m_maxAirAltitude = -10000f;
     public int m_maxFoods = 3;
     public bool m_debugFly;
@@ -62,6 +65,10 @@ public partial class Player : Humanoid
     public bool m_underRoof;
     public bool m_attached;
     public bool m_attachedToShip;
+    public Transform m_attachPoint;
+    public Vector3 m_detachOffset;
+    public Ship m_standingOnShip;
+    public Ship m_controlledShip;
     public bool m_teleporting;
     public bool m_inCutscene;
     public bool m_sleeping;
@@ -94,6 +101,7 @@ public partial class Player : Humanoid
     protected long m_playerID = 1L;
     protected string m_playerName = "Player";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Awake()
     {
         base.Awake();
@@ -128,18 +136,22 @@ public partial class Player : Humanoid
     }
 
     // Called when the player has been placed in the world (the host calls it after spawning).
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned()
     {
-        if (m_nview == null || !m_nview.IsValid() || m_nview.IsOwner())
+        ZNetView nview = NView;
+        if (nview == null || !nview.IsValid() || nview.IsOwner())
         {
             m_localPlayer = this;
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
@@ -152,6 +164,7 @@ public partial class Player : Humanoid
         UpdateStats(dt);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LateUpdate()
     {
     }
@@ -193,12 +206,6 @@ public partial class Player : Humanoid
         return m_playerName;
     }
 
-    public void SetPlayerID(long playerID, string name)
-    {
-        m_playerID = playerID;
-        m_playerName = name;
-    }
-
     public override Skills GetSkills()
     {
         return m_skills;
@@ -212,6 +219,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showToAll = false)
     {
         if (this != m_localPlayer && m_localPlayer != null)
@@ -221,6 +229,7 @@ public partial class Player : Humanoid
         base.Message(type, msg, amount, icon, showToAll);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDeath()
     {
         base.OnDeath();
@@ -234,6 +243,7 @@ public partial class Player : Humanoid
         return m_foods;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (item == null || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable)
@@ -282,6 +292,7 @@ public partial class Player : Humanoid
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (item == null || !CanConsumeItem(item))
@@ -298,6 +309,7 @@ public partial class Player : Humanoid
         return base.ConsumeItem(inventory, item, checkWorldLevel);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EatFood(ItemDrop.ItemData item)
     {
         if (item == null || !CanEat(item, false))
@@ -348,6 +360,7 @@ public partial class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateFood(float dt, bool forceUpdate)
     {
         m_foodRegenTimer += dt;
@@ -392,6 +405,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
         hp = m_baseHP;
@@ -405,6 +419,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveOneFood()
     {
         if (m_foods.Count == 0)
@@ -416,6 +431,7 @@ public partial class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ClearFood()
     {
         m_foods.Clear();
@@ -452,11 +468,6 @@ public partial class Player : Humanoid
         return m_maxStamina;
     }
 
-    public float GetStaminaPercentage()
-    {
-        return m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
-    }
-
     public void AddStamina(float v)
     {
         m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
@@ -467,6 +478,7 @@ public partial class Player : Humanoid
         return m_godMode || m_stamina > amount;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UseStamina(float v)
     {
         if (v <= 0f || m_godMode)
@@ -487,21 +499,18 @@ public partial class Player : Humanoid
         return m_maxEitr;
     }
 
-    public float GetEitrPercentage()
-    {
-        return m_maxEitr > 0f ? m_eitr / m_maxEitr : 0f;
-    }
-
     public override void AddEitr(float v)
     {
         m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool HaveEitr(float amount = 0f)
     {
         return m_godMode || m_eitr > amount;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void UseEitr(float v)
     {
         if (v <= 0f)
@@ -523,6 +532,7 @@ public partial class Player : Humanoid
 
     // ---- armour and carrying ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetBodyArmor()
     {
         float armor = 0f;
@@ -538,6 +548,13 @@ public partial class Player : Humanoid
         return armor;
     }
 
+    // Sum of the attack stamina modifiers of the worn items (none in the stand-in's item data).
+    public float GetEquipmentAttackStaminaModifier()
+    {
+        return 0f;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMaxCarryWeight()
     {
         float weight = m_maxCarryWeight;
@@ -552,14 +569,9 @@ public partial class Player : Humanoid
 
     // ---- state ----
 
-    public bool IsPVPEnabled()
+    public override bool IsPVPEnabled()
     {
         return m_pvp;
-    }
-
-    public void SetPVP(bool enabled)
-    {
-        m_pvp = enabled;
     }
 
     public bool InGodMode()
@@ -567,11 +579,13 @@ public partial class Player : Humanoid
         return m_godMode;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool InDebugFlyMode()
     {
         return m_debugFly;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsDebugFlying()
     {
         return m_debugFly && m_flying;
@@ -612,6 +626,45 @@ public partial class Player : Humanoid
         return m_attached && m_attachedToShip;
     }
 
+    // Sits the player on the attach point until AttachStop (nothing is animated).
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
+    {
+        m_attached = true;
+        m_attachedToShip = onShip;
+        m_attachPoint = attachPoint;
+        m_detachOffset = detachOffset;
+        if (attachPoint != null)
+        {
+            transform.position = attachPoint.position;
+            transform.rotation = attachPoint.rotation;
+        }
+    }
+
+    public void AttachStop()
+    {
+        if (!m_attached)
+        {
+            return;
+        }
+        if (m_attachPoint != null)
+        {
+            transform.position = m_attachPoint.TransformPoint(m_detachOffset);
+        }
+        m_attached = false;
+        m_attachedToShip = false;
+        m_attachPoint = null;
+    }
+
+    public Ship GetStandingOnShip()
+    {
+        return m_standingOnShip;
+    }
+
+    public Ship GetControlledShip()
+    {
+        return m_controlledShip;
+    }
+
     public Heightmap.Biome GetCurrentBiome()
     {
         return m_currentBiome;
@@ -628,6 +681,7 @@ public partial class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AlwaysRotateCamera()
     {
         return false;
@@ -648,45 +702,55 @@ public partial class Player : Humanoid
         return m_hoveringPiece;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateHover()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(GameObject go, bool hold, bool alt)
     {
         if (go == null || InAttack())
         {
             return false;
         }
-        return InteractWith(go.GetComponentInParent<Interactable>(), hold, alt);
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        return interactable != null && interactable.Interact(this, hold, alt);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartEmote(string emote, bool oneshot = true)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActivateGuardianPower()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSwimming(Vector3 targetVel, float dt)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEnvStatusEffects(float dt)
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEvents()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save()
     {
     }
 
     // ---- input ----
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         m_moveDir = movedir;
@@ -706,6 +770,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerAttackInput(float dt)
     {
     }
@@ -722,11 +787,6 @@ public partial class Player : Humanoid
         return m_buildPiece;
     }
 
-    public void SetSelectedPiece(Piece piece)
-    {
-        m_buildPiece = piece;
-    }
-
     public void AddKnownPiece(Piece piece)
     {
         if (piece != null)
@@ -739,19 +799,7 @@ public partial class Player : Humanoid
     {
     }
 
-    public bool IsKnownMaterial(string name)
-    {
-        return m_knownMaterial.Contains(name);
-    }
-
-    public void AddKnownItem(ItemDrop.ItemData item)
-    {
-        if (item != null)
-        {
-            m_knownMaterial.Add(item.m_shared.m_name);
-        }
-    }
-
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
         if (piece == null)
@@ -802,6 +850,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetAvailableRecipes(ref List<Recipe> available)
     {
         if (available == null)
@@ -821,6 +870,7 @@ public partial class Player : Humanoid
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece)
     {
         if (piece == null || !HaveRequirements(piece, RequirementMode.CanBuild))
@@ -837,6 +887,7 @@ public partial class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool spawnEffects)
     {
         if (piece == null)
@@ -852,10 +903,12 @@ public partial class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupPlacementGhost()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
     }

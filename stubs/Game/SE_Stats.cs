@@ -14,6 +14,7 @@ public partial class SE_Stats : StatusEffect
     public float m_fallDamageModifier;
     public float m_maxMaxFallSpeed;
     public float m_runStaminaDrainModifier;
+    public float m_staminaDrainPerSec;
     public float m_jumpStaminaUseModifier;
     public float m_attackStaminaUseModifier;
     public float m_addMaxCarryWeight;
@@ -21,6 +22,10 @@ public partial class SE_Stats : StatusEffect
     public float m_armorMultiplier = 1f;
     public float m_healthOverTime;
     public float m_healthOverTimeDuration;
+    public float m_healthOverTimeInterval = 5f;
+    private float m_healthOverTimeTimer;
+    private float m_healthOverTimeTicksLeft;
+    private float m_healthOverTimePerTick;
     public float m_staminaOverTime;
     public float m_eitrOverTime;
     public Skills.SkillType m_raiseSkill;
@@ -29,6 +34,15 @@ public partial class SE_Stats : StatusEffect
     public override void Setup(Character character)
     {
         base.Setup(character);
+        // Health over time comes in equal ticks, one per interval, across the duration.
+        if (m_healthOverTime != 0f)
+        {
+            float duration = m_healthOverTimeDuration > 0f ? m_healthOverTimeDuration : m_ttl;
+            float interval = m_healthOverTimeInterval > 0f ? m_healthOverTimeInterval : 1f;
+            m_healthOverTimeTicksLeft = Mathf.Max(1f, Mathf.Floor(duration / interval));
+            m_healthOverTimePerTick = m_healthOverTime / m_healthOverTimeTicksLeft;
+            m_healthOverTimeTimer = 0f;
+        }
     }
 
     public override void UpdateStatusEffect(float dt)
@@ -38,21 +52,36 @@ public partial class SE_Stats : StatusEffect
         {
             return;
         }
-        if (m_healthOverTime > 0f)
+        if (m_healthOverTimeTicksLeft > 0f)
         {
-            float duration = m_healthOverTimeDuration > 0f ? m_healthOverTimeDuration : (m_ttl > 0f ? m_ttl : 1f);
-            m_character.Heal(m_healthOverTime / duration * dt, false);
+            m_healthOverTimeTimer += dt;
+            float interval = m_healthOverTimeInterval > 0f ? m_healthOverTimeInterval : 1f;
+            while (m_healthOverTimeTimer >= interval && m_healthOverTimeTicksLeft > 0f)
+            {
+                m_healthOverTimeTimer -= interval;
+                m_healthOverTimeTicksLeft -= 1f;
+                if (m_healthOverTimePerTick > 0f)
+                {
+                    m_character.Heal(m_healthOverTimePerTick, true);
+                }
+                else
+                {
+                    HitData hit = new HitData();
+                    hit.m_damage.m_damage = -m_healthOverTimePerTick;
+                    m_character.ApplyDamage(hit, true, false);
+                }
+            }
         }
-        else if (m_healthOverTime < 0f)
+        if (m_character is Player p)
         {
-            HitData hit = new HitData();
-            float duration = m_healthOverTimeDuration > 0f ? m_healthOverTimeDuration : (m_ttl > 0f ? m_ttl : 1f);
-            hit.m_damage.m_damage = -m_healthOverTime / duration * dt;
-            m_character.ApplyDamage(hit, false, false);
-        }
-        if (m_staminaOverTime != 0f && m_character is Player p)
-        {
-            p.AddStamina(m_staminaOverTime * dt);
+            if (m_staminaOverTime != 0f)
+            {
+                p.AddStamina(m_staminaOverTime * dt);
+            }
+            if (m_staminaDrainPerSec > 0f)
+            {
+                p.UseStamina(m_staminaDrainPerSec * dt);
+            }
         }
         if (m_eitrOverTime != 0f)
         {

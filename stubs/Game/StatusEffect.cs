@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: StatusEffect (a timed effect on a character, kept by its SEMan).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -23,26 +24,23 @@ public partial class StatusEffect : ScriptableObject
     public Character m_character;
     public float m_time;
 
-    // Set by SEMan from the added effect's name, so the clone answers to the same hash.
-    internal int m_nameHash;
-
+    // Effects are known by the stable hash of their object name.
     public int NameHash()
     {
-        if (m_nameHash == 0)
-        {
-            m_nameHash = name.GetStableHashCode();
-        }
-        return m_nameHash;
+        return name.GetStableHashCode();
     }
 
+    // A copy with the same name (so the same hash), as SEMan keeps one per character.
     public StatusEffect Clone()
     {
         StatusEffect clone = UnityEngine.Object.Instantiate(this);
         clone.name = name;
-        clone.m_nameHash = NameHash();
+        clone.m_time = 0f;
+        clone.m_character = null;
         return clone;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Setup(Character character)
     {
         m_character = character;
@@ -80,19 +78,9 @@ public partial class StatusEffect : ScriptableObject
         return m_ttl > 0f ? Mathf.Max(0f, m_ttl - m_time) : 0f;
     }
 
-    public float GetDuration()
-    {
-        return m_time;
-    }
-
     public virtual string GetTooltipString()
     {
         return m_tooltip;
-    }
-
-    public virtual string GetIconText()
-    {
-        return m_ttl > 0f ? ((int)GetRemaningTime()).ToString() : "";
     }
 
     public virtual void OnDamaged(HitData hit, Character attacker)

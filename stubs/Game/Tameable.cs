@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: Tameable (a creature that can be tamed, fed and commanded).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,6 +18,7 @@ public partial class Tameable : MonoBehaviour, Interactable, Hoverable
 
     private bool m_following;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         Character character = GetComponent<Character>();
@@ -52,6 +54,24 @@ public partial class Tameable : MonoBehaviour, Interactable, Hoverable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         return false;
+    }
+
+    public void Tame()
+    {
+        Character character = GetComponent<Character>();
+        if (character == null || character.IsTamed())
+        {
+            return;
+        }
+        MonsterAI ai = GetComponent<MonsterAI>();
+        if (ai != null)
+        {
+            ai.MakeTame();
+        }
+        else
+        {
+            character.SetTamed(true);
+        }
     }
 
     // Toggles between following the user and staying put.

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assembly: ZSyncAnimation (animator parameters shared over the network).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,19 +16,28 @@ public partial class ZSyncAnimation : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetTrigger(string name)
     {
+        if (m_animator != null)
+        {
+            m_animator.SetTrigger(name);
+        }
     }
 
     public void SetBool(string name, bool value)
     {
+        if (m_animator != null)
+        {
+            m_animator.SetBool(name, value);
+        }
     }
 
     public void SetFloat(string name, float value)
     {
-    }
-
-    public void SetSpeed(float speed)
-    {
+        if (m_animator != null)
+        {
+            m_animator.SetFloat(name, value);
+        }
     }
 }
