@@ -7,18 +7,13 @@ using UnityEngine;
 public partial class BaseAI : MonoBehaviour
 {
     public float m_viewRange = 50f;
-    public float m_viewAngle = 90f;
-    public float m_hearRange = 9999f;
     public float m_randomMoveRange = 4f;
-    public float m_randomMoveInterval = 5f;
     public float m_flyAltitudeMin = 3f;
     public float m_flyAltitudeMax = 10f;
     public bool m_avoidFire;
     public bool m_afraidOfFire;
     public bool m_avoidWater = true;
-    public bool m_aggravatable;
     public EffectList m_alertedEffects = new EffectList();
-    public EffectList m_idleSound = new EffectList();
 
     public Character m_character;
     public ZNetView m_nview;

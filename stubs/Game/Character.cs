@@ -27,26 +27,21 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public static float m_debugFlySpeed = 20f;
 
     public string m_name = "";
-    public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
     public bool m_flying;
-    public bool m_tolerateWater = true;
     public float m_health = 10f;
     public float m_speed = 10f;
     public float m_acceleration = 1f;
     public float m_walkSpeed = 1f;
     public float m_runSpeed = 7f;
-    public float m_swimSpeed = 2f;
     public float m_flySlowSpeed = 5f;
-    public float m_flyFastSpeed = 12f;
     public float m_flyTurnSpeed = 12f;
     public float m_jumpForce = 10f;
     public float m_regenAllHPTime;
     public float m_enemyAdrenalineMultiplier = 1f;
     public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_deathEffects = new EffectList();
     public EffectList m_flyingContinuousEffect = new EffectList();
     public Transform m_eye;
 

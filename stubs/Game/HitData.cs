@@ -217,7 +217,6 @@ public partial class HitData
     public DamageTypes m_damage;
     public bool m_dodgeable;
     public bool m_blockable;
-    public bool m_ranged;
     public short m_toolTier;
     public float m_pushForce;
     public float m_backstabBonus = 1f;
@@ -225,12 +224,9 @@ public partial class HitData
     public Vector3 m_point;
     public Vector3 m_dir;
     public string m_statusEffect = "";
-    public int m_statusEffectHash;
     public HitType m_hitType;
     public Skills.SkillType m_skill;
     public float m_skillRaiseAmount = 1f;
-    public float m_skillLevel;
-    public float m_itemWorldLevel;
     public Collider m_hitCollider;
     public ZDOID m_attacker;
 

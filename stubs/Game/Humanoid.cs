@@ -28,7 +28,6 @@ public partial class Humanoid : Character
     public RandomItem[] m_randomItems = new RandomItem[0];
     public ItemDrop m_unarmedWeapon;
     public EffectList m_consumeItemEffects = new EffectList();
-    public EffectList m_equipEffects = new EffectList();
 
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;

@@ -37,32 +37,11 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Trinket
         }
 
-        public enum AnimationState
-        {
-            Unarmed,
-            OneHanded,
-            TwoHandedClub,
-            Bow,
-            Shield,
-            Torch,
-            LeftTorch,
-            Atgeir,
-            TwoHandedAxe,
-            FishingRod,
-            Crossbow,
-            Knives,
-            Staves,
-            Greatsword,
-            MagicItem,
-            DualAxes
-        }
-
         [Serializable]
         public partial class SharedData
         {
             public string m_name = "";
             public string m_description = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
@@ -72,10 +51,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public bool m_teleportable = true;
             public bool m_questItem;
             public float m_equipDuration = 1f;
-            public int m_variants;
             public bool m_useDurability;
             public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public bool m_destroyBroken = true;
@@ -83,14 +60,12 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_armor;
             public float m_armorPerLevel = 1f;
             public float m_eitrRegenModifier;
-            public float m_movementModifier;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime;
             public float m_foodRegen;
             public StatusEffect m_consumeStatusEffect;
-            public StatusEffect m_equipStatusEffect;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public int m_toolTier;
             public HitData.DamageTypes m_damages;
@@ -99,28 +74,16 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_backstabBonus = 4f;
             public bool m_dodgeable;
             public bool m_blockable;
-            public float m_blockPower = 10f;
-            public float m_timedBlockBonus = 1.5f;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
-            public AnimationState m_animationState = AnimationState.OneHanded;
             public PieceTable m_buildPieces;
             public float m_aiAttackRange = 2f;
             public float m_aiAttackRangeMin;
             public float m_aiAttackInterval = 2f;
-            public float m_aiAttackMaxAngle = 5f;
-            public bool m_aiWhenFlying = true;
-            public bool m_aiWhenWalking = true;
-            public bool m_aiWhenSwiming = true;
-            public bool m_aiPrioritized;
             public EffectList m_hitEffect = new EffectList();
             public EffectList m_hitTerrainEffect = new EffectList();
-            public EffectList m_blockEffect = new EffectList();
             public EffectList m_startEffect = new EffectList();
-            public EffectList m_holdStartEffect = new EffectList();
-            public EffectList m_equipEffect = new EffectList();
-            public EffectList m_unequipEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
             public EffectList m_trailStartEffect = new EffectList();
         }
@@ -137,8 +100,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public bool m_equipped;
         public bool m_pickedUp;
         public GameObject m_dropPrefab;
-        public float m_lastAttackTime;
-        public GameObject m_lastProjectile;
         [NonSerialized]
         public SharedData m_shared = new SharedData();
 
@@ -253,8 +214,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ZNetView m_nview;
 
     public virtual void Awake()

@@ -9,13 +9,10 @@ public partial class MonsterAI : BaseAI
     public float m_alertRange = 9999f;
     public float m_maxChaseDistance;
     public bool m_attackPlayerObjects = true;
-    public bool m_enableHuntPlayer;
     public bool m_fleeIfNotAlerted;
     public float m_fleeIfLowHealth;
     public bool m_fleeIfHurtWhenTargetCantBeReached = true;
     public bool m_sleeping;
-    public bool m_circulateWhileCharging;
-    public float m_minAttackInterval;
 
     public GameObject m_follow;
 

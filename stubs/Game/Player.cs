@@ -98,7 +98,8 @@ public partial class Player : Humanoid
     protected float m_maxStamina = 50f;
     protected float m_eitr;
     protected float m_maxEitr;
-    protected long m_playerID = 1L;
+    protected long m_playerID;
+    private static long s_nextPlayerID = 1L;
     protected string m_playerName = "Player";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -115,6 +116,7 @@ public partial class Player : Humanoid
             m_skills = gameObject.AddComponent<Skills>();
         }
         m_skills.m_player = this;
+        m_playerID = s_nextPlayerID++;
         if (!s_players.Contains(this))
         {
             s_players.Add(this);

@@ -17,19 +17,13 @@ public partial class Projectile : MonoBehaviour, IProjectile
     public bool m_hitFriendly;
     public bool m_hitOwner;
     public bool m_noDamageFriendly;
-    public bool m_canHitWater;
     public float m_ttl = 4f;
     public float m_gravity;
-    public float m_drag;
-    public float m_rayRadius;
-    public bool m_stayAfterHitStatic;
     public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance = 1f;
     public int m_spawnCount = 1;
     public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();
-    public int m_randomSpawnOnHitCount = 1;
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_hitWaterEffects = new EffectList();
 
     public Character m_owner;
     public Vector3 m_vel;

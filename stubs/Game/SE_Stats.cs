@@ -28,8 +28,6 @@ public partial class SE_Stats : StatusEffect
     private float m_healthOverTimePerTick;
     public float m_staminaOverTime;
     public float m_eitrOverTime;
-    public Skills.SkillType m_raiseSkill;
-    public float m_raiseSkillModifier;
 
     public override void Setup(Character character)
     {

@@ -11,15 +11,10 @@ public partial class StatusEffect : ScriptableObject
     public string m_tooltip = "";
     public Sprite m_icon;
     public float m_ttl;
-    public float m_cooldown;
     public string m_startMessage = "";
     public string m_stopMessage = "";
-    public string m_repeatMessage = "";
-    public float m_repeatInterval;
     public MessageHud.MessageType m_startMessageType = MessageHud.MessageType.TopLeft;
     public MessageHud.MessageType m_stopMessageType = MessageHud.MessageType.TopLeft;
-    public EffectList m_startEffects = new EffectList();
-    public EffectList m_stopEffects = new EffectList();
 
     public Character m_character;
     public float m_time;

@@ -6,15 +6,7 @@ using UnityEngine;
 
 public partial class Tameable : MonoBehaviour, Interactable, Hoverable
 {
-    public float m_fedDuration = 30f;
-    public float m_tamingTime = 1800f;
-    public bool m_startsTamed;
     public bool m_commandable;
-    public float m_unsummonDistance;
-    public EffectList m_tamedEffect = new EffectList();
-    public EffectList m_sootheEffect = new EffectList();
-    public EffectList m_petEffect = new EffectList();
-    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
 
     private bool m_following;
 

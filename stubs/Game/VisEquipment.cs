@@ -10,17 +10,13 @@ public partial class VisEquipment : MonoBehaviour
     public class PlayerModel
     {
         public Mesh m_mesh;
-        public Material m_baseMaterial;
     }
 
     public SkinnedMeshRenderer m_bodyModel;
     public bool m_isPlayer;
     public PlayerModel[] m_models = new PlayerModel[0];
-    public Transform m_leftHand;
     public Transform m_rightHand;
     public Transform m_helmet;
-    public Transform m_backShield;
-    public Transform m_backMelee;
 
     public GameObject m_visual;
     public ZNetView m_nview;
@@ -32,15 +28,11 @@ public partial class VisEquipment : MonoBehaviour
     public int m_currentHelmetItemHash;
     public int m_currentChestItemHash;
     public int m_currentLegItemHash;
-    public int m_currentRightItemHash;
-    public int m_currentLeftItemHash;
     public string m_hairItem = "";
     public string m_beardItem = "";
     public GameObject m_hairItemInstance;
     public GameObject m_beardItemInstance;
     public GameObject m_helmetItemInstance;
-    public GameObject m_rightItemInstance;
-    public GameObject m_leftItemInstance;
     public List<GameObject> m_hairItemInstances = new List<GameObject>();
     public List<GameObject> m_beardItemInstances = new List<GameObject>();
     public List<GameObject> m_chestItemInstances = new List<GameObject>();
