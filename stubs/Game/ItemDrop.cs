@@ -37,6 +37,26 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Trinket
         }
 
+        public enum AnimationState
+        {
+            Unarmed,
+            OneHanded,
+            TwoHandedClub,
+            Bow,
+            Shield,
+            Torch,
+            LeftTorch,
+            Atgeir,
+            TwoHandedAxe,
+            FishingRod,
+            Crossbow,
+            Knives,
+            Staves,
+            Greatsword,
+            MagicItem,
+            DualAxes
+        }
+
         [Serializable]
         public partial class SharedData
         {
@@ -77,6 +97,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
+            public AnimationState m_animationState = AnimationState.OneHanded;
             public PieceTable m_buildPieces;
             public float m_aiAttackRange = 2f;
             public float m_aiAttackRangeMin;
