@@ -188,6 +188,11 @@ public static class GameHost
             {
                 smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = from.GetComponent<ItemDrop>(), m_to = to.GetComponent<ItemDrop>() });
             }
+            CookingStation cooker = go.GetComponent<CookingStation>();
+            if (cooker != null)
+            {
+                cooker.m_conversion.Add(new CookingStation.ItemConversion { m_from = from.GetComponent<ItemDrop>(), m_to = to.GetComponent<ItemDrop>() });
+            }
             Fermenter fermenter = go.GetComponent<Fermenter>();
             if (fermenter != null)
             {
@@ -260,9 +265,13 @@ public static class GameHost
         switch (kind)
         {
             case "vfx":
+                break;
             case "sfx":
+                go.AddComponent<AudioSource>();
+                go.AddComponent<ZSFX>();
                 break;
             case "creature":
+            case "tameable":
             {
                 go.AddComponent<ZNetView>();
                 go.AddComponent<Rigidbody>();
@@ -281,6 +290,10 @@ public static class GameHost
                 go.AddComponent<ZSyncAnimation>();
                 go.AddComponent<MonsterAI>();
                 go.AddComponent<CharacterDrop>();
+                if (kind == "tameable")
+                {
+                    go.AddComponent<Tameable>();
+                }
                 break;
             }
             case "pickable":
@@ -311,6 +324,8 @@ public static class GameHost
             case "beehive":
             case "plant":
             case "ship":
+            case "cooking":
+            case "fire":
                 MakePiece(go, name, lower, kind);
                 break;
             default:
@@ -331,9 +346,9 @@ public static class GameHost
             go.AddComponent<Plant>().m_name = piece.m_name;
             return;
         }
-        GameObject visual = MeshChild(go, "New");
         WearNTear wear = go.AddComponent<WearNTear>();
-        wear.m_new = visual;
+        wear.m_new = MeshChild(go, "New");
+        wear.m_worn = MeshChild(go, "Worn");
         switch (kind)
         {
             case "chest":
@@ -351,10 +366,21 @@ public static class GameHost
             case "beehive":
                 go.AddComponent<Beehive>().m_name = piece.m_name;
                 break;
+            case "cooking":
+                go.AddComponent<CookingStation>().m_name = piece.m_name;
+                break;
+            case "fire":
+                go.AddComponent<Fireplace>();
+                Child(go, "flames").AddComponent<ParticleSystem>();
+                break;
             case "ship":
                 go.AddComponent<Rigidbody>();
                 go.AddComponent<Ship>().m_floatCollider = go.AddComponent<BoxCollider>();
                 Child(go, "OnboardTrigger").AddComponent<BoxCollider>();
+                var sail = new Material(Shader.Find("Standard"));
+                sail.name = name + "_sail";
+                sail.mainTexture = new Texture2D(1, 1);
+                MeshChild(go, "Sail").GetComponent<MeshRenderer>().sharedMaterial = sail;
                 break;
         }
     }
