@@ -392,7 +392,6 @@ namespace RacesOfValheim
                     f.m_shared = (ItemDrop.ItemData.SharedData)typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f.m_shared, null);
                     f.m_shared.m_food = f.m_shared.m_food * ratio;
                     f.m_shared.m_foodEitr = 0f;
-                    f.m_shared.m_foodStamina = 0f;
                     f.m_shared.m_foodBurnTime = 999999f;
                 }
             }

@@ -78,7 +78,8 @@ namespace RacesOfValheim
 
         private static void AddDrop(CharacterDrop drops, string prefabName, int amount)
         {
-            GameObject prefab = PrefabManager.Cache.GetPrefab<GameObject>(prefabName);
+            // The manager also knows the prefabs made earlier in this pass (the SoulStone).
+            GameObject prefab = PrefabManager.Instance.GetPrefab(prefabName);
             if (prefab == null)
             {
                 Logger.LogWarning($"[Skeleton] Sentry: no '{prefabName}' to give back; that part is lost on death.");

@@ -537,12 +537,18 @@ namespace RacesOfValheim
         }
 
         /// <summary>
-        /// Removes any fire aura still held; no aura is built.
+        /// Builds the fire aura around the player once, from the same torch fire as the head
+        /// flame; disabling destroys it.
         /// </summary>
         public static void EnsureFireAura(Player player, bool enable, ref GameObject aura)
         {
-            // Neither player nor enable is read; any held aura is destroyed and the caller's
-            // reference cleared through ref.
+            // The held aura is kept while enabled; a failed build is retried on the next call.
+            if (enable)
+            {
+                if (aura == null && player != null)
+                    aura = BorrowEffect(ResolveFlameSource(), player.transform, "SkeletonFireAuraVFX", false, RaceId);
+                return;
+            }
             if (aura == null) return;
             UnityEngine.Object.Destroy(aura);
             aura = null;

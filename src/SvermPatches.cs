@@ -35,8 +35,8 @@ namespace RacesOfValheim
             {
                 if (__instance == null || !SvermVisuals.IsSvermPlayer(__instance)) return;
                 float armor = SvermCarapace.GetArmor(SvermVisuals.GetRenderState(__instance));
-                // The Ravager form multiplies the carapace armour.
-                if (SvermRavagerForm.IsActive)
+                // The local player's Ravager form multiplies its own carapace armour.
+                if (__instance == Player.m_localPlayer && SvermRavagerForm.IsActive)
                 {
                     armor *= SvermConfig.RavagerArmorMultiplier;
                 }

@@ -103,8 +103,8 @@ namespace RacesOfValheim
 
             if (IsActive) return;
 
-            if (!SvermConfigManagement.RavagerKey.Value.IsDown()
-                && !RaceInput.ConsumePress(SvermConfigManagement.RavagerKey.Value))
+            if (!RaceInput.Allowed || (!SvermConfigManagement.RavagerKey.Value.IsDown()
+                && !RaceInput.ConsumePress(SvermConfigManagement.RavagerKey.Value)))
                 return;
 
             if (!SvermVisuals.IsSvermPlayer(player)) return;
