@@ -61,7 +61,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     public bool m_run;
     public bool m_blocking;
     public bool m_crouching;
-    public float m_lastHit;
+    public HitData m_lastHit;
 
     protected SEMan m_seman;
     protected float m_maxHealth;
@@ -302,7 +302,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
-        m_lastHit = Time.time;
+        m_lastHit = hit;
         HitData.DamageModifiers mods = GetDamageModifiers(null);
         HitData.DamageModifier mod = HitData.DamageModifier.Normal;
         hit.m_damage.ApplyModifiers(mods);

@@ -708,9 +708,10 @@ public partial class Player : Humanoid
         return false;
     }
 
+    // No gameplay input while dead, in a cutscene, teleporting or with the trade window open.
     public bool TakeInput()
     {
-        return !IsDead() && !InCutscene() && !IsTeleporting();
+        return !IsDead() && !InCutscene() && !IsTeleporting() && !StoreGui.IsVisible();
     }
 
     public GameObject GetHoverObject()

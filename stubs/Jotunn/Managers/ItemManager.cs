@@ -81,6 +81,8 @@ namespace Jotunn.Managers
                 Logger.LogWarning("Cannot add a null status effect.");
                 return false;
             }
+            // Effects destroyed with an earlier world (the host's reset) no longer count.
+            StatusEffects.RemoveAll(known => known.StatusEffect == null);
             foreach (CustomStatusEffect known in StatusEffects)
             {
                 if (known.StatusEffect == customStatusEffect.StatusEffect

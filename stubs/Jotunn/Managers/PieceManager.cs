@@ -28,6 +28,8 @@ namespace Jotunn.Managers
                 Logger.LogWarning("Piece '" + customPiece.PiecePrefab.name + "' has no Piece component.");
                 return false;
             }
+            // Pieces destroyed with an earlier world (the host's reset) no longer count.
+            Pieces.RemoveAll(known => known.PiecePrefab == null);
             foreach (CustomPiece known in Pieces)
             {
                 if (known.PiecePrefab.name == customPiece.PiecePrefab.name)
