@@ -30,11 +30,6 @@ public partial class Inventory
         return m_height;
     }
 
-    public string GetName()
-    {
-        return m_name;
-    }
-
     public List<ItemDrop.ItemData> GetAllItems()
     {
         return m_inventory;
@@ -43,11 +38,6 @@ public partial class Inventory
     public List<ItemDrop.ItemData> GetEquippedItems()
     {
         return m_inventory.FindAll(i => i.m_equipped);
-    }
-
-    public int NrOfItems()
-    {
-        return m_inventory.Count;
     }
 
     public float GetTotalWeight()
@@ -119,11 +109,6 @@ public partial class Inventory
         return new Vector2i(-1, -1);
     }
 
-    public bool HaveEmptySlot()
-    {
-        return m_inventory.Count < m_width * m_height;
-    }
-
     public int GetEmptySlots()
     {
         return m_width * m_height - m_inventory.Count;
@@ -191,21 +176,17 @@ public partial class Inventory
         }
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
-        item.m_stack = Math.Min(stack, item.m_shared.m_maxStackSize);
+        item.m_stack = stack;
         item.m_quality = quality;
         item.m_variant = variant;
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         item.m_pickedUp = pickedUp;
         item.m_durability = item.GetMaxDurability();
-        Vector2i slot = FindEmptySlot(true);
-        if (slot.x < 0)
+        if (!AddItem(item))
         {
             return null;
         }
-        item.m_gridPos = slot;
-        m_inventory.Add(item);
-        Changed();
         return item;
     }
 
