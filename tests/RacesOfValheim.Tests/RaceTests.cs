@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using RacesOfValheim;
+using HarmonyLib;
 using UnityEngine;
+using Valheim.UI;
 using Xunit;
 
 namespace RacesOfValheim.Tests
@@ -85,6 +89,18 @@ namespace RacesOfValheim.Tests
             monster.SetMaxHealth(1000f);
             monster.SetHealth(1000f);
             return monster;
+        }
+
+        internal static GameObject ItemPrefab(string name, Action<ItemDrop.ItemData.SharedData> setup)
+        {
+            var go = new GameObject(name);
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            drop.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed;
+            setup(drop.m_itemData.m_shared);
+            ObjectDB.instance.m_items.Add(go);
+            return go;
         }
 
         private static void Strike(Player player, Character monster)
@@ -307,6 +323,137 @@ namespace RacesOfValheim.Tests
             player.StartEmote("dance");
             Assert.False(near.IsFollowing(player));
             Assert.False(near.IsWaiting);
+        }
+    
+        private static ItemDrop.ItemData Food(Player player, string name)
+        {
+            GameObject prefab = ItemPrefab(name, s =>
+            {
+                s.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+                s.m_food = 20f;
+                s.m_foodStamina = 10f;
+                s.m_foodBurnTime = 100f;
+            });
+            player.GetInventory().AddItem(prefab, 1);
+            return player.GetInventory().GetAllItems().Last();
+        }
+
+        [Fact]
+        public void ATrolEatsAFourthFoodAndFromState6AFifth()
+        {
+            Player trol = LocalPlayer("Trol");
+            BossProgressionManager.DebugState = 1;
+            foreach (string name in new[] { "Food1", "Food2", "Food3" })
+            {
+                Assert.True(trol.ConsumeItem(trol.GetInventory(), Food(trol, name)));
+            }
+            Assert.True(trol.ConsumeItem(trol.GetInventory(), Food(trol, "Food4")));
+            Assert.Equal(3, trol.GetFoods().Count);
+            Assert.Equal("Food4", trol.m_customData["TrolFood_Prefab"]);
+            trol.UpdateFood(0f, true);
+            Assert.Equal(25f + 4 * 20f, trol.GetMaxHealth());
+
+            // The fifth slot waits for state 6; the fourth is not eaten again before half its time.
+            ItemDrop.ItemData fifth = Food(trol, "Food5");
+            Assert.False(trol.ConsumeItem(trol.GetInventory(), fifth));
+            Assert.False(trol.ConsumeItem(trol.GetInventory(), Food(trol, "Food4")));
+            BossProgressionManager.DebugState = 6;
+            Assert.True(trol.ConsumeItem(trol.GetInventory(), fifth));
+            Assert.Equal("Food5", trol.m_customData["TrolFood5_Prefab"]);
+            trol.UpdateFood(0f, true);
+            Assert.Equal(25f + 5 * 20f, trol.GetMaxHealth());
+
+            // The extra slots wear down like the others, are saved with their time and run out.
+            trol.UpdateFood(60f, false);
+            Assert.Equal(10.4f, TrolFoodManager.ExtraFoods[trol].m_health, 3);
+            trol.Save();
+            Assert.Equal("60", trol.m_customData["TrolFood_Time"]);
+            trol.UpdateFood(50f, false);
+            Assert.False(TrolFoodManager.ExtraFoods.ContainsKey(trol));
+            Assert.False(trol.m_customData.ContainsKey("TrolFood_Prefab"));
+
+            // A saved slot comes back at spawn, worn by its time.
+            trol.m_customData["TrolFood_Prefab"] = "Food1";
+            trol.m_customData["TrolFood_Time"] = "50";
+            trol.OnSpawned();
+            Assert.Equal(12f, TrolFoodManager.ExtraFoods[trol].m_health, 3);
+
+            // Anyone else loses a Trol's saved slots at spawn.
+            trol.m_customData["Race"] = "Human";
+            trol.OnSpawned();
+            Assert.False(trol.m_customData.ContainsKey("TrolFood_Prefab"));
+        }
+
+        [Fact]
+        public void SpawningPurgesClawsOfAnotherRace()
+        {
+            Player player = LocalPlayer("Fenrir");
+            GameObject fenrirClaws = ItemPrefab("FenrirCursedClaws", s => s.m_name = FenrirClaws.Instance.DisplayName);
+            GameObject sword = ItemPrefab("SwordIron", s => { });
+            player.GetInventory().AddItem(fenrirClaws, 1);
+            player.GetInventory().AddItem(sword, 1);
+
+            player.OnSpawned();
+            Assert.NotNull(FenrirClaws.Instance.Find(player.GetInventory()));
+
+            player.m_customData["Race"] = "Skadi";
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Skadi");
+            player.EquipItem(FenrirClaws.Instance.Find(player.GetInventory()));
+            player.OnSpawned();
+            Assert.Null(FenrirClaws.Instance.Find(player.GetInventory()));
+            Assert.Null(player.RightItem);
+            Assert.Single(player.GetInventory().GetAllItems());
+        }
+
+        private static List<RadialMenuElement> Shown(RadialBase radial)
+        {
+            return Traverse.Create(radial).Field<List<RadialMenuElement>>("m_elements").Value;
+        }
+
+        // The labels without their key chord or on/off state.
+        private static IEnumerable<string> Labels(RadialBase radial)
+        {
+            return Shown(radial).Select(e => e.Name.Split(new[] { " (", ":" }, StringSplitOptions.None)[0]);
+        }
+
+        [Fact]
+        public void TheRadialGroupHoldsTheRacesKeyAbilities()
+        {
+            Player player = LocalPlayer("Skadi");
+            RadialData.SO = ScriptableObject.CreateInstance<RadialData>();
+            RadialData.SO.GroupElement = new GameObject("group").AddComponent<GroupElement>();
+            RadialData.SO.EmoteElement = new GameObject("emote").AddComponent<EmoteElement>();
+            RadialBase radial = new GameObject("radial").AddComponent<RadialBase>();
+            ValheimRadialConfig main = ScriptableObject.CreateInstance<ValheimRadialConfig>();
+
+            main.InitRadialConfig(radial);
+            RadialMenuElement group = Assert.Single(Shown(radial));
+            Assert.Equal("Skadi", group.Name);
+            group.Interact();
+            Assert.Equal(new[] { "Drake Form (G)", "Moder Form (H)", "Fader Form (J)" }, Shown(radial).Select(e => e.Name));
+
+            // Choosing one presses its key once.
+            Assert.True(Shown(radial)[1].Interact());
+            Assert.True(Shown(radial)[1].CloseOnInteract());
+            Assert.True(RaceInput.IsDownIgnoringHeldKeys(SkadiConfig.ModerFormKey.Value));
+            Assert.False(RaceInput.IsDownIgnoringHeldKeys(SkadiConfig.ModerFormKey.Value));
+
+            // A race with claws also gets Grow Claws; gated entries wait for their state.
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Fenrir");
+            main.InitRadialConfig(radial);
+            Shown(radial)[0].Interact();
+            Assert.Equal(new[] { "Wolf Form", "Fenrir Form", "Cultist Form", "Howl", "Grow Claws" }, Labels(radial));
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Alfar");
+            BossProgressionManager.DebugState = 4;
+            main.InitRadialConfig(radial);
+            Shown(radial)[0].Interact();
+            Assert.Equal(new[] { "Skrid", "Mining Drones", "Kall", "Eitr Shield", "Utsog" }, Labels(radial));
+
+            // A human has no race abilities, so no group.
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Human");
+            player.m_customData["Race"] = "Human";
+            main.InitRadialConfig(radial);
+            Assert.Empty(Shown(radial));
         }
     }
 }

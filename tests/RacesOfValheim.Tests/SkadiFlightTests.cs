@@ -214,25 +214,13 @@ namespace RacesOfValheim.Tests
             Assert.Equal(1000f - 2f - bonus, target.GetHealth(), 3);
         }
 
-        private static GameObject ItemPrefab(string name, Action<ItemDrop.ItemData.SharedData> setup)
-        {
-            var go = new GameObject(name);
-            ItemDrop drop = go.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-            drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
-            drop.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed;
-            setup(drop.m_itemData.m_shared);
-            ObjectDB.instance.m_items.Add(go);
-            return go;
-        }
-
         [Fact]
         public void GrowClawsIssuesTheRacesClawsForTheirTimeAndTheyStrikeAsSlash()
         {
             Player player = LocalPlayer("Fenrir");
             RaceClawsConfig.DurationSeconds.Value = 10f;
-            ItemPrefab("FistFenrirClaw", s => { });
-            ItemPrefab("FistBjornClaw", s => { s.m_damages.m_slash = 20f; s.m_damagesPerLevel.m_slash = 5f; });
+            RaceTests.ItemPrefab("FistFenrirClaw", s => { });
+            RaceTests.ItemPrefab("FistBjornClaw", s => { s.m_damages.m_slash = 20f; s.m_damagesPerLevel.m_slash = 5f; });
             PrefabManager.RaiseVanillaPrefabsAvailable();
             FenrirClaws.Instance.EnsureRegistered(); // as FenrirRace.CreateModAssets does
             BossProgressionManager.DebugState = 1;
