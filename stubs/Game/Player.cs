@@ -164,6 +164,7 @@ public partial class Player : Humanoid
         }
         UpdateFood(dt, false);
         UpdateStats(dt);
+        UpdateEnvStatusEffects(dt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -669,6 +670,10 @@ public partial class Player : Humanoid
 
     public Heightmap.Biome GetCurrentBiome()
     {
+        if (WorldGenerator.instance != null)
+        {
+            m_currentBiome = WorldGenerator.instance.GetBiome(transform.position);
+        }
         return m_currentBiome;
     }
 
@@ -736,8 +741,36 @@ public partial class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
+    // Cold at night, freezing in the mountains and the deep north, unless sheltered; frost resistance turns
+    // freezing into cold and frost immunity removes both.
     public void UpdateEnvStatusEffects(float dt)
     {
+        Heightmap.Biome biome = GetCurrentBiome();
+        bool freezingPlace = biome == Heightmap.Biome.Mountain || biome == Heightmap.Biome.DeepNorth;
+        bool coldEnv = !m_inShelter && (freezingPlace || EnvMan.IsNight());
+        HitData.DamageModifier frost = GetDamageModifiers(null).GetModifier(HitData.DamageType.Frost);
+        SEMan seman = GetSEMan();
+        if (!coldEnv || frost == HitData.DamageModifier.Immune)
+        {
+            seman.RemoveStatusEffect(SEMan.s_statusEffectFreezing, true);
+            seman.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
+        }
+        else if (freezingPlace && frost != HitData.DamageModifier.Resistant)
+        {
+            seman.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
+            if (!seman.HaveStatusEffect(SEMan.s_statusEffectFreezing))
+            {
+                seman.AddStatusEffect(SEMan.s_statusEffectFreezing, false, 0, 0f, 0);
+            }
+        }
+        else
+        {
+            seman.RemoveStatusEffect(SEMan.s_statusEffectFreezing, true);
+            if (!seman.HaveStatusEffect(SEMan.s_statusEffectCold))
+            {
+                seman.AddStatusEffect(SEMan.s_statusEffectCold, false, 0, 0f, 0);
+            }
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
