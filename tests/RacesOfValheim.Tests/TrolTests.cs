@@ -214,6 +214,141 @@ namespace RacesOfValheim.Tests
             Assert.Equal(exceptions, EngineHost.ExceptionCount);
         }
 
+        [Fact]
+        public void TheTrolRaceLoadsItsEmbeddedClipsAndTheSoundCommandPlaysThem()
+        {
+            Player player = Trol(1);
+            CommandManager.Instance.AddConsoleCommand(new TrolSoundCommand("trolsdeath", TrolSounds.Death));
+            new GameObject("RacesOfValheim").AddComponent<TrolRace>();
+            EngineHost.Step(5);
+
+            Assert.True(Terminal.RunLine("trolsdeath"));
+            GameObject sound = GameObject.Find("RoV_" + TrolSounds.Death);
+            Assert.NotNull(sound);
+            AudioSource source = sound.GetComponent<AudioSource>();
+            Assert.Equal(TrolSounds.Death, source.clip.name);
+            Assert.Equal(player.transform.position, sound.transform.position);
+        }
+
+        // A model of the true form under the player, its animator knowing the given states.
+        private static Animator TrueFormModel(Player player, params string[] states)
+        {
+            var controller = new RuntimeAnimatorController();
+            foreach (string state in states)
+                controller.m_stateHashes.Add(Animator.StringToHash("Base Layer." + state));
+            var model = new GameObject(TrolTrueFormModel.LocalModelName);
+            model.transform.SetParent(player.transform);
+            var body = new GameObject("Body");
+            body.transform.SetParent(model.transform);
+            Animator anim = body.AddComponent<Animator>();
+            anim.runtimeAnimatorController = controller;
+            model.AddComponent<TrolTrueFormBehavior>();
+            return anim;
+        }
+
+        [Fact]
+        public void TheTrueFormHoldsAndPublishesTheGuardAndRollsWithTheDodgeTrolposeSets()
+        {
+            Player player = Trol(5);
+            CommandManager.Instance.AddConsoleCommand(new TrolPoseCommand());
+            Animator anim = TrueFormModel(player, "Wakeup", "punch", "jump", "Movement");
+            ZDO zdo = player.GetComponent<ZNetView>().GetZDO();
+
+            player.m_blocking = true;
+            EngineHost.Step(20);
+            Assert.Equal("Wakeup|0.13", zdo.GetString(TrolTrueFormModel.GuardKey, ""));
+            Assert.Equal(0f, anim.speed);
+            Assert.Equal(Animator.StringToHash("Base Layer.Wakeup"), anim.GetCurrentAnimatorStateInfo(0).fullPathHash);
+
+            // trolpose: a state of several words is matched whatever its case, the time clamped to 0-1.
+            Terminal.RunLine("trolpose guard PUNCH 1.7");
+            Assert.Equal("punch", TrolTrueFormModel.GuardState);
+            Assert.Equal(1f, TrolTrueFormModel.GuardTime);
+            Terminal.RunLine("trolpose guard swing log H");
+            Assert.Equal("swing log H", TrolTrueFormModel.GuardState);
+            Terminal.RunLine("trolpose guard nonsense 0.5");
+            Assert.Equal("swing log H", TrolTrueFormModel.GuardState);
+            Terminal.RunLine("trolpose guard punch 0.5");
+            EngineHost.Step(20);
+            Assert.Equal("punch|0.5", zdo.GetString(TrolTrueFormModel.GuardKey, ""));
+
+            player.m_blocking = false;
+            EngineHost.Step();
+            Assert.Equal("", zdo.GetString(TrolTrueFormModel.GuardKey, ""));
+            Assert.Equal(1f, anim.speed);
+
+            // A roll plays the dodge state at the dodge speed (clamped to 0.25-5); "off" plays none.
+            Terminal.RunLine("trolpose dodge jump 9");
+            Assert.Equal(5f, TrolTrueFormModel.DodgeSpeed);
+            Traverse.Create(player).Field("m_inDodge").SetValue(true);
+            EngineHost.Step();
+            Assert.Equal(5f, anim.speed);
+            Assert.Equal(Animator.StringToHash("Base Layer.jump"), anim.GetCurrentAnimatorStateInfo(0).fullPathHash);
+            Assert.Equal("", zdo.GetString(TrolTrueFormModel.GuardKey, ""));
+
+            Traverse.Create(player).Field("m_inDodge").SetValue(false);
+            Terminal.RunLine("trolpose dodge off");
+            Assert.Null(TrolTrueFormModel.DodgeState);
+            anim.Play("Movement");
+            anim.speed = 1f;
+            EngineHost.Step(10);
+            Traverse.Create(player).Field("m_inDodge").SetValue(true);
+            EngineHost.Step();
+            Assert.Equal(1f, anim.speed);
+            Assert.Equal(Animator.StringToHash("Movement"), anim.GetCurrentAnimatorStateInfo(0).fullPathHash);
+        }
+
+        private static GameObject TrollItem(string name, Attack.AttackType type, float blunt, string animation = "attack")
+        {
+            ItemDrop.ItemData item = Item(name, s =>
+            {
+                s.m_attack.m_attackAnimation = animation;
+                s.m_attack.m_attackType = type;
+                s.m_damages.m_blunt = blunt;
+            });
+            return item.m_dropPrefab;
+        }
+
+        [Fact]
+        public void TheTrueFormTakesItsAttacksFromTheTrollsOwnItemsAndScalesTheirDamage()
+        {
+            Player player = Trol(5);
+            Traverse.Create(typeof(TrolTrueFormModel)).Field("profilesRead").SetValue(false);
+            Traverse.Create(typeof(TrolTrueFormModel)).Field("profiles").GetValue<System.Collections.IDictionary>().Clear();
+
+            var troll = new GameObject(TrolTrueFormModel.Creature);
+            Humanoid humanoid = troll.AddComponent<Humanoid>();
+            GameObject boulder = TrollItem("troll_boulder", Attack.AttackType.Horizontal, 40f, "throw");
+            boulder.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = new GameObject("troll_projectile");
+            humanoid.m_defaultItems = new[]
+            {
+                TrollItem("troll_kick", Attack.AttackType.Horizontal, 10f),
+                TrollItem("troll_idle", Attack.AttackType.Horizontal, 10f, ""),
+                TrollItem("troll_punch_left", Attack.AttackType.Horizontal, 70f, "punch"),
+                TrollItem("troll_punch_right", Attack.AttackType.Horizontal, 99f, "punch"),
+                TrollItem("troll_stomp", Attack.AttackType.Area, 90f, "groundslam"),
+                boulder,
+                TrollItem("troll_log_swing_v", Attack.AttackType.Vertical, 80f, "swing_v"),
+                TrollItem("troll_log_swing_h", Attack.AttackType.Horizontal, 80f, "swing_h"),
+            };
+            ZNetScene.instance.m_prefabs.Add(troll);
+
+            TrolTrueFormModel.Profile punch = TrolTrueFormModel.Get(TrolTrueFormModel.AttackKind.Punch);
+            Assert.Equal("troll_punch_left", punch.Source);
+            Assert.Equal("punch", punch.Trigger);
+            Assert.Equal("troll_stomp", TrolTrueFormModel.Get(TrolTrueFormModel.AttackKind.Slam).Source);
+            Assert.Equal("troll_boulder", TrolTrueFormModel.Get(TrolTrueFormModel.AttackKind.Throw).Source);
+            Assert.Equal("troll_log_swing_v", TrolTrueFormModel.Get(TrolTrueFormModel.AttackKind.LogSwingV).Source);
+            Assert.Equal("troll_log_swing_h", TrolTrueFormModel.Get(TrolTrueFormModel.AttackKind.LogSwingH).Source);
+
+            // A share of the troll's damage, scaled by the Clubs skill; the profile itself is untouched.
+            TrolConfig.TrueFormTrollDamageShare.Value = 0.5f;
+            player.GetSkills().GetSkill(Skills.SkillType.Clubs).m_level = 100f;
+            float blunt = TrolTrueFormModel.DamageFor(player, punch).m_blunt;
+            Assert.InRange(blunt, 28f, 35f);
+            Assert.Equal(70f, punch.Damage.m_blunt);
+        }
+
         // A build piece prefab with a network view.
         private static Piece PiecePrefab()
         {
