@@ -30,6 +30,14 @@ namespace RacesOfValheim
         }
 
         /// <summary>
+        /// Makes the power ready at once (the alfarreset command).
+        /// </summary>
+        public static void ResetCooldown()
+        {
+            readyAt = 0f;
+        }
+
+        /// <summary>
         /// Casting Grafvaettir.
         /// </summary>
         /// <param name="player">

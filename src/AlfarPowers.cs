@@ -31,6 +31,7 @@ namespace RacesOfValheim
         public static void ResetCooldowns(Player player)
         {
             cooldownUntil.Clear();
+            AlfarMiners.ResetCooldown();
             // StopBeam is called without its flag here, so tearing the beam down does not start a
             // fresh beam cooldown right after the clear.
             StopBeam();

@@ -33,6 +33,9 @@ namespace RacesOfValheim
         {
             Instance = this;
 
+            AlfarConfig.Bind(Config);
+            AlfarPowerConfig.Bind(Config);
+            AlfarNexusConfig.Bind(Config);
             AswidConfig.Bind(Config);
             DraughConfig.Bind(Config);
             DvergarConfigManagement.Bind(Config);
@@ -81,6 +84,12 @@ namespace RacesOfValheim
             Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new DumpAnimCommand());
 
             Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new EvilLaughCommand());
+
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new AlfarStatusCommand());
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new AlfarResetCommand());
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new AlfarEitrCommand());
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new AlfarHpCommand());
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new AlfarProbeCommand());
         }
 
         public static void ResetRace()
@@ -250,6 +259,7 @@ namespace RacesOfValheim
             DvergarRace.Instance.CreateModAssets();
             TrentaRace.Instance.CreateModAssets();
             SvermRace.Instance.CreateModAssets();
+            AlfarRace.CreateModAssets();
             WarVultureItem.Register();
             TrolsHammerItem.Register();
             BoneServant.Register();
