@@ -394,7 +394,6 @@ public static class GameHost
         shared.m_name = "$item_" + lower;
         shared.m_description = "$item_" + lower + "_description";
         shared.m_icons = new[] { BlankSprite(name) };
-        drop.m_itemData.m_dropPrefab = go;
         switch (kind)
         {
             case "item":
