@@ -3,6 +3,8 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    // As in the engine, a graphic lives on a RectTransform.
+    [RequireComponent(typeof(RectTransform))]
     public partial class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;

@@ -1,0 +1,88 @@
+// The host's part, as the game and BepInEx do it: starts the stand-in game, loads the plugin, brings the
+// game's content up, spawns the local player, and turns typed lines into console commands, keys and clicks.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace RacesOfValheim.Host
+{
+    public static class PluginHost
+    {
+        public static BaseUnityPlugin Plugin { get; private set; }
+
+        public static Player LocalPlayer { get; private set; }
+
+        // Starts everything from scratch; the config folder is made under dataFolder.
+        public static void Start(string dataFolder)
+        {
+            EngineHost.Reset();
+            GameHost.StopWorld();
+            Paths.ConfigPath = Path.Combine(dataFolder, "BepInEx", "config");
+
+            GameHost.StartWorld();
+            var ui = new GameObject("_GameUI");
+            ui.AddComponent<Console>();
+            ui.AddComponent<Chat>();
+            ui.AddComponent<MessageHud>();
+            ui.AddComponent<Hud>();
+            ui.AddComponent<StoreGui>();
+            ui.AddComponent<InventoryGui>();
+            ui.AddComponent<KeyHints>();
+            ui.AddComponent<GameCamera>();
+
+            // As BepInEx does: the [BepInPlugin] class of the plugin's DLL on a GameObject of its own.
+            string pluginDll = Path.Combine(AppContext.BaseDirectory, "RacesOfValheim.dll");
+            Assembly assembly = Assembly.LoadFrom(pluginDll);
+            Type pluginType = assembly.GetTypes().Single(t => t.GetCustomAttribute<BepInPlugin>() != null);
+            LocalizationManager.LoadTranslationsFrom(Path.GetDirectoryName(pluginDll));
+            Plugin = (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(pluginType);
+
+            // The game's content is ready: the vanilla prefabs, then Jotunn's event.
+            GameHost.LoadVanillaContent();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            EngineHost.Step();
+
+            LocalPlayer = SpawnLocalPlayer();
+            EngineHost.Step();
+        }
+
+        public static Player SpawnLocalPlayer()
+        {
+            var go = new GameObject("Player");
+            go.AddComponent<ZNetView>();
+            go.AddComponent<VisEquipment>();
+            var player = go.AddComponent<Player>();
+            player.OnSpawned();
+            return player;
+        }
+
+        // One typed line: `key <KeyCode>`, `click <name>`, `frames <n>`, or a console command.
+        public static void RunLine(string line)
+        {
+            string[] words = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return;
+            switch (words[0])
+            {
+                case "key" when words.Length == 2:
+                    EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), words[1], true));
+                    EngineHost.Step();
+                    EngineHost.ReleaseKey((KeyCode)Enum.Parse(typeof(KeyCode), words[1], true));
+                    break;
+                case "click" when words.Length == 2:
+                    if (!EngineHost.Click(words[1])) System.Console.WriteLine("[host] No active button named " + words[1]);
+                    break;
+                case "frames" when words.Length == 2:
+                    EngineHost.Step(int.Parse(words[1]));
+                    break;
+                default:
+                    Terminal.RunLine(line);
+                    break;
+            }
+            EngineHost.Step();
+        }
+    }
+}
