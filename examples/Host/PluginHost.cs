@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
+using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 
@@ -38,6 +39,9 @@ namespace RacesOfValheim.Host
             string pluginDll = Path.Combine(AppContext.BaseDirectory, "RacesOfValheim.dll");
             Assembly assembly = Assembly.LoadFrom(pluginDll);
             Type pluginType = assembly.GetTypes().Single(t => t.GetCustomAttribute<BepInPlugin>() != null);
+            // A start in the same process begins without the patches of an earlier one.
+            string guid = pluginType.GetCustomAttribute<BepInPlugin>().GUID;
+            new Harmony(guid).UnpatchAll(guid);
             LocalizationManager.LoadTranslationsFrom(Path.GetDirectoryName(pluginDll));
             Plugin = (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(pluginType);
 

@@ -3,7 +3,8 @@ using UnityEngine;
 
 namespace RacesOfValheim.Tests
 {
-    // Starts the stand-in world afresh with one local player, the plugin's patches applied as in the game.
+    // Starts the stand-in world afresh with one local player, the plugin's patches applied as in the game
+    // (under the plugin's own id, so a later host start replaces them).
     internal static class TestWorld
     {
         private static bool patched;
@@ -12,7 +13,7 @@ namespace RacesOfValheim.Tests
         {
             if (!patched)
             {
-                new Harmony("RacesOfValheim.Tests").PatchAll(typeof(ModText).Assembly);
+                new Harmony(RacesOfValheim.PluginGUID).PatchAll(typeof(ModText).Assembly);
                 patched = true;
             }
             EngineHost.Reset();

@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using RacesOfValheim.Host;
+using UnityEngine;
+using Xunit;
+
+namespace RacesOfValheim.Tests
+{
+    // One start of the plugin by the host, for all the tests below.
+    public sealed class HostStart : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "rov-host-" + Guid.NewGuid().ToString("N"));
+        public readonly StringWriter Output = new StringWriter();
+        private readonly TextWriter console = System.Console.Out;
+
+        public HostStart()
+        {
+            System.Console.SetOut(Output);
+            PluginHost.Start(Dir);
+        }
+
+        public void Dispose()
+        {
+            System.Console.SetOut(console);
+            if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
+        }
+    }
+
+    // The plugin as the host starts it: Awake, content, the race menu and the console commands.
+    public class StartTests : IClassFixture<HostStart>
+    {
+        private readonly HostStart host;
+        private readonly string dir;
+
+        public StartTests(HostStart host)
+        {
+            this.host = host;
+            dir = host.Dir;
+        }
+
+        private string Run(string line)
+        {
+            host.Output.GetStringBuilder().Clear();
+            PluginHost.RunLine(line);
+            return host.Output.ToString();
+        }
+
+        [Fact]
+        public void AwakeBindsConfigPatchesAndAddsTheRaces()
+        {
+            string cfg = File.ReadAllText(Path.Combine(dir, "BepInEx", "config", RacesOfValheim.PluginGUID + ".cfg"));
+            Assert.Contains("[Factions]", cfg);
+            Assert.Contains("[Debug]", cfg);
+
+            var patched = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+                .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Transpilers).Concat(i.Finalizers))
+                .Select(p => p.PatchMethod.DeclaringType).Where(t => t.Assembly == typeof(RacesOfValheim).Assembly).Distinct().Count();
+            Assert.True(patched > 300, "patch classes applied: " + patched);
+
+            GameObject plugin = PluginHost.Plugin.gameObject;
+            Assert.NotNull(plugin.GetComponent<FenrirRace>());
+            Assert.NotNull(plugin.GetComponent<SvermRace>());
+            Assert.NotNull(plugin.GetComponent<RaceCaveBuilding>());
+        }
+
+        [Fact]
+        public void ContentLandsInTheGamesRegistries()
+        {
+            Assert.NotNull(ObjectDB.instance.GetItemPrefab("FenrirCursedClaws"));
+            Assert.NotNull(ObjectDB.instance.GetStatusEffect("SE_FenrirCurse".GetStableHashCode()));
+            Assert.NotNull(ZNetScene.instance.GetPrefab("FenrirPackTrough"));
+            Assert.NotNull(ZNetScene.instance.GetPrefab("FenrirPack_Wolf"));
+            var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>();
+            Assert.Contains(hammer.m_itemData.m_shared.m_buildPieces.m_pieces, p => p.name == "FenrirPackTrough");
+        }
+
+        [Fact]
+        public void ChoosingARaceInTheMenuSetsItAndResetRaceTakesItOff()
+        {
+            Player player = PluginHost.LocalPlayer;
+            if (GameObject.Find("RaceSelectionMenu") == null) Run("resetrace");
+            Assert.NotNull(GameObject.Find("RaceSelectionMenu"));
+
+            Run("click FenrirButton");
+            Run("click OkButton");
+            Assert.Equal("Fenrir", player.m_customData["Race"]);
+            Assert.Equal("Fenrir", player.GetComponent<ZNetView>().GetZDO().GetString("RacesOfValheim_Race"));
+            Assert.True(player.GetSEMan().HaveStatusEffect("SE_FenrirCurse".GetStableHashCode()));
+            Assert.Null(GameObject.Find("RaceSelectionMenu"));
+
+            Run("resetrace");
+            Assert.False(player.m_customData.ContainsKey("Race"));
+            Assert.False(player.GetSEMan().HaveStatusEffect("SE_FenrirCurse".GetStableHashCode()));
+            Assert.NotNull(GameObject.Find("RaceSelectionMenu"));
+        }
+
+        [Fact]
+        public void ProgressionCommandsReportAndChangeTheState()
+        {
+            Assert.Contains("State: 1", Run("checkprogression"));
+            Run("increaseprogression");
+            Assert.Equal(2, BossProgressionManager.GetCurrentProgressionState());
+            Run("resetprogression");
+            Assert.Equal(1, BossProgressionManager.GetCurrentProgressionState());
+        }
+
+        [Fact]
+        public void EveryCommandRunsFromTheConsole()
+        {
+            foreach (string line in new[] { "dumpdverger", "dumpelder", "dumpgammel", "fenrirpack fill", "dumppotions",
+                "listprefabs Wolf", "dumpanim Wolf", "evillaugh" })
+            {
+                string printed = Run(line);
+                Assert.DoesNotContain("Unknown command", printed);
+                Assert.DoesNotContain("Exception", printed);
+                Assert.NotEqual("", printed.Trim());
+            }
+        }
+
+        [Fact]
+        public void CommandsThatCheckTheirArgumentsSayHowToUseThem()
+        {
+            Assert.Contains("Usage: listprefabs <substring>", Run("listprefabs"));
+            Assert.Contains("dumpanim <prefab>", Run("dumpanim"));
+            Assert.Contains("not found", Run("dumpdverger NoSuchPrefab"));
+        }
+    }
+}
