@@ -455,5 +455,165 @@ namespace RacesOfValheim.Tests
             main.InitRadialConfig(radial);
             Assert.Empty(Shown(radial));
         }
+    
+        // A prefab as the game holds it: outside the world, under an inactive holder.
+        private static GameObject Prefab(string name)
+        {
+            var holder = new GameObject("prefabs");
+            holder.SetActive(false);
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform, false);
+            ZNetScene.instance.m_prefabs.Add(prefab);
+            return prefab;
+        }
+
+        [Fact]
+        public void SkadiAndTrolMayBuildInATrollCaveWhileInside()
+        {
+            Player player = LocalPlayer("Skadi");
+            new GameObject("plugin").AddComponent<RaceCaveBuilding>();
+            Location cave = new GameObject("TrollCave02(Clone)").AddComponent<Location>();
+            cave.transform.position = new Vector3(100f, 0f, 0f);
+            Piece wall = Prefab("wood_wall").AddComponent<Piece>();
+            Piece door = Prefab("wood_door").AddComponent<Piece>();
+            door.m_allowedInDungeons = true;
+            PieceTable table = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
+            table.m_pieces.Add(wall.gameObject);
+            table.m_pieces.Add(door.gameObject);
+            player.GetInventory().AddItem(ItemPrefab("Hammer", s => s.m_buildPieces = table), 1);
+
+            EngineHost.Step(20);
+            Assert.False(wall.m_allowedInDungeons);
+
+            player.transform.position = new Vector3(110f, 0f, 0f);
+            EngineHost.Step(20);
+            Assert.True(wall.m_allowedInDungeons);
+            Assert.False(cave.m_noBuild);
+
+            // Just past the cave's radius still counts; farther out puts the pieces back as they were.
+            player.transform.position = new Vector3(130f, 0f, 0f);
+            EngineHost.Step(20);
+            Assert.True(wall.m_allowedInDungeons);
+            player.transform.position = new Vector3(140f, 0f, 0f);
+            EngineHost.Step(20);
+            Assert.False(wall.m_allowedInDungeons);
+            Assert.True(door.m_allowedInDungeons);
+
+            // A Trol may too; anyone else may not.
+            player.m_customData["Race"] = "Trol";
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Trol");
+            player.transform.position = new Vector3(100f, 0f, 0f);
+            EngineHost.Step(20);
+            Assert.True(wall.m_allowedInDungeons);
+            player.m_customData["Race"] = "Human";
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Human");
+            EngineHost.Step(20);
+            Assert.False(wall.m_allowedInDungeons);
+        }
+
+        [Fact]
+        public void TheServantTableRaisesOneServantAndThenWaitsOutItsCooldown()
+        {
+            Player player = LocalPlayer("Skeleton");
+            ButlerConfig.ResummonSeconds.Value = 30f;
+            GameObject servant = Prefab("BoneServant");
+            servant.AddComponent<ZNetView>();
+            servant.AddComponent<Humanoid>();
+            servant.AddComponent<MonsterAI>();
+            servant.AddComponent<BoneServantAI>();
+            // Woken with its switch already set, as the registered piece is.
+            var tableObject = new GameObject("ServantTable");
+            tableObject.SetActive(false);
+            tableObject.transform.position = new Vector3(5f, 0f, 5f);
+            tableObject.AddComponent<ZNetView>();
+            Switch use = tableObject.AddComponent<Switch>();
+            tableObject.AddComponent<ServantTableBehaviour>().m_switch = use;
+            tableObject.SetActive(true);
+
+            Func<BoneServantAI[]> raised = () => UnityEngine.Object.FindObjectsByType<BoneServantAI>(FindObjectsSortMode.None)
+                .Where(ai => ai.IsBoundTo(tableObject.transform.position)).ToArray();
+
+            Assert.True(use.Interact(player, false, false));
+            BoneServantAI first = Assert.Single(raised());
+            Assert.False(use.Interact(player, false, false));
+            Assert.Single(raised());
+            player.GetInventory().AddItem(ItemPrefab("Wood", w => { }), 1);
+            Assert.True(use.UseItem(player, player.GetInventory().GetAllItems().Last()));
+            Assert.Single(raised());
+
+            // Gone, it can only be raised again once the bones are ready.
+            UnityEngine.Object.DestroyImmediate(first.gameObject);
+            EngineHost.Step(100);
+            Assert.False(use.Interact(player, false, false));
+            Assert.Empty(raised());
+            EngineHost.Step(1450);
+            Assert.True(use.Interact(player, false, false));
+            Assert.Single(raised());
+        }
+
+        [Fact]
+        public void TheStarterWardIsPlacedOncePerWorldAndTakesBossDrops()
+        {
+            Player player = LocalPlayer("Fenrir");
+            GameObject ward = Prefab(RaceMenuWard.PrefabName);
+            ward.AddComponent<ZNetView>();
+            ward.AddComponent<RaceMenuWardBehavior>();
+
+            player.OnSpawned();
+            RaceMenuWardBehavior placed = Assert.Single(UnityEngine.Object.FindObjectsByType<RaceMenuWardBehavior>(FindObjectsSortMode.None));
+            Assert.True(Vector3.Distance(placed.transform.position, PlayerProfile.m_originalSpawnPoint) > 10f);
+            player.OnSpawned();
+            Assert.Single(UnityEngine.Object.FindObjectsByType<RaceMenuWardBehavior>(FindObjectsSortMode.None));
+
+            // A boss drop raises the personal progression, once; other items do nothing.
+            GameObject antler = ItemPrefab("HardAntler", s => s.m_itemType = ItemDrop.ItemData.ItemType.Trophy);
+            GameObject wishbone = ItemPrefab("Wishbone", s => s.m_itemType = ItemDrop.ItemData.ItemType.Trophy);
+            BossProgressionManager.UsePersonalProgression = true;
+            BossProgressionManager.PersonalState = 1;
+            try
+            {
+                player.GetInventory().AddItem(wishbone, 1);
+                player.GetInventory().AddItem(antler, 1);
+                ItemDrop.ItemData[] held = player.GetInventory().GetAllItems().ToArray();
+                Assert.True(placed.UseItem(player, held[0]));
+                Assert.Equal(4, BossProgressionManager.PersonalState);
+                Assert.True(placed.UseItem(player, held[1]));
+                Assert.Equal(4, BossProgressionManager.PersonalState);
+                Assert.Single(player.GetInventory().GetAllItems());
+            }
+            finally
+            {
+                BossProgressionManager.ClearPersonalState();
+                BossProgressionManager.UsePersonalProgression = false;
+            }
+        }
+
+        [Fact]
+        public void AFormCooldownSaysWhenTheFormIsReadyUnlessToldNotTo()
+        {
+            Player player = LocalPlayer("Fenrir");
+            foreach (bool say in new[] { true, false })
+            {
+                FenrirConfig.ReadyMessage.Value = say;
+                SE_FormCooldown cooldown = ScriptableObject.CreateInstance<SE_FormCooldown>();
+                cooldown.name = "SE_TestCooldown";
+                cooldown.m_ttl = 1f;
+                player.GetSEMan().AddStatusEffect(cooldown);
+                var output = new StringWriter();
+                TextWriter before = System.Console.Out;
+                System.Console.SetOut(output);
+                try
+                {
+                    EngineHost.Step(60);
+                }
+                finally
+                {
+                    System.Console.SetOut(before);
+                }
+                Assert.False(player.GetSEMan().HaveStatusEffect("SE_TestCooldown".GetStableHashCode()));
+                string shown = output.ToString();
+                Assert.Equal(say, shown.Contains("[Center]") || shown.Contains("[hud]"));
+            }
+        }
     }
 }
