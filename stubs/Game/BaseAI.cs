@@ -147,17 +147,48 @@ public partial class BaseAI : MonoBehaviour
         m_alerted = alert;
     }
 
-    // Nothing walks in the stand-in: a move order is remembered and reports arrival at once.
+    // The brain thinks once a physics step, as in the game.
+    public virtual void FixedUpdate()
+    {
+        if (m_character == null || m_character.IsDead())
+        {
+            return;
+        }
+        UpdateAI(Time.fixedDeltaTime);
+    }
+
+    // Steps straight towards the point at walk or run speed (no physics, no path finding); true once within dist.
     public bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         m_moveTarget = point;
-        m_moving = Vector3.Distance(point, transform.position) > dist;
-        return !m_moving;
+        Vector3 to = point - transform.position;
+        to.y = 0f;
+        float distance = to.magnitude;
+        if (distance <= dist)
+        {
+            m_moving = false;
+            return true;
+        }
+        m_moving = true;
+        float speed = m_character != null ? (run ? m_character.m_runSpeed : m_character.m_walkSpeed) : 2f;
+        float step = Mathf.Min(speed * dt, distance - dist);
+        Vector3 dir = to / distance;
+        transform.position += dir * step;
+        transform.rotation = Quaternion.LookRotation(dir);
+        if (m_character != null)
+        {
+            m_character.m_moveDir = dir;
+        }
+        return distance - step <= dist;
     }
 
     public void StopMoving()
     {
         m_moving = false;
+        if (m_character != null)
+        {
+            m_character.m_moveDir = Vector3.zero;
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -69,6 +69,15 @@ public partial class Humanoid : Character
         }
     }
 
+    // A creature starts with its default items in hand.
+    public virtual void Start()
+    {
+        if (!IsPlayer() && m_inventory.GetAllItems().Count == 0)
+        {
+            GiveDefaultItems();
+        }
+    }
+
     public Inventory GetInventory()
     {
         return m_inventory;

@@ -15,6 +15,7 @@ public partial class MonsterAI : BaseAI
     public bool m_sleeping;
 
     public GameObject m_follow;
+    private float m_lastAttackTime = -1000f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool UpdateAI(float dt)
@@ -33,7 +34,29 @@ public partial class MonsterAI : BaseAI
             return true;
         }
         UpdateTarget(dt);
-        if (m_follow != null && m_targetCreature == null)
+        if (m_targetCreature != null)
+        {
+            // Closes in on the target and swings when it is within the weapon's reach.
+            Humanoid humanoid = m_character as Humanoid;
+            ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
+            float range = weapon != null ? weapon.m_shared.m_aiAttackRange : 2f;
+            float interval = weapon != null ? weapon.m_shared.m_aiAttackInterval : 2f;
+            if (MoveTo(dt, m_targetCreature.transform.position, range, true) && humanoid != null && !humanoid.InAttack()
+                && Time.time - m_lastAttackTime >= interval)
+            {
+                Vector3 to = m_targetCreature.transform.position - transform.position;
+                to.y = 0f;
+                if (to.sqrMagnitude > 0.0001f)
+                {
+                    transform.rotation = Quaternion.LookRotation(to);
+                }
+                if (humanoid.StartAttack(m_targetCreature, false))
+                {
+                    m_lastAttackTime = Time.time;
+                }
+            }
+        }
+        else if (m_follow != null)
         {
             Follow(m_follow, dt);
         }
