@@ -81,6 +81,8 @@ namespace Jotunn.Managers
                 Logger.LogWarning("Cannot add a null status effect.");
                 return false;
             }
+            // Effects destroyed since (with the world they were made for) are forgotten.
+            StatusEffects.RemoveAll(known => known.StatusEffect == null);
             foreach (CustomStatusEffect known in StatusEffects)
             {
                 if (known.StatusEffect == customStatusEffect.StatusEffect

@@ -1,0 +1,213 @@
+using System;
+using System.IO;
+using Jotunn.Managers;
+using RacesOfValheim;
+using UnityEngine;
+using Xunit;
+
+namespace RacesOfValheim.Tests
+{
+    public class FenrirTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "rov-fenrir-" + Guid.NewGuid().ToString("N"));
+        private Player player;
+
+        public void Dispose()
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+
+        // A cursed Fenrir player, the Fenrir content registered as CreateAllModAssets does, and the race component
+        // ticking.
+        private void StartFenrir()
+        {
+            player = RaceWorld.Start(dir, "Fenrir");
+            FenrirRace race = new GameObject("RacesOfValheim").AddComponent<FenrirRace>();
+            race.CreateModAssets();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            player.m_customData["FenrirCurse_Active"] = "true";
+            player.OnSpawned();
+            Assert.True(Has("SE_FenrirCurse"));
+        }
+
+        private bool Has(string se) => player.GetSEMan().HaveStatusEffect(se.GetStableHashCode());
+
+        private string Form => player.GetComponent<ZNetView>().GetZDO().GetString("RacesOfValheim_FenrirForm", "");
+
+        private int Ready => player.GetComponent<ZNetView>().GetZDO().GetInt(FenrirVisuals.ReadyKey, -1);
+
+        private static void Night(bool night)
+        {
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = night ? 0f : 0.5f;
+            EngineHost.Step(2);
+        }
+
+        // A key press, then the wake-up and the grow (about 2 s).
+        private static void Press(KeyCode key)
+        {
+            EngineHost.PressKey(key);
+            EngineHost.Step();
+            EngineHost.ReleaseKey(key);
+            EngineHost.Step(100);
+        }
+
+        [Fact]
+        public void EachShapeshiftKeyGivesItsFormByProgressionAndTheSameKeyReverts()
+        {
+            StartFenrir();
+            BossProgressionManager.DebugState = 2;
+            Night(true);
+            Press(KeyCode.G);
+            Assert.Equal("", Form);
+
+            // State 3: the wolf, by night only.
+            BossProgressionManager.DebugState = 3;
+            Night(false);
+            Press(KeyCode.G);
+            Assert.Equal("", Form);
+            Night(true);
+            Press(KeyCode.G);
+            Assert.Equal("Wolf", Form);
+            Assert.True(Has("SE_WolfForm"));
+            Press(KeyCode.G);
+            Assert.Equal("", Form);
+            Assert.False(Has("SE_WolfForm"));
+
+            // State 5: G is the Ulv, by day too; H the Fenring, by night only.
+            BossProgressionManager.DebugState = 5;
+            Night(false);
+            Press(KeyCode.G);
+            Assert.Equal("Ulv", Form);
+            Press(KeyCode.G);
+            Press(KeyCode.H);
+            Assert.Equal("", Form);
+            Night(true);
+            Press(KeyCode.H);
+            Assert.Equal("Fenring", Form);
+            Assert.True(Has("SE_FenrirForm"));
+            Press(KeyCode.H);
+            Assert.Equal("", Form);
+        }
+
+        [Fact]
+        public void TheCultistLastsAMinuteAndThenWaitsOutItsCooldownUntilStateEight()
+        {
+            StartFenrir();
+            BossProgressionManager.DebugState = 6;
+            Night(true);
+            Press(KeyCode.J);
+            Assert.Equal("Fenring_Cultist", Form);
+            Assert.Equal(60f, player.GetSEMan().GetStatusEffect("SE_CultistForm".GetStableHashCode()).m_ttl);
+
+            Press(KeyCode.J);
+            Assert.Equal("", Form);
+            Assert.Equal(600f, player.GetSEMan().GetStatusEffect("SE_CultistCooldown".GetStableHashCode()).m_ttl);
+            Press(KeyCode.J);
+            Assert.Equal("", Form);
+
+            // At state 8 the Cultist is free: no night, no time limit, no cooldown.
+            BossProgressionManager.DebugState = 8;
+            Night(false);
+            Press(KeyCode.J);
+            Assert.Equal("Fenring_Cultist", Form);
+            Assert.Equal(0f, player.GetSEMan().GetStatusEffect("SE_CultistForm".GetStableHashCode()).m_ttl);
+            Press(KeyCode.J);
+            Assert.False(Has("SE_CultistCooldown"));
+        }
+
+        [Fact]
+        public void DawnRevertsANightFormAndSunSicknessHoldsItOffNightStartEndsADayForm()
+        {
+            StartFenrir();
+            BossProgressionManager.DebugState = 5;
+            Night(true);
+            Press(KeyCode.H);
+            Assert.Equal("Fenring", Form);
+
+            Night(false);
+            EngineHost.Step(30);
+            Assert.Equal("", Form);
+            Assert.False(Has("SE_FenrirForm"));
+            Night(true);
+            Press(KeyCode.H);
+            Assert.Equal("", Form);
+
+            // A day form taken by day ends when night falls; the cooldowns are cleared then too.
+            BossProgressionManager.DebugState = 7;
+            Night(false);
+            Press(KeyCode.H);
+            Assert.Equal("Fenring", Form);
+            player.GetSEMan().AddStatusEffect("SE_CultistCooldown".GetStableHashCode());
+            Night(true);
+            EngineHost.Step(30);
+            Assert.Equal("", Form);
+            Assert.False(Has("SE_FenrirForm"));
+            Assert.False(Has("SE_CultistCooldown"));
+        }
+
+        [Fact]
+        public void TheEyesAreToldWhetherAFormCanBeTaken()
+        {
+            StartFenrir();
+            BossProgressionManager.DebugState = 2;
+            Night(true);
+            Assert.Equal((int)FenrirVisuals.ReadyState.None, Ready);
+
+            BossProgressionManager.DebugState = 3;
+            EngineHost.Step();
+            Assert.Equal((int)FenrirVisuals.ReadyState.Form, Ready);
+
+            BossProgressionManager.DebugState = 6;
+            EngineHost.Step();
+            Assert.Equal((int)FenrirVisuals.ReadyState.Cultist, Ready);
+            player.GetSEMan().AddStatusEffect("SE_CultistCooldown".GetStableHashCode());
+            EngineHost.Step();
+            Assert.Equal((int)FenrirVisuals.ReadyState.Form, Ready);
+
+            // By day the wolf of state 3 cannot be taken.
+            BossProgressionManager.DebugState = 3;
+            Night(false);
+            Assert.Equal((int)FenrirVisuals.ReadyState.None, Ready);
+        }
+
+        [Fact]
+        public void InAFormTheAttackTriggerIsCountedForTheFormAndKeptFromThePlayer()
+        {
+            StartFenrir();
+            BossProgressionManager.DebugState = 3;
+            Night(true);
+            int before = FenrirForms.AttackEvents;
+            player.OnAttackTrigger();
+            Assert.Equal(before, FenrirForms.AttackEvents);
+
+            Press(KeyCode.G);
+            Assert.Equal("Wolf", Form);
+            player.OnAttackTrigger();
+            Assert.Equal(before + 1, FenrirForms.AttackEvents);
+        }
+
+        [Fact]
+        public void TheCurseAddsDamageToCarriedItemsAndArmourByState()
+        {
+            StartFenrir();
+            BossProgressionManager.DebugState = 4;
+            var carried = new ItemDrop.ItemData();
+            carried.m_shared.m_damages.m_slash = 10f;
+            carried.m_shared.m_damages.m_fire = 4f;
+            player.GetInventory().AddItem(carried);
+            var elsewhere = new ItemDrop.ItemData();
+            elsewhere.m_shared.m_damages.m_slash = 10f;
+            float armour = player.GetBodyArmor();
+
+            Assert.Equal(30f, carried.GetDamage().m_slash);
+            Assert.Equal(4f, carried.GetDamage().m_fire);
+            Assert.Equal(0f, carried.GetDamage().m_blunt);
+            Assert.Equal(10f, elsewhere.GetDamage().m_slash);
+
+            player.GetSEMan().RemoveStatusEffect("SE_FenrirCurse".GetStableHashCode());
+            Assert.Equal(10f, carried.GetDamage().m_slash);
+            Assert.Equal(armour - 12f, player.GetBodyArmor());
+        }
+    }
+}
