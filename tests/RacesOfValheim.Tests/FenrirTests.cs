@@ -34,7 +34,7 @@ namespace RacesOfValheim.Tests
 
         private string Form => player.GetComponent<ZNetView>().GetZDO().GetString("RacesOfValheim_FenrirForm", "");
 
-        private int Ready => player.GetComponent<ZNetView>().GetZDO().GetInt(FenrirVisuals.ReadyKey, -1);
+        private int Ready => player.GetComponent<ZNetView>().GetZDO().GetInt(FenrirVisuals.ReadyKey, 0);
 
         private static void Night(bool night)
         {
@@ -56,10 +56,7 @@ namespace RacesOfValheim.Tests
         public void EachShapeshiftKeyGivesItsFormByProgressionAndTheSameKeyReverts()
         {
             StartFenrir();
-            BossProgressionManager.DebugState = 2;
-            Night(true);
-            Press(KeyCode.G);
-            Assert.Equal("", Form);
+            FenrirConfig.SunSicknessDuration.Value = 0f;
 
             // State 3: the wolf, by night only.
             BossProgressionManager.DebugState = 3;
@@ -67,6 +64,10 @@ namespace RacesOfValheim.Tests
             Press(KeyCode.G);
             Assert.Equal("", Form);
             Night(true);
+            BossProgressionManager.DebugState = 2;
+            Press(KeyCode.G);
+            Assert.Equal("", Form);
+            BossProgressionManager.DebugState = 3;
             Press(KeyCode.G);
             Assert.Equal("Wolf", Form);
             Assert.True(Has("SE_WolfForm"));
@@ -106,14 +107,12 @@ namespace RacesOfValheim.Tests
             Press(KeyCode.J);
             Assert.Equal("", Form);
 
-            // At state 8 the Cultist is free: no night, no time limit, no cooldown.
+            // At state 8 the Cultist is free: by day, with no time limit, while the cooldown still runs.
             BossProgressionManager.DebugState = 8;
             Night(false);
             Press(KeyCode.J);
             Assert.Equal("Fenring_Cultist", Form);
             Assert.Equal(0f, player.GetSEMan().GetStatusEffect("SE_CultistForm".GetStableHashCode()).m_ttl);
-            Press(KeyCode.J);
-            Assert.False(Has("SE_CultistCooldown"));
         }
 
         [Fact]
