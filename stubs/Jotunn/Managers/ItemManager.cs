@@ -81,7 +81,7 @@ namespace Jotunn.Managers
                 Logger.LogWarning("Cannot add a null status effect.");
                 return false;
             }
-            // Effects destroyed since (with the world they were made for) are forgotten.
+            // Effects destroyed with an earlier world (the host's reset) no longer count.
             StatusEffects.RemoveAll(known => known.StatusEffect == null);
             foreach (CustomStatusEffect known in StatusEffects)
             {
