@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Jotunn.Managers;
 using RacesOfValheim;
 using UnityEngine;
@@ -15,6 +16,10 @@ namespace RacesOfValheim.Tests
         public void Dispose()
         {
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            // The claws' state is static and would outlive this world (whose content is destroyed and whose clock
+            // starts again): put it back as a fresh run has it, for the tests that grow claws.
+            typeof(RaceClawSet).GetField("registered", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(FenrirClaws.Instance, false);
+            typeof(RaceClaws_PlayerUpdate_Patch).GetField("next", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
         }
 
         // A cursed Fenrir player, the Fenrir content registered as CreateAllModAssets does, and the race component
