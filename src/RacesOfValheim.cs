@@ -33,6 +33,9 @@ namespace RacesOfValheim
         {
             Instance = this;
 
+            AlfarConfig.Bind(Config);
+            AlfarPowerConfig.Bind(Config);
+            AlfarNexusConfig.Bind(Config);
             AswidConfig.Bind(Config);
             DraughConfig.Bind(Config);
             DvergarConfigManagement.Bind(Config);
@@ -85,6 +88,12 @@ namespace RacesOfValheim
             Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new TrolPoseCommand());
             Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new TrolSoundCommand("trolsdeath", TrolSounds.Death));
             Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new TrolSoundCommand("trolsbuilding", TrolSounds.Building));
+
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new AlfarStatusCommand());
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new AlfarResetCommand());
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new AlfarEitrCommand());
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new AlfarHpCommand());
+            Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new AlfarProbeCommand());
         }
 
         public static void ResetRace()
@@ -254,6 +263,7 @@ namespace RacesOfValheim
             DvergarRace.Instance.CreateModAssets();
             TrentaRace.Instance.CreateModAssets();
             SvermRace.Instance.CreateModAssets();
+            AlfarRace.CreateModAssets();
             WarVultureItem.Register();
             TrolsHammerItem.Register();
             BoneServant.Register();
