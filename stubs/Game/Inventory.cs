@@ -217,6 +217,7 @@ public partial class Inventory
                 }
             }
         }
+        bool first = true;
         while (left > 0)
         {
             Vector2i slot = FindEmptySlot(true);
@@ -225,7 +226,9 @@ public partial class Inventory
                 Changed();
                 return false;
             }
-            ItemDrop.ItemData part = left == item.m_stack ? item : item.Clone();
+            // The item itself fills the first slot, copies the rest (never the same object twice).
+            ItemDrop.ItemData part = first ? item : item.Clone();
+            first = false;
             part.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
             part.m_gridPos = slot;
             m_inventory.Add(part);
