@@ -349,6 +349,68 @@ namespace RacesOfValheim.Tests
             Assert.Equal(70f, punch.Damage.m_blunt);
         }
 
+        // The vanilla placeholders and the Trol race's content, registered as CreateAllModAssets does.
+        private static void TrolContent()
+        {
+            GameHost.LoadVanillaContent();
+            TrolRace.Instance.CreateModAssets();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+        }
+
+        private static int Coins(Player player) => player.GetInventory().CountItems("$item_coins");
+
+        [Fact]
+        public void TheWarTotemHiresTroopsAtTheirPricesOnlyForATrol()
+        {
+            Player player = Trol(1);
+            TrolContent();
+            Piece totemPiece = ZNetScene.instance.GetPrefab(TrolTotem.PieceName).GetComponent<Piece>();
+
+            // Only a trol may place the totem.
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Human");
+            player.m_customData["Race"] = "Human";
+            Assert.False(player.PlacePiece(totemPiece, Vector3.right * 5f, Quaternion.identity, true, true));
+            Assert.Null(PlacedAt(Vector3.right * 5f));
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Trol");
+            player.m_customData["Race"] = "Trol";
+            Assert.True(player.PlacePiece(totemPiece, Vector3.right * 5f, Quaternion.identity, true, true));
+            TrolTotemBehaviour totem = PlacedAt(Vector3.right * 5f).GetComponent<TrolTotemBehaviour>();
+
+            player.GetInventory().m_height = 40; // room for the purse in stacks of 50
+            player.GetInventory().AddItem("Coins", 1000, 1, 0, 0L, "");
+            totem.HireFromStore("troll");
+            Assert.Equal(300, Coins(player));
+            Assert.Equal(1, totem.CountGroups());
+            Assert.Single(RaisedThrall.BoundTo(totem.transform.position));
+
+            // Not enough coins, or a troop that waits for the king's head: nothing is taken.
+            totem.HireFromStore("troll");
+            totem.HireFromStore("goblin_patrol");
+            Assert.Equal(300, Coins(player));
+            Assert.Equal(1, totem.CountGroups());
+
+            // Yagluth's drop crowns the totem from state 6; then the goblins come, six for 1400.
+            player.GetInventory().AddItem("Coins", 9000, 1, 0, 0L, "");
+            ItemDrop.ItemData drop = player.GetInventory().AddItem(TrolTotem.UpgradeItem, 1, 1, 0, 0L, "");
+            totem.m_switch.m_onUse(totem.m_switch, player, drop);
+            Assert.False(totem.IsUpgraded());
+            BossProgressionManager.DebugState = 6;
+            totem.m_switch.m_onUse(totem.m_switch, player, drop);
+            Assert.True(totem.IsUpgraded());
+            totem.HireFromStore("goblin_patrol");
+            Assert.Equal(9300 - 1400, Coins(player));
+            Assert.Equal(7, RaisedThrall.BoundTo(totem.transform.position).Count);
+
+            // Five warbands at most.
+            totem.HireFromStore("greydwarf_patrol");
+            totem.HireFromStore("troll_summoned");
+            totem.HireFromStore("goblin_band");
+            Assert.Equal(9300 - 1400 - 400 - 900 - 2000, Coins(player));
+            totem.HireFromStore("troll");
+            Assert.Equal(5, totem.CountGroups());
+            Assert.Equal(9300 - 1400 - 400 - 900 - 2000, Coins(player));
+        }
+
         // A build piece prefab with a network view.
         private static Piece PiecePrefab()
         {
