@@ -265,5 +265,89 @@ namespace RacesOfValheim.Tests
             Terminal.RunLine("evillaugh");
             Assert.Equal(0L, zdo.GetLong(SkeletonEvilLaugh.ZdoKey, 0L));
         }
+
+        private static void Item(string name)
+        {
+            GameObject prefab = Prefab(name, typeof(ZNetView), typeof(ItemDrop));
+            prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name;
+            if (!ObjectDB.instance.m_items.Contains(prefab)) ObjectDB.instance.m_items.Add(prefab);
+        }
+
+        [Fact]
+        public void ASentryRaisedFromItsPieceGivesBackItsCostWhenItDies()
+        {
+            StartSkeleton(1, () =>
+            {
+                Item("Ruby");
+                Item("TrophySkeleton");
+                Item("BoneFragments");
+                Prefab("Skeleton", typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(CharacterDrop));
+                Prefab("ArmorStand", typeof(ZNetView), typeof(Piece), typeof(WearNTear));
+            });
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(SkeletonSentry.SeedPieceName), new Vector3(3f, 0f, 3f), Quaternion.identity);
+            EngineHost.Step(2);
+            Character sentry = Array.Find(Character.GetAllCharacters().ToArray(), c => c.name.StartsWith(SkeletonSentry.SentryName));
+            Assert.NotNull(sentry);
+            Assert.True(sentry.IsTamed());
+            Assert.Equal(0f, sentry.m_speed);
+
+            sentry.Damage(Blow(1e6f));
+            EngineHost.Step();
+
+            int Dropped(string item) => Array.FindAll(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), d => d.name == item + "(Clone)").Length;
+            Assert.Equal(1, Dropped(SkeletonBonePile.SoulStoneName));
+            Assert.Equal(1, Dropped("TrophySkeleton"));
+            Assert.Equal(SkeletonSentry.BoneCost, Dropped("BoneFragments"));
+        }
+
+        [Fact]
+        public void FromTierFiveTheFireAuraBurnsAroundTheSkeletonAndIsShown()
+        {
+            // The flame source is looked up once a process; this world has its own torch.
+            typeof(SkeletonVisuals).GetField("flameSourceResolved", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            StartSkeleton(4, () =>
+            {
+                GameObject torch = Prefab("piece_groundtorch_wood", typeof(ZNetView), typeof(Piece));
+                var flames = new GameObject("flames");
+                flames.transform.SetParent(torch.transform, false);
+                flames.AddComponent<ParticleSystem>();
+            });
+            Assert.Null(player.transform.Find("SkeletonFireAuraVFX"));
+
+            BossProgressionManager.DebugState = 5;
+            EngineHost.Step();
+            Transform aura = player.transform.Find("SkeletonFireAuraVFX");
+            Assert.NotNull(aura);
+            Assert.NotNull(aura.GetComponentInChildren<ParticleSystem>());
+
+            BossProgressionManager.DebugState = 4;
+            EngineHost.Step(2);
+            Assert.Null(player.transform.Find("SkeletonFireAuraVFX"));
+        }
+
+        [Fact]
+        public void FromTierSevenKillsRaiseTamedThrallsUpToTheCap()
+        {
+            StartSkeleton(6, () => Prefab("Skeleton_NoArcher", typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(ZSyncAnimation)));
+            GameObject boar = Prefab("Boar", typeof(ZNetView), typeof(Humanoid));
+            int Thralls() => Character.GetAllCharacters().FindAll(c => c.name.StartsWith(SkeletonBonePile.ThrallMeleeName) && !c.IsDead()).Count;
+            void Kill() => UnityEngine.Object.Instantiate(boar, new Vector3(4f, 0f, 4f), Quaternion.identity).GetComponent<Character>().Damage(Blow(1e6f, player));
+
+            Kill();
+            Assert.Equal(0, Thralls());
+
+            BossProgressionManager.DebugState = 7;
+            for (int i = 0; i < 4; i++) Kill();
+            Assert.Equal(3, Thralls());
+            Character thrall = Character.GetAllCharacters().Find(c => c.name.StartsWith(SkeletonBonePile.ThrallMeleeName));
+            Assert.True(thrall.IsTamed());
+            Assert.Equal(Character.Faction.Players, thrall.m_faction);
+            Assert.Same(player.gameObject, thrall.GetComponent<MonsterAI>().GetFollowTarget());
+
+            // A kill by something else raises nothing.
+            BossProgressionManager.DebugState = 8;
+            UnityEngine.Object.Instantiate(boar).GetComponent<Character>().Damage(Blow(1e6f));
+            Assert.Equal(3, Thralls());
+        }
     }
 }
