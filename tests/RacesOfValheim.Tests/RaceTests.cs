@@ -6,6 +6,8 @@ using BepInEx.Configuration;
 using RacesOfValheim;
 using HarmonyLib;
 using UnityEngine;
+using TMPro;
+using UnityEngine.UI;
 using Valheim.UI;
 using Xunit;
 
@@ -614,6 +616,80 @@ namespace RacesOfValheim.Tests
                 string shown = output.ToString();
                 Assert.Equal(say, shown.Contains("[Center]") || shown.Contains("[hud]"));
             }
+        }
+
+        [Fact]
+        public void TheCompendiumPageFollowsTheRaceAndItsProgression()
+        {
+            Player player = LocalPlayer("Skadi");
+            TextsDialog dialog = new GameObject("TextsDialog").AddComponent<TextsDialog>();
+            var known = Traverse.Create(player).Field<Dictionary<string, string>>("m_knownTexts").Value;
+            Func<string, int> lines = key => known[key].Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
+
+            BossProgressionManager.DebugState = 1;
+            dialog.Setup(player);
+            int early = lines("$rov_compendium_skadi_title");
+            BossProgressionManager.DebugState = 8;
+            dialog.Setup(player);
+            Assert.True(lines("$rov_compendium_skadi_title") > early + 15);
+
+            // A new race replaces the old page rather than adding to it.
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Trol");
+            dialog.Setup(player);
+            Assert.False(known.ContainsKey("$rov_compendium_skadi_title"));
+            Assert.True(known.ContainsKey("$rov_compendium_trol_title"));
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Human");
+            dialog.Setup(player);
+            Assert.DoesNotContain(known.Keys, k => k.StartsWith("$rov_compendium_"));
+        }
+
+        private static GameObject RequirementRow(Transform parent, string name, string amount)
+        {
+            var row = new GameObject("req");
+            row.transform.SetParent(parent, false);
+            new GameObject("res_icon").AddComponent<Image>().transform.SetParent(row.transform, false);
+            TMP_Text text = new GameObject("res_name").AddComponent<TMP_Text>();
+            text.transform.SetParent(row.transform, false);
+            text.text = name;
+            TMP_Text count = new GameObject("res_amount").AddComponent<TMP_Text>();
+            count.transform.SetParent(row.transform, false);
+            count.text = amount;
+            row.SetActive(name != "");
+            return row;
+        }
+
+        [Fact]
+        public void TheBuildMenuNamesTheRacesAReservedStationIsFor()
+        {
+            Player player = LocalPlayer("Trenta");
+            Hud hud = new GameObject("hud").AddComponent<Hud>();
+            hud.m_requirementItems = new[]
+            {
+                RequirementRow(hud.transform, "$item_wood", "4"),
+                RequirementRow(hud.transform, "$item_stone", "2"),
+                RequirementRow(hud.transform, "", ""),
+                RequirementRow(hud.transform, "", "")
+            };
+            Piece grove = new GameObject("TrentaHeartwoodGrove").AddComponent<Piece>();
+            grove.m_resources = new Piece.Requirement[2];
+            Func<int, string> name = i => hud.m_requirementItems[i].transform.Find("res_name").GetComponent<TMP_Text>().text;
+
+            hud.SetupPieceInfo(grove);
+            Assert.Equal(RaceStationLock.NameOf("Trenta"), name(0));
+            Assert.Equal("$item_wood", name(1));
+            Assert.Equal("$item_stone", name(2));
+            Assert.True(hud.m_requirementItems[2].activeSelf);
+            Assert.Equal(Color.white, hud.m_requirementItems[0].transform.Find("res_icon").GetComponent<Image>().color);
+
+            // Anyone else sees the row greyed.
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Trol");
+            hud.SetupPieceInfo(grove);
+            Assert.Equal(Color.gray, hud.m_requirementItems[0].transform.Find("res_icon").GetComponent<Image>().color);
+
+            // An unreserved piece keeps its rows.
+            hud.m_requirementItems[0].transform.Find("res_name").GetComponent<TMP_Text>().text = "$item_wood";
+            hud.SetupPieceInfo(new GameObject("piece_workbench").AddComponent<Piece>());
+            Assert.Equal("$item_wood", name(0));
         }
     }
 }
