@@ -117,7 +117,22 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
-        GetSEMan().Update(Time.fixedDeltaTime);
+        float dt = Time.fixedDeltaTime;
+        GetSEMan().Update(dt);
+        if (this is Player player && player.IsDebugFlying())
+        {
+            // Debug flight (also the bat and mount forms): the velocity it sets carries the character.
+            UpdateDebugFly(dt);
+            transform.position += (m_body != null ? m_body.linearVelocity : m_currentVel) * dt;
+        }
+        else if (m_flying)
+        {
+            UpdateFlying(dt);
+        }
+        else if (m_swimming)
+        {
+            UpdateSwimming(dt);
+        }
     }
 
     public static List<Character> GetAllCharacters()
@@ -597,5 +612,11 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateDebugFly(float dt)
     {
+        float speed = m_run ? m_debugFlySpeed * 2.5f : m_debugFlySpeed;
+        m_currentVel = m_moveDir * speed;
+        if (m_body != null)
+        {
+            m_body.linearVelocity = m_currentVel;
+        }
     }
 }
