@@ -4,6 +4,7 @@ using System.Linq;
 using HarmonyLib;
 using RacesOfValheim.Host;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace RacesOfValheim.Tests
@@ -104,6 +105,15 @@ namespace RacesOfValheim.Tests
             Assert.Equal(2, BossProgressionManager.GetCurrentProgressionState());
             Run("resetprogression");
             Assert.Equal(1, BossProgressionManager.GetCurrentProgressionState());
+        }
+
+        [Fact]
+        public void MenuAndMessagesReadAsEnglishWithTheirArgumentsInPlace()
+        {
+            if (GameObject.Find("RaceSelectionMenu") == null) Run("resetrace");
+            Assert.Equal("Choose your race", GameObject.Find("RaceSelectionMenu/SelectionPanel/Title").GetComponent<Text>().text);
+            Assert.Equal("Fenrir", GameObject.Find("RaceSelectionMenu/SelectionPanel/FenrirButton").GetComponentInChildren<Text>().text);
+            Assert.Contains("[hud] Nothing to reset. Last boss defeated: No bosses. Progression: 1/8.", Run("resetprogression"));
         }
 
         [Fact]
