@@ -143,6 +143,21 @@ public static class GameHost
                 AddConversions(pair.Key, pair.Value);
                 continue;
             }
+            Humanoid humanoid = pair.Key.GetComponent<Humanoid>();
+            if (humanoid != null)
+            {
+                var items = new List<GameObject>();
+                foreach (string itemName in pair.Value.Split(','))
+                {
+                    GameObject item = s_vanillaPrefabs.Find(p => p.name == itemName);
+                    if (item != null)
+                    {
+                        items.Add(item);
+                    }
+                }
+                humanoid.m_defaultItems = items.ToArray();
+                continue;
+            }
             GameObject target = s_vanillaPrefabs.Find(p => p.name == pair.Value);
             if (target == null)
             {
@@ -162,6 +177,11 @@ public static class GameHost
             if (drop != null)
             {
                 drop.m_itemData.m_shared.m_attack.m_attackProjectile = target;
+            }
+            Turret turret = pair.Key.GetComponent<Turret>();
+            if (turret != null)
+            {
+                turret.m_defaultAmmo = target.GetComponent<ItemDrop>();
             }
             Beehive hive = pair.Key.GetComponent<Beehive>();
             if (hive != null)
@@ -253,7 +273,9 @@ public static class GameHost
     {
         GameObject child = Child(parent, name);
         child.AddComponent<MeshFilter>().sharedMesh = s_placeholderMesh;
-        child.AddComponent<MeshRenderer>();
+        var material = new Material(Shader.Find("Standard"));
+        material.name = parent.name + "_mat";
+        child.AddComponent<MeshRenderer>().sharedMaterial = material;
         return child;
     }
 
@@ -326,6 +348,7 @@ public static class GameHost
             case "ship":
             case "cooking":
             case "fire":
+            case "turret":
                 MakePiece(go, name, lower, kind);
                 break;
             default:
@@ -368,6 +391,9 @@ public static class GameHost
                 break;
             case "cooking":
                 go.AddComponent<CookingStation>().m_name = piece.m_name;
+                break;
+            case "turret":
+                go.AddComponent<Turret>().m_name = piece.m_name;
                 break;
             case "fire":
                 go.AddComponent<Fireplace>();
@@ -428,6 +454,11 @@ public static class GameHost
                 shared.m_animationState = ItemDrop.ItemData.AnimationState.Bow;
                 shared.m_damages.m_pierce = 10f;
                 shared.m_useDurability = true;
+                break;
+            case "ammo":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
+                shared.m_maxStackSize = 100;
+                shared.m_damages.m_pierce = 10f;
                 break;
             case "staff":
                 shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
