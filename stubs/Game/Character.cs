@@ -113,6 +113,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual void FixedUpdate()
     {
+        CheckDeath();
         if (m_dead)
         {
             return;
@@ -312,6 +313,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         GetSEMan().OnDamaged(hit, attacker);
         ApplyDamage(hit, true, true, mod);
+        CheckDeath();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -326,10 +328,15 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
-        m_currentHealth -= total;
-        if (m_currentHealth <= 0f)
+        // A lethal blow leaves the health at zero; the death itself follows (CheckDeath), after the method returns.
+        m_currentHealth = Mathf.Max(0f, m_currentHealth - total);
+    }
+
+    // Health at zero (and not already dead) means death.
+    private void CheckDeath()
+    {
+        if (!m_dead && m_currentHealth <= 0f)
         {
-            m_currentHealth = 0f;
             OnDeath();
         }
     }

@@ -1,0 +1,282 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using HarmonyLib;
+using Jotunn.Managers;
+using RacesOfValheim;
+using UnityEngine;
+using Xunit;
+
+namespace RacesOfValheim.Tests
+{
+    // The Alfar: joined by the plugin's Awake (configs, console commands) and CreateAllModAssets (content).
+    public class AlfarTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "rov-alfar-" + Guid.NewGuid().ToString("N"));
+        private readonly StringWriter output = new StringWriter();
+        private readonly TextWriter stdout = System.Console.Out;
+        private Player player;
+
+        public void Dispose()
+        {
+            System.Console.SetOut(stdout);
+            BossProgressionManager.DebugState = -1;
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+
+        // The world, its vanilla content and console, the plugin loaded as BepInEx loads it (its own patches taken off
+        // again: TestWorld has applied them once already), the content registered, and a local Alfar player.
+        private Player StartAlfar(int state = 1, string race = "Alfar")
+        {
+            TestWorld.Start();
+            GameHost.LoadVanillaContent();
+            new GameObject("Console").AddComponent<global::Console>();
+            new GameObject("Store").AddComponent<StoreGui>();
+            Paths.ConfigPath = dir;
+            new GameObject("Plugin").AddComponent<global::RacesOfValheim.RacesOfValheim>();
+            var harmony = new Harmony(global::RacesOfValheim.RacesOfValheim.PluginGUID);
+            foreach (var method in harmony.GetPatchedMethods().ToList())
+            {
+                harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id);
+            }
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            BossProgressionManager.DebugState = state;
+
+            var go = new GameObject("Player");
+            go.AddComponent<ZNetView>();
+            player = go.AddComponent<Player>();
+            player.m_customData["Race"] = race;
+            go.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", race);
+            player.OnSpawned();
+            AlfarPowers.ResetCooldowns(player);
+            AlfarHeimkall.InvulnerableUntil = 0f;
+            EngineHost.Step();
+            System.Console.SetOut(output);
+            return player;
+        }
+
+        // Eats a vanilla food (20 health, 20 stamina): an Alfar draws eitr from it, and starts full.
+        private void Eat(string food = "Blueberries")
+        {
+            player.EatFood(ObjectDB.instance.GetItemPrefab(food).GetComponent<ItemDrop>().m_itemData);
+            player.AddEitr(player.GetMaxEitr());
+        }
+
+        private static HitData Blow(float slash, HitData.HitType type = HitData.HitType.Undefined)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_slash = slash;
+            hit.m_hitType = type;
+            return hit;
+        }
+
+        private int Count(string prefab) =>
+            UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)
+                .Count(v => v.gameObject.name.StartsWith(prefab + "(") || v.gameObject.name == prefab);
+
+        [Fact]
+        public void ContentIsRegisteredWhenTheGamesContentIsReady()
+        {
+            StartAlfar();
+            foreach (string name in new[] { "AlfarDrone", "AlfarGrafvaettir", "AlfarNeistvordr", "AlfarSteinvordr",
+                                            "AlfarNexus", "AlfarInngangskista", "AlfarEldividarkista", "AlfarLjosgard", "AlfarSigil" })
+            {
+                Assert.True(ZNetScene.instance.GetPrefab(name) != null, name);
+            }
+            Assert.NotNull(ObjectDB.instance.GetStatusEffect(SE_AlfarStats.EffectName.GetStableHashCode()));
+            Assert.NotNull(ObjectDB.instance.GetStatusEffect(AlfarStatusEffects.TimerName("graf").GetStableHashCode()));
+            Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item != null && r.m_item.gameObject.name == "AlfarSigil");
+
+            // The Alfar wears the passive effect; once another race, it is taken off.
+            Assert.True(player.GetSEMan().HaveStatusEffect(SE_AlfarStats.EffectName.GetStableHashCode()));
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Trol");
+            EngineHost.Step();
+            Assert.False(player.GetSEMan().HaveStatusEffect(SE_AlfarStats.EffectName.GetStableHashCode()));
+        }
+
+        [Fact]
+        public void ConsoleCommandsReportAndSetTheAlfarsState()
+        {
+            StartAlfar();
+            Eat();
+            Assert.Equal(20f, player.GetMaxEitr());
+
+            Assert.True(Terminal.RunLine("alfarstatus"));
+            Assert.Contains("race=Alfar", output.ToString());
+            Assert.Contains("Heimkall: READY", output.ToString());
+            Assert.Contains("passive status effect: on", output.ToString());
+
+            Terminal.RunLine("alfareitr 5");
+            Assert.Equal(5f, player.GetEitr());
+            Terminal.RunLine("alfareitr 500");
+            Assert.Equal(20f, player.GetEitr());
+            Terminal.RunLine("alfareitr 0");
+            Assert.Equal(0f, player.GetEitr());
+            Terminal.RunLine("alfareitr FULL");
+            Assert.Equal(20f, player.GetEitr());
+            Terminal.RunLine("alfareitr lots");
+            Assert.Equal(20f, player.GetEitr());
+            Assert.Contains("alfareitr <number|full|0>", output.ToString());
+
+            // Health never goes below 1 through the command.
+            Terminal.RunLine("alfarhp 0");
+            Assert.Equal(1f, player.GetHealth());
+            Assert.False(player.IsDead());
+            Terminal.RunLine("alfarhp 12.5");
+            Assert.Equal(12.5f, player.GetHealth());
+            Terminal.RunLine("alfarhp");
+            Assert.Contains("alfarhp <number>", output.ToString());
+
+            Assert.True(Terminal.RunLine("alfarprobe Surtling"));
+            Assert.Contains("done, 1 prefab(s)", output.ToString());
+            Assert.DoesNotContain("failed", output.ToString());
+        }
+
+        [Fact]
+        public void AlfarResetReadiesTheMiningDronesAndHeimkallAgain()
+        {
+            StartAlfar(2);
+            Eat();
+            AlfarPowerConfig.GrafEitr.Value = 5f;
+            player.GetInventory().AddItem("Stone", 20, 1, 0, 0L, "");
+            player.GetInventory().AddItem("Flint", 20, 1, 0, 0L, "");
+            int stone = player.GetInventory().CountItems("$item_stone");
+
+            EngineHost.PressKey(AlfarPowerConfig.GrafvaettirKey.Value.MainKey);
+            EngineHost.Step();
+            EngineHost.ReleaseKey(AlfarPowerConfig.GrafvaettirKey.Value.MainKey);
+            EngineHost.Step();
+            int thrown = Count("AlfarGrafvaettir");
+            Assert.Equal(AlfarPowerConfig.GrafCount.Value, thrown);
+            Assert.Equal(stone - AlfarPowerConfig.GrafStone.Value, player.GetInventory().CountItems("$item_stone"));
+            Assert.True(AlfarStatusEffects.HasTimer("graf"));
+
+            // Within the cooldown the power refuses.
+            AlfarMiners.Throw(player);
+            Assert.Equal(thrown, Count("AlfarGrafvaettir"));
+
+            AlfarHeimkall.StartTimer(player);
+            Assert.False(AlfarHeimkall.IsReady(player));
+
+            Terminal.RunLine("alfarreset");
+            Assert.True(AlfarHeimkall.IsReady(player));
+            Assert.False(AlfarStatusEffects.HasTimer("graf"));
+            AlfarMiners.Throw(player);
+            Assert.Equal(2 * thrown, Count("AlfarGrafvaettir"));
+        }
+
+        [Fact]
+        public void EitrTakesTheHitInsteadOfHealth()
+        {
+            StartAlfar();
+            Eat();
+            AlfarConfig.ShieldRate.Value = 0.5f;
+            AlfarConfig.ConductiveMultiplier.Value = 2f;
+            float health = player.GetHealth();
+
+            // 10 slash costs 5 eitr and leaves the health whole.
+            player.Damage(Blow(10f));
+            Assert.Equal(health, player.GetHealth());
+            Assert.Equal(15f, player.GetEitr(), 3);
+
+            // Lightning weighs double: 5 lightning costs 5 too.
+            var shock = new HitData();
+            shock.m_damage.m_lightning = 5f;
+            player.Damage(shock);
+            Assert.Equal(10f, player.GetEitr(), 3);
+
+            // 40 slash would cost 20: the 10 left pay for half of it, and the rest hurts.
+            player.Damage(Blow(40f));
+            Assert.Equal(0f, player.GetEitr());
+            Assert.Equal(health - 20f, player.GetHealth(), 3);
+        }
+
+        [Fact]
+        public void SoftFallDrowningAndAnOffShieldPassTheShieldBy()
+        {
+            StartAlfar();
+            Eat();
+            float health = player.GetHealth();
+
+            // A fall costs nothing while there is eitr.
+            player.Damage(Blow(30f, HitData.HitType.Fall));
+            Assert.Equal(health, player.GetHealth());
+            Assert.Equal(20f, player.GetEitr());
+
+            // Drowning is never absorbed.
+            player.Damage(Blow(3f, HitData.HitType.Drowning));
+            Assert.Equal(health - 3f, player.GetHealth(), 3);
+            Assert.Equal(20f, player.GetEitr());
+
+            // With the shield toggled off, eitr is kept and the hit lands.
+            AlfarPowers.ToggleShield(player);
+            Assert.False(AlfarPowerConfig.ShieldEnabled.Value);
+            player.Damage(Blow(4f));
+            Assert.Equal(health - 7f, player.GetHealth(), 3);
+            Assert.Equal(20f, player.GetEitr());
+
+            // A spent Alfar falls like anyone.
+            player.UseEitr(20f);
+            player.Damage(Blow(5f, HitData.HitType.Fall));
+            Assert.Equal(health - 12f, player.GetHealth(), 3);
+        }
+
+        [Fact]
+        public void FoodGivesEitrOnlyToAnAlfar()
+        {
+            StartAlfar();
+            AlfarConfig.DietMultiplier.Value = 1.5f;
+            Eat();
+            Assert.Equal(30f, player.GetMaxEitr());
+
+            StartAlfar(1, "Trol");
+            Eat();
+            Assert.Equal(0f, player.GetMaxEitr());
+        }
+
+        [Fact]
+        public void ALethalBlowSendsTheAlfarHomeOncePerCooldown()
+        {
+            StartAlfar();
+            player.transform.position = new Vector3(500f, 40f, 500f);
+            float cooldown = AlfarHeimkall.CooldownSeconds();
+            Assert.Equal(AlfarConfig.HeimkallMinutes.Value * 60f, cooldown);
+
+            player.Damage(Blow(1000f));
+            Assert.False(player.IsDead());
+            Assert.Equal(1f, player.GetHealth());
+            Assert.False(AlfarHeimkall.IsReady(player));
+            Assert.Equal(cooldown, AlfarHeimkall.Remaining(player), 0);
+            Assert.True(AlfarStatusEffects.HasTimer("heimkall"));
+
+            // For a few seconds no hit lands at all.
+            player.Damage(Blow(1000f));
+            Assert.Equal(1f, player.GetHealth());
+
+            // Once that has passed, a lethal blow within the cooldown kills.
+            EngineHost.Step(Mathf.CeilToInt(AlfarConfig.HeimkallInvulnerableSeconds.Value / EngineHost.FrameSeconds) + 1);
+            player.Damage(Blow(1000f));
+            Assert.True(player.IsDead());
+        }
+
+        [Fact]
+        public void HeimkallCooldownShortensAsTheBossesFall()
+        {
+            StartAlfar(5);
+            AlfarHeimkall.StartTimer(player);
+            Assert.Equal(AlfarConfig.HeimkallMinutes.Value * 60f, AlfarHeimkall.Remaining(player), 0);
+
+            // A running timer follows the tier.
+            BossProgressionManager.DebugState = 6;
+            Assert.Equal(AlfarConfig.HeimkallMinutesAfterYagluth.Value * 60f, AlfarHeimkall.Remaining(player), 0);
+            BossProgressionManager.DebugState = 8;
+            Assert.Equal(AlfarConfig.HeimkallMinutesAfterFader.Value * 60f, AlfarHeimkall.Remaining(player), 0);
+
+            // A stamp from another world's clock counts as spent.
+            player.m_customData["Alfar_HeimkallAt"] = "1e12";
+            Assert.True(AlfarHeimkall.IsReady(player));
+        }
+    }
+}
