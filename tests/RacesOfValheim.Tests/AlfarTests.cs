@@ -26,8 +26,8 @@ namespace RacesOfValheim.Tests
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
 
-        // The world, its vanilla content and console, the plugin loaded as BepInEx loads it (its own patches taken off
-        // again: TestWorld has applied them once already), the content registered, and a local Alfar player.
+        // The world, its vanilla content, console and trade window, the plugin loaded as BepInEx loads it (Awake
+        // applies the patches afresh), the content registered, and a local Alfar player.
         private Player StartAlfar(int state = 1, string race = "Alfar")
         {
             TestWorld.Start();
@@ -35,12 +35,8 @@ namespace RacesOfValheim.Tests
             new GameObject("Console").AddComponent<global::Console>();
             new GameObject("Store").AddComponent<StoreGui>();
             Paths.ConfigPath = dir;
-            new GameObject("Plugin").AddComponent<global::RacesOfValheim.RacesOfValheim>();
-            var harmony = new Harmony(global::RacesOfValheim.RacesOfValheim.PluginGUID);
-            foreach (var method in harmony.GetPatchedMethods().ToList())
-            {
-                harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id);
-            }
+            new Harmony(RacesOfValheim.PluginGUID).UnpatchAll(RacesOfValheim.PluginGUID);
+            new GameObject("Plugin").AddComponent<RacesOfValheim>();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             BossProgressionManager.DebugState = state;
 
