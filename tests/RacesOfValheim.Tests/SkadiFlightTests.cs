@@ -276,5 +276,33 @@ namespace RacesOfValheim.Tests
             EngineHost.Step();
             Assert.Equal(faults, EngineHost.ExceptionCount);
         }
+
+        [Fact]
+        public void TheHeadFrameComesFromTheBindPoseElseTheLivePose()
+        {
+            Player player = LocalPlayer(null);
+            VisEquipment vis = player.gameObject.AddComponent<VisEquipment>();
+            SkinnedMeshRenderer body = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
+            body.transform.SetParent(player.transform, false);
+            Transform head = new GameObject("Head").transform;
+            head.SetParent(body.transform, false);
+            body.bones = new[] { head };
+            body.sharedMesh = new Mesh { bindposes = new[] { Matrix4x4.TRS(Vector3.zero, Quaternion.Euler(0f, 90f, 0f), Vector3.one) } };
+            vis.m_bodyModel = body;
+
+            RigBindPose.MeasureHeadFrame(player, head, "Test", out Vector3 forward, out Vector3 up, out Vector3 right);
+            Assert.Equal(Vector3.right, forward);
+            Assert.Equal(Vector3.up, up);
+            Assert.Equal(Vector3.back, right);
+
+            // A bone the rig does not list is read through its live rotation.
+            Transform loose = new GameObject("Loose").transform;
+            loose.SetParent(player.transform, false);
+            loose.localRotation = Quaternion.Euler(90f, 0f, 0f);
+            RigBindPose.MeasureHeadFrame(player, loose, "Test", out forward, out up, out right);
+            Assert.Equal(Vector3.up, forward);
+            Assert.Equal(Vector3.back, up);
+            Assert.Equal(Vector3.right, right);
+        }
     }
 }
