@@ -118,7 +118,7 @@ namespace RacesOfValheim
                 {
                     user.Message(MessageHud.MessageType.Center,
                         ModText.Get("rov_msg_aswid_dominate_cooldown_m_s",
-                        Mathf.CeilToInt(cd / 60f), Mathf.CeilToInt(cd % 60f)));
+                        Mathf.CeilToInt(cd) / 60, Mathf.CeilToInt(cd) % 60));
                     return false;
                 }
 

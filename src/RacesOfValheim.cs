@@ -49,6 +49,7 @@ namespace RacesOfValheim
             TrolNose.Bind(Config);
             WarVultureConfig.Bind(Config);
             TrolsHammerConfig.Bind(Config);
+            ShrinkHammerConfig.Bind(Config);
             ButlerConfig.Bind(Config);
             RaceClawsConfig.Bind(Config);
             FactionsConfig.Bind(Config);
@@ -266,6 +267,7 @@ namespace RacesOfValheim
             AlfarRace.CreateModAssets();
             WarVultureItem.Register();
             TrolsHammerItem.Register();
+            ShrinkHammerItem.Register();
             BoneServant.Register();
         }
 
