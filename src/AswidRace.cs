@@ -37,12 +37,17 @@ namespace RacesOfValheim
                     __instance.Message(MessageHud.MessageType.Center, msg);
                 }
 
-                var rules = AswidProgression.GetRules(BossProgressionManager.GetCurrentProgressionState());
+                // A remote Aswid is sized by the state and forms its owner writes to its ZDO.
+                bool local = __instance == Player.m_localPlayer;
+                var rules = AswidProgression.GetRules(local ? BossProgressionManager.GetCurrentProgressionState()
+                    : nview.GetZDO().GetInt("RacesOfValheim_AswidState", 0));
+                bool transformed = local ? AswidRace.Instance == null || AswidRace.Instance.IsTransformed
+                    : nview.GetZDO().GetBool("Aswid_IsBatForm", false) || nview.GetZDO().GetBool("Aswid_IsMistForm", false);
                 // This runs every frame and overwrites the scale, so it is limited to
                 // untransformed players to leave a form's own scale alone; at progression state 8
                 // or more the player is 1.1 times normal size, and below that the scale is reset
                 // to one.
-                if (AswidRace.Instance != null && !AswidRace.Instance.IsTransformed)
+                if (!transformed)
                 {
                     if (rules != null && rules.HasSurtlingForm)
                     {

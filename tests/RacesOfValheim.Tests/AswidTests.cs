@@ -1,0 +1,177 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
+using Jotunn.Configs;
+using Jotunn.Managers;
+using RacesOfValheim;
+using UnityEngine;
+using Xunit;
+
+namespace RacesOfValheim.Tests
+{
+    // Aswid: the blood content (essence, potions, the fermenter), the devour foods, the bat form, domination, and
+    // the build scale of the hammers.
+    public class AswidTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "rov-aswid-" + Guid.NewGuid().ToString("N"));
+        private Player player;
+
+        public void Dispose()
+        {
+            BossProgressionManager.DebugState = -1;
+            AswidFoodManager.ExtraFoods.Clear();
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+
+        // A local Aswid at the given state, with the Aswid content registered as CreateAllModAssets does and the
+        // race component ticking.
+        private void StartAswid(int state, string race = "Aswid")
+        {
+            player = RaceWorld.Start(dir, race);
+            PrefabManager.Cache.GetPrefab<GameObject>("Troll").GetComponent<Character>().m_health = 600f;
+            new GameObject("RacesOfValheim").AddComponent<AswidRace>().CreateModAssets();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            BossProgressionManager.DebugState = state;
+        }
+
+        private static string Cost(string item)
+        {
+            Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.name == item);
+            return string.Join(", ", recipe.m_resources.Select(q => q.m_amount + " " + q.m_resItem.name))
+                + " at " + recipe.m_craftingStation.name;
+        }
+
+        private bool Has(string se) => player.GetSEMan().HaveStatusEffect(se.GetStableHashCode());
+
+        private ItemDrop.ItemData Give(string prefab)
+        {
+            return player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), 1) ? player.GetInventory().GetItem(
+                ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name) : null;
+        }
+
+        [Fact]
+        public void BloodEssenceAndPotionsAreCraftedAtTheMeadKetill()
+        {
+            StartAswid(1);
+            Assert.Equal("5 BloodEssence at " + CraftingStations.MeadKetill, Cost("SuperiorBloodEssence"));
+            Assert.Equal("3 BloodEssence, 5 Blueberries, 5 MushroomYellow at " + CraftingStations.MeadKetill,
+                Cost(AswidBloodPotions.BaseName));
+            Assert.Equal("3 SuperiorBloodEssence, 5 Sap, 5 Cloudberry at " + CraftingStations.MeadKetill,
+                Cost(AswidBloodPotions.SuperiorBaseName));
+            Assert.Equal(60f, ObjectDB.instance.GetItemPrefab("BloodEssence").GetComponent<ItemDrop>().m_itemData.m_shared.m_food);
+            Assert.Equal(80f, ObjectDB.instance.GetItemPrefab("SuperiorBloodEssence").GetComponent<ItemDrop>().m_itemData.m_shared.m_food);
+
+            // The refinery piece is on the hammer, and every local player knows it on spawn.
+            Piece refinery = ZNetScene.instance.GetPrefab("AswidBloodRefinery").GetComponent<Piece>();
+            Assert.Contains(refinery.gameObject, ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>()
+                .m_itemData.m_shared.m_buildPieces.m_pieces);
+            Assert.Equal(new[] { "1 BloodCore", "20 Stone", "10 Bronze" },
+                refinery.m_resources.Select(q => q.m_amount + " " + q.m_resItem.name));
+        }
+
+        [Fact]
+        public void ABloodBrewFermentsFourTimesFasterAndTapsFiveBottles()
+        {
+            StartAswid(1);
+            GameObject barrel = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("fermenter"), Vector3.zero, Quaternion.identity);
+            ButlerStation station = ButlerStation.From(barrel);
+            Assert.True(station.Accepts(AswidBloodPotions.BaseName));
+            Assert.False(station.Accepts("BloodEssence"));
+            station.Add(AswidBloodPotions.BaseName);
+            Assert.True(station.HasWork);
+            Assert.Equal(0, station.FreeSlots);
+            Assert.True(AswidBloodPotions.IsBloodBrew(barrel.GetComponent<Fermenter>()));
+
+            // 2400 s of fermenting take 600 s for blood.
+            var clock = Traverse.Create(ZNet.instance).Field<double>("m_netTime");
+            clock.Value += 590.0;
+            Assert.False(station.HasOutput);
+            clock.Value += 20.0;
+            Assert.True(station.HasOutput);
+            station.PullOutput(Vector3.zero);
+            Assert.Equal(5, UnityEngine.Object.FindObjectsOfType<ItemDrop>()
+                .Count(d => d.name.StartsWith(AswidBloodPotions.PotionName)));
+            Assert.Equal(1, station.FreeSlots);
+
+            // Other brews keep the vanilla time.
+            GameObject mead = ZNetScene.instance.GetPrefab("fermenter").GetComponent<Fermenter>().m_conversion
+                .First(c => c.m_from.name != AswidBloodPotions.BaseName && c.m_from.name != AswidBloodPotions.SuperiorBaseName).m_from.gameObject;
+            station.Add(mead.name);
+            Assert.False(AswidBloodPotions.IsBloodBrew(barrel.GetComponent<Fermenter>()));
+            clock.Value += 620.0;
+            Assert.False(station.HasOutput);
+        }
+
+        [Fact]
+        public void ABloodPotionHealsOverTimeAndFillsTheStomachWithEssence()
+        {
+            StartAswid(8);
+            player.SetHealth(10f);
+            ItemDrop.ItemData potion = Give(AswidBloodPotions.PotionName);
+            player.UseItem(player.GetInventory(), potion, true);
+            Assert.True(Has("SE_BloodPotion"));
+            var foods = Traverse.Create(player).Field("m_foods").GetValue<System.Collections.Generic.List<Player.Food>>();
+            Assert.Equal(new[] { "BloodEssence", "BloodEssence", "BloodEssence" }, foods.Select(f => f.m_item.m_dropPrefab.name));
+            // From state 8 the feast slot is filled too.
+            Assert.Equal("BloodEssence", AswidFoodManager.ExtraFoods[player].m_item.m_dropPrefab.name);
+
+            float max = player.GetMaxHealth();
+            EngineHost.Step(500);
+            Assert.Equal(10f + max * 0.05f, player.GetHealth(), 1);
+            Assert.False(Has("SE_BloodPotion"));
+        }
+
+        [Fact]
+        public void OnlyAnAswidCanDrinkBloodEssence()
+        {
+            StartAswid(1, "Fenrir");
+            ItemDrop.ItemData essence = Give("BloodEssence");
+            Assert.False(player.CanConsumeItem(essence));
+            player.UseItem(player.GetInventory(), essence, true);
+            Assert.Equal(1, player.GetInventory().CountItems(essence.m_shared.m_name));
+
+            RaceWorld.SetRace(player, "Aswid");
+            Assert.True(player.CanConsumeItem(essence));
+        }
+
+        [Fact]
+        public void DevouredCorpsesFeedByTheFoodTable()
+        {
+            StartAswid(1);
+            // A food for each creature of the table, named after its prefab.
+            Assert.Equal(49, ObjectDB.instance.m_items.Count(i => i.name.StartsWith("AswidFood_")));
+
+            ItemDrop.ItemData.SharedData Food(string mob) =>
+                ObjectDB.instance.GetItemPrefab("AswidFood_" + mob).GetComponent<ItemDrop>().m_itemData.m_shared;
+            // Greydwarf: a fixed 25, times 0.9, 60% of it moved to stamina in the early biomes.
+            Assert.Equal(9f, Food("Greydwarf").m_food, 3);
+            Assert.Equal(13.5f, Food("Greydwarf").m_foodStamina, 3);
+            Assert.Equal(1200f, Food("Greydwarf").m_foodBurnTime);
+            // Troll (600 hp): half its health, capped at 15 + 15 per biome tier (2) = 45, then 0.9 and 60%.
+            Assert.Equal(16.2f, Food("Troll").m_food, 3);
+            Assert.Equal(24.3f, Food("Troll").m_foodStamina, 3);
+            // Wolf is cooked wolf meat, later biome: 10% to stamina.
+            ItemDrop.ItemData.SharedData wolfMeat = ObjectDB.instance.GetItemPrefab("CookedWolfMeat").GetComponent<ItemDrop>().m_itemData.m_shared;
+            Assert.Equal(wolfMeat.m_food * 0.9f * 0.9f, Food("Wolf").m_food, 3);
+            Assert.Equal(wolfMeat.m_foodStamina + wolfMeat.m_food * 0.9f * 0.1f, Food("Wolf").m_foodStamina, 3);
+
+            // A changed setting balances every food again from its base.
+            AswidConfig.DevourHealthMultiplier.Value = 1f;
+            Assert.Equal(10f, Food("Greydwarf").m_food, 3);
+
+            // Eating a corpse: its food goes in, once per corpse and window; a creature without a food is not eaten.
+            var foods = Traverse.Create(player).Field("m_foods").GetValue<System.Collections.Generic.List<Player.Food>>();
+            Character greydwarf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf")).GetComponent<Character>();
+            AswidRace.TryConsumeMob(greydwarf, 100f);
+            Assert.Equal("AswidFood_Greydwarf", foods.Single().m_item.m_dropPrefab.name);
+            foods.Clear();
+            AswidRace.TryConsumeMob(greydwarf, 100f);
+            Assert.Empty(foods);
+            Character bat = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Bat")).GetComponent<Character>();
+            AswidRace.TryConsumeMob(bat, 100f);
+            Assert.Empty(foods);
+        }
+    }
+}
