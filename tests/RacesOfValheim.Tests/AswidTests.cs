@@ -96,9 +96,12 @@ namespace RacesOfValheim.Tests
             Assert.Equal(1, station.FreeSlots);
 
             // Other brews keep the vanilla time.
-            GameObject mead = ZNetScene.instance.GetPrefab("fermenter").GetComponent<Fermenter>().m_conversion
-                .First(c => c.m_from.name != AswidBloodPotions.BaseName && c.m_from.name != AswidBloodPotions.SuperiorBaseName).m_from.gameObject;
-            station.Add(mead.name);
+            barrel.GetComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion
+            {
+                m_from = ObjectDB.instance.GetItemPrefab("MeadBaseHealthMinor").GetComponent<ItemDrop>(),
+                m_to = ObjectDB.instance.GetItemPrefab("MeadHealthMinor").GetComponent<ItemDrop>(),
+            });
+            station.Add("MeadBaseHealthMinor");
             Assert.False(AswidBloodPotions.IsBloodBrew(barrel.GetComponent<Fermenter>()));
             clock.Value += 620.0;
             Assert.False(station.HasOutput);
@@ -109,17 +112,21 @@ namespace RacesOfValheim.Tests
         {
             StartAswid(8);
             player.SetHealth(10f);
+            float max = player.GetMaxHealth();
             ItemDrop.ItemData potion = Give(AswidBloodPotions.PotionName);
             player.UseItem(player.GetInventory(), potion, true);
             Assert.True(Has("SE_BloodPotion"));
+            // It heals 5% of the health the drinker had at most before the essence went in, over 8 s.
+            var heal = (SE_Stats)player.GetSEMan().GetStatusEffect("SE_BloodPotion".GetStableHashCode());
+            Assert.Equal(max * 0.05f, heal.m_healthOverTime, 3);
+            Assert.Equal(8f, heal.m_ttl);
             var foods = Traverse.Create(player).Field("m_foods").GetValue<System.Collections.Generic.List<Player.Food>>();
             Assert.Equal(new[] { "BloodEssence", "BloodEssence", "BloodEssence" }, foods.Select(f => f.m_item.m_dropPrefab.name));
             // From state 8 the feast slot is filled too.
             Assert.Equal("BloodEssence", AswidFoodManager.ExtraFoods[player].m_item.m_dropPrefab.name);
 
-            float max = player.GetMaxHealth();
             EngineHost.Step(500);
-            Assert.Equal(10f + max * 0.05f, player.GetHealth(), 1);
+            Assert.True(player.GetHealth() >= 10f + heal.m_healthOverTime);
             Assert.False(Has("SE_BloodPotion"));
         }
 

@@ -104,6 +104,9 @@ namespace Jotunn.Managers
         internal void HandOn()
         {
             ObjectDB db = ObjectDB.instance;
+            // Items and recipes destroyed with an earlier world (the host's reset) are not handed on again.
+            Items.RemoveAll(known => known.ItemPrefab == null);
+            Recipes.RemoveAll(known => known.Recipe == null);
             bool itemsAdded = false;
             foreach (CustomItem item in Items)
             {

@@ -98,8 +98,36 @@ namespace Jotunn.Managers
             }
             GameObject clone = UnityEngine.Object.Instantiate(prefab, Container);
             clone.name = name;
+            // The clone is an item of its own: it gets its own shared item data, not its source's.
+            foreach (ItemDrop drop in clone.GetComponentsInChildren<ItemDrop>(true))
+            {
+                drop.m_itemData.m_shared = (ItemDrop.ItemData.SharedData)CopyOf(drop.m_itemData.m_shared, 0);
+            }
             prefabs[name] = clone;
             return clone;
+        }
+
+        private static readonly System.Reflection.MethodInfo memberwiseClone =
+            typeof(object).GetMethod("MemberwiseClone", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+        // A copy of a plain serializable object with its plain serializable parts copied too.
+        private static object CopyOf(object value, int depth)
+        {
+            if (value == null || depth > 5)
+            {
+                return value;
+            }
+            object copy = memberwiseClone.Invoke(value, null);
+            foreach (var field in value.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+            {
+                Type type = field.FieldType;
+                if (type.IsClass && type.IsSerializable && type != typeof(string) && !typeof(UnityEngine.Object).IsAssignableFrom(type)
+                    && !typeof(System.Collections.IEnumerable).IsAssignableFrom(type) && !typeof(Delegate).IsAssignableFrom(type))
+                {
+                    field.SetValue(copy, CopyOf(field.GetValue(value), depth + 1));
+                }
+            }
+            return copy;
         }
 
         public void AddPrefab(GameObject prefab)
