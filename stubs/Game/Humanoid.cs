@@ -331,6 +331,7 @@ public partial class Humanoid : Character
     public override void FixedUpdate()
     {
         base.FixedUpdate();
+        m_blockTimer = m_blocking ? (m_blockTimer < 0f ? 0f : m_blockTimer + Time.fixedDeltaTime) : -1f;
         if (m_currentAttack != null && !m_currentAttack.IsDone() && Time.time - m_currentAttack.GetStartTime() >= Attack.TriggerDelay)
         {
             OnAttackTrigger();
@@ -345,6 +346,17 @@ public partial class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool BlockAttack(HitData hit, Character attacker)
     {
-        return false;
+        // A raised block (shield or weapon) stops a blockable hit in full, paid for with stamina.
+        if (!IsBlocking() || !hit.m_blockable || (m_leftItem == null && GetCurrentWeapon() == null))
+        {
+            return false;
+        }
+        float cost = hit.GetTotalDamage();
+        if (!HaveStamina(cost))
+        {
+            return false;
+        }
+        UseStamina(cost);
+        return true;
     }
 }

@@ -792,6 +792,7 @@ public partial class Player : Humanoid
         m_moveDir = movedir;
         m_run = run;
         m_crouching = crouch;
+        m_blocking = block || blockHold;
         if (jump)
         {
             Jump();
