@@ -117,13 +117,40 @@ public static class GameHost
         {
             string name = entry[0];
             string kind = entry[1];
-            string link = entry.Length > 2 ? entry[2] : null;
+            string link = null;
+            var parts = new List<string>();
+            for (int i = 2; i < entry.Length; i++)
+            {
+                if (entry[i].StartsWith("+") || entry[i].StartsWith("*"))
+                {
+                    parts.Add(entry[i]);
+                }
+                else if (link == null)
+                {
+                    link = entry[i];
+                }
+            }
             if (kind == "statuseffect")
             {
                 s_vanillaEffects.Add(MakeStatusEffect(name, link));
                 continue;
             }
             GameObject go = MakeVanillaPrefab(name, kind, link);
+            foreach (string part in parts)
+            {
+                GameObject child = PathChild(go, part.Substring(1));
+                if (part[0] == '+')
+                {
+                    child.AddComponent<MeshFilter>().sharedMesh = s_placeholderMesh;
+                    var material = new Material(Shader.Find("Standard"));
+                    material.name = name + "_mat";
+                    child.AddComponent<MeshRenderer>().sharedMaterial = material;
+                }
+                else
+                {
+                    child.AddComponent<ParticleSystem>();
+                }
+            }
             s_vanillaPrefabs.Add(go);
             if (go.GetComponent<ItemDrop>() != null)
             {
@@ -266,6 +293,18 @@ public static class GameHost
         var child = new GameObject(name);
         child.transform.SetParent(parent.transform, false);
         return child;
+    }
+
+    // The child at a path such as "new/high", made (with the steps to it) where missing.
+    private static GameObject PathChild(GameObject root, string path)
+    {
+        Transform at = root.transform;
+        foreach (string step in path.Split('/'))
+        {
+            Transform next = at.Find(step);
+            at = next != null ? next : Child(at.gameObject, step).transform;
+        }
+        return at.gameObject;
     }
 
     // A child holding a mesh renderer with the placeholder mesh.
