@@ -113,11 +113,27 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual void FixedUpdate()
     {
+        CheckDeath();
         if (m_dead)
         {
             return;
         }
-        GetSEMan().Update(Time.fixedDeltaTime);
+        float dt = Time.fixedDeltaTime;
+        GetSEMan().Update(dt);
+        if (this is Player player && player.IsDebugFlying())
+        {
+            // Debug flight (also the bat and mount forms): the velocity it sets carries the character.
+            UpdateDebugFly(dt);
+            transform.position += (m_body != null ? m_body.linearVelocity : m_currentVel) * dt;
+        }
+        else if (m_flying)
+        {
+            UpdateFlying(dt);
+        }
+        else if (m_swimming)
+        {
+            UpdateSwimming(dt);
+        }
     }
 
     public static List<Character> GetAllCharacters()
@@ -312,6 +328,7 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         }
         GetSEMan().OnDamaged(hit, attacker);
         ApplyDamage(hit, true, true, mod);
+        CheckDeath();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -326,10 +343,15 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
-        m_currentHealth -= total;
-        if (m_currentHealth <= 0f)
+        // A lethal blow leaves the health at zero; the death itself follows (CheckDeath), after the method returns.
+        m_currentHealth = Mathf.Max(0f, m_currentHealth - total);
+    }
+
+    // Health at zero (and not already dead) means death.
+    private void CheckDeath()
+    {
+        if (!m_dead && m_currentHealth <= 0f)
         {
-            m_currentHealth = 0f;
             OnDeath();
         }
     }
@@ -597,5 +619,11 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateDebugFly(float dt)
     {
+        float speed = m_run ? m_debugFlySpeed * 2.5f : m_debugFlySpeed;
+        m_currentVel = m_moveDir * speed;
+        if (m_body != null)
+        {
+            m_body.linearVelocity = m_currentVel;
+        }
     }
 }
