@@ -39,6 +39,9 @@ namespace RacesOfValheim.Tests
             Item("ArmorCarapaceChest", ItemDrop.ItemData.ItemType.Chest, 1).m_armor = 20f;
             Item("ArmorCarapaceLegs", ItemDrop.ItemData.ItemType.Legs, 1).m_armor = 20f;
             Item("HelmetCarapace", ItemDrop.ItemData.ItemType.Helmet, 1).m_armor = 20f;
+            var claw = Item("FistBjornUndeadClaw", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            claw.m_damages = new HitData.DamageTypes { m_slash = 50f, m_pierce = 20f };
+            claw.m_damagesPerLevel = new HitData.DamageTypes { m_slash = 10f };
             new GameObject("RacesOfValheim").AddComponent<SvermRace>().CreateModAssets();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             BossProgressionManager.DebugState = state;
@@ -253,6 +256,58 @@ namespace RacesOfValheim.Tests
             Assert.True(EngineHost.Click(store.m_listElement.name + "(Clone)"));
             Assert.Equal(2, SvermHiveStage.Of(hive));
             Assert.Equal(0f, SvermBiomass.Bank(hive));
+        }
+
+        private Character Creature(string name, Vector3 at)
+        {
+            GameObject prefab = Prefab(name, typeof(ZNetView), typeof(Humanoid));
+            prefab.GetComponent<Character>().m_health = 100f;
+            Character c = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Character>();
+            c.m_faction = Character.Faction.ForestMonsters;
+            return c;
+        }
+
+        [Fact]
+        public void TheCarapaceTakesMoreBluntAndSplashesAcidOnANearAttacker()
+        {
+            StartSverm(4);
+            Character near = Creature("Troll", new Vector3(2f, 0f, 0f));
+            Character far = Creature("Troll", new Vector3(10f, 0f, 0f));
+            player.SetHealth(25f);
+            float nearHealth = near.GetHealth();
+
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 10f;
+            hit.SetAttacker(near);
+            player.Damage(hit);
+            // Blunt +40 %; the splash is 5 acid, and as the Sverm's own hit it carries the tier's 6 venom.
+            Assert.Equal(25f - 14f, player.GetHealth(), 3);
+            Assert.Equal(nearHealth - 11f, near.GetHealth(), 3);
+
+            hit = new HitData();
+            hit.m_damage.m_slash = 5f;
+            hit.SetAttacker(far);
+            player.Damage(hit);
+            Assert.Equal(25f - 19f, player.GetHealth(), 3);
+            Assert.Equal(far.GetMaxHealth(), far.GetHealth());
+        }
+
+        [Fact]
+        public void UnarmedSvermHitsStrikeWithClawsGradedByTierPlusVenom()
+        {
+            StartSverm(4);
+            Character troll = Creature("Troll", new Vector3(2f, 0f, 0f));
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 6f;
+            hit.m_skill = Skills.SkillType.Unarmed;
+            hit.SetAttacker(player);
+            troll.Damage(hit);
+
+            // The reference claws at quality 4 (slash 80, pierce 20) at 70 %, and 6 venom at tier 4.
+            Assert.Equal(56f, hit.m_damage.m_slash, 3);
+            Assert.Equal(14f, hit.m_damage.m_pierce, 3);
+            Assert.Equal(0f, hit.m_damage.m_blunt);
+            Assert.Equal(6f, hit.m_damage.m_poison, 3);
         }
     }
 }
