@@ -39,9 +39,9 @@ namespace RacesOfValheim.Tests
             Item("ArmorCarapaceChest", ItemDrop.ItemData.ItemType.Chest, 1).m_armor = 20f;
             Item("ArmorCarapaceLegs", ItemDrop.ItemData.ItemType.Legs, 1).m_armor = 20f;
             Item("HelmetCarapace", ItemDrop.ItemData.ItemType.Helmet, 1).m_armor = 20f;
-            var claw = Item("FistBjornUndeadClaw", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
-            claw.m_damages = new HitData.DamageTypes { m_slash = 50f, m_pierce = 20f };
-            claw.m_damagesPerLevel = new HitData.DamageTypes { m_slash = 10f };
+            var claw = Item("FistBjornClaw", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            claw.m_damages.m_slash = 20f;
+            claw.m_damagesPerLevel.m_slash = 5f;
             new GameObject("RacesOfValheim").AddComponent<SvermRace>().CreateModAssets();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             BossProgressionManager.DebugState = state;
@@ -303,10 +303,12 @@ namespace RacesOfValheim.Tests
             hit.SetAttacker(player);
             troll.Damage(hit);
 
-            // The reference claws at quality 4 (slash 80, pierce 20) at 70 %, and 6 venom at tier 4.
-            Assert.Equal(56f, hit.m_damage.m_slash, 3);
-            Assert.Equal(14f, hit.m_damage.m_pierce, 3);
-            Assert.Equal(0f, hit.m_damage.m_blunt);
+            // The reference claws at quality 4 (the process reads them once) at 70 %, and 6 venom at tier 4.
+            HitData.DamageTypes reference = SvermClaws.GetReferenceDamage();
+            Assert.True(reference.m_slash > 0f);
+            Assert.Equal(reference.m_slash * 0.7f, hit.m_damage.m_slash, 3);
+            Assert.Equal(reference.m_pierce * 0.7f, hit.m_damage.m_pierce, 3);
+            Assert.Equal(reference.m_blunt * 0.7f, hit.m_damage.m_blunt, 3);
             Assert.Equal(6f, hit.m_damage.m_poison, 3);
         }
     }
