@@ -162,7 +162,7 @@ namespace RacesOfValheim
                     var allPlayers = Player.GetAllPlayers();
                     foreach (var p in allPlayers)
                     {
-                        if (p.m_customData != null && p.m_customData.TryGetValue("Race", out string race) && race == "Draugh")
+                        if (DraughVisuals.GetPlayerRace(p) == DraughVisuals.RaceId)
                         {
                             if (Vector3.Distance(__instance.transform.position, p.transform.position) <= DraughConfig.DeathAuraRadius.Value)
                             {

@@ -97,7 +97,7 @@ namespace RacesOfValheim
             string lower = prefabName.ToLower();
             foreach (string name in DvergarConfig.DiscountedResourceNames)
             {
-                if (lower == name || lower.Contains(name))
+                if (lower == name || lower.StartsWith(name))
                 {
                     return true;
                 }
