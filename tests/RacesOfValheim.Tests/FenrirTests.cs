@@ -213,5 +213,115 @@ namespace RacesOfValheim.Tests
             Assert.Equal(10f, carried.GetDamage().m_slash);
             Assert.Equal(armour - 12f, player.GetBodyArmor());
         }
+        private Piece TroughPrefab => ZNetScene.instance.GetPrefab(FenrirMangiatoia.PieceName).GetComponent<Piece>();
+
+        private FenrirMangiatoiaBehaviour PlaceTrough(Vector3 at)
+        {
+            Assert.True(player.PlacePiece(TroughPrefab, at, Quaternion.identity, false, false));
+            return FenrirMangiatoiaBehaviour.NearestTo(at);
+        }
+
+        private float Feed(FenrirMangiatoiaBehaviour trough) => trough.GetComponent<ZNetView>().GetZDO().GetFloat("RoV_fenrirFeed", 0f);
+
+        private int Pack(FenrirMangiatoiaBehaviour trough, string kind) =>
+            RaisedThrall.BoundTo(trough.transform.position).FindAll(t => t.Kind == kind).Count;
+
+        private int Carried(string prefab) =>
+            player.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+
+        private ItemDrop.ItemData Give(string prefab, int amount)
+        {
+            player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount);
+            return player.GetInventory().GetAllItems().FindLast(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+        }
+
+        [Fact]
+        public void ThePackTroughTakesOnlyTheMeatItHasRoomForAndRaisesAWolfFromIt()
+        {
+            StartFenrir();
+            FenrirMangiatoiaBehaviour trough = PlaceTrough(new Vector3(3f, 0f, 0f));
+            Switch use = trough.m_switch;
+            float value = FenrirMangiatoia.FeedValue("RawMeat");
+            Assert.True(value > 0f);
+
+            Assert.True(use.UseItem(player, Give("RawMeat", 5)));
+            Assert.Equal(5f * value, Feed(trough));
+            Assert.Equal(0, Carried("RawMeat"));
+
+            // With the hand empty the trough takes a stack of meat from the inventory, until it is full.
+            Give("RawMeat", 400);
+            int carried = Carried("RawMeat");
+            while (use.Interact(player, false, false)) { }
+            Assert.Equal(400f, Feed(trough));
+            Assert.Equal(carried - Mathf.CeilToInt((400f - 5f * value) / value), Carried("RawMeat"));
+            int left = Carried("RawMeat");
+            use.UseItem(player, Give("RawMeat", 1));
+            Assert.Equal(left + 1, Carried("RawMeat"));
+
+            // The first of the pack is a wolf, after two minutes, for 25 meat.
+            EngineHost.Step(Mathf.CeilToInt(126f / 0.02f));
+            Assert.Equal(1, Pack(trough, FenrirMangiatoia.KindWolf));
+            Assert.Equal(375f, Feed(trough));
+        }
+
+        [Fact]
+        public void GreaterUlvsblodUpgradesTheTroughOnceFromStateSixWithYagluthsDropAndRaisesTheRostersCaps()
+        {
+            StartFenrir();
+            CommandManager.Instance.AddConsoleCommand(new FenrirPackSpawnCommand());
+            FenrirMangiatoiaBehaviour trough = PlaceTrough(new Vector3(3f, 0f, 0f));
+            Switch use = trough.m_switch;
+            ItemDrop.ItemData blood = Give(FenrirMangiatoia.GreaterUlvsblodName, 2);
+
+            // The pack grows wolves first, then ulvs, to their caps.
+            Assert.True(Terminal.RunLine("fenrirpack now 30"));
+            Assert.Equal(10, Pack(trough, FenrirMangiatoia.KindWolf));
+            Assert.Equal(6, Pack(trough, FenrirMangiatoia.KindUlv));
+            Assert.Equal(0, Pack(trough, FenrirMangiatoia.KindFenrir));
+
+            BossProgressionManager.DebugState = 5;
+            Give("YagluthDrop", 1);
+            use.UseItem(player, blood);
+            Assert.False(trough.IsUpgraded());
+            BossProgressionManager.DebugState = 6;
+            player.GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab("YagluthDrop").GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 1);
+            use.UseItem(player, blood);
+            Assert.False(trough.IsUpgraded());
+            Assert.Equal(2, Carried(FenrirMangiatoia.GreaterUlvsblodName));
+
+            Give("YagluthDrop", 2);
+            Assert.True(use.UseItem(player, blood));
+            Assert.True(trough.IsUpgraded());
+            Assert.Equal(1, Carried(FenrirMangiatoia.GreaterUlvsblodName));
+            Assert.Equal(1, Carried("YagluthDrop"));
+            use.UseItem(player, blood);
+            Assert.Equal(1, Carried(FenrirMangiatoia.GreaterUlvsblodName));
+
+            Terminal.RunLine("fenrirpack now 30");
+            Assert.Equal(15, Pack(trough, FenrirMangiatoia.KindWolf));
+            Assert.Equal(10, Pack(trough, FenrirMangiatoia.KindUlv));
+            Assert.Equal(5, Pack(trough, FenrirMangiatoia.KindFenrir));
+        }
+
+        [Fact]
+        public void ASecondTroughWithinItsAreaIsRefusedAndCostsNothing()
+        {
+            StartFenrir();
+            Give(FenrirMangiatoia.UlvsblodName, 2);
+            Give("Silver", 20);
+            Give(FenrirMangiatoia.ModerDrop, 2);
+            Give("FineWood", 40);
+
+            Assert.True(player.TryPlacePiece(TroughPrefab));
+            Assert.Equal(10, Carried("Silver"));
+            player.transform.position = new Vector3(800f, 0f, 0f);
+            Assert.False(player.TryPlacePiece(TroughPrefab));
+            Assert.Equal(10, Carried("Silver"));
+            Assert.Equal(1, PieceDensityLimit.Count(FenrirMangiatoia.PieceName, Vector3.zero, 2000f));
+
+            player.transform.position = new Vector3(1000f, 0f, 0f);
+            Assert.True(player.TryPlacePiece(TroughPrefab));
+            Assert.Equal(0, Carried("Silver"));
+        }
     }
 }
