@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -303,6 +304,31 @@ namespace RacesOfValheim.Tests
             Assert.Equal(Vector3.up, forward);
             Assert.Equal(Vector3.back, up);
             Assert.Equal(Vector3.right, right);
+        }
+
+        [Fact]
+        public void SkadiWearsHerFrostByProgressionAndFromState7HerAuraBitesNearbyEnemies()
+        {
+            Player player = LocalPlayer("Skadi");
+            new GameObject("plugin").AddComponent<SkadiRace>().CreateModAssets();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            Character near = RaceTests.Monster("Troll", new Vector3(2f, 0f, 0f));
+            Character far = RaceTests.Monster("Troll", new Vector3(SkadiConfig.AuraRadius.Value + 5f, 0f, 0f));
+            int stats = "SE_SkadiStats".GetStableHashCode();
+            Func<HitData.DamageModifier> frost = () =>
+                ((SE_Stats)player.GetSEMan().GetStatusEffect(stats)).m_mods.Single(m => m.m_type == HitData.DamageType.Frost).m_modifier;
+
+            BossProgressionManager.DebugState = 1;
+            EngineHost.Step(5);
+            Assert.Equal(HitData.DamageModifier.Resistant, frost());
+            EngineHost.Step((int)(SkadiConfig.AuraTickInterval.Value / EngineHost.FrameSeconds) + 5);
+            Assert.Equal(1000f, near.GetHealth());
+
+            BossProgressionManager.DebugState = 7;
+            EngineHost.Step((int)(SkadiConfig.AuraTickInterval.Value / EngineHost.FrameSeconds) + 5);
+            Assert.Equal(HitData.DamageModifier.Immune, frost());
+            Assert.True(near.GetHealth() < 1000f);
+            Assert.Equal(1000f, far.GetHealth());
         }
     }
 }
