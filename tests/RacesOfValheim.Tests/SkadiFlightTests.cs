@@ -219,6 +219,11 @@ namespace RacesOfValheim.Tests
         public void GrowClawsIssuesTheRacesClawsForTheirTimeAndTheyStrikeAsSlash()
         {
             Player player = LocalPlayer("Fenrir");
+            // The claws' state is static and outlives earlier worlds: start from a fresh run's.
+            Traverse.Create(FenrirClaws.Instance).Field("registered").SetValue(false);
+            Traverse.Create(typeof(RaceClaws_PlayerUpdate_Patch)).Field("next").SetValue(0f);
+            Traverse.Create(typeof(SvermClaws)).Field("resolved").SetValue(null);
+            Traverse.Create(typeof(SvermClaws)).Field("referenceRead").SetValue(false);
             RaceClawsConfig.DurationSeconds.Value = 10f;
             RaceTests.ItemPrefab("FistFenrirClaw", s => { });
             RaceTests.ItemPrefab("FistBjornClaw", s => { s.m_damages.m_slash = 20f; s.m_damagesPerLevel.m_slash = 5f; });
