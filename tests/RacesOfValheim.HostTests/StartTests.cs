@@ -120,12 +120,13 @@ namespace RacesOfValheim.Tests
         public void EveryCommandRunsFromTheConsole()
         {
             foreach (string line in new[] { "dumpdverger", "dumpelder", "dumpgammel", "fenrirpack fill", "dumppotions",
-                "listprefabs Wolf", "dumpanim Wolf", "evillaugh" })
+                "listprefabs Wolf", "dumpanim Wolf", "evillaugh", "trolpose", "alfarstatus", "alfarreset",
+                "alfareitr full", "alfarhp 20", "alfarprobe" })
             {
                 string printed = Run(line);
                 Assert.DoesNotContain("Unknown command", printed);
                 Assert.DoesNotContain("Exception", printed);
-                Assert.NotEqual("", printed.Trim());
+                Assert.True(printed.Trim() != "", line + " printed nothing");
             }
         }
 
@@ -135,6 +136,8 @@ namespace RacesOfValheim.Tests
             Assert.Contains("Usage: listprefabs <substring>", Run("listprefabs"));
             Assert.Contains("dumpanim <prefab>", Run("dumpanim"));
             Assert.Contains("not found", Run("dumpdverger NoSuchPrefab"));
+            Assert.Contains("alfareitr <number|full|0>", Run("alfareitr"));
+            Assert.Contains("alfarhp <number>", Run("alfarhp"));
         }
     }
 }
