@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -275,6 +276,59 @@ namespace RacesOfValheim.Tests
             int faults = EngineHost.ExceptionCount;
             EngineHost.Step();
             Assert.Equal(faults, EngineHost.ExceptionCount);
+        }
+
+        [Fact]
+        public void TheHeadFrameComesFromTheBindPoseElseTheLivePose()
+        {
+            Player player = LocalPlayer(null);
+            VisEquipment vis = player.gameObject.AddComponent<VisEquipment>();
+            SkinnedMeshRenderer body = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
+            body.transform.SetParent(player.transform, false);
+            Transform head = new GameObject("Head").transform;
+            head.SetParent(body.transform, false);
+            body.bones = new[] { head };
+            body.sharedMesh = new Mesh { bindposes = new[] { Matrix4x4.TRS(Vector3.zero, Quaternion.Euler(0f, 90f, 0f), Vector3.one) } };
+            vis.m_bodyModel = body;
+
+            RigBindPose.MeasureHeadFrame(player, head, "Test", out Vector3 forward, out Vector3 up, out Vector3 right);
+            Assert.Equal(Vector3.right, forward);
+            Assert.Equal(Vector3.up, up);
+            Assert.Equal(Vector3.back, right);
+
+            // A bone the rig does not list is read through its live rotation.
+            Transform loose = new GameObject("Loose").transform;
+            loose.SetParent(player.transform, false);
+            loose.localRotation = Quaternion.Euler(90f, 0f, 0f);
+            RigBindPose.MeasureHeadFrame(player, loose, "Test", out forward, out up, out right);
+            Assert.Equal(Vector3.up, forward);
+            Assert.Equal(Vector3.back, up);
+            Assert.Equal(Vector3.right, right);
+        }
+
+        [Fact]
+        public void SkadiWearsHerFrostByProgressionAndFromState7HerAuraBitesNearbyEnemies()
+        {
+            Player player = LocalPlayer("Skadi");
+            new GameObject("plugin").AddComponent<SkadiRace>().CreateModAssets();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            Character near = RaceTests.Monster("Troll", new Vector3(2f, 0f, 0f));
+            Character far = RaceTests.Monster("Troll", new Vector3(SkadiConfig.AuraRadius.Value + 5f, 0f, 0f));
+            int stats = "SE_SkadiStats".GetStableHashCode();
+            Func<HitData.DamageModifier> frost = () =>
+                ((SE_Stats)player.GetSEMan().GetStatusEffect(stats)).m_mods.Single(m => m.m_type == HitData.DamageType.Frost).m_modifier;
+
+            BossProgressionManager.DebugState = 1;
+            EngineHost.Step(5);
+            Assert.Equal(HitData.DamageModifier.Resistant, frost());
+            EngineHost.Step((int)(SkadiConfig.AuraTickInterval.Value / EngineHost.FrameSeconds) + 5);
+            Assert.Equal(1000f, near.GetHealth());
+
+            BossProgressionManager.DebugState = 7;
+            EngineHost.Step((int)(SkadiConfig.AuraTickInterval.Value / EngineHost.FrameSeconds) + 5);
+            Assert.Equal(HitData.DamageModifier.Immune, frost());
+            Assert.True(near.GetHealth() < 1000f);
+            Assert.Equal(1000f, far.GetHealth());
         }
     }
 }
