@@ -64,6 +64,7 @@ namespace RacesOfValheim
         /// reverts while it holds, and every form routine sets it as its first statement.
         /// </summary>
         private bool isTransformingSequence = false;
+        public bool IsTransforming => isTransformingSequence;
         /// <summary>
         /// Bat model parented under the player while in bat form; destroyed on revert or hard
         /// reset.

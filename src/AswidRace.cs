@@ -41,12 +41,12 @@ namespace RacesOfValheim
                 bool local = __instance == Player.m_localPlayer;
                 var rules = AswidProgression.GetRules(local ? BossProgressionManager.GetCurrentProgressionState()
                     : nview.GetZDO().GetInt("RacesOfValheim_AswidState", 0));
-                bool transformed = local ? AswidRace.Instance == null || AswidRace.Instance.IsTransformed
+                bool transformed = local ? AswidRace.Instance == null || AswidRace.Instance.IsTransformed || AswidRace.Instance.IsTransforming
                     : nview.GetZDO().GetBool("Aswid_IsBatForm", false) || nview.GetZDO().GetBool("Aswid_IsMistForm", false);
                 // This runs every frame and overwrites the scale, so it is limited to
-                // untransformed players to leave a form's own scale alone; at progression state 8
-                // or more the player is 1.1 times normal size, and below that the scale is reset
-                // to one.
+                // untransformed players, and skipped mid-transformation, to leave a form's own
+                // scale alone; at progression state 8 or more the player is 1.1 times normal size,
+                // and below that the scale is reset to one.
                 if (!transformed)
                 {
                     if (rules != null && rules.HasSurtlingForm)

@@ -103,6 +103,7 @@ public static class GameHost
     {
         s_vanillaHolder = new GameObject("_VanillaPrefabs");
         s_vanillaHolder.SetActive(false);
+        EngineHost.MarkAssetHolder(s_vanillaHolder);
         UnityEngine.Object.DontDestroyOnLoad(s_vanillaHolder);
         s_vanillaPrefabs.Clear();
         s_vanillaItems.Clear();

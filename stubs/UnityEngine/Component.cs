@@ -115,11 +115,28 @@ namespace UnityEngine
             {
                 return;
             }
-            if (!includeInactive && !go.activeInHierarchy)
+            if (!includeInactive && !ActiveInTree(go))
             {
                 return;
             }
             Walk(go, type, includeInactive, results, firstOnly);
+        }
+
+        // Active in the hierarchy; a prefab under the asset holder is active within its own tree, as an asset is.
+        private static bool ActiveInTree(GameObject go)
+        {
+            for (Transform t = go.m_transform; t != null; t = t.m_parent)
+            {
+                if (t.gameObject.m_assetHolder)
+                {
+                    return true;
+                }
+                if (!t.gameObject.m_activeSelf)
+                {
+                    return false;
+                }
+            }
+            return go.m_transform != null || go.m_activeSelf;
         }
 
         private static bool Walk<T>(GameObject go, Type type, bool includeInactive, List<T> results, bool firstOnly)

@@ -103,6 +103,10 @@ namespace UnityEngine
             return false;
         }
 
+        // Marks the holder the host keeps prefabs under: a component search on a prefab there finds what an asset's
+        // search finds, while the holder stays inactive so nothing under it runs.
+        public static void MarkAssetHolder(GameObject holder) => holder.m_assetHolder = true;
+
         // Destroys every object and resets time, input and the loop (for tests).
         public static void Reset()
         {

@@ -180,5 +180,113 @@ namespace RacesOfValheim.Tests
             AswidRace.TryConsumeMob(bat, 100f);
             Assert.Empty(foods);
         }
+        // Runs frames with the standard output caught; returns what was printed (the HUD messages).
+        private static string Frames(int frames, params KeyCode[] press)
+        {
+            foreach (KeyCode key in press) EngineHost.PressKey(key);
+            var output = new StringWriter();
+            TextWriter before = System.Console.Out;
+            System.Console.SetOut(output);
+            try
+            {
+                EngineHost.Step(frames);
+            }
+            finally
+            {
+                System.Console.SetOut(before);
+                foreach (KeyCode key in press) EngineHost.ReleaseKey(key);
+                EngineHost.Step();
+            }
+            return output.ToString();
+        }
+
+        [Fact]
+        public void TheBatFormFliesThroughTheDirectedFlightAndRevertsOnTheKey()
+        {
+            StartAswid(2);
+            // By day a state 2 Aswid cannot take the bat form.
+            Assert.Contains("sun_burns", Frames(10, KeyCode.G));
+            Assert.False(Has("SE_BatForm"));
+
+            BossProgressionManager.DebugState = 3;
+            Frames(100, KeyCode.G);
+            Assert.True(Has("SE_BatForm"));
+            Assert.True(player.GetComponent<ZNetView>().GetZDO().GetBool("Aswid_IsBatForm", false));
+            Assert.Equal(Vector3.one * 0.05f, player.transform.localScale);
+            Assert.IsType<BatFormBehavior>(DirectedFlight.Flying);
+            Assert.True(player.IsFlying());
+
+            // Held W beats the wings at the boost speed and costs stamina per second.
+            Traverse.Create(player).Field("m_onGround").SetValue(false);
+            player.m_lookDir = Vector3.forward;
+            EngineHost.PressKey(KeyCode.W);
+            EngineHost.Step();
+            float stamina = player.GetStamina();
+            player.UpdateFlying(1f);
+            EngineHost.ReleaseKey(KeyCode.W);
+            Assert.Equal(AswidConfig.BatBoostSpeed.Value, player.m_flySlowSpeed);
+            Assert.Equal(stamina - AswidConfig.BatPoweredStaminaPerSecond.Value, player.GetStamina(), 2);
+
+            // The key again: back to full size, out of the flight; a cooldown then holds the next change.
+            AswidConfig.BatCooldown.Value = 30f;
+            Frames(50, KeyCode.G);
+            Assert.False(Has("SE_BatForm"));
+            Assert.False(player.GetComponent<ZNetView>().GetZDO().GetBool("Aswid_IsBatForm", true));
+            Assert.Equal(Vector3.one, player.transform.localScale);
+            Assert.Null(DirectedFlight.Flying);
+            Assert.False(player.IsFlying());
+            Frames(10, KeyCode.G);
+            Assert.False(Has("SE_BatForm"));
+        }
+
+        [Fact]
+        public void ADominationCooldownReadsInMinutesAndSeconds()
+        {
+            StartAswid(6);
+            AswidThrall thrall = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf")).GetComponent<AswidThrall>();
+            Assert.NotNull(thrall);
+            Localization.instance.AddWord("rov_msg_aswid_dominate_cooldown_m_s", "{0} m {1} s");
+            player.m_customData["AswidEnslaveTime"] = DateTime.Now.AddSeconds(89.5 - AswidConfig.EnslaveCooldown.Value).Ticks.ToString();
+            var output = new StringWriter();
+            TextWriter before = System.Console.Out;
+            System.Console.SetOut(output);
+            try
+            {
+                Assert.False(thrall.Interact(player, false, false));
+            }
+            finally
+            {
+                System.Console.SetOut(before);
+            }
+            Assert.Contains("1 m 30 s", output.ToString());
+
+            // Ready again: the creature is dominated and follows, and the cooldown starts anew.
+            player.m_customData.Remove("AswidEnslaveTime");
+            Assert.True(thrall.Interact(player, false, false));
+            Assert.True(thrall.GetComponent<Character>().IsTamed());
+            Assert.Equal(player.gameObject, thrall.GetComponent<MonsterAI>().GetFollowTarget());
+            Assert.True(AswidRace.GetEnslaveCooldown() > 0f);
+        }
+
+        [Fact]
+        public void ARemoteAswidIsSizedByItsOwnStateAndForm()
+        {
+            StartAswid(1);
+            var go = new GameObject("RemoteAswid");
+            go.AddComponent<ZNetView>();
+            Player remote = go.AddComponent<Player>();
+            ZDO zdo = go.GetComponent<ZNetView>().GetZDO();
+            zdo.Set("RacesOfValheim_Race", "Aswid");
+            zdo.Set("RacesOfValheim_AswidState", 8);
+            EngineHost.Step();
+            Assert.Equal(Vector3.one * 1.1f, remote.transform.localScale);
+            Assert.Equal(Vector3.one, player.transform.localScale);
+
+            // A remote bat keeps the size its form gives it.
+            zdo.Set("Aswid_IsBatForm", true);
+            remote.transform.localScale = Vector3.one * 0.05f;
+            EngineHost.Step();
+            Assert.Equal(Vector3.one * 0.05f, remote.transform.localScale);
+        }
     }
 }
