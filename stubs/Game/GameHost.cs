@@ -118,13 +118,40 @@ public static class GameHost
         {
             string name = entry[0];
             string kind = entry[1];
-            string link = entry.Length > 2 ? entry[2] : null;
+            string link = null;
+            var parts = new List<string>();
+            for (int i = 2; i < entry.Length; i++)
+            {
+                if (entry[i].StartsWith("+") || entry[i].StartsWith("*"))
+                {
+                    parts.Add(entry[i]);
+                }
+                else if (link == null)
+                {
+                    link = entry[i];
+                }
+            }
             if (kind == "statuseffect")
             {
                 s_vanillaEffects.Add(MakeStatusEffect(name, link));
                 continue;
             }
             GameObject go = MakeVanillaPrefab(name, kind, link);
+            foreach (string part in parts)
+            {
+                GameObject child = PathChild(go, part.Substring(1));
+                if (part[0] == '+')
+                {
+                    child.AddComponent<MeshFilter>().sharedMesh = s_placeholderMesh;
+                    var material = new Material(Shader.Find("Standard"));
+                    material.name = name + "_mat";
+                    child.AddComponent<MeshRenderer>().sharedMaterial = material;
+                }
+                else
+                {
+                    child.AddComponent<ParticleSystem>();
+                }
+            }
             s_vanillaPrefabs.Add(go);
             if (go.GetComponent<ItemDrop>() != null)
             {
@@ -142,6 +169,21 @@ public static class GameHost
             if (pair.Value.Contains(">"))
             {
                 AddConversions(pair.Key, pair.Value);
+                continue;
+            }
+            Humanoid humanoid = pair.Key.GetComponent<Humanoid>();
+            if (humanoid != null)
+            {
+                var items = new List<GameObject>();
+                foreach (string itemName in pair.Value.Split(','))
+                {
+                    GameObject item = s_vanillaPrefabs.Find(p => p.name == itemName);
+                    if (item != null)
+                    {
+                        items.Add(item);
+                    }
+                }
+                humanoid.m_defaultItems = items.ToArray();
                 continue;
             }
             GameObject target = s_vanillaPrefabs.Find(p => p.name == pair.Value);
@@ -163,6 +205,11 @@ public static class GameHost
             if (drop != null)
             {
                 drop.m_itemData.m_shared.m_attack.m_attackProjectile = target;
+            }
+            Turret turret = pair.Key.GetComponent<Turret>();
+            if (turret != null)
+            {
+                turret.m_defaultAmmo = target.GetComponent<ItemDrop>();
             }
             Beehive hive = pair.Key.GetComponent<Beehive>();
             if (hive != null)
@@ -249,12 +296,26 @@ public static class GameHost
         return child;
     }
 
+    // The child at a path such as "new/high", made (with the steps to it) where missing.
+    private static GameObject PathChild(GameObject root, string path)
+    {
+        Transform at = root.transform;
+        foreach (string step in path.Split('/'))
+        {
+            Transform next = at.Find(step);
+            at = next != null ? next : Child(at.gameObject, step).transform;
+        }
+        return at.gameObject;
+    }
+
     // A child holding a mesh renderer with the placeholder mesh.
     private static GameObject MeshChild(GameObject parent, string name)
     {
         GameObject child = Child(parent, name);
         child.AddComponent<MeshFilter>().sharedMesh = s_placeholderMesh;
-        child.AddComponent<MeshRenderer>();
+        var material = new Material(Shader.Find("Standard"));
+        material.name = parent.name + "_mat";
+        child.AddComponent<MeshRenderer>().sharedMaterial = material;
         return child;
     }
 
@@ -327,6 +388,7 @@ public static class GameHost
             case "ship":
             case "cooking":
             case "fire":
+            case "turret":
                 MakePiece(go, name, lower, kind);
                 break;
             default:
@@ -369,6 +431,9 @@ public static class GameHost
                 break;
             case "cooking":
                 go.AddComponent<CookingStation>().m_name = piece.m_name;
+                break;
+            case "turret":
+                go.AddComponent<Turret>().m_name = piece.m_name;
                 break;
             case "fire":
                 go.AddComponent<Fireplace>();
@@ -429,6 +494,11 @@ public static class GameHost
                 shared.m_animationState = ItemDrop.ItemData.AnimationState.Bow;
                 shared.m_damages.m_pierce = 10f;
                 shared.m_useDurability = true;
+                break;
+            case "ammo":
+                shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
+                shared.m_maxStackSize = 100;
+                shared.m_damages.m_pierce = 10f;
                 break;
             case "staff":
                 shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
