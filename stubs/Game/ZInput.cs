@@ -1,6 +1,6 @@
 // Stand-in for the game's own assembly: ZInput, the game's named buttons. The buttons the plugin reads are read
 // from UnityEngine.Input (Jump: Space, Crouch: LeftControl, Attack: left mouse button); pad buttons and any
-// other name answer false, and the pad stick and the scroll wheel answer 0.
+// other name answer false, and the pad stick answers 0; the scroll wheel is the engine's.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -28,7 +28,7 @@ public partial class ZInput
 
     public static float GetMouseScrollWheel()
     {
-        return 0f;
+        return Input.mouseScrollDelta.y;
     }
 
     public static float GetJoyLeftStickY()

@@ -89,6 +89,9 @@ namespace UnityEngine
         // The key goes up in the next frame (GetKeyUp true in that frame).
         public static void ReleaseKey(KeyCode key) => Input.Release(key);
 
+        // The mouse wheel turns by the amount in the next frame (Input.mouseScrollDelta.y).
+        public static void Scroll(float amount) => Input.Scroll(amount);
+
         // Invokes onClick of the active, interactable Button on a GameObject of that name.
         public static bool Click(string buttonName)
         {

@@ -21,6 +21,15 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static float GetAxis(string axisName) => 0f;
+
+        // The wheel movement of this frame (y), set by the host for one frame.
+        public static Vector2 mouseScrollDelta { get; private set; }
+        private static float s_pendingScroll;
+
+        internal static void Scroll(float amount)
+        {
+            s_pendingScroll += amount;
+        }
         internal static void Press(KeyCode key)
         {
             s_pendingRelease.Remove(key);
@@ -38,6 +47,8 @@ namespace UnityEngine
         {
             s_down.Clear();
             s_up.Clear();
+            mouseScrollDelta = new Vector2(0f, s_pendingScroll);
+            s_pendingScroll = 0f;
             foreach (KeyCode k in s_pendingPress)
             {
                 if (s_held.Add(k))
@@ -63,6 +74,8 @@ namespace UnityEngine
             s_up.Clear();
             s_pendingPress.Clear();
             s_pendingRelease.Clear();
+            mouseScrollDelta = Vector2.zero;
+            s_pendingScroll = 0f;
         }
     }
 }

@@ -78,6 +78,19 @@ namespace RacesOfValheim.Tests
         }
 
         [Fact]
+        public void TheShrinkHammerIsBoundAndCraftedAtTheWorkbench()
+        {
+            string cfg = File.ReadAllText(Path.Combine(dir, "BepInEx", "config", RacesOfValheim.PluginGUID + ".cfg"));
+            Assert.Contains("[Shrink Hammer]", cfg);
+            Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.name == ShrinkHammerItem.PrefabName);
+            Assert.Equal(new[] { "2 FineWood", "2 Resin" }, recipe.m_resources.Select(q => q.m_amount + " " + q.m_resItem.name));
+            Assert.Equal(Jotunn.Configs.CraftingStations.Workbench, recipe.m_craftingStation.name);
+            ItemDrop.ItemData.SharedData shrink = recipe.m_item.m_itemData.m_shared;
+            Assert.NotNull(shrink.m_buildPieces);
+            Assert.NotSame(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0], shrink.m_icons[0]);
+        }
+
+        [Fact]
         public void ChoosingARaceInTheMenuSetsItAndResetRaceTakesItOff()
         {
             Player player = PluginHost.LocalPlayer;

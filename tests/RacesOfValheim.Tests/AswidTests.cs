@@ -288,5 +288,39 @@ namespace RacesOfValheim.Tests
             EngineHost.Step();
             Assert.Equal(Vector3.one * 0.05f, remote.transform.localScale);
         }
+
+        [Fact]
+        public void AltAndTheWheelStepTheShrinkHammersSizeWithinItsRange()
+        {
+            player = RaceWorld.Start(dir);
+            ShrinkHammerConfig.Bind(new ConfigFile(Path.Combine(dir, "shrink.cfg"), true));
+            ShrinkHammerItem.Register();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            ItemDrop.ItemData hammer = player.GetInventory().AddItem(ShrinkHammerItem.PrefabName, 1, 1, 0, 0L, "");
+            player.EquipItem(hammer);
+            Assert.True(player.InPlaceMode());
+
+            float Turn(float wheel, bool alt)
+            {
+                if (alt) EngineHost.PressKey(KeyCode.LeftAlt);
+                EngineHost.Scroll(wheel);
+                EngineHost.Step();
+                player.UpdatePlacement(true, EngineHost.FrameSeconds);
+                EngineHost.ReleaseKey(KeyCode.LeftAlt);
+                EngineHost.Step();
+                return ShrinkHammerConfig.ScaleFactor.Value;
+            }
+            Assert.Equal(1f, Turn(0.2f, true), 3);
+            Assert.Equal(0.95f, Turn(-0.2f, true), 3);
+            // The wheel gathers until it passes the player's scroll threshold.
+            Assert.Equal(0.95f, Turn(-0.05f, true), 3);
+            Assert.Equal(0.9f, Turn(-0.06f, true), 3);
+            // Without Alt the wheel is left to turn the piece.
+            Assert.Equal(0.9f, Turn(-0.2f, false), 3);
+            // A step lands on the 0.05 grid and stays in the setting's range.
+            ShrinkHammerConfig.ScaleFactor.Value = 0.27f;
+            Assert.Equal(0.25f, Turn(-0.2f, true), 3);
+            Assert.Equal(0.25f, BuildScale.For(hammer), 3);
+        }
     }
 }
