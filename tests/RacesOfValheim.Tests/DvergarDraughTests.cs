@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using HarmonyLib;
 using Jotunn.Managers;
 using RacesOfValheim;
 using UnityEngine;
@@ -8,7 +10,7 @@ using Xunit;
 
 namespace RacesOfValheim.Tests
 {
-    // The Dvergar smithing discount and contract bank, and the Draugh diet, through the patched game methods.
+    // The Dvergar smithing discount and contract bank, the Draugh diet and the bone ship sail, through the patched game methods.
     public class DvergarDraughTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "rov-dvergar-" + Guid.NewGuid().ToString("N"));
@@ -149,6 +151,25 @@ namespace RacesOfValheim.Tests
             player.UseItem(inventory, inventory.GetAllItems().First(), true);
             Assert.Equal(1, Count(DraughHumanMeat.PrefabName));
             Assert.Single(player.GetFoods());
+        }
+
+        [Fact]
+        public void ABoneShipsSailPullsThreeQuartersOfThePlainShipsFromTheSameSail()
+        {
+            player = RaceWorld.Start(dir, "Skeleton");
+            new GameObject("RacesOfValheim").AddComponent<SkeletonRace>().CreateModAssets();
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            MethodInfo sailForce = AccessTools.Method(typeof(Ship), "GetSailForce");
+            Vector3 Pull(string prefab)
+            {
+                Ship ship = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Vector3.zero, Quaternion.identity).GetComponent<Ship>();
+                return (Vector3)sailForce.Invoke(ship, new object[] { 1f, 0.5f });
+            }
+
+            Vector3 plain = Pull("Karve");
+            Vector3 bone = Pull(BoneShip.KarveName);
+            Assert.True(plain.z > 0f);
+            Assert.Equal(plain.z * 0.75f, bone.z, 4);
         }
     }
 }
