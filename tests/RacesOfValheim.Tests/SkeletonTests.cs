@@ -284,6 +284,10 @@ namespace RacesOfValheim.Tests
                 Prefab("Skeleton", typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(CharacterDrop));
                 Prefab("ArmorStand", typeof(ZNetView), typeof(Piece), typeof(WearNTear));
             });
+            // The local player learns the piece on spawn.
+            player.OnSpawned();
+            Assert.Contains(SkeletonSentry.DisplayName, player.m_knownRecipes);
+
             UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(SkeletonSentry.SeedPieceName), new Vector3(3f, 0f, 3f), Quaternion.identity);
             EngineHost.Step(2);
             Character sentry = Array.Find(Character.GetAllCharacters().ToArray(), c => c.name.StartsWith(SkeletonSentry.SentryName));
