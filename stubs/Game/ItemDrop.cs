@@ -121,6 +121,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public bool m_equipped;
         public bool m_pickedUp;
         public GameObject m_dropPrefab;
+        [NonSerialized]
         public SharedData m_shared = new SharedData();
 
         public ItemData Clone()

@@ -38,12 +38,6 @@ public partial class ObjectDB : MonoBehaviour
             if (item != null)
             {
                 m_itemByHash.Add(item.name.GetStableHashCode(), item);
-                // A registered item's own data names its prefab (the plugin eats and compares prefab item data).
-                ItemDrop drop = item.GetComponent<ItemDrop>();
-                if (drop != null && drop.m_itemData.m_dropPrefab == null)
-                {
-                    drop.m_itemData.m_dropPrefab = item;
-                }
             }
         }
     }

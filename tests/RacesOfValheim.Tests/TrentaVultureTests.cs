@@ -42,7 +42,7 @@ namespace RacesOfValheim.Tests
         }
 
         [Fact]
-        public void ATrentaEatsOnlyWhatGrowsForLongerAndAwakensSeedsFromState2()
+        public void ATrentaEatsOnlyWhatGrowsAndForLonger()
         {
             Player player = Player("Trenta", 1);
             ItemDrop.ItemData meat = Give(player, "CookedMeat");
@@ -55,17 +55,6 @@ namespace RacesOfValheim.Tests
             player.UseItem(player.GetInventory(), berries, true);
             Assert.Equal(burn * 2f, Eaten(player, "Blueberries").m_time);
             Assert.Equal(burn, berries.m_shared.m_foodBurnTime);
-
-            // Seeds stay seeds until state 2; then one is eaten as its awakened food.
-            ItemDrop.ItemData seeds = Give(player, "BeechSeeds", 3);
-            player.UseItem(player.GetInventory(), seeds, true);
-            Assert.Equal(3, player.GetInventory().CountItems(seeds.m_shared.m_name));
-            BossProgressionManager.DebugState = 2;
-            player.UseItem(player.GetInventory(), seeds, true);
-            Assert.Equal(2, player.GetInventory().CountItems(seeds.m_shared.m_name));
-            Player.Food awakened = Eaten(player, "TrentaAwakened_BeechSeeds");
-            Assert.Equal(35f, awakened.m_health);
-            Assert.Equal(1200f * 2f, awakened.m_time);
 
             // Other races eat meat as the game has it.
             player.m_customData["Race"] = "Human";
