@@ -322,5 +322,27 @@ namespace RacesOfValheim.Tests
             Assert.Equal(0.25f, Turn(-0.2f, true), 3);
             Assert.Equal(0.25f, BuildScale.For(hammer), 3);
         }
+
+        [Fact]
+        public void TheBloodRefineryRendersFiveBloodAndTwoBoneEveryTwentySeconds()
+        {
+            StartAswid(1);
+            GameObject refinery = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("AswidBloodRefinery"), Vector3.zero, Quaternion.identity);
+            ZNetView nview = refinery.GetComponentInChildren<BloodRefineryBehaviour>().GetComponent<ZNetView>();
+            for (int i = 0; i < 10; i++) nview.InvokeRPC("RoV_AddMeat", "RawMeat");
+            nview.InvokeRPC("RoV_AddBone", "CharredBone");
+            nview.InvokeRPC("RoV_AddBone", "Stone");
+            ZDO zdo = nview.GetZDO();
+            float blood = zdo.GetFloat("RoV_blood", 0f);
+            Assert.True(blood >= 10f);
+            Assert.Equal(2f, zdo.GetFloat("RoV_bone", 0f));
+
+            EngineHost.Step(60 * 21);
+            Assert.Equal(blood - 5f, zdo.GetFloat("RoV_blood", 0f));
+            Assert.Equal(0f, zdo.GetFloat("RoV_bone", 0f));
+            // Out of bone it stops.
+            EngineHost.Step(60 * 21);
+            Assert.Equal(blood - 5f, zdo.GetFloat("RoV_blood", 0f));
+        }
     }
 }
