@@ -274,5 +274,116 @@ namespace RacesOfValheim.Tests
             player.m_customData["Alfar_HeimkallAt"] = "1e12";
             Assert.True(AlfarHeimkall.IsReady(player));
         }
+
+        // A Ljoskjarne built near the player, and the product rows its store window shows once used.
+        private AlfarNexusBehaviour BuildNexus()
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("AlfarNexus"), new Vector3(3f, 0f, 0f), Quaternion.identity);
+            EngineHost.Step();
+            return go.GetComponent<AlfarNexusBehaviour>();
+        }
+
+        private static List<GameObject> Rows()
+        {
+            Transform list = StoreGui.instance.m_listRoot.parent.Find("AlfarProductList");
+            var rows = new List<GameObject>();
+            if (list == null || !list.gameObject.activeSelf) return rows;
+            foreach (Transform row in list)
+            {
+                if (row.gameObject.activeSelf) rows.Add(row.gameObject);
+            }
+            return rows;
+        }
+
+        private static string[] Offered() =>
+            Rows().Select(r => r.transform.Find("name").GetComponent<TMPro.TMP_Text>().text).ToArray();
+
+        private static string[] Names(params AlfarNexusBehaviour.Product[] products) =>
+            products.Select(p => Localization.instance.Localize(AlfarNexusBehaviour.ProductName(p))).ToArray();
+
+        private static void Buy(AlfarNexusBehaviour.Product product)
+        {
+            string name = Localization.instance.Localize(AlfarNexusBehaviour.ProductName(product));
+            Rows().Single(r => r.transform.Find("name").GetComponent<TMPro.TMP_Text>().text == name)
+                .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        }
+
+        [Fact]
+        public void TheNexusStoreOffersByUpgradeAndProgression()
+        {
+            StartAlfar(6);
+            AlfarNexusBehaviour nexus = BuildNexus();
+            Assert.True(nexus.GetComponent<Switch>().Interact(player, false, false));
+            Assert.True(StoreGui.IsVisible());
+            Assert.Equal(Names(AlfarNexusBehaviour.Product.Drone, AlfarNexusBehaviour.Product.Upgrade), Offered());
+
+            // The upgrade is refused without its crystals, then bought with them; collecting takes its place.
+            Buy(AlfarNexusBehaviour.Product.Upgrade);
+            Assert.Equal(Names(AlfarNexusBehaviour.Product.Drone, AlfarNexusBehaviour.Product.Upgrade), Offered());
+            player.GetInventory().AddItem("Crystal", AlfarNexusConfig.UpgradeCrystals.Value, 1, 0, 0L, "");
+            Buy(AlfarNexusBehaviour.Product.Upgrade);
+            Assert.Equal(0, player.GetInventory().CountItems("$item_crystal"));
+            Assert.Equal(Names(AlfarNexusBehaviour.Product.Drone, AlfarNexusBehaviour.Product.Collect), Offered());
+
+            // Past the Queen the constructs join.
+            BossProgressionManager.DebugState = BossProgressionManager.ProgressionState.Queen;
+            nexus.GetComponent<Switch>().Interact(player, false, false);
+            Assert.Equal(Names(AlfarNexusBehaviour.Product.Drone, AlfarNexusBehaviour.Product.Neistvordr,
+                               AlfarNexusBehaviour.Product.Eldingvordr, AlfarNexusBehaviour.Product.Steinvordr,
+                               AlfarNexusBehaviour.Product.Collect), Offered());
+
+            // Closing the window takes the rows away.
+            StoreGui.instance.Hide();
+            Assert.Empty(Rows());
+        }
+
+        [Fact]
+        public void OnlyAnAlfarOpensTheNexus()
+        {
+            StartAlfar(1, "Trol");
+            AlfarNexusBehaviour nexus = BuildNexus();
+            nexus.GetComponent<Switch>().Interact(player, false, false);
+            Assert.False(StoreGui.IsVisible());
+            Assert.Contains("$rov_msg_alfar_only_alfar", output.ToString());
+        }
+
+        [Fact]
+        public void DronesAreBoughtWithBronzeUpToTheCap()
+        {
+            StartAlfar();
+            AlfarNexusConfig.DroneCap.Value = 2;
+            AlfarNexusBehaviour nexus = BuildNexus();
+            nexus.GetComponent<Switch>().Interact(player, false, false);
+            player.GetInventory().AddItem("Bronze", 3 * AlfarNexusConfig.DroneBronze.Value, 1, 0, 0L, "");
+
+            Buy(AlfarNexusBehaviour.Product.Drone);
+            Buy(AlfarNexusBehaviour.Product.Drone);
+            Buy(AlfarNexusBehaviour.Product.Drone);
+            Assert.Equal(2, Count("AlfarDrone"));
+            Assert.Equal(AlfarNexusConfig.DroneBronze.Value, player.GetInventory().CountItems("$item_bronze"));
+        }
+
+        [Fact]
+        public void AnUpgradedNexusGathersCrystalsOverTimeUpToItsCap()
+        {
+            StartAlfar();
+            AlfarNexusConfig.CrystalCap.Value = 3;
+            AlfarNexusConfig.CrystalTimeFactor.Value = 0.01f;
+            AlfarNexusBehaviour nexus = BuildNexus();
+            nexus.GetComponent<Switch>().Interact(player, false, false);
+            player.GetInventory().AddItem("Crystal", AlfarNexusConfig.UpgradeCrystals.Value, 1, 0, 0L, "");
+            Buy(AlfarNexusBehaviour.Product.Upgrade);
+
+            // Two intervals and a bit give two crystals; much longer stops at the cap.
+            float interval = AlfarNexusBehaviour.CrystalInterval();
+            EngineHost.Step(Mathf.CeilToInt(2.2f * interval / EngineHost.FrameSeconds));
+            Assert.Equal(2, nexus.Crystals);
+            EngineHost.Step(Mathf.CeilToInt(3f * interval / EngineHost.FrameSeconds));
+            Assert.Equal(3, nexus.Crystals);
+
+            Buy(AlfarNexusBehaviour.Product.Collect);
+            Assert.Equal(3, player.GetInventory().CountItems("$item_crystal"));
+            Assert.Equal(0, nexus.Crystals);
+        }
     }
 }
