@@ -73,6 +73,8 @@ namespace RacesOfValheim.Tests
             Assert.NotNull(ObjectDB.instance.GetStatusEffect("SE_FenrirCurse".GetStableHashCode()));
             Assert.NotNull(ZNetScene.instance.GetPrefab("FenrirPackTrough"));
             Assert.NotNull(ZNetScene.instance.GetPrefab("FenrirPack_Wolf"));
+            Assert.NotNull(ZNetScene.instance.GetPrefab("AlfarNexus"));
+            Assert.NotNull(ObjectDB.instance.GetStatusEffect("SE_AlfarStats".GetStableHashCode()));
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>();
             Assert.Contains(hammer.m_itemData.m_shared.m_buildPieces.m_pieces, p => p.name == "FenrirPackTrough");
         }
@@ -120,7 +122,8 @@ namespace RacesOfValheim.Tests
         public void EveryCommandRunsFromTheConsole()
         {
             foreach (string line in new[] { "dumpdverger", "dumpelder", "dumpgammel", "fenrirpack fill", "dumppotions",
-                "listprefabs Wolf", "dumpanim Wolf", "evillaugh" })
+                "listprefabs Wolf", "dumpanim Wolf", "evillaugh",
+                "alfarstatus", "alfareitr full", "alfarhp 10", "alfarreset", "alfarprobe Wolf" })
             {
                 string printed = Run(line);
                 Assert.DoesNotContain("Unknown command", printed);

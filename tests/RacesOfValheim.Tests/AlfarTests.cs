@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx;
-using HarmonyLib;
+using BepInEx.Configuration;
 using Jotunn.Managers;
 using RacesOfValheim;
 using UnityEngine;
@@ -11,7 +10,7 @@ using Xunit;
 
 namespace RacesOfValheim.Tests
 {
-    // The Alfar: joined by the plugin's Awake (configs, console commands) and CreateAllModAssets (content).
+    // The Alfar: console commands, content, the eitr shield, Heimkall, the Nexus store.
     public class AlfarTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "rov-alfar-" + Guid.NewGuid().ToString("N"));
@@ -26,18 +25,23 @@ namespace RacesOfValheim.Tests
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
 
-        // The world, its vanilla content, console and trade window, the plugin loaded as BepInEx loads it (Awake
-        // applies the patches afresh), the content registered, and a local Alfar player.
+        // The world, its vanilla content, console and trade window, every config bound, and the Alfar joined as the
+        // plugin's Awake (the console commands) and CreateAllModAssets (the content) join them; then a local Alfar.
         private Player StartAlfar(int state = 1, string race = "Alfar")
         {
             TestWorld.Start();
             GameHost.LoadVanillaContent();
             new GameObject("Console").AddComponent<global::Console>();
             new GameObject("Store").AddComponent<StoreGui>();
-            Paths.ConfigPath = dir;
-            new Harmony(RacesOfValheim.PluginGUID).UnpatchAll(RacesOfValheim.PluginGUID);
-            new GameObject("Plugin").AddComponent<RacesOfValheim>();
+            RaceTests.BindAll(new ConfigFile(Path.Combine(dir, "rov.cfg"), true));
+            CommandManager.Instance.AddConsoleCommand(new AlfarStatusCommand());
+            CommandManager.Instance.AddConsoleCommand(new AlfarResetCommand());
+            CommandManager.Instance.AddConsoleCommand(new AlfarEitrCommand());
+            CommandManager.Instance.AddConsoleCommand(new AlfarHpCommand());
+            CommandManager.Instance.AddConsoleCommand(new AlfarProbeCommand());
+            PrefabManager.OnVanillaPrefabsAvailable += AlfarRace.CreateModAssets;
             PrefabManager.RaiseVanillaPrefabsAvailable();
+            PrefabManager.OnVanillaPrefabsAvailable -= AlfarRace.CreateModAssets;
             BossProgressionManager.DebugState = state;
 
             var go = new GameObject("Player");
@@ -85,9 +89,9 @@ namespace RacesOfValheim.Tests
             Assert.NotNull(ObjectDB.instance.GetStatusEffect(AlfarStatusEffects.TimerName("graf").GetStableHashCode()));
             Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item != null && r.m_item.gameObject.name == "AlfarSigil");
 
-            // The Alfar wears the passive effect; once another race, it is taken off.
+            // The Alfar wears the passive effect; once no longer an Alfar, it is taken off.
             Assert.True(player.GetSEMan().HaveStatusEffect(SE_AlfarStats.EffectName.GetStableHashCode()));
-            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Trol");
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Human");
             EngineHost.Step();
             Assert.False(player.GetSEMan().HaveStatusEffect(SE_AlfarStats.EffectName.GetStableHashCode()));
         }
@@ -227,7 +231,7 @@ namespace RacesOfValheim.Tests
             Eat();
             Assert.Equal(30f, player.GetMaxEitr());
 
-            StartAlfar(1, "Trol");
+            StartAlfar(1, "Human");
             Eat();
             Assert.Equal(0f, player.GetMaxEitr());
         }
@@ -340,7 +344,7 @@ namespace RacesOfValheim.Tests
         [Fact]
         public void OnlyAnAlfarOpensTheNexus()
         {
-            StartAlfar(1, "Trol");
+            StartAlfar(1, "Human");
             AlfarNexusBehaviour nexus = BuildNexus();
             nexus.GetComponent<Switch>().Interact(player, false, false);
             Assert.False(StoreGui.IsVisible());
