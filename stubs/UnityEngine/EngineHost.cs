@@ -89,6 +89,9 @@ namespace UnityEngine
         // The key goes up in the next frame (GetKeyUp true in that frame).
         public static void ReleaseKey(KeyCode key) => Input.Release(key);
 
+        // The mouse wheel turns by the amount in the next frame (Input.mouseScrollDelta.y).
+        public static void Scroll(float amount) => Input.Scroll(amount);
+
         // Invokes onClick of the active, interactable Button on a GameObject of that name.
         public static bool Click(string buttonName)
         {
@@ -102,6 +105,10 @@ namespace UnityEngine
             }
             return false;
         }
+
+        // Marks the holder the host keeps prefabs under: a component search on a prefab there finds what an asset's
+        // search finds, while the holder stays inactive so nothing under it runs.
+        public static void MarkAssetHolder(GameObject holder) => holder.m_assetHolder = true;
 
         // Destroys every object and resets time, input and the loop (for tests).
         public static void Reset()

@@ -80,6 +80,19 @@ namespace RacesOfValheim.Tests
         }
 
         [Fact]
+        public void TheShrinkHammerIsBoundAndCraftedAtTheWorkbench()
+        {
+            string cfg = File.ReadAllText(Path.Combine(dir, "BepInEx", "config", RacesOfValheim.PluginGUID + ".cfg"));
+            Assert.Contains("[Shrink Hammer]", cfg);
+            Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.name == ShrinkHammerItem.PrefabName);
+            Assert.Equal(new[] { "2 FineWood", "2 Resin" }, recipe.m_resources.Select(q => q.m_amount + " " + q.m_resItem.name));
+            Assert.Equal(Jotunn.Configs.CraftingStations.Workbench, recipe.m_craftingStation.name);
+            ItemDrop.ItemData.SharedData shrink = recipe.m_item.m_itemData.m_shared;
+            Assert.NotNull(shrink.m_buildPieces);
+            Assert.NotSame(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0], shrink.m_icons[0]);
+        }
+
+        [Fact]
         public void ChoosingARaceInTheMenuSetsItAndResetRaceTakesItOff()
         {
             Player player = PluginHost.LocalPlayer;
@@ -122,13 +135,13 @@ namespace RacesOfValheim.Tests
         public void EveryCommandRunsFromTheConsole()
         {
             foreach (string line in new[] { "dumpdverger", "dumpelder", "dumpgammel", "fenrirpack fill", "dumppotions",
-                "listprefabs Wolf", "dumpanim Wolf", "evillaugh",
-                "alfarstatus", "alfareitr full", "alfarhp 10", "alfarreset", "alfarprobe Wolf" })
+                "listprefabs Wolf", "dumpanim Wolf", "evillaugh", "trolpose", "alfarstatus", "alfarreset",
+                "alfareitr full", "alfarhp 20", "alfarprobe" })
             {
                 string printed = Run(line);
                 Assert.DoesNotContain("Unknown command", printed);
                 Assert.DoesNotContain("Exception", printed);
-                Assert.NotEqual("", printed.Trim());
+                Assert.True(printed.Trim() != "", line + " printed nothing");
             }
         }
 
@@ -138,6 +151,8 @@ namespace RacesOfValheim.Tests
             Assert.Contains("Usage: listprefabs <substring>", Run("listprefabs"));
             Assert.Contains("dumpanim <prefab>", Run("dumpanim"));
             Assert.Contains("not found", Run("dumpdverger NoSuchPrefab"));
+            Assert.Contains("alfareitr <number|full|0>", Run("alfareitr"));
+            Assert.Contains("alfarhp <number>", Run("alfarhp"));
         }
     }
 }
