@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx;
-using HarmonyLib;
+using BepInEx.Configuration;
 using Jotunn.Managers;
 using RacesOfValheim;
 using UnityEngine;
@@ -11,7 +10,7 @@ using Xunit;
 
 namespace RacesOfValheim.Tests
 {
-    // The Alfar: joined by the plugin's Awake (configs, console commands) and CreateAllModAssets (content).
+    // The Alfar: console commands, content, the eitr shield, Heimkall, the Nexus store.
     public class AlfarTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "rov-alfar-" + Guid.NewGuid().ToString("N"));
@@ -26,18 +25,23 @@ namespace RacesOfValheim.Tests
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
 
-        // The world, its vanilla content, console and trade window, the plugin loaded as BepInEx loads it (Awake
-        // applies the patches afresh), the content registered, and a local Alfar player.
+        // The world, its vanilla content, console and trade window, every config bound, and the Alfar joined as the
+        // plugin's Awake (the console commands) and CreateAllModAssets (the content) join them; then a local Alfar.
         private Player StartAlfar(int state = 1, string race = "Alfar")
         {
             TestWorld.Start();
             GameHost.LoadVanillaContent();
             new GameObject("Console").AddComponent<global::Console>();
             new GameObject("Store").AddComponent<StoreGui>();
-            Paths.ConfigPath = dir;
-            new Harmony(RacesOfValheim.PluginGUID).UnpatchAll(RacesOfValheim.PluginGUID);
-            new GameObject("Plugin").AddComponent<RacesOfValheim>();
+            RaceTests.BindAll(new ConfigFile(Path.Combine(dir, "rov.cfg"), true));
+            CommandManager.Instance.AddConsoleCommand(new AlfarStatusCommand());
+            CommandManager.Instance.AddConsoleCommand(new AlfarResetCommand());
+            CommandManager.Instance.AddConsoleCommand(new AlfarEitrCommand());
+            CommandManager.Instance.AddConsoleCommand(new AlfarHpCommand());
+            CommandManager.Instance.AddConsoleCommand(new AlfarProbeCommand());
+            PrefabManager.OnVanillaPrefabsAvailable += AlfarRace.CreateModAssets;
             PrefabManager.RaiseVanillaPrefabsAvailable();
+            PrefabManager.OnVanillaPrefabsAvailable -= AlfarRace.CreateModAssets;
             BossProgressionManager.DebugState = state;
 
             var go = new GameObject("Player");
@@ -85,9 +89,9 @@ namespace RacesOfValheim.Tests
             Assert.NotNull(ObjectDB.instance.GetStatusEffect(AlfarStatusEffects.TimerName("graf").GetStableHashCode()));
             Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item != null && r.m_item.gameObject.name == "AlfarSigil");
 
-            // The Alfar wears the passive effect; once another race, it is taken off.
+            // The Alfar wears the passive effect; once no longer an Alfar, it is taken off.
             Assert.True(player.GetSEMan().HaveStatusEffect(SE_AlfarStats.EffectName.GetStableHashCode()));
-            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Trol");
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Human");
             EngineHost.Step();
             Assert.False(player.GetSEMan().HaveStatusEffect(SE_AlfarStats.EffectName.GetStableHashCode()));
         }
@@ -227,7 +231,7 @@ namespace RacesOfValheim.Tests
             Eat();
             Assert.Equal(30f, player.GetMaxEitr());
 
-            StartAlfar(1, "Trol");
+            StartAlfar(1, "Human");
             Eat();
             Assert.Equal(0f, player.GetMaxEitr());
         }
@@ -273,6 +277,117 @@ namespace RacesOfValheim.Tests
             // A stamp from another world's clock counts as spent.
             player.m_customData["Alfar_HeimkallAt"] = "1e12";
             Assert.True(AlfarHeimkall.IsReady(player));
+        }
+
+        // A Ljoskjarne built near the player, and the product rows its store window shows once used.
+        private AlfarNexusBehaviour BuildNexus()
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("AlfarNexus"), new Vector3(3f, 0f, 0f), Quaternion.identity);
+            EngineHost.Step();
+            return go.GetComponent<AlfarNexusBehaviour>();
+        }
+
+        private static List<GameObject> Rows()
+        {
+            Transform list = StoreGui.instance.m_listRoot.parent.Find("AlfarProductList");
+            var rows = new List<GameObject>();
+            if (list == null || !list.gameObject.activeSelf) return rows;
+            foreach (Transform row in list)
+            {
+                if (row.gameObject.activeSelf) rows.Add(row.gameObject);
+            }
+            return rows;
+        }
+
+        private static string[] Offered() =>
+            Rows().Select(r => r.transform.Find("name").GetComponent<TMPro.TMP_Text>().text).ToArray();
+
+        private static string[] Names(params AlfarNexusBehaviour.Product[] products) =>
+            products.Select(p => Localization.instance.Localize(AlfarNexusBehaviour.ProductName(p))).ToArray();
+
+        private static void Buy(AlfarNexusBehaviour.Product product)
+        {
+            string name = Localization.instance.Localize(AlfarNexusBehaviour.ProductName(product));
+            Rows().Single(r => r.transform.Find("name").GetComponent<TMPro.TMP_Text>().text == name)
+                .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        }
+
+        [Fact]
+        public void TheNexusStoreOffersByUpgradeAndProgression()
+        {
+            StartAlfar(6);
+            AlfarNexusBehaviour nexus = BuildNexus();
+            Assert.True(nexus.GetComponent<Switch>().Interact(player, false, false));
+            Assert.True(StoreGui.IsVisible());
+            Assert.Equal(Names(AlfarNexusBehaviour.Product.Drone, AlfarNexusBehaviour.Product.Upgrade), Offered());
+
+            // The upgrade is refused without its crystals, then bought with them; collecting takes its place.
+            Buy(AlfarNexusBehaviour.Product.Upgrade);
+            Assert.Equal(Names(AlfarNexusBehaviour.Product.Drone, AlfarNexusBehaviour.Product.Upgrade), Offered());
+            player.GetInventory().AddItem("Crystal", AlfarNexusConfig.UpgradeCrystals.Value, 1, 0, 0L, "");
+            Buy(AlfarNexusBehaviour.Product.Upgrade);
+            Assert.Equal(0, player.GetInventory().CountItems("$item_crystal"));
+            Assert.Equal(Names(AlfarNexusBehaviour.Product.Drone, AlfarNexusBehaviour.Product.Collect), Offered());
+
+            // Past the Queen the constructs join.
+            BossProgressionManager.DebugState = BossProgressionManager.ProgressionState.Queen;
+            nexus.GetComponent<Switch>().Interact(player, false, false);
+            Assert.Equal(Names(AlfarNexusBehaviour.Product.Drone, AlfarNexusBehaviour.Product.Neistvordr,
+                               AlfarNexusBehaviour.Product.Eldingvordr, AlfarNexusBehaviour.Product.Steinvordr,
+                               AlfarNexusBehaviour.Product.Collect), Offered());
+
+            // Closing the window takes the rows away.
+            StoreGui.instance.Hide();
+            Assert.Empty(Rows());
+        }
+
+        [Fact]
+        public void OnlyAnAlfarOpensTheNexus()
+        {
+            StartAlfar(1, "Human");
+            AlfarNexusBehaviour nexus = BuildNexus();
+            nexus.GetComponent<Switch>().Interact(player, false, false);
+            Assert.False(StoreGui.IsVisible());
+            Assert.Contains("$rov_msg_alfar_only_alfar", output.ToString());
+        }
+
+        [Fact]
+        public void DronesAreBoughtWithBronzeUpToTheCap()
+        {
+            StartAlfar();
+            AlfarNexusConfig.DroneCap.Value = 2;
+            AlfarNexusBehaviour nexus = BuildNexus();
+            nexus.GetComponent<Switch>().Interact(player, false, false);
+            player.GetInventory().AddItem("Bronze", 3 * AlfarNexusConfig.DroneBronze.Value, 1, 0, 0L, "");
+
+            Buy(AlfarNexusBehaviour.Product.Drone);
+            Buy(AlfarNexusBehaviour.Product.Drone);
+            Buy(AlfarNexusBehaviour.Product.Drone);
+            Assert.Equal(2, Count("AlfarDrone"));
+            Assert.Equal(AlfarNexusConfig.DroneBronze.Value, player.GetInventory().CountItems("$item_bronze"));
+        }
+
+        [Fact]
+        public void AnUpgradedNexusGathersCrystalsOverTimeUpToItsCap()
+        {
+            StartAlfar();
+            AlfarNexusConfig.CrystalCap.Value = 3;
+            AlfarNexusConfig.CrystalTimeFactor.Value = 0.01f;
+            AlfarNexusBehaviour nexus = BuildNexus();
+            nexus.GetComponent<Switch>().Interact(player, false, false);
+            player.GetInventory().AddItem("Crystal", AlfarNexusConfig.UpgradeCrystals.Value, 1, 0, 0L, "");
+            Buy(AlfarNexusBehaviour.Product.Upgrade);
+
+            // Two intervals and a bit give two crystals; much longer stops at the cap.
+            float interval = AlfarNexusBehaviour.CrystalInterval();
+            EngineHost.Step(Mathf.CeilToInt(2.2f * interval / EngineHost.FrameSeconds));
+            Assert.Equal(2, nexus.Crystals);
+            EngineHost.Step(Mathf.CeilToInt(3f * interval / EngineHost.FrameSeconds));
+            Assert.Equal(3, nexus.Crystals);
+
+            Buy(AlfarNexusBehaviour.Product.Collect);
+            Assert.Equal(3, player.GetInventory().CountItems("$item_crystal"));
+            Assert.Equal(0, nexus.Crystals);
         }
     }
 }
