@@ -24,22 +24,7 @@ namespace RacesOfValheim.Tests
                 new GameObject("Visual").transform.SetParent(player.transform);
             }
             var config = new ConfigFile(Path.Combine(dir, "rov.cfg"), true);
-            AswidConfig.Bind(config);
-            DraughConfig.Bind(config);
-            DvergarConfigManagement.Bind(config);
-            FenrirConfig.Bind(config);
-            FurlingConfig.Bind(config);
-            SkadiConfig.Bind(config);
-            SkeletonConfig.Bind(config);
-            SvermConfigManagement.Bind(config);
-            TrentaConfigManagement.Bind(config);
-            TrolConfig.Bind(config);
-            WarVultureConfig.Bind(config);
-            TrolsHammerConfig.Bind(config);
-            ButlerConfig.Bind(config);
-            RaceClawsConfig.Bind(config);
-            FactionsConfig.Bind(config);
-            DebugConfig.Bind(config);
+            RaceTests.BindAll(config);
             BossProgressionManager.DebugState = -1;
             if (race != null)
             {
