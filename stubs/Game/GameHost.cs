@@ -337,6 +337,9 @@ public static class GameHost
             {
                 go.AddComponent<ZNetView>();
                 go.AddComponent<Rigidbody>();
+                // A creature's body collider, on the characters' layer, so overlaps and casts find it.
+                go.layer = LayerMask.NameToLayer("character");
+                go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
                 GameObject visual = Child(go, "Visual");
                 Animator animator = visual.AddComponent<Animator>();
                 GameObject body = Child(visual, "Body");

@@ -6,6 +6,14 @@ namespace UnityEngine
 {
     public partial class Collider : Component
     {
+        // Every collider made, for the physics queries (destroyed ones are dropped there).
+        internal static readonly List<Collider> s_all = new List<Collider>();
+
+        public Collider()
+        {
+            s_all.Add(this);
+        }
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
 

@@ -1,0 +1,74 @@
+using RacesOfValheim.Host;
+using UnityEngine;
+using Xunit;
+
+namespace RacesOfValheim.Tests
+{
+    // Jobs whose result passes through the engine's overlaps and casts, from the host start.
+    public class PhysicsHostTests : IClassFixture<HostStart>
+    {
+        private readonly HostStart host;
+        private readonly Player player = PluginHost.LocalPlayer;
+
+        public PhysicsHostTests(HostStart host) => this.host = host;
+
+        private string Run(string line)
+        {
+            host.Output.GetStringBuilder().Clear();
+            PluginHost.RunLine(line);
+            return host.Output.ToString();
+        }
+
+        // The race chosen in the menu, at the tier the progression commands raise it to.
+        private void Become(string race, int tier)
+        {
+            if (GameObject.Find("RaceSelectionMenu") == null) Run("resetrace");
+            Run("click " + race + "Button");
+            Run("click OkButton");
+            Run("resetprogression");
+            for (int i = 1; i < tier; i++) Run("increaseprogression");
+        }
+
+        private GameObject Spawn(string prefab, float metresAhead) =>
+            Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), player.transform.position + Vector3.forward * metresAhead, Quaternion.identity);
+
+        [Fact]
+        public void SkeletonFireAuraKillsTheCreatureInItAndSparesOneTwentyMetresOff()
+        {
+            Become("Skeleton", 5);
+            Character near = Spawn("Greydwarf", 2f).GetComponent<Character>();
+            Character far = Spawn("Greydwarf", 20f).GetComponent<Character>();
+            Run("frames 60");
+            Assert.True(near == null || near.IsDead());
+            Assert.Equal(far.GetMaxHealth(), far.GetHealth());
+        }
+
+        [Fact]
+        public void RunicPingMarksAPlacedOreVein()
+        {
+            Become("Dvergar", 6);
+            // The placeholder foods carry no eitr, so the cast is made free.
+            DvergarConfigManagement.RunicPingEitrCost.Value = 0f;
+            var vein = new GameObject("rock4_copper", typeof(MineRock5));
+            new GameObject("area", typeof(BoxCollider)).transform.SetParent(vein.transform, false);
+            vein.transform.position = player.transform.position + Vector3.forward * 15f;
+            Run("key G");
+            Assert.NotNull(vein.transform.Find("DvergarRunicMark"));
+        }
+
+        [Fact]
+        public void BoneShipGetsItsAltarAndABoughtCrewMemberComesAshore()
+        {
+            Become("Skeleton", 1);
+            GameObject ship = Spawn("BoneKarve", 6f);
+            Run("frames 10");
+            Switch altar = ship.GetComponent<BoneShipFittings>().Altar;
+            Assert.NotNull(altar);
+            Assert.True(altar.UseItem(player, player.GetInventory().AddItem("BoneFragments", 20, 1, 0, 0L, "")));
+            // Bought places are filled aboard after 20 s; at anchor the crew then comes ashore.
+            Run("frames 1100");
+            ZDOID uid = ship.GetComponent<ZNetView>().GetZDO().m_uid;
+            Assert.Contains(Character.GetAllCharacters(), c => c.GetComponent<ZNetView>().GetZDO().GetZDOID(BoneShipRoster.KeyShip) == uid);
+        }
+    }
+}
