@@ -54,14 +54,10 @@ namespace RacesOfValheim.Host
             EngineHost.Step();
         }
 
+        // As the game does: a copy of its player prefab, spawned as the local player.
         public static Player SpawnLocalPlayer()
         {
-            var go = new GameObject("Player");
-            go.AddComponent<ZNetView>();
-            go.AddComponent<VisEquipment>();
-            var player = go.AddComponent<Player>();
-            player.OnSpawned();
-            return player;
+            return Game.instance.SpawnPlayer(Vector3.zero);
         }
 
         // One typed line: `key <KeyCode>`, `click <name>`, `frames <n>`, or a console command.

@@ -13,8 +13,8 @@ namespace UnityEngine
         private int m_stateHash;
         private float m_stateTime;
 
-        // Bones by HumanBodyBones, for whoever builds a rig (game stand-in or tests).
-        public readonly Dictionary<HumanBodyBones, Transform> m_boneTransforms = new Dictionary<HumanBodyBones, Transform>();
+        // Bones by HumanBodyBones, for whoever builds a rig (the game stand-in); an array, so a clone maps its own bones.
+        public Transform[] m_boneTransforms = new Transform[(int)HumanBodyBones.LastBone];
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
@@ -67,7 +67,8 @@ namespace UnityEngine
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {
-            return m_boneTransforms.TryGetValue(humanBoneId, out Transform t) && t != null ? t : null;
+            int index = (int)humanBoneId;
+            return index >= 0 && index < m_boneTransforms.Length && m_boneTransforms[index] != null ? m_boneTransforms[index] : null;
         }
 
         public bool HasState(int layerIndex, int stateID)

@@ -7,22 +7,14 @@ using Xunit;
 
 namespace RacesOfValheim.Tests
 {
-    // The world for the Fenrir, faction, Furling and piece tests: the vanilla content, the test world's player with its
-    // net view and "Visual" child, as a spawned player has, and every config entry bound as the plugin's Awake binds them.
+    // The world for the Fenrir, faction, Furling and piece tests: the vanilla content, the test world's player, and every
+    // config entry bound as the plugin's Awake binds them.
     internal static class RaceWorld
     {
         public static Player Start(string dir, string race = null)
         {
             Player player = TestWorld.Start();
             GameHost.LoadVanillaContent();
-            if (player.GetComponent<ZNetView>() == null)
-            {
-                player.gameObject.AddComponent<ZNetView>();
-            }
-            if (player.transform.Find("Visual") == null)
-            {
-                new GameObject("Visual").transform.SetParent(player.transform);
-            }
             var config = new ConfigFile(Path.Combine(dir, "rov.cfg"), true);
             RaceTests.BindAll(config);
             BossProgressionManager.DebugState = -1;

@@ -67,15 +67,11 @@ namespace RacesOfValheim.Tests
 
         internal static Player NetPlayer(string race)
         {
-            TestWorld.Start();
-            var go = new GameObject("Player");
-            go.AddComponent<ZNetView>();
-            Player player = go.AddComponent<Player>();
-            player.OnSpawned();
+            Player player = TestWorld.Start();
             if (race != null)
             {
                 player.m_customData["Race"] = race;
-                go.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", race);
+                player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", race);
             }
             return player;
         }

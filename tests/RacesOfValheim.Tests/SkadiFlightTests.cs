@@ -287,14 +287,11 @@ namespace RacesOfValheim.Tests
         public void TheHeadFrameComesFromTheBindPoseElseTheLivePose()
         {
             Player player = LocalPlayer(null);
-            VisEquipment vis = player.gameObject.AddComponent<VisEquipment>();
-            SkinnedMeshRenderer body = new GameObject("body").AddComponent<SkinnedMeshRenderer>();
-            body.transform.SetParent(player.transform, false);
-            Transform head = new GameObject("Head").transform;
-            head.SetParent(body.transform, false);
-            body.bones = new[] { head };
-            body.sharedMesh = new Mesh { bindposes = new[] { Matrix4x4.TRS(Vector3.zero, Quaternion.Euler(0f, 90f, 0f), Vector3.one) } };
-            vis.m_bodyModel = body;
+            SkinnedMeshRenderer body = player.GetComponent<VisEquipment>().m_bodyModel;
+            Transform head = player.m_animator.GetBoneTransform(HumanBodyBones.Head);
+            Matrix4x4[] poses = body.sharedMesh.bindposes;
+            poses[Array.IndexOf(body.bones, head)] = Matrix4x4.TRS(Vector3.zero, Quaternion.Euler(0f, 90f, 0f), Vector3.one);
+            body.sharedMesh.bindposes = poses;
 
             RigBindPose.MeasureHeadFrame(player, head, "Test", out Vector3 forward, out Vector3 up, out Vector3 right);
             Assert.Equal(Vector3.right, forward);

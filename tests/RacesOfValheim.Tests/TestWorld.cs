@@ -3,8 +3,8 @@ using UnityEngine;
 
 namespace RacesOfValheim.Tests
 {
-    // Starts the stand-in world afresh with one local player, the plugin's patches applied as in the game
-    // (under the plugin's own id, so a later host start replaces them).
+    // Starts the stand-in world afresh with one local player, spawned by the game from its player prefab, the plugin's
+    // patches applied as in the game (under the plugin's own id, so a later host start replaces them).
     internal static class TestWorld
     {
         private static bool patched;
@@ -19,9 +19,7 @@ namespace RacesOfValheim.Tests
             EngineHost.Reset();
             GameHost.StopWorld();
             GameHost.StartWorld();
-            var player = new GameObject("Player").AddComponent<Player>();
-            player.OnSpawned();
-            return player;
+            return Game.instance.SpawnPlayer(Vector3.zero);
         }
     }
 }

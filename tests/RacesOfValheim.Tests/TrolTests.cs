@@ -27,22 +27,16 @@ namespace RacesOfValheim.Tests
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
 
-        // A fresh world and a networked local Trol (with a Visual to scale), every config bound as Awake binds it.
+        // A fresh world and its local player made a Trol, every config bound as Awake binds it.
         internal static Player Trol(string dir, int state, string race = "Trol")
         {
             var config = new ConfigFile(Path.Combine(dir, "rov.cfg"), true);
             RaceTests.BindAll(config);
             TrolNose.Bind(config);
             BossProgressionManager.DebugState = state;
-            TestWorld.Start();
-            var go = new GameObject("Player");
-            new GameObject("Visual").transform.SetParent(go.transform);
-            go.transform.Find("Visual").gameObject.AddComponent<Animator>();
-            go.AddComponent<ZNetView>();
-            Player player = go.AddComponent<Player>();
-            player.OnSpawned();
+            Player player = TestWorld.Start();
             player.m_customData["Race"] = race;
-            go.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", race);
+            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", race);
             return player;
         }
 
