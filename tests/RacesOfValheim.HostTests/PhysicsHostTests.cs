@@ -5,7 +5,8 @@ using Xunit;
 namespace RacesOfValheim.Tests
 {
     // Jobs whose result passes through the engine's overlaps and casts, from the host start.
-    public class PhysicsHostTests : IClassFixture<HostStart>
+    [Collection("Host")]
+    public class PhysicsHostTests
     {
         private readonly HostStart host;
         private readonly Player player = PluginHost.LocalPlayer;

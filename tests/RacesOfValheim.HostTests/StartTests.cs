@@ -29,8 +29,15 @@ namespace RacesOfValheim.Tests
         }
     }
 
+    // The host starts the plugin once in this process, as the game does: every in-process host test shares that start.
+    [CollectionDefinition("Host")]
+    public class HostCollection : ICollectionFixture<HostStart>
+    {
+    }
+
     // The plugin as the host starts it: Awake, content, the race menu and the console commands.
-    public class StartTests : IClassFixture<HostStart>
+    [Collection("Host")]
+    public class StartTests
     {
         private readonly HostStart host;
         private readonly string dir;
@@ -115,6 +122,7 @@ namespace RacesOfValheim.Tests
         [Fact]
         public void ProgressionCommandsReportAndChangeTheState()
         {
+            Run("resetprogression");
             Assert.Contains("State: 1", Run("checkprogression"));
             Run("increaseprogression");
             Assert.Equal(2, BossProgressionManager.GetCurrentProgressionState());
@@ -128,6 +136,7 @@ namespace RacesOfValheim.Tests
             if (GameObject.Find("RaceSelectionMenu") == null) Run("resetrace");
             Assert.Equal("Choose your race", GameObject.Find("RaceSelectionMenu/SelectionPanel/Title").GetComponent<Text>().text);
             Assert.Equal("Fenrir", GameObject.Find("RaceSelectionMenu/SelectionPanel/FenrirButton").GetComponentInChildren<Text>().text);
+            Run("resetprogression");
             Assert.Contains("[hud] Nothing to reset. Last boss defeated: No bosses. Progression: 1/8.", Run("resetprogression"));
         }
 
