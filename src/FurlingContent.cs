@@ -85,8 +85,8 @@ namespace RacesOfValheim
         public static class Furling_GetRunSpeedFactor_Patch
         {
             /// <summary>
-            /// Multiplies whatever factor the original and earlier patches produced: a factor of
-            /// 1.0 becomes 1.1, and 1.2 becomes 1.32.
+            /// Multiplies whatever factor the original and earlier patches produced by one plus
+            /// FurlingConfig.RunSpeedBonus: at the default 0.1, 1.0 becomes 1.1 and 1.2 becomes 1.32.
             /// </summary>
             public static void Postfix(Character __instance, ref float __result)
             {
@@ -100,7 +100,7 @@ namespace RacesOfValheim
                     return;
                 }
 
-                __result *= 1.10f;
+                __result *= 1f + FurlingConfig.RunSpeedBonus.Value;
 
             }
         }
@@ -453,8 +453,8 @@ namespace RacesOfValheim
                 Player player = Traverse.Create(__instance).Field("m_player").GetValue<Player>();
                 if (player != null && player == Player.m_localPlayer && FurlingRace.IsFurling())
                 {
-                    // The listed combat skills always double, for example factor 1.0 becomes 2.0.
-                    // The return stops the Plains bonus below from doubling them a second time.
+                    // The listed combat skills always take WeaponSkillXPMultiplier, so at the default
+                    // 2 factor 1.0 becomes 2.0. The return keeps the Plains bonus below off them.
                     if (skillType == Skills.SkillType.Swords ||
                         skillType == Skills.SkillType.Axes ||
                         skillType == Skills.SkillType.Knives ||
@@ -466,17 +466,17 @@ namespace RacesOfValheim
                         skillType == Skills.SkillType.Spears ||
                         skillType == Skills.SkillType.Blocking)
                     {
-                        factor *= 2.0f;
+                        factor *= FurlingConfig.WeaponSkillXPMultiplier.Value;
                         return;
                     }
 
-                    // Every other skill doubles only at progression 6 or above while the
-                    // environment manager reports the Plains biome.
+                    // Every other skill takes PlainsSkillXPMultiplier (default 2) only at progression
+                    // 6 or above while the environment manager reports the Plains biome.
                     if (BossProgressionManager.GetCurrentProgressionState() >= 6 && EnvMan.instance != null)
                     {
                         if (EnvMan.instance.GetCurrentBiome() == Heightmap.Biome.Plains)
                         {
-                            factor *= 2.0f;
+                            factor *= FurlingConfig.PlainsSkillXPMultiplier.Value;
                         }
                     }
                 }
@@ -488,14 +488,14 @@ namespace RacesOfValheim
         {
             /// <summary>
             /// Returning false makes Harmony skip the original AddNoise. From progression 2, noises
-            /// with range 15 or less are dropped entirely, so a range of 10 makes no noise, while a
-            /// range of 20 is added at full strength.
+            /// with range up to StealthNoiseRangeThreshold are dropped entirely: at the default 15, a
+            /// range of 10 makes no noise, while a range of 20 is added at full strength.
             /// </summary>
             public static bool Prefix(Character __instance, float range)
             {
                 if (__instance != null && __instance == Player.m_localPlayer && FurlingRace.IsFurling() && BossProgressionManager.GetCurrentProgressionState() >= 2)
                 {
-                    if (range <= 15f)
+                    if (range <= FurlingConfig.StealthNoiseRangeThreshold.Value)
                     {
                         return false;
                     }
@@ -516,26 +516,27 @@ namespace RacesOfValheim
                 if (__instance != null && __instance == Player.m_localPlayer && FurlingRace.IsFurling())
                 {
                     int progress = BossProgressionManager.GetCurrentProgressionState();
-                    // At progression 8 or above, fire is removed and poison is halved; from 3 to
-                    // 7, both are halved. Example: fire 40 and poison 10 become 20 and 5 at
-                    // progression 5, and 0 and 5 at progression 8.
+                    // At progression 8 or above, fire is removed and poison multiplied by
+                    // PoisonResistMultiplier; from 3 to 7, fire by WickermanFireResistMultiplier and
+                    // poison by PoisonResistMultiplier. Example at the defaults 0.5: fire 40 and
+                    // poison 10 become 20 and 5 at progression 5, and 0 and 5 at progression 8.
                     if (progress >= 8)
                     {
                         hit.m_damage.m_fire = 0f;
                         if (hit.m_damage.m_poison > 0f)
                         {
-                            hit.m_damage.m_poison *= 0.5f;
+                            hit.m_damage.m_poison *= FurlingConfig.PoisonResistMultiplier.Value;
                         }
                     }
                     else if (progress >= 3)
                     {
                         if (hit.m_damage.m_fire > 0f)
                         {
-                            hit.m_damage.m_fire *= 0.5f;
+                            hit.m_damage.m_fire *= FurlingConfig.WickermanFireResistMultiplier.Value;
                         }
                         if (hit.m_damage.m_poison > 0f)
                         {
-                            hit.m_damage.m_poison *= 0.5f;
+                            hit.m_damage.m_poison *= FurlingConfig.PoisonResistMultiplier.Value;
                         }
                     }
                 }
@@ -557,11 +558,11 @@ namespace RacesOfValheim
                         (ammo != null && (ammo.m_shared.m_skillType == Skills.SkillType.Bows || ammo.m_shared.m_skillType == Skills.SkillType.Crossbows)))
                     {
                         // The HitData null check repeats here because the ammo branch of the
-                        // condition can pass with no HitData. Fire is raised to at least 22, so 0
-                        // becomes 22 while 30 stays 30.
-                        if (hitData != null && hitData.m_damage.m_fire < 22f)
+                        // condition can pass with no HitData. Fire is raised to at least
+                        // FireArrowMinDamage: at the default 22, 0 becomes 22 while 30 stays 30.
+                        if (hitData != null && hitData.m_damage.m_fire < FurlingConfig.FireArrowMinDamage.Value)
                         {
-                            hitData.m_damage.m_fire = Mathf.Max(hitData.m_damage.m_fire, 22f);
+                            hitData.m_damage.m_fire = Mathf.Max(hitData.m_damage.m_fire, FurlingConfig.FireArrowMinDamage.Value);
                         }
                     }
                 }
@@ -699,15 +700,16 @@ namespace RacesOfValheim
                     return;
                 }
 
-                // Only creatures within 25 units of the local player are affected, whoever landed
-                // the final hit.
-                if (Vector3.Distance(Player.m_localPlayer.transform.position, __instance.transform.position) > 25f)
+                // Only creatures within TrophyDoublingRadius (default 25) units of the local player
+                // are affected, whoever landed the final hit.
+                if (Vector3.Distance(Player.m_localPlayer.transform.position, __instance.transform.position) > FurlingConfig.TrophyDoublingRadius.Value)
                 {
                     return;
                 }
 
                 // A new list is built instead of editing the entries in place, because
-                // KeyValuePair is immutable; trophy amounts are doubled, so 1 becomes 2.
+                // KeyValuePair is immutable; trophy amounts are multiplied by TrophyDropMultiplier,
+                // so at the default 2, 1 becomes 2.
                 List<KeyValuePair<GameObject, int>> newDrops = new List<KeyValuePair<GameObject, int>>();
                 foreach (var drop in __result)
                 {
@@ -719,7 +721,7 @@ namespace RacesOfValheim
                         ItemDrop itemDrop = dropPrefab.GetComponent<ItemDrop>();
                         if (itemDrop != null && itemDrop.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy)
                         {
-                            amount *= 2;
+                            amount = (int)(amount * FurlingConfig.TrophyDropMultiplier.Value);
                         }
                     }
                     newDrops.Add(new KeyValuePair<GameObject, int>(dropPrefab, amount));
@@ -734,10 +736,10 @@ namespace RacesOfValheim
                     GameObject coinPrefab = PrefabManager.Cache.GetPrefab<GameObject>("Coins");
                     if (coinPrefab != null)
                     {
-                        // Random.Range with int bounds excludes the maximum, so it returns 1 to
-                        // 25. Example: a level-3 creature has level 2 here and drops between 2 and
-                        // 50 coins.
-                        int maxBonus = level * UnityEngine.Random.Range(1, 26);
+                        // Random.Range with int bounds excludes the maximum, so it returns
+                        // CoinsPerStarMin to CoinsPerStarMax. Example at the defaults 1 and 25: a
+                        // level-3 creature has level 2 here and drops between 2 and 50 coins.
+                        int maxBonus = level * UnityEngine.Random.Range(FurlingConfig.CoinsPerStarMin.Value, FurlingConfig.CoinsPerStarMax.Value + 1);
                         newDrops.Add(new KeyValuePair<GameObject, int>(coinPrefab, maxBonus));
                     }
                 }
@@ -915,12 +917,13 @@ namespace RacesOfValheim
                 {
                     if (food != null && food.m_item != null)
                     {
-                        // Only foods that give eitr are changed: each frame adds dt times 0.5 to
-                        // m_time, so a 0.02 s frame adds 0.01. The value is capped at
-                        // m_foodBurnTime, so it never exceeds a freshly eaten food.
+                        // Only foods that give eitr are changed: each frame adds dt times one minus
+                        // EitrFoodDigestionSlowdown to m_time, so at the default 0.5 a 0.02 s frame
+                        // adds 0.01. The value is capped at m_foodBurnTime, so it never exceeds a
+                        // freshly eaten food.
                         if (food.m_item.m_shared.m_foodEitr > 0f)
                         {
-                            food.m_time += dt * 0.5f;
+                            food.m_time += dt * (1f - FurlingConfig.EitrFoodDigestionSlowdown.Value);
                             float maxTime = food.m_item.m_shared.m_foodBurnTime;
                             if (food.m_time > maxTime)
                             {
