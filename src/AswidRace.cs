@@ -180,6 +180,8 @@ namespace RacesOfValheim
         {
             // A null target records 0, which makes the lethal-blow check in the Postfix fail.
             __state = __instance != null ? __instance.GetHealth() : 0f;
+            // A hit on the local Aswid starts the bat form's combat lock.
+            if (__instance == Player.m_localPlayer && AswidRace.IsAswid()) AswidRace.LastHurtTime = Time.time;
         }
 
         public static void Postfix(Character __instance, HitData hit, float __state)

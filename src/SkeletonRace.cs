@@ -424,22 +424,27 @@ namespace RacesOfValheim
         private const string SummonOffKey = "RacesOfValheim_SkeletonSummonOff";
 
         private static readonly int StatsEffectHash = "SE_SkeletonStats".GetStableHashCode();
+        /// <summary>
+        /// Set when Update gave the player the skeleton's scale, so only that scale is undone.
+        /// </summary>
+        private bool skeletonScaled;
 
         private void Update()
         {
             if (Player.m_localPlayer == null) return;
 
             // For other races or a dead player, every skeleton change is undone: aura, head flame,
-            // jaw, icon and scale. Nothing else runs that frame.
+            // jaw, icon and a scale the skeleton set. Nothing else runs that frame.
             if (!IsSkeleton() || Player.m_localPlayer.IsDead())
             {
                 SkeletonVisuals.EnsureFireAura(Player.m_localPlayer, false, ref fireAuraVFX);
                 headFlame.Apply(Player.m_localPlayer, false);
                 RestoreJawBone();
                 SetRaiseDeadIcon(Player.m_localPlayer, false);
-                if (Player.m_localPlayer.transform.localScale != UnityEngine.Vector3.one)
+                if (skeletonScaled)
                 {
                     Player.m_localPlayer.transform.localScale = UnityEngine.Vector3.one;
+                    skeletonScaled = false;
                 }
                 return;
             }
@@ -515,6 +520,7 @@ namespace RacesOfValheim
             if (Player.m_localPlayer.transform.localScale != targetScale)
             {
                 Player.m_localPlayer.transform.localScale = targetScale;
+                skeletonScaled = true;
             }
 
             var znetView = Player.m_localPlayer.GetComponent<ZNetView>();

@@ -49,9 +49,7 @@ namespace RacesOfValheim
                 Adopt(ghost);
             }
 
-            float want = TrolsHammerItem.IsTrolsHammer(player.RightItem)
-                ? TrolsHammerConfig.ActiveFactor()
-                : 1f;
+            float want = BuildScale.For(player.RightItem);
 
             if (Mathf.Approximately(want, m_applied))
             {
@@ -92,12 +90,12 @@ namespace RacesOfValheim
                 return;
             }
 
-            if (!TrolsHammerItem.IsTrolsHammer(__instance.RightItem))
+            if (BuildScale.EntryFor(__instance.RightItem) == null)
             {
                 return;
             }
 
-            float factor = TrolsHammerConfig.ActiveFactor();
+            float factor = BuildScale.For(__instance.RightItem);
             if (Mathf.Approximately(factor, 1f))
             {
                 return;
