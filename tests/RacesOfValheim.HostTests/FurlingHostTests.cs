@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using HarmonyLib;
 using RacesOfValheim.Host;
 using UnityEngine;
@@ -7,28 +5,18 @@ using Xunit;
 
 namespace RacesOfValheim.Tests
 {
-    // The Furling's patches as the host starts the plugin with a config file the user changed.
-    public class FurlingHostTests : IDisposable
+    // The Furling's patches as the host starts the plugin with the config file the user changed (HostStart).
+    [Collection("Host")]
+    public class FurlingHostTests
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "rov-furling-" + Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
-        {
-            if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        }
-
         [Fact]
         public void AFurlingRunsAndHushesByTheConfigFile()
         {
-            string config = Path.Combine(dir, "BepInEx", "config");
-            Directory.CreateDirectory(config);
-            File.WriteAllText(Path.Combine(config, RacesOfValheim.PluginGUID + ".cfg"),
-                "[Furling - Passive Combat]\nRun Speed Bonus = 0.5\n\n[Furling - Master of Shadows]\nNoise Range Threshold = 25\n");
-            PluginHost.Start(dir);
             Player player = PluginHost.LocalPlayer;
             if (GameObject.Find("RaceSelectionMenu") == null) PluginHost.RunLine("resetrace");
             PluginHost.RunLine("click FurlingButton");
             PluginHost.RunLine("click OkButton");
+            PluginHost.RunLine("resetprogression");
             PluginHost.RunLine("increaseprogression");
             Assert.Equal("Furling", player.m_customData["Race"]);
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace RacesOfValheim.Tests
 {
-    // One start of the plugin by the host, for all the tests below.
+    // One start of the plugin by the host, for all the host tests, with a config file a user changed beforehand.
     public sealed class HostStart : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "rov-host-" + Guid.NewGuid().ToString("N"));
@@ -18,6 +18,10 @@ namespace RacesOfValheim.Tests
 
         public HostStart()
         {
+            string config = Path.Combine(Dir, "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, RacesOfValheim.PluginGUID + ".cfg"),
+                "[Furling - Passive Combat]\nRun Speed Bonus = 0.5\n\n[Furling - Master of Shadows]\nNoise Range Threshold = 25\n");
             System.Console.SetOut(Output);
             PluginHost.Start(Dir);
         }
