@@ -1,4 +1,4 @@
-// The host's part, as the game and BepInEx do it: starts the stand-in game, loads the plugin, brings the
+// The host's part, as the game and BepInEx do it: loads the plugin, starts the stand-in game and its UI, brings the
 // game's content up, spawns the local player, and turns typed lines into console commands, keys and clicks.
 using System;
 using System.IO;
@@ -24,6 +24,17 @@ namespace RacesOfValheim.Host
             GameHost.StopWorld();
             Paths.ConfigPath = Path.Combine(dataFolder, "BepInEx", "config");
 
+            // As BepInEx does: the [BepInPlugin] class of the plugin's DLL on a GameObject of its own.
+            string pluginDll = Path.Combine(AppContext.BaseDirectory, "RacesOfValheim.dll");
+            Assembly assembly = Assembly.LoadFrom(pluginDll);
+            Type pluginType = assembly.GetTypes().Single(t => t.GetCustomAttribute<BepInPlugin>() != null);
+            // A start in the same process begins without the patches of an earlier one.
+            string guid = pluginType.GetCustomAttribute<BepInPlugin>().GUID;
+            new Harmony(guid).UnpatchAll(guid);
+            LocalizationManager.LoadTranslationsFrom(Path.GetDirectoryName(pluginDll));
+            Plugin = (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(pluginType);
+
+            // Then the world and its UI, so the plugin's patches on their Awake/Start run.
             GameHost.StartWorld();
             var ui = new GameObject("_GameUI");
             ui.AddComponent<Console>();
@@ -34,16 +45,6 @@ namespace RacesOfValheim.Host
             ui.AddComponent<InventoryGui>();
             ui.AddComponent<KeyHints>();
             ui.AddComponent<GameCamera>();
-
-            // As BepInEx does: the [BepInPlugin] class of the plugin's DLL on a GameObject of its own.
-            string pluginDll = Path.Combine(AppContext.BaseDirectory, "RacesOfValheim.dll");
-            Assembly assembly = Assembly.LoadFrom(pluginDll);
-            Type pluginType = assembly.GetTypes().Single(t => t.GetCustomAttribute<BepInPlugin>() != null);
-            // A start in the same process begins without the patches of an earlier one.
-            string guid = pluginType.GetCustomAttribute<BepInPlugin>().GUID;
-            new Harmony(guid).UnpatchAll(guid);
-            LocalizationManager.LoadTranslationsFrom(Path.GetDirectoryName(pluginDll));
-            Plugin = (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(pluginType);
 
             // The game's content is ready: the vanilla prefabs, then Jotunn's event.
             GameHost.LoadVanillaContent();
