@@ -99,5 +99,15 @@ namespace RacesOfValheim.Tests
             Assert.True(icon.gameObject.activeSelf);
             Assert.Same(ObjectDB.instance.GetItemPrefab("RawMeat").GetComponent<ItemDrop>().m_itemData.GetIcon(), icon.sprite);
         }
+
+        [Fact]
+        public void TheShrinkHammerInHandShowsTheSizeHint()
+        {
+            ItemDrop.ItemData hammer = player.GetInventory().AddItem(ShrinkHammerItem.PrefabName, 1, 1, 0, 0L, "");
+            player.EquipItem(hammer);
+            PluginHost.RunLine("frames 1");
+            Assert.True(KeyHints.instance.m_buildHints.transform.Find("RoV_scale").gameObject.activeSelf);
+            player.UnequipItem(hammer);
+        }
     }
 }
