@@ -9,15 +9,16 @@ using Xunit;
 namespace RacesOfValheim.Tests
 {
     // The plugin's screens in the world's UI, opened from the host's start as a player opens them.
-    public class UiTests : IClassFixture<HostStart>, IDisposable
+    [Collection("Host")]
+    public class UiTests : IDisposable
     {
         private readonly Player player = PluginHost.LocalPlayer;
 
-        public UiTests(HostStart host)
+        public void Dispose()
         {
+            StoreGui.instance.Hide();
+            PluginHost.RunLine("resetprogression");
         }
-
-        public void Dispose() => PluginHost.RunLine("resetprogression");
 
         // Picks the race in the race menu. The menu has no Alfar button, so an Alfar is set as the race is stored.
         private void Choose(string race)
