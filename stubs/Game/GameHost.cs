@@ -120,11 +120,16 @@ public static class GameHost
             string kind = entry[1];
             string link = null;
             var parts = new List<string>();
+            var values = new List<string>();
             for (int i = 2; i < entry.Length; i++)
             {
-                if (entry[i].StartsWith("+") || entry[i].StartsWith("*"))
+                if (entry[i].StartsWith("+") || entry[i].StartsWith("*") || entry[i].StartsWith("^"))
                 {
                     parts.Add(entry[i]);
+                }
+                else if (entry[i].Contains("="))
+                {
+                    values.Add(entry[i]);
                 }
                 else if (link == null)
                 {
@@ -137,8 +142,17 @@ public static class GameHost
                 continue;
             }
             GameObject go = MakeVanillaPrefab(name, kind, link);
+            foreach (string value in values)
+            {
+                SetValue(go, value);
+            }
             foreach (string part in parts)
             {
+                if (part[0] == '^')
+                {
+                    DeclareParameter(go.GetComponentInChildren<Animator>(true), part.Substring(1), AnimatorControllerParameterType.Bool);
+                    continue;
+                }
                 GameObject child = PathChild(go, part.Substring(1));
                 if (part[0] == '+')
                 {
@@ -184,6 +198,15 @@ public static class GameHost
                     }
                 }
                 humanoid.m_defaultItems = items.ToArray();
+                // The creature's animator knows the triggers of its items' attacks.
+                foreach (GameObject item in items)
+                {
+                    string trigger = item.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackAnimation;
+                    if (trigger != "")
+                    {
+                        DeclareParameter(humanoid.m_animator, trigger, AnimatorControllerParameterType.Trigger);
+                    }
+                }
                 continue;
             }
             GameObject target = s_vanillaPrefabs.Find(p => p.name == pair.Value);
@@ -216,6 +239,41 @@ public static class GameHost
             {
                 hive.m_honeyItem = target.GetComponent<ItemDrop>();
             }
+        }
+    }
+
+    // A "key=value" entry: eitr (a food's m_foodEitr), armor (m_armor), attack (the attack's animation trigger).
+    private static void SetValue(GameObject go, string entry)
+    {
+        string key = entry.Substring(0, entry.IndexOf('='));
+        string value = entry.Substring(key.Length + 1);
+        ItemDrop.ItemData.SharedData shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+        switch (key)
+        {
+            case "eitr":
+                shared.m_foodEitr = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                break;
+            case "armor":
+                shared.m_armor = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
+                break;
+            case "attack":
+                shared.m_attack.m_attackAnimation = value;
+                break;
+            default:
+                throw new InvalidDataException("VanillaPrefabs.txt: unknown value '" + key + "' for " + go.name);
+        }
+    }
+
+    // A parameter declared by the animator's controller (made if it has none).
+    private static void DeclareParameter(Animator animator, string name, AnimatorControllerParameterType type)
+    {
+        if (animator.runtimeAnimatorController == null)
+        {
+            animator.runtimeAnimatorController = new RuntimeAnimatorController();
+        }
+        if (!animator.runtimeAnimatorController.m_parameters.Exists(p => p.name == name))
+        {
+            animator.runtimeAnimatorController.m_parameters.Add(new AnimatorControllerParameter { name = name, type = type });
         }
     }
 
@@ -424,11 +482,21 @@ public static class GameHost
                 go.AddComponent<CraftingStation>().m_name = piece.m_name;
                 break;
             case "smelter":
-                go.AddComponent<Smelter>().m_name = piece.m_name;
+            {
+                Smelter smelter = go.AddComponent<Smelter>();
+                smelter.m_name = piece.m_name;
+                smelter.m_addOreSwitch = Child(go, "add_ore").AddComponent<Switch>();
+                smelter.m_addWoodSwitch = Child(go, "add_fuel").AddComponent<Switch>();
+                smelter.m_outputPoint = Child(go, "output").transform;
                 break;
+            }
             case "fermenter":
-                go.AddComponent<Fermenter>().m_name = piece.m_name;
+            {
+                Fermenter fermenter = go.AddComponent<Fermenter>();
+                fermenter.m_name = piece.m_name;
+                fermenter.m_outputPoint = Child(go, "output").transform;
                 break;
+            }
             case "beehive":
                 go.AddComponent<Beehive>().m_name = piece.m_name;
                 break;
