@@ -63,6 +63,7 @@ public partial class Attack
 
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
+    private bool m_triggered;
     private bool m_done;
     private float m_startTime;
 
@@ -70,6 +71,7 @@ public partial class Attack
     {
         Attack clone = (Attack)MemberwiseClone();
         clone.m_done = false;
+        clone.m_triggered = false;
         return clone;
     }
 
@@ -78,11 +80,13 @@ public partial class Attack
         return m_weapon;
     }
 
-    // Seconds from the start of an attack to its hit (the animation event in the game).
+    // Seconds from the start of an attack to its hit (the animation event in the game) and to the end of its
+    // animation.
     public const float TriggerDelay = 0.3f;
+    public const float AnimationLength = 0.6f;
 
     // Starts the attack if the character can pay its costs; nothing is animated, so the hit is dealt
-    // when OnAttackTrigger is called (Humanoid calls it TriggerDelay seconds after the start).
+    // when OnAttackTrigger is called (Update calls it on the character TriggerDelay seconds after the start).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
     {
@@ -112,13 +116,25 @@ public partial class Attack
             character.ApplyDamage(hit, false, false);
         }
         m_done = false;
+        m_triggered = false;
         m_startTime = Time.time;
         return true;
     }
 
-    public float GetStartTime()
+    // One frame of the attack, called by its character: the animation event comes once, when its time is
+    // reached, and the attack is over once its animation has run, whatever the event did.
+    public void Update()
     {
-        return m_startTime;
+        float time = Time.time - m_startTime;
+        if (!m_triggered && time >= TriggerDelay)
+        {
+            m_triggered = true;
+            m_character.OnAttackTrigger();
+        }
+        if (time >= AnimationLength)
+        {
+            m_done = true;
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -184,7 +200,6 @@ public partial class Attack
                 projectile.Setup(m_character, m_character.transform.forward, -1f, CreateHitData(), m_weapon, null);
             }
         }
-        m_done = true;
     }
 
     // The hit this attack deals: the weapon's damage times the multiplier, from the attacker.

@@ -118,6 +118,12 @@ public partial class Character : MonoBehaviour, IDestructible, Hoverable
         {
             return;
         }
+        if (m_animator != null)
+        {
+            // The animator is told each frame whether the character stands on the ground and is in water.
+            m_animator.SetBool("onGround", IsOnGround());
+            m_animator.SetBool("inWater", IsSwimming());
+        }
         float dt = Time.fixedDeltaTime;
         GetSEMan().Update(dt);
         if (this is Player player && player.IsDebugFlying())

@@ -327,14 +327,14 @@ public partial class Humanoid : Character
         }
     }
 
-    // The attack's hit comes TriggerDelay seconds after its start, as the animation event would.
+    // The current attack runs its course: its hit, then its end.
     public override void FixedUpdate()
     {
         base.FixedUpdate();
         m_blockTimer = m_blocking ? (m_blockTimer < 0f ? 0f : m_blockTimer + Time.fixedDeltaTime) : -1f;
-        if (m_currentAttack != null && !m_currentAttack.IsDone() && Time.time - m_currentAttack.GetStartTime() >= Attack.TriggerDelay)
+        if (m_currentAttack != null && !m_currentAttack.IsDone())
         {
-            OnAttackTrigger();
+            m_currentAttack.Update();
         }
     }
 

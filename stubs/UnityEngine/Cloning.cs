@@ -8,8 +8,9 @@ namespace UnityEngine
 {
     // Copies every GameObject and component of a tree. Component fields are copied shallowly, except that
     // references to objects inside the copied tree are remapped to their copies; arrays and List<T> are copied
-    // (with remapping), while delegates, [NonSerialized] and readonly fields and other collections keep the
-    // value the new component's constructor gave them. Nothing runs here; the caller runs Awake afterwards.
+    // (with remapping), and events are made anew without their run-time listeners, while delegates, [NonSerialized]
+    // and readonly fields and other collections keep the value the new component's constructor gave them. Nothing
+    // runs here; the caller runs Awake afterwards.
     internal static class Cloning
     {
         private static readonly Dictionary<Type, FieldInfo[]> s_fields = new Dictionary<Type, FieldInfo[]>();
@@ -110,6 +111,12 @@ namespace UnityEngine
                 {
                     copy = mapped;
                 }
+                return true;
+            }
+            if (value is Events.UnityEventBase)
+            {
+                // A copy gets its own event; listeners added at run time are not carried over.
+                copy = Activator.CreateInstance(value.GetType());
                 return true;
             }
             if (value is Array array)

@@ -305,11 +305,18 @@ namespace UnityEngine
             return null;
         }
 
+        private static Material s_defaultMaterial;
+
+        // A primitive comes with its mesh, the engine's one shared default material and a collider of its shape.
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
-            go.AddComponent<MeshRenderer>();
+            if (s_defaultMaterial == null)
+            {
+                s_defaultMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" };
+            }
+            go.AddComponent<MeshRenderer>().sharedMaterial = s_defaultMaterial;
             switch (type)
             {
                 case PrimitiveType.Sphere:
