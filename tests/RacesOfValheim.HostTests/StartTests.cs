@@ -9,7 +9,7 @@ using Xunit;
 
 namespace RacesOfValheim.Tests
 {
-    // One start of the plugin by the host, for all the tests below.
+    // One start of the plugin by the host, for all the host tests, with a config file a user changed beforehand.
     public sealed class HostStart : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "rov-host-" + Guid.NewGuid().ToString("N"));
@@ -18,6 +18,10 @@ namespace RacesOfValheim.Tests
 
         public HostStart()
         {
+            string config = Path.Combine(Dir, "BepInEx", "config");
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, RacesOfValheim.PluginGUID + ".cfg"),
+                "[Furling - Passive Combat]\nRun Speed Bonus = 0.5\n\n[Furling - Master of Shadows]\nNoise Range Threshold = 25\n");
             System.Console.SetOut(Output);
             PluginHost.Start(Dir);
         }
@@ -29,8 +33,15 @@ namespace RacesOfValheim.Tests
         }
     }
 
+    // The host starts the plugin once in this process, as the game does: every in-process host test shares that start.
+    [CollectionDefinition("Host")]
+    public class HostCollection : ICollectionFixture<HostStart>
+    {
+    }
+
     // The plugin as the host starts it: Awake, content, the race menu and the console commands.
-    public class StartTests : IClassFixture<HostStart>
+    [Collection("Host")]
+    public class StartTests
     {
         private readonly HostStart host;
         private readonly string dir;
@@ -115,6 +126,7 @@ namespace RacesOfValheim.Tests
         [Fact]
         public void ProgressionCommandsReportAndChangeTheState()
         {
+            Run("resetprogression");
             Assert.Contains("State: 1", Run("checkprogression"));
             Run("increaseprogression");
             Assert.Equal(2, BossProgressionManager.GetCurrentProgressionState());
@@ -128,6 +140,7 @@ namespace RacesOfValheim.Tests
             if (GameObject.Find("RaceSelectionMenu") == null) Run("resetrace");
             Assert.Equal("Choose your race", GameObject.Find("RaceSelectionMenu/SelectionPanel/Title").GetComponent<Text>().text);
             Assert.Equal("Fenrir", GameObject.Find("RaceSelectionMenu/SelectionPanel/FenrirButton").GetComponentInChildren<Text>().text);
+            Run("resetprogression");
             Assert.Contains("[hud] Nothing to reset. Last boss defeated: No bosses. Progression: 1/8.", Run("resetprogression"));
         }
 
