@@ -1,0 +1,34 @@
+using RacesOfValheim.Host;
+using UnityEngine;
+using Xunit;
+
+namespace RacesOfValheim.Tests
+{
+    // Jobs whose result passes through the character's animator, from the host start.
+    public class EngineHostTests : IClassFixture<HostStart>
+    {
+        private readonly Player player = PluginHost.LocalPlayer;
+
+        // The wolf's form reads the player as grounded (FormLocomotion) from the animator the character keeps
+        // told, so a click bites the creature in front.
+        [Fact]
+        public void TheWolfFormBitesTheCreatureInFront()
+        {
+            if (GameObject.Find("RaceSelectionMenu") == null) PluginHost.RunLine("resetrace");
+            PluginHost.RunLine("click FenrirButton");
+            PluginHost.RunLine("click OkButton");
+            PluginHost.RunLine("resetprogression");
+            for (int i = 1; i < 3; i++) PluginHost.RunLine("increaseprogression");
+            EnvMan.instance.m_debugTimeOfDay = true;
+            EnvMan.instance.m_debugTime = 0f;
+            PluginHost.RunLine("key G");
+            PluginHost.RunLine("frames 100");
+            Character greydwarf = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"),
+                player.transform.position + player.transform.forward * 1.5f, Quaternion.identity).GetComponent<Character>();
+
+            PluginHost.RunLine("key Mouse0");
+            PluginHost.RunLine("frames 30");
+            Assert.True(greydwarf.GetHealth() < greydwarf.GetMaxHealth());
+        }
+    }
+}
