@@ -5,7 +5,8 @@ using Xunit;
 namespace RacesOfValheim.Tests
 {
     // Jobs whose result passes through the character's animator, from the host start.
-    public class EngineHostTests : IClassFixture<HostStart>
+    [Collection("Host")]
+    public class EngineHostTests
     {
         private readonly Player player = PluginHost.LocalPlayer;
 
