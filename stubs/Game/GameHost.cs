@@ -60,7 +60,7 @@ public static class GameHost
     private static readonly List<StatusEffect> s_vanillaEffects = new List<StatusEffect>();
     private static Mesh s_placeholderMesh;
 
-    // Makes a placeholder for each line of VanillaPrefabs.txt (name, kind, optional linked name) and registers them:
+    // Makes a placeholder for each line of VanillaPrefabs.txt (name, kind, optional link, parts, values) and registers them:
     // every prefab in ZNetScene, items in ObjectDB.m_items, status effects in ObjectDB.m_StatusEffects. Call after
     // StartWorld; the placeholders are made on the first call and registered again in each new world.
     public static void LoadVanillaContent()
@@ -307,7 +307,7 @@ public static class GameHost
         }
     }
 
-    // The embedded list: one prefab a line, "name kind [link]"; '#' starts a comment.
+    // The embedded list: one prefab a line, "name kind [link] [parts] [key=value]"; '#' starts a comment.
     private static IEnumerable<string[]> ReadVanillaList()
     {
         Assembly assembly = typeof(GameHost).Assembly;
