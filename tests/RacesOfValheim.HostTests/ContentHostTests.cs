@@ -42,23 +42,6 @@ namespace RacesOfValheim.Tests
         private static ItemDrop DroppedAt(string item, Vector3 at) =>
             UnityEngine.Object.FindObjectsOfType<ItemDrop>().FirstOrDefault(d => d.name.StartsWith(item) && Vector3.Distance(d.transform.position, at) < 0.01f);
 
-        [Fact]
-        public void ADvergarWhoAteAnEitrFoodCastsRunicPing()
-        {
-            Become("Dvergar", 6);
-            float cost = (float)DvergarConfigManagement.RunicPingEitrCost.DefaultValue;
-            DvergarConfigManagement.RunicPingEitrCost.Value = cost;
-            player.ClearFood();
-            player.UseItem(player.GetInventory(), Give("MushroomMagecap", 1), true);
-            Run("frames 1000");
-            float eitr = player.GetEitr();
-            Assert.True(eitr >= cost, "eitr from the food: " + eitr);
-
-            Assert.DoesNotContain("Not enough eitr", Run("key G"));
-            Assert.True(player.GetSEMan().HaveStatusEffect(DvergarConfig.RunicPingCdSE.GetStableHashCode()));
-            Assert.Equal(eitr - cost, player.GetEitr(), 1);
-        }
-
         // The zap and the prism projectile are registered only once copied from their sources: the host's whole log
         // (its own start, in a process of its own) lists them and warns of no Alfar fallback.
         [Fact]

@@ -45,15 +45,20 @@ namespace RacesOfValheim.Tests
         }
 
         [Fact]
-        public void RunicPingMarksAPlacedOreVein()
+        public void ADvergarWhoAteAnEitrFoodRunicPingsAPlacedOreVein()
         {
             Become("Dvergar", 6);
-            // The placeholder foods carry no eitr, so the cast is made free.
-            DvergarConfigManagement.RunicPingEitrCost.Value = 0f;
+            float cost = (float)DvergarConfigManagement.RunicPingEitrCost.DefaultValue;
+            player.ClearFood();
+            player.UseItem(player.GetInventory(), player.GetInventory().AddItem("MushroomMagecap", 1, 1, 0, 0L, ""), true);
+            Run("frames 1000");
+            float eitr = player.GetEitr();
+            Assert.True(eitr >= cost, "eitr from the food: " + eitr);
             var vein = new GameObject("rock4_copper", typeof(MineRock5));
             new GameObject("area", typeof(BoxCollider)).transform.SetParent(vein.transform, false);
             vein.transform.position = player.transform.position + Vector3.forward * 15f;
-            Run("key G");
+            Assert.DoesNotContain("Not enough eitr", Run("key G"));
+            Assert.Equal(eitr - cost, player.GetEitr(), 1);
             Assert.NotNull(vein.transform.Find("DvergarRunicMark"));
         }
 
