@@ -30,46 +30,37 @@ public partial class Hud : MonoBehaviour
 
     private void BuildHud()
     {
-        RectTransform root = NewRect("hudroot", transform, new Vector2(1920f, 1080f));
+        RectTransform root = StoreGui.NewRect("hudroot", transform, new Vector2(1920f, 1080f));
         root.gameObject.AddComponent<Canvas>();
 
-        RectTransform health = NewRect("healthpanel", root, new Vector2(200f, 200f));
+        RectTransform health = StoreGui.NewRect("healthpanel", root, new Vector2(200f, 200f));
         for (int i = 0; i < 3; i++)
         {
-            RectTransform food = NewRect("food" + i, health, new Vector2(40f, 40f));
+            RectTransform food = StoreGui.NewRect("food" + i, health, new Vector2(40f, 40f));
             food.localPosition = new Vector3(0f, 50f + 45f * i, 0f);
-            NewRect("foodicon" + i, food, new Vector2(32f, 32f)).gameObject.AddComponent<Image>();
-            NewRect("time", food, new Vector2(40f, 20f)).gameObject.AddComponent<TMP_Text>();
+            StoreGui.NewRect("foodicon" + i, food, new Vector2(32f, 32f)).gameObject.AddComponent<Image>();
+            StoreGui.NewRect("time", food, new Vector2(40f, 20f)).gameObject.AddComponent<TMP_Text>();
         }
-        m_foodBarRoot = NewRect("Food", health, new Vector2(20f, 140f));
+        m_foodBarRoot = StoreGui.NewRect("Food", health, new Vector2(20f, 140f));
 
-        RectTransform stamina = NewRect("staminapanel", root, new Vector2(300f, 60f));
-        m_staminaBar2Root = NewRect("Stamina2", stamina, new Vector2(200f, 20f));
-        RectTransform mount = NewRect("MountStamina", stamina, new Vector2(200f, 20f));
+        RectTransform stamina = StoreGui.NewRect("staminapanel", root, new Vector2(300f, 60f));
+        m_staminaBar2Root = StoreGui.NewRect("Stamina2", stamina, new Vector2(200f, 20f));
+        RectTransform mount = StoreGui.NewRect("MountStamina", stamina, new Vector2(200f, 20f));
         m_mountStaminaBar = mount.gameObject.AddComponent<GuiBar>();
         mount.gameObject.SetActive(false);
 
-        RectTransform requirements = NewRect("requirements", root, new Vector2(300f, 60f));
+        RectTransform requirements = StoreGui.NewRect("requirements", root, new Vector2(300f, 60f));
         m_requirementItems = new GameObject[6];
         for (int i = 0; i < m_requirementItems.Length; i++)
         {
-            RectTransform row = NewRect("res" + i, requirements, new Vector2(50f, 60f));
+            RectTransform row = StoreGui.NewRect("res" + i, requirements, new Vector2(50f, 60f));
             row.gameObject.AddComponent<UITooltip>();
-            NewRect("res_icon", row, new Vector2(40f, 40f)).gameObject.AddComponent<Image>();
-            NewRect("res_name", row, new Vector2(50f, 20f)).gameObject.AddComponent<TMP_Text>();
-            NewRect("res_amount", row, new Vector2(50f, 20f)).gameObject.AddComponent<TMP_Text>();
+            StoreGui.NewRect("res_icon", row, new Vector2(40f, 40f)).gameObject.AddComponent<Image>();
+            StoreGui.NewRect("res_name", row, new Vector2(50f, 20f)).gameObject.AddComponent<TMP_Text>();
+            StoreGui.NewRect("res_amount", row, new Vector2(50f, 20f)).gameObject.AddComponent<TMP_Text>();
             row.gameObject.SetActive(false);
             m_requirementItems[i] = row.gameObject;
         }
-    }
-
-    private static RectTransform NewRect(string name, Transform parent, Vector2 size)
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        var rect = (RectTransform)go.transform;
-        rect.sizeDelta = size;
-        return rect;
     }
 
     private void OnDestroy()

@@ -56,7 +56,8 @@ public partial class StoreGui : MonoBehaviour
         m_coinText = NewRect("coins", transform, new Vector2(100f, 30f)).gameObject.AddComponent<TMP_Text>();
     }
 
-    private static RectTransform NewRect(string name, Transform parent, Vector2 size)
+    // A UI child of the given size (the Hud's parts are made the same way).
+    internal static RectTransform NewRect(string name, Transform parent, Vector2 size)
     {
         var go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);

@@ -1,6 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using RacesOfValheim.Host;
 using UnityEngine;
@@ -17,22 +14,9 @@ namespace RacesOfValheim.Tests
 
         public ContentHostTests(HostStart host) => this.host = host;
 
-        private string Run(string line)
-        {
-            host.Output.GetStringBuilder().Clear();
-            PluginHost.RunLine(line);
-            return host.Output.ToString();
-        }
+        private string Run(string line) => host.Run(line);
 
-        // The race chosen in the menu, at the tier the progression commands raise it to.
-        private void Become(string race, int tier)
-        {
-            if (GameObject.Find("RaceSelectionMenu") == null) Run("resetrace");
-            Run("click " + race + "Button");
-            Run("click OkButton");
-            Run("resetprogression");
-            for (int i = 1; i < tier; i++) Run("increaseprogression");
-        }
+        private void Become(string race, int tier) => host.Become(race, tier);
 
         private ItemDrop.ItemData Give(string item, int amount) => player.GetInventory().AddItem(item, amount, 1, 0, 0L, "");
 
@@ -47,22 +31,7 @@ namespace RacesOfValheim.Tests
         [Fact]
         public void TheAlfarDroneGetsItsZapAndTheTowerItsPrismProjectileWithoutAFallback()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "rov-content-" + Guid.NewGuid().ToString("N"));
-            var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" \"{dir}\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            };
-            string printed;
-            using (Process process = Process.Start(start))
-            {
-                process.StandardInput.Write("listprefabs AlfarDroneZap\nlistprefabs AlfarPrismProjectile\n");
-                process.StandardInput.Close();
-                printed = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-            }
-            Directory.Delete(dir, true);
+            string printed = HostStart.RunHostProgram("listprefabs AlfarDroneZap\nlistprefabs AlfarPrismProjectile\n");
             Assert.Contains("[console]   AlfarDroneZap", printed);
             Assert.Contains("[console]   AlfarPrismProjectile", printed);
             Assert.DoesNotContain("[Warning:Jotunn] [Alfar]", printed);

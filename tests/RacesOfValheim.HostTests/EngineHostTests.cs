@@ -8,18 +8,17 @@ namespace RacesOfValheim.Tests
     [Collection("Host")]
     public class EngineHostTests
     {
+        private readonly HostStart host;
         private readonly Player player = PluginHost.LocalPlayer;
+
+        public EngineHostTests(HostStart host) => this.host = host;
 
         // The wolf's form reads the player as grounded (FormLocomotion) from the animator the character keeps
         // told, so a click bites the creature in front.
         [Fact]
         public void TheWolfFormBitesTheCreatureInFront()
         {
-            if (GameObject.Find("RaceSelectionMenu") == null) PluginHost.RunLine("resetrace");
-            PluginHost.RunLine("click FenrirButton");
-            PluginHost.RunLine("click OkButton");
-            PluginHost.RunLine("resetprogression");
-            for (int i = 1; i < 3; i++) PluginHost.RunLine("increaseprogression");
+            host.Become("Fenrir", 3);
             EnvMan.instance.m_debugTimeOfDay = true;
             EnvMan.instance.m_debugTime = 0f;
             PluginHost.RunLine("key G");

@@ -1,6 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using Xunit;
 
 namespace RacesOfValheim.Tests
@@ -12,23 +9,8 @@ namespace RacesOfValheim.Tests
         [Fact]
         public void AFenrirAtTheDayWolfsStateTakesTheWolfFormByKey()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "rov-form-" + Guid.NewGuid().ToString("N"));
-            var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" \"{dir}\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            };
-            string printed;
-            using (Process host = Process.Start(start))
-            {
-                host.StandardInput.Write("click FenrirButton\nclick OkButton\nincreaseprogression\nincreaseprogression\n" +
-                    "increaseprogression\nkey G\nframes 100\n");
-                host.StandardInput.Close();
-                printed = host.StandardOutput.ReadToEnd();
-                host.WaitForExit();
-            }
-            Directory.Delete(dir, true);
+            string printed = HostStart.RunHostProgram("click FenrirButton\nclick OkButton\nincreaseprogression\nincreaseprogression\n" +
+                "increaseprogression\nkey G\nframes 100\n");
             Assert.Contains("[hud] You are a wolf.", printed);
         }
     }

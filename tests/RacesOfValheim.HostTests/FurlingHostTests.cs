@@ -1,6 +1,5 @@
 using HarmonyLib;
 using RacesOfValheim.Host;
-using UnityEngine;
 using Xunit;
 
 namespace RacesOfValheim.Tests
@@ -9,15 +8,15 @@ namespace RacesOfValheim.Tests
     [Collection("Host")]
     public class FurlingHostTests
     {
+        private readonly HostStart host;
+
+        public FurlingHostTests(HostStart host) => this.host = host;
+
         [Fact]
         public void AFurlingRunsAndHushesByTheConfigFile()
         {
             Player player = PluginHost.LocalPlayer;
-            if (GameObject.Find("RaceSelectionMenu") == null) PluginHost.RunLine("resetrace");
-            PluginHost.RunLine("click FurlingButton");
-            PluginHost.RunLine("click OkButton");
-            PluginHost.RunLine("resetprogression");
-            PluginHost.RunLine("increaseprogression");
+            host.Become("Furling", 2);
             Assert.Equal("Furling", player.m_customData["Race"]);
 
             Assert.Equal(1.5f, player.GetRunSpeedFactor(), 3);

@@ -13,22 +13,9 @@ namespace RacesOfValheim.Tests
 
         public PhysicsHostTests(HostStart host) => this.host = host;
 
-        private string Run(string line)
-        {
-            host.Output.GetStringBuilder().Clear();
-            PluginHost.RunLine(line);
-            return host.Output.ToString();
-        }
+        private string Run(string line) => host.Run(line);
 
-        // The race chosen in the menu, at the tier the progression commands raise it to.
-        private void Become(string race, int tier)
-        {
-            if (GameObject.Find("RaceSelectionMenu") == null) Run("resetrace");
-            Run("click " + race + "Button");
-            Run("click OkButton");
-            Run("resetprogression");
-            for (int i = 1; i < tier; i++) Run("increaseprogression");
-        }
+        private void Become(string race, int tier) => host.Become(race, tier);
 
         private GameObject Spawn(string prefab, float metresAhead) =>
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), player.transform.position + Vector3.forward * metresAhead, Quaternion.identity);

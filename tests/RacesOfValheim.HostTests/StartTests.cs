@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -24,6 +25,46 @@ namespace RacesOfValheim.Tests
                 "[Furling - Passive Combat]\nRun Speed Bonus = 0.5\n\n[Furling - Master of Shadows]\nNoise Range Threshold = 25\n");
             System.Console.SetOut(Output);
             PluginHost.Start(Dir);
+        }
+
+        // One typed line; answers what it printed.
+        public string Run(string line)
+        {
+            Output.GetStringBuilder().Clear();
+            PluginHost.RunLine(line);
+            return Output.ToString();
+        }
+
+        // The race chosen in the menu, at the tier the progression commands raise it to.
+        public void Become(string race, int tier)
+        {
+            if (GameObject.Find("RaceSelectionMenu") == null) Run("resetrace");
+            Run("click " + race + "Button");
+            Run("click OkButton");
+            Run("resetprogression");
+            for (int i = 1; i < tier; i++) Run("increaseprogression");
+        }
+
+        // The host program in a process of its own, started afresh in a new folder: the typed lines in, all it printed out.
+        public static string RunHostProgram(string lines)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "rov-program-" + Guid.NewGuid().ToString("N"));
+            var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Host.dll")}\" \"{dir}\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            string printed;
+            using (Process host = Process.Start(start))
+            {
+                host.StandardInput.Write(lines);
+                host.StandardInput.Close();
+                printed = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+            }
+            Directory.Delete(dir, true);
+            return printed;
         }
 
         public void Dispose()
@@ -52,12 +93,7 @@ namespace RacesOfValheim.Tests
             dir = host.Dir;
         }
 
-        private string Run(string line)
-        {
-            host.Output.GetStringBuilder().Clear();
-            PluginHost.RunLine(line);
-            return host.Output.ToString();
-        }
+        private string Run(string line) => host.Run(line);
 
         [Fact]
         public void AwakeBindsConfigPatchesAndAddsTheRaces()

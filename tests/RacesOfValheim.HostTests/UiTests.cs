@@ -12,7 +12,10 @@ namespace RacesOfValheim.Tests
     [Collection("Host")]
     public class UiTests : IDisposable
     {
+        private readonly HostStart host;
         private readonly Player player = PluginHost.LocalPlayer;
+
+        public UiTests(HostStart host) => this.host = host;
 
         public void Dispose()
         {
@@ -29,9 +32,7 @@ namespace RacesOfValheim.Tests
                 player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", race);
                 return;
             }
-            if (GameObject.Find("RaceSelectionMenu") == null) PluginHost.RunLine("resetrace");
-            PluginHost.RunLine("click " + race + "Button");
-            PluginHost.RunLine("click OkButton");
+            host.Become(race, 1);
         }
 
         // Gathers a piece's materials, places it in front of the player, steps aside and answers the placed piece.
