@@ -123,7 +123,7 @@ public static class GameHost
             var values = new List<string>();
             for (int i = 2; i < entry.Length; i++)
             {
-                if (entry[i].StartsWith("+") || entry[i].StartsWith("*") || entry[i].StartsWith("^"))
+                if (entry[i].StartsWith("+") || entry[i].StartsWith("*") || entry[i].StartsWith("^") || entry[i].StartsWith("@"))
                 {
                     parts.Add(entry[i]);
                 }
@@ -142,15 +142,17 @@ public static class GameHost
                 continue;
             }
             GameObject go = MakeVanillaPrefab(name, kind, link);
-            foreach (string value in values)
-            {
-                SetValue(go, value);
-            }
+            var bones = new List<Transform>();
             foreach (string part in parts)
             {
                 if (part[0] == '^')
                 {
                     DeclareParameter(go.GetComponentInChildren<Animator>(true), part.Substring(1), AnimatorControllerParameterType.Bool);
+                    continue;
+                }
+                if (part[0] == '@')
+                {
+                    AddBones(go.transform.Find("Visual"), part.Substring(1), bones);
                     continue;
                 }
                 GameObject child = PathChild(go, part.Substring(1));
@@ -165,6 +167,14 @@ public static class GameHost
                 {
                     child.AddComponent<ParticleSystem>();
                 }
+            }
+            if (bones.Count > 0)
+            {
+                SkinBody(go.GetComponentInChildren<SkinnedMeshRenderer>(true), bones);
+            }
+            foreach (string value in values)
+            {
+                SetValue(go, value);
             }
             s_vanillaPrefabs.Add(go);
             if (go.GetComponent<ItemDrop>() != null)
@@ -242,11 +252,17 @@ public static class GameHost
         }
     }
 
-    // A "key=value" entry: eitr (a food's m_foodEitr), armor (m_armor), attack (the attack's animation trigger).
+    // A "key=value" entry: eitr (a food's m_foodEitr), armor (m_armor), attack (the attack's animation trigger);
+    // righthand (a creature's VisEquipment.m_rightHand, the bone at that path under "Visual").
     private static void SetValue(GameObject go, string entry)
     {
         string key = entry.Substring(0, entry.IndexOf('='));
         string value = entry.Substring(key.Length + 1);
+        if (key == "righthand")
+        {
+            go.AddComponent<VisEquipment>().m_rightHand = go.transform.Find("Visual/" + value);
+            return;
+        }
         ItemDrop.ItemData.SharedData shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
         switch (key)
         {
@@ -275,6 +291,62 @@ public static class GameHost
         {
             animator.runtimeAnimatorController.m_parameters.Add(new AnimatorControllerParameter { name = name, type = type });
         }
+    }
+
+    // A chain of bones under a creature's "Visual", such as "Hips/Spine/Head": each step is found or made (0.1 m above
+    // its parent) and counted once among the body's bones.
+    private static void AddBones(Transform visual, string path, List<Transform> bones)
+    {
+        Transform at = visual;
+        foreach (string step in path.Split('/'))
+        {
+            Transform next = at.Find(step);
+            if (next == null)
+            {
+                next = Child(at.gameObject, step).transform;
+                next.localPosition = new Vector3(0f, 0.1f, 0f);
+            }
+            if (!bones.Contains(next))
+            {
+                bones.Add(next);
+            }
+            at = next;
+        }
+    }
+
+    // Skins a creature's body to its bones: the first is its root bone, and its own mesh holds a 0.1 m box at each
+    // bone, weighted wholly to that bone, with the bones' bind poses; its bounds stay the placeholder's.
+    private static void SkinBody(SkinnedMeshRenderer body, List<Transform> bones)
+    {
+        var vertices = new List<Vector3>();
+        var triangles = new List<int>();
+        var weights = new List<BoneWeight>();
+        int[] faces = { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+        for (int b = 0; b < bones.Count; b++)
+        {
+            Vector3 at = body.transform.InverseTransformPoint(bones[b].position);
+            int first = vertices.Count;
+            for (int corner = 0; corner < 8; corner++)
+            {
+                vertices.Add(at + new Vector3((corner & 1) == 0 ? -0.05f : 0.05f, (corner & 2) == 0 ? -0.05f : 0.05f, (corner & 4) == 0 ? -0.05f : 0.05f));
+                weights.Add(new BoneWeight { boneIndex0 = b, weight0 = 1f });
+            }
+            foreach (int corner in faces)
+            {
+                triangles.Add(first + corner);
+            }
+        }
+        var mesh = new Mesh();
+        mesh.name = body.transform.root.name + "_body";
+        mesh.vertices = vertices.ToArray();
+        mesh.triangles = triangles.ToArray();
+        mesh.RecalculateNormals();
+        mesh.boneWeights = weights.ToArray();
+        mesh.bindposes = bones.ConvertAll(b => b.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray();
+        mesh.bounds = s_placeholderMesh.bounds;
+        body.sharedMesh = mesh;
+        body.bones = bones.ToArray();
+        body.rootBone = bones[0];
     }
 
     // A smelter's or fermenter's conversions, "From>To,From>To".
@@ -307,13 +379,15 @@ public static class GameHost
         }
     }
 
-    // The embedded list: one prefab a line, "name kind [link] [parts] [key=value]"; '#' starts a comment.
+    // The embedded list: one prefab a line, "name kind [link] [parts] [key=value]"; '#' starts a comment; a line
+    // that starts with a space goes on with the entry above.
     private static IEnumerable<string[]> ReadVanillaList()
     {
         Assembly assembly = typeof(GameHost).Assembly;
         using (Stream stream = assembly.GetManifestResourceStream("VanillaPrefabs.txt"))
         using (var reader = new StreamReader(stream))
         {
+            var entry = new List<string>();
             string line;
             while ((line = reader.ReadLine()) != null)
             {
@@ -323,10 +397,23 @@ public static class GameHost
                     line = line.Substring(0, comment);
                 }
                 string[] parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                if (parts.Length >= 2)
+                if (parts.Length == 0)
                 {
-                    yield return parts;
+                    continue;
                 }
+                if (!char.IsWhiteSpace(line[0]))
+                {
+                    if (entry.Count >= 2)
+                    {
+                        yield return entry.ToArray();
+                    }
+                    entry.Clear();
+                }
+                entry.AddRange(parts);
+            }
+            if (entry.Count >= 2)
+            {
+                yield return entry.ToArray();
             }
         }
     }

@@ -177,6 +177,7 @@ public partial class Humanoid : Character
                 break;
         }
         item.m_equipped = true;
+        SetupEquipment();
         return true;
     }
 
@@ -197,6 +198,7 @@ public partial class Humanoid : Character
         if (m_hiddenRightItem == item) m_hiddenRightItem = null;
         if (m_hiddenLeftItem == item) m_hiddenLeftItem = null;
         item.m_equipped = false;
+        SetupEquipment();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -79,9 +79,23 @@ public partial class VisEquipment : MonoBehaviour
         SetBeardEquipped(hash);
     }
 
+    // The worn helmet's model on the helmet joint, as hair and beard are.
     public void SetHelmetItem(int hash)
     {
+        if (m_currentHelmetItemHash == hash)
+        {
+            return;
+        }
         m_currentHelmetItemHash = hash;
+        if (m_helmetItemInstance != null)
+        {
+            Destroy(m_helmetItemInstance);
+            m_helmetItemInstance = null;
+        }
+        if (hash != 0)
+        {
+            m_helmetItemInstance = AttachItem(hash, 0, m_helmet);
+        }
     }
 
     public void SetChestItem(int hash)
