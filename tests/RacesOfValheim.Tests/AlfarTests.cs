@@ -29,7 +29,7 @@ namespace RacesOfValheim.Tests
         // plugin's Awake (the console commands) and CreateAllModAssets (the content) join them; then a local Alfar.
         private Player StartAlfar(int state = 1, string race = "Alfar")
         {
-            TestWorld.Start();
+            player = TestWorld.Start();
             GameHost.LoadVanillaContent();
             new GameObject("Console").AddComponent<global::Console>();
             new GameObject("Store").AddComponent<StoreGui>();
@@ -44,12 +44,7 @@ namespace RacesOfValheim.Tests
             PrefabManager.OnVanillaPrefabsAvailable -= AlfarRace.CreateModAssets;
             BossProgressionManager.DebugState = state;
 
-            var go = new GameObject("Player");
-            go.AddComponent<ZNetView>();
-            player = go.AddComponent<Player>();
-            player.m_customData["Race"] = race;
-            go.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", race);
-            player.OnSpawned();
+            RaceWorld.SetRace(player, race);
             AlfarPowers.ResetCooldowns(player);
             AlfarHeimkall.InvulnerableUntil = 0f;
             EngineHost.Step();
@@ -365,6 +360,37 @@ namespace RacesOfValheim.Tests
             Buy(AlfarNexusBehaviour.Product.Drone);
             Assert.Equal(2, Count("AlfarDrone"));
             Assert.Equal(AlfarNexusConfig.DroneBronze.Value, player.GetInventory().CountItems("$item_bronze"));
+        }
+
+        // Each row's button is its own: one click on the drone row buys one drone and leaves the upgrade unbought.
+        [Fact]
+        public void OneClickOnANexusRowBuysOneThing()
+        {
+            StartAlfar();
+            AlfarNexusConfig.DroneCap.Value = 5;
+            player.GetInventory().AddItem("Bronze", 3 * AlfarNexusConfig.DroneBronze.Value, 1, 0, 0L, "");
+            player.GetInventory().AddItem("Crystal", AlfarNexusConfig.UpgradeCrystals.Value, 1, 0, 0L, "");
+            BuildNexus().GetComponent<Switch>().Interact(player, false, false);
+
+            Buy(AlfarNexusBehaviour.Product.Drone);
+            Assert.Equal(2 * AlfarNexusConfig.DroneBronze.Value, player.GetInventory().CountItems("$item_bronze"));
+            Assert.Equal(AlfarNexusConfig.UpgradeCrystals.Value, player.GetInventory().CountItems("$item_crystal"));
+        }
+
+        // The entry chest places without an exception (its glow needs the primitive's material) and lights with work.
+        [Fact]
+        public void TheEntryChestPlacesAndGlowsWhileItHoldsWork()
+        {
+            StartAlfar();
+            BuildNexus();
+            Piece piece = ZNetScene.instance.GetPrefab(AlfarChests.EntryName).GetComponent<Piece>();
+            Assert.True(player.PlacePiece(piece, new Vector3(4f, 0f, 0f), Quaternion.identity, false, false));
+            Assert.Equal(0, EngineHost.ExceptionCount);
+
+            AlfarChestGlow glow = UnityEngine.Object.FindObjectOfType<AlfarChestGlow>();
+            glow.GetComponent<Container>().GetInventory().AddItem("Stone", 1, 1, 0, 0L, "");
+            EngineHost.Step(60);
+            Assert.EndsWith("_lit", glow.Glows[0].sharedMaterial.name);
         }
 
         [Fact]
