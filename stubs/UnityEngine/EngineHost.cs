@@ -41,7 +41,7 @@ namespace UnityEngine
         }
 
         // One frame: time advances by 0.02 s, then Start (pending), FixedUpdate, Update, invokes, coroutines,
-        // LateUpdate, end-of-frame coroutines and timed destroys.
+        // LateUpdate, end-of-frame coroutines, then the objects destroyed this frame and the timed destroys that are due.
         public static void Step()
         {
             double dt = FrameSeconds;

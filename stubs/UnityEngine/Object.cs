@@ -206,9 +206,10 @@ namespace UnityEngine
 
         // ---- Destroy ----
 
+        // As in the engine, the object goes after the frame's updates; until then it is still there.
         public static void Destroy(Object obj)
         {
-            DestroyImmediate(obj);
+            Destroy(obj, 0f);
         }
 
         public static void Destroy(Object obj, float t)
@@ -217,12 +218,7 @@ namespace UnityEngine
             {
                 return;
             }
-            if (t <= 0f)
-            {
-                DestroyImmediate(obj);
-                return;
-            }
-            EngineHost.ScheduleDestroy(obj, Time.time + t);
+            EngineHost.ScheduleDestroy(obj, t > 0f ? Time.time + t : 0.0);
         }
 
         public static void DestroyImmediate(Object obj)

@@ -63,5 +63,17 @@ namespace RacesOfValheim.Tests
             ZDOID uid = ship.GetComponent<ZNetView>().GetZDO().m_uid;
             Assert.Contains(Character.GetAllCharacters(), c => c.GetComponent<ZNetView>().GetZDO().GetZDOID(BoneShipRoster.KeyShip) == uid);
         }
+
+        [Fact]
+        public void AswidAuraFinishesAWeakCreatureAndSpillsItsBlood()
+        {
+            Become("Aswid", 1);
+            Character weak = Spawn("Greyling", 1f).GetComponent<Character>();
+            weak.SetHealth(1f);
+            string printed = Run("frames 30");
+            Assert.True(weak == null || weak.IsDead());
+            Assert.DoesNotContain("[Aswid] Error", printed);
+            Assert.NotNull(GameObject.Find("vfx_BloodHit(Clone)"));
+        }
     }
 }

@@ -282,8 +282,10 @@ namespace RacesOfValheim.Tests
             return go.GetComponent<AlfarNexusBehaviour>();
         }
 
+        // The rows shown after the frame, when the replaced ones are gone.
         private static List<GameObject> Rows()
         {
+            EngineHost.Step();
             Transform list = StoreGui.instance.m_listRoot.parent.Find("AlfarProductList");
             var rows = new List<GameObject>();
             if (list == null || !list.gameObject.activeSelf) return rows;
