@@ -75,9 +75,14 @@ public partial class MonsterAI : BaseAI
         {
             m_targetCreature = null;
         }
-        if (m_targetCreature == null && IsAlerted())
+        // Without a target it looks for the closest enemy in view, and is alerted by the one it finds.
+        if (m_targetCreature == null)
         {
             m_targetCreature = FindEnemy();
+            if (m_targetCreature != null)
+            {
+                SetAlerted(true);
+            }
         }
     }
 

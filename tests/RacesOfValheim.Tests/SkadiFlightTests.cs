@@ -315,7 +315,8 @@ namespace RacesOfValheim.Tests
             new GameObject("plugin").AddComponent<SkadiRace>().CreateModAssets();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             Character near = RaceTests.Monster("Troll", new Vector3(2f, 0f, 0f));
-            Character far = RaceTests.Monster("Troll", new Vector3(SkadiConfig.AuraRadius.Value + 5f, 0f, 0f));
+            // Beyond a monster's view range, so it does not come at her.
+            Character far = RaceTests.Monster("Troll", new Vector3(60f, 0f, 0f));
             int stats = "SE_SkadiStats".GetStableHashCode();
             Func<HitData.DamageModifier> frost = () =>
                 ((SE_Stats)player.GetSEMan().GetStatusEffect(stats)).m_mods.Single(m => m.m_type == HitData.DamageType.Frost).m_modifier;
