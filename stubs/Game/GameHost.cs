@@ -612,6 +612,10 @@ public static class GameHost
     private static void MakeItem(GameObject go, string name, string lower, string kind)
     {
         go.AddComponent<ZNetView>();
+        // A dropped item's body: a collider on the items' layer, so overlaps and casts find it, and a Rigidbody.
+        go.layer = LayerMask.NameToLayer("item");
+        go.AddComponent<BoxCollider>();
+        go.AddComponent<Rigidbody>();
         MeshChild(go, "attach");
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
