@@ -252,8 +252,8 @@ public static class GameHost
         }
     }
 
-    // A "key=value" entry: eitr (a food's m_foodEitr), armor (m_armor), attack (the attack's animation trigger);
-    // righthand (a creature's VisEquipment.m_rightHand, the bone at that path under "Visual").
+    // A "key=value" entry: damage (a weapon's damages), eitr (a food's m_foodEitr), armor (m_armor), attack (the attack's
+    // animation trigger); righthand (a creature's VisEquipment.m_rightHand, the bone at that path under "Visual").
     private static void SetValue(GameObject go, string entry)
     {
         string key = entry.Substring(0, entry.IndexOf('='));
@@ -266,6 +266,18 @@ public static class GameHost
         ItemDrop.ItemData.SharedData shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
         switch (key)
         {
+            case "damage":
+            {
+                // "type:N,type:N" by the damage fields' names (blunt, slash, pierce...), in place of a weapon's 10 blunt.
+                object damages = new HitData.DamageTypes();
+                foreach (string part in value.Split(','))
+                {
+                    string[] typeAmount = part.Split(':');
+                    typeof(HitData.DamageTypes).GetField("m_" + typeAmount[0]).SetValue(damages, float.Parse(typeAmount[1], System.Globalization.CultureInfo.InvariantCulture));
+                }
+                shared.m_damages = (HitData.DamageTypes)damages;
+                break;
+            }
             case "eitr":
                 shared.m_foodEitr = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
                 break;
