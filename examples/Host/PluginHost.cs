@@ -55,10 +55,10 @@ namespace RacesOfValheim.Host
             EngineHost.Step();
         }
 
-        // As the game does: a copy of its player prefab, spawned as the local player.
+        // As the game does: a copy of its player prefab, spawned as the local player on the ground at the start point.
         public static Player SpawnLocalPlayer()
         {
-            return Game.instance.SpawnPlayer(Vector3.zero);
+            return Game.instance.SpawnPlayer(PlayerProfile.m_originalSpawnPoint);
         }
 
         // One typed line: `key <KeyCode>`, `click <name>`, `frames <n>`, or a console command.

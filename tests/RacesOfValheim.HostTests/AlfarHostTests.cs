@@ -28,9 +28,9 @@ namespace RacesOfValheim.Tests
             player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Alfar");
             player.ClearFood();
             player.UseItem(player.GetInventory(), player.GetInventory().AddItem("MushroomMagecap", 1, 1, 0, 0L, ""), true);
-            host.Run("frames 1000");
             // Drops other jobs left lying are cleared first.
             foreach (ItemDrop left in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)) Object.Destroy(left.gameObject);
+            host.Run("frames 1000");
             ItemDrop stone = Drop("Stone", 6f), wood = Drop("Wood", 8f), far = Drop("Stone", AlfarPowerConfig.KallRadius.Value + 5f);
             float stoneOff = Off(stone), woodOff = Off(wood), farOff = Off(far);
 
