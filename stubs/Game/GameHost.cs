@@ -253,7 +253,7 @@ public static class GameHost
     }
 
     // A "key=value" entry: eitr (a food's m_foodEitr), armor (m_armor), attack (the attack's animation trigger);
-    // righthand (a creature's VisEquipment.m_rightHand, the bone at that path under "Visual").
+    // frost (m_frost damage); righthand (a creature's VisEquipment.m_rightHand, the bone at that path under "Visual").
     private static void SetValue(GameObject go, string entry)
     {
         string key = entry.Substring(0, entry.IndexOf('='));
@@ -274,6 +274,9 @@ public static class GameHost
                 break;
             case "attack":
                 shared.m_attack.m_attackAnimation = value;
+                break;
+            case "frost":
+                shared.m_damages.m_frost = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
                 break;
             default:
                 throw new InvalidDataException("VanillaPrefabs.txt: unknown value '" + key + "' for " + go.name);

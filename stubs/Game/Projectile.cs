@@ -54,6 +54,38 @@ public partial class Projectile : MonoBehaviour, IProjectile
         return m_vel;
     }
 
+    // A projectile has a body: its step is cast as a ball of this radius.
+    private const float RayRadius = 0.2f;
+
+    // Each frame it flies by its velocity, gravity pulling it down, and hits the first collider on its step that is
+    // not its owner's; it is gone after the hit or when its time to live runs out.
+    private void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        m_vel += Vector3.down * (m_gravity * dt);
+        Vector3 step = m_vel * dt;
+        RaycastHit[] hits = Physics.SphereCastAll(transform.position, RayRadius, step, step.magnitude,
+            Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+        foreach (RaycastHit hit in hits)
+        {
+            if (m_owner == null || !hit.collider.transform.IsChildOf(m_owner.transform))
+            {
+                transform.position += step.normalized * hit.distance;
+                OnHit(hit.collider, transform.position, false, hit.normal);
+                break;
+            }
+        }
+        if (!m_didHit)
+        {
+            transform.position += step;
+        }
+        m_ttl -= dt;
+        if (m_didHit || m_ttl <= 0f)
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
+    }
+
     // The thing a collider belongs to: the object with a damageable part, else the collider's own object.
     public static GameObject FindHitObject(Collider collider)
     {
