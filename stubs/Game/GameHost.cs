@@ -678,6 +678,7 @@ public static class GameHost
                 shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
                 shared.m_skillType = Skills.SkillType.ElementalMagic;
                 shared.m_animationState = ItemDrop.ItemData.AnimationState.Staves;
+                shared.m_attack.m_attackType = Attack.AttackType.Projectile;
                 break;
             case "helmet":
                 shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
