@@ -1,10 +1,11 @@
+using System.Linq;
 using RacesOfValheim.Host;
 using UnityEngine;
 using Xunit;
 
 namespace RacesOfValheim.Tests
 {
-    // The Alfar's powers, from the host start.
+    // The Alfar's powers and bought drones, from the host start.
     [Collection("Host")]
     public class AlfarHostTests
     {
@@ -22,10 +23,7 @@ namespace RacesOfValheim.Tests
         [Fact]
         public void KallPullsTheDropsAheadAndLeavesOneBeyondItsRadius()
         {
-            // The menu has no Alfar button: the tier is raised, and the race set where the plugin keeps it.
             host.Become("Alfar", AlfarPowerConfig.KallState);
-            player.m_customData["Race"] = "Alfar";
-            player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", "Alfar");
             player.ClearFood();
             player.UseItem(player.GetInventory(), player.GetInventory().AddItem("MushroomMagecap", 1, 1, 0, 0L, ""), true);
             // Drops other jobs left lying are cleared first.
@@ -43,6 +41,38 @@ namespace RacesOfValheim.Tests
             Object.Destroy(stone.gameObject);
             Object.Destroy(wood.gameObject);
             Object.Destroy(far.gameObject);
+        }
+
+        // A drone bought at a Nexus turns on a Greydwarf that walks from 20 m into its fight range, though nothing hit it.
+        [Fact]
+        public void ABoughtDroneFightsAGreydwarfThatComesNearWithoutBeingHit()
+        {
+            host.Become("Alfar", 1);
+            // Away from what other tests left standing, so the Greydwarf's closest enemy is at this Nexus.
+            Vector3 home = player.transform.position;
+            player.transform.position = home + Vector3.right * 100f;
+            GameObject nexus = Object.Instantiate(ZNetScene.instance.GetPrefab(AlfarNexus.PieceName), player.transform.position + Vector3.right * 3f, Quaternion.identity);
+            host.Run("frames 1");
+            player.GetInventory().AddItem("Bronze", AlfarNexusConfig.DroneBronze.Value, 1, 0, 0L, "");
+            nexus.GetComponent<Switch>().Interact(player, false, false);
+            string drone = Localization.instance.Localize(AlfarNexusBehaviour.ProductName(AlfarNexusBehaviour.Product.Drone));
+            StoreGui.instance.m_listRoot.parent.Find("AlfarProductList").Cast<Transform>()
+                .Single(r => r.gameObject.activeSelf && r.Find("name").GetComponent<TMPro.TMP_Text>().text == drone)
+                .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            StoreGui.instance.Hide();
+            AlfarDroneAI bought = AlfarDroneAI.All.Single(d => d.IsBoundTo(nexus.transform.position));
+
+            Character greydwarf = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), bought.transform.position + Vector3.forward * 20f, Quaternion.identity).GetComponent<Character>();
+            host.Run("frames 300");
+            MonsterAI ai = bought.GetComponent<MonsterAI>();
+            bool fought = ai.GetTargetCreature() == greydwarf && greydwarf.GetHealth() < greydwarf.GetMaxHealth();
+
+            Object.Destroy(greydwarf.gameObject);
+            Object.Destroy(bought.gameObject);
+            Object.Destroy(nexus);
+            player.transform.position = home;
+            host.Run("resetrace");
+            Assert.True(fought);
         }
     }
 }

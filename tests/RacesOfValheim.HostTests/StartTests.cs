@@ -35,12 +35,21 @@ namespace RacesOfValheim.Tests
             return Output.ToString();
         }
 
-        // The race chosen in the menu, at the tier the progression commands raise it to.
+        // The race chosen in the menu, at the tier the progression commands raise it to. The menu has no Alfar button,
+        // so an Alfar is set as the plugin stores the race.
         public void Become(string race, int tier)
         {
-            if (GameObject.Find("RaceSelectionMenu") == null) Run("resetrace");
-            Run("click " + race + "Button");
-            Run("click OkButton");
+            if (race == "Alfar")
+            {
+                PluginHost.LocalPlayer.m_customData["Race"] = race;
+                PluginHost.LocalPlayer.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", race);
+            }
+            else
+            {
+                if (GameObject.Find("RaceSelectionMenu") == null) Run("resetrace");
+                Run("click " + race + "Button");
+                Run("click OkButton");
+            }
             Run("resetprogression");
             for (int i = 1; i < tier; i++) Run("increaseprogression");
         }

@@ -23,18 +23,6 @@ namespace RacesOfValheim.Tests
             PluginHost.RunLine("resetprogression");
         }
 
-        // Picks the race in the race menu. The menu has no Alfar button, so an Alfar is set as the race is stored.
-        private void Choose(string race)
-        {
-            if (race == "Alfar")
-            {
-                player.m_customData["Race"] = race;
-                player.GetComponent<ZNetView>().GetZDO().Set("RacesOfValheim_Race", race);
-                return;
-            }
-            host.Become(race, 1);
-        }
-
         // Gathers a piece's materials, places it in front of the player, steps aside and answers the placed piece.
         private GameObject Build(string name)
         {
@@ -61,7 +49,7 @@ namespace RacesOfValheim.Tests
         [Fact]
         public void TheNexusStoreShowsItsProducts()
         {
-            Choose("Alfar");
+            host.Become("Alfar", 1);
             string[] rows = OpenStore(Build(AlfarNexus.PieceName), "AlfarProductList");
             Assert.Contains(Localization.instance.Localize(AlfarNexusBehaviour.ProductName(AlfarNexusBehaviour.Product.Drone)), rows);
         }
@@ -69,7 +57,7 @@ namespace RacesOfValheim.Tests
         [Fact]
         public void TheHiveMarketShowsTheHivesGoods()
         {
-            Choose("Sverm");
+            host.Become("Sverm", 1);
             PluginHost.RunLine("increaseprogression");
             PluginHost.RunLine("increaseprogression");
             Build(SvermHive.PieceName);
@@ -80,7 +68,7 @@ namespace RacesOfValheim.Tests
         [Fact]
         public void TheWarTotemShowsItsWarbands()
         {
-            Choose("Trol");
+            host.Become("Trol", 1);
             string[] rows = OpenStore(Build(TrolTotem.PieceName), "TrolTroopList");
             Assert.Contains(Localization.instance.Localize(TrolTotem.Troops.First(t => !t.NeedsUpgrade).Display), rows);
         }
@@ -88,7 +76,7 @@ namespace RacesOfValheim.Tests
         [Fact]
         public void ATrolsFourthFoodShowsInItsExtraSlot()
         {
-            Choose("Trol");
+            host.Become("Trol", 1);
             foreach (string food in new[] { "Cloudberry", "Blueberries", "Honey", "RawMeat" })
             {
                 player.GetInventory().AddItem(food, 1, 1, 0, 0L, "");
