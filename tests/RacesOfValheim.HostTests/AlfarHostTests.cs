@@ -56,8 +56,7 @@ namespace RacesOfValheim.Tests
             player.GetInventory().AddItem("Bronze", AlfarNexusConfig.DroneBronze.Value, 1, 0, 0L, "");
             nexus.GetComponent<Switch>().Interact(player, false, false);
             string drone = Localization.instance.Localize(AlfarNexusBehaviour.ProductName(AlfarNexusBehaviour.Product.Drone));
-            StoreGui.instance.m_listRoot.parent.Find("AlfarProductList").Cast<Transform>()
-                .Single(r => r.gameObject.activeSelf && r.Find("name").GetComponent<TMPro.TMP_Text>().text == drone)
+            host.StoreRows("AlfarProductList").Single(r => r.Find("name").GetComponent<TMPro.TMP_Text>().text == drone)
                 .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             StoreGui.instance.Hide();
             AlfarDroneAI bought = AlfarDroneAI.All.Single(d => d.IsBoundTo(nexus.transform.position));

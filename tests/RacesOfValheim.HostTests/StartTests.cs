@@ -54,6 +54,10 @@ namespace RacesOfValheim.Tests
             for (int i = 1; i < tier; i++) Run("increaseprogression");
         }
 
+        // The shown rows of a list beside the store's own.
+        public Transform[] StoreRows(string list) =>
+            StoreGui.instance.m_listRoot.parent.Find(list).Cast<Transform>().Where(r => r.gameObject.activeSelf).ToArray();
+
         // The host program in a process of its own, started afresh in a new folder: the typed lines in, all it printed out.
         public static string RunHostProgram(string lines)
         {

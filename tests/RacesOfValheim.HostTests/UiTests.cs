@@ -40,10 +40,8 @@ namespace RacesOfValheim.Tests
         {
             Assert.True(player.Interact(piece, false, false));
             PluginHost.RunLine("frames 1");
-            Transform root = StoreGui.instance.m_listRoot.parent.Find(list);
-            Assert.True(root.gameObject.activeInHierarchy);
-            return root.Cast<Transform>().Where(r => r.gameObject.activeSelf)
-                .Select(r => r.Find("name").GetComponent<TMP_Text>().text).ToArray();
+            Assert.True(StoreGui.instance.m_listRoot.parent.Find(list).gameObject.activeInHierarchy);
+            return host.StoreRows(list).Select(r => r.Find("name").GetComponent<TMP_Text>().text).ToArray();
         }
 
         [Fact]
