@@ -256,23 +256,21 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         return (cut >= 0 ? objectName.Substring(0, cut) : objectName).Trim();
     }
 
-    // The engine's physics for a drop whose body was set moving: its velocity and gravity carry it until it is back
-    // down at the height it last lay at (no ground is simulated).
-    private float m_restHeight;
-
+    // The engine's physics for a drop whose body was set moving: its velocity and gravity carry it until it lies on
+    // the ground.
     public virtual void FixedUpdate()
     {
         Rigidbody body = GetComponent<Rigidbody>();
         if (body == null || body.linearVelocity == Vector3.zero)
         {
-            m_restHeight = transform.position.y;
             return;
         }
         body.linearVelocity += Vector3.down * 9.81f * Time.fixedDeltaTime;
         Vector3 at = transform.position + body.linearVelocity * Time.fixedDeltaTime;
-        if (at.y <= m_restHeight)
+        float ground = ZoneSystem.instance.GetGroundHeight(at);
+        if (at.y <= ground)
         {
-            at.y = m_restHeight;
+            at.y = ground;
             body.linearVelocity = Vector3.zero;
         }
         transform.position = at;
