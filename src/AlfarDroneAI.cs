@@ -45,8 +45,8 @@ namespace RacesOfValheim
         /// </summary>
         public const string KeyOrphanAt = "RoV_alfarOrphanAt";
         /// <summary>
-        /// WritePayload rewrites this after every change to the payload. ReadPayload reads it only
-        /// in Awake, so a drone that is loaded again starts from what was last written.
+        /// WritePayload rewrites this after every change to the payload. ReadPayload reads it in
+        /// Awake and whenever this client becomes the owner, so it starts from what was last written.
         /// </summary>
         public const string KeyLoad     = "RoV_alfarLoad";     // "Item:count;Item:count" - what the drone is carrying
         /// <summary>
@@ -169,6 +169,10 @@ namespace RacesOfValheim
         /// ends, rather than on every call.
         /// </summary>
         bool m_fighting;
+        /// <summary>
+        /// Whether this client owned the drone when last checked.
+        /// </summary>
+        bool m_wasOwner;
 
         /// <summary>
         /// Cached in Awake. Each use checks for null, and network writes also check validity and
@@ -379,6 +383,12 @@ namespace RacesOfValheim
         /// </summary>
         void Update()
         {
+            if (m_nview != null && m_nview.IsValid())
+            {
+                bool owner = m_nview.IsOwner();
+                if (owner && !m_wasOwner) ReadPayload();
+                m_wasOwner = owner;
+            }
             if (UnityEngine.Time.time < m_nextListen) return;
             m_nextListen = UnityEngine.Time.time + 0.5f;
             Listen();
@@ -391,7 +401,7 @@ namespace RacesOfValheim
         void OnDestroy()
         {
             All.Remove(this);
-            if (m_character != null && m_character.IsDead()) DropPayload();
+            if (m_wasOwner && m_character != null && m_character.IsDead()) DropPayload();
         }
 
         /// <summary>
@@ -462,6 +472,7 @@ namespace RacesOfValheim
         {
             if (m_fightsBack) return;
             m_fleeUntil = UnityEngine.Time.time + FleeSeconds;
+            if (m_job != null) Release(m_job.Claim);
             m_job = null;
         }
 
@@ -510,6 +521,7 @@ namespace RacesOfValheim
             // While fighting, the job is dropped and a fresh plan is due as soon as control comes
             // back.
             m_fighting = true;
+            if (m_job != null) Release(m_job.Claim);
             m_job = null;
             m_nextPlan = 0f;
             SetStatus("Fighting.");
@@ -533,6 +545,7 @@ namespace RacesOfValheim
         public bool Tick(float dt)
         {
             if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return false;
+            if (!m_wasOwner) { m_wasOwner = true; ReadPayload(); }
             if (m_character == null || m_character.IsDead()) return false;
             if (TickWither()) return true;
 
@@ -917,6 +930,7 @@ namespace RacesOfValheim
                 {
                     Penalise(m_job.Target);
                     Jotunn.Logger.LogInfo("[AlfarDrone] Could not reach " + m_job.Kind + " target; setting it aside for a few minutes.");
+                    Release(m_job.Claim);
                     m_job = null;
                     m_nextPlan = 0f;
                 }
@@ -942,6 +956,7 @@ namespace RacesOfValheim
             // Whatever the outcome, the job ends and a new plan is due at once. A handler that did
             // nothing sets its target aside for the short penalty.
             if (!done) PenaliseShort(m_job.Target);
+            Release(m_job.Claim);
             m_job = null;
             m_nextPlan = 0f;
         }

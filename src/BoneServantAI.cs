@@ -80,6 +80,8 @@ namespace RacesOfValheim
         float m_jobDeadline;
         float m_fleeUntil;
         Job m_job;
+        // Whether this client owned the servant when last ticked.
+        bool m_wasOwner;
 
         string m_status = "";
 
@@ -101,8 +103,8 @@ namespace RacesOfValheim
 
         void OnDestroy()
         {
-            // A dead servant's basket cannot be entered again: it goes somewhere.
-            if (m_character != null && m_character.IsDead())
+            // A dead servant's basket cannot be entered again: its owner drops it somewhere.
+            if (m_wasOwner && m_character != null && m_character.IsDead())
             {
                 DropPayload();
             }
@@ -249,7 +251,15 @@ namespace RacesOfValheim
         {
             if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
             {
+                m_wasOwner = false;
                 return false;
+            }
+
+            // A client that becomes the owner starts from the payload last written.
+            if (!m_wasOwner)
+            {
+                m_wasOwner = true;
+                ReadPayload();
             }
 
             if (m_character == null || m_character.IsDead())
