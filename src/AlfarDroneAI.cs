@@ -1334,15 +1334,15 @@ namespace RacesOfValheim
 
         /// <summary>
         /// Matches when any list entry occurs in the prefab name, ignoring case. The list is split
-        /// once and cached, so later config changes are not seen. An entry of only spaces trims to
-        /// an empty string, which every name contains.
+        /// once and cached, so later config changes are not seen. An entry of only spaces is
+        /// skipped.
         /// </summary>
         static bool IsWildTarget(string prefabName)
         {
             if (s_wild == null)
                 s_wild = AlfarNexusConfig.WildPickables.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string wild in s_wild)
-                if (prefabName.IndexOf(wild.Trim(), StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                if (wild.Trim().Length > 0 && prefabName.IndexOf(wild.Trim(), StringComparison.OrdinalIgnoreCase) >= 0) return true;
             return false;
         }
 

@@ -220,7 +220,7 @@ namespace RacesOfValheim
         private static bool IsPrecious(string prefabName)
         {
             foreach (string entry in Deposits)
-                if (prefabName.IndexOf(entry.Trim(), StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                if (entry.Trim().Length > 0 && prefabName.IndexOf(entry.Trim(), StringComparison.OrdinalIgnoreCase) >= 0) return true;
             return false;
         }
 
