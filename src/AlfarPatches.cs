@@ -142,6 +142,14 @@ namespace RacesOfValheim
             /// </summary>
             private static readonly Dictionary<Player, float> nextCosmeticPass = new Dictionary<Player, float>();
 
+            private static void PruneDestroyed()
+            {
+                var dead = new List<Player>();
+                foreach (var p in nextCosmeticPass.Keys)
+                    if (p == null) dead.Add(p);
+                foreach (var p in dead) nextCosmeticPass.Remove(p);
+            }
+
             public static void Postfix(Player __instance)
             {
                 if (__instance == null) return;
@@ -169,7 +177,9 @@ namespace RacesOfValheim
 
                 // Throttled cosmetics.
                 float due;
-                if (!nextCosmeticPass.TryGetValue(__instance, out due) || Time.time >= due)
+                bool known = nextCosmeticPass.TryGetValue(__instance, out due);
+                if (!known) PruneDestroyed();
+                if (!known || Time.time >= due)
                 {
                     // For example, a pass at Time.time 12.3 sets the next due time to 12.8, so the
                     // frames in between skip eyes, glow, hair and skin.
