@@ -787,6 +787,7 @@ namespace RacesOfValheim
             // called when nothing is drawn.
             if (beamLine != null)
             {
+                Object.Destroy(beamLine.sharedMaterial);
                 Object.Destroy(beamLine.gameObject);
                 beamLine = null;
             }
@@ -794,6 +795,7 @@ namespace RacesOfValheim
             {
                 if (arc != null)
                 {
+                    Object.Destroy(arc.sharedMaterial);
                     Object.Destroy(arc.gameObject);
                 }
             }
