@@ -3,6 +3,7 @@
  * fields; Update then deals lightning through AlfarPowers.Strike every half second until the
  * duration passes or the owner is gone, and the object then destroys itself.
  */
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace RacesOfValheim
@@ -52,13 +53,15 @@ namespace RacesOfValheim
             nextTick = Time.time + TickSeconds;
 
             var hit = false;
+            var struck = new HashSet<Character>();
             foreach (Collider collider in Physics.OverlapSphere(
                 transform.position, Radius, ~0, QueryTriggerInteraction.Ignore))
             {
                 Character enemy =
                     collider.GetComponentInParent<Character>();
                 if (enemy == null || enemy == Owner || enemy.IsDead() ||
-                    enemy.IsTamed() || !BaseAI.IsEnemy(Owner, enemy))
+                    enemy.IsTamed() || !BaseAI.IsEnemy(Owner, enemy) ||
+                    !struck.Add(enemy))
                 {
                     continue;
                 }
