@@ -222,6 +222,7 @@ namespace RacesOfValheim
                 var renderer = eye.GetComponent<Renderer>();
                 // Each eye gets its own new material instance.
                 renderer.material = BlackMaterial(shader);
+                frame.Materials.Add(renderer.sharedMaterial);
                 renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 renderer.receiveShadows = false;
             }
@@ -235,6 +236,12 @@ namespace RacesOfValheim
             /// Unity axes, used until MeasureHeadFrame overwrites them.
             /// </summary>
             public Vector3 LocalForward = Vector3.forward, LocalUp = Vector3.up, LocalRight = Vector3.right;
+            public readonly List<Material> Materials = new List<Material>();
+
+            void OnDestroy()
+            {
+                foreach (var m in Materials) if (m != null) Destroy(m);
+            }
         }
 
         // the creature shader, looked up by name or taken off a vanilla creature prefab
