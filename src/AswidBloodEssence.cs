@@ -213,15 +213,15 @@ namespace RacesOfValheim
             behaviour.m_haveMeatObject = source.m_haveOreObject;
             behaviour.m_noMeatObject = source.m_noOreObject;
             behaviour.m_animators = source.m_animators;
-            behaviour.m_meatAddedEffects = source.m_fuelAddedEffects;
-            behaviour.m_boneAddedEffects = source.m_oreAddedEffects;
+            behaviour.m_meatAddedEffects = source.m_oreAddedEffects;
+            behaviour.m_boneAddedEffects = source.m_fuelAddedEffects;
             behaviour.m_produceEffects = source.m_produceEffects;
             behaviour.m_smokeSpawner = source.m_smokeSpawner;
 
             UnityEngine.Object.DestroyImmediate(source);
             StripOffensive(prefab, PieceName);
-            SanitiseEffects(behaviour.m_meatAddedEffects, "AswidBloodRefinery.fuelAdded");
-            SanitiseEffects(behaviour.m_boneAddedEffects, "AswidBloodRefinery.oreAdded");
+            SanitiseEffects(behaviour.m_meatAddedEffects, "AswidBloodRefinery.oreAdded");
+            SanitiseEffects(behaviour.m_boneAddedEffects, "AswidBloodRefinery.fuelAdded");
             SanitiseEffects(behaviour.m_produceEffects, "AswidBloodRefinery.produce");
 
             prefab.transform.localScale = Vector3.one * ModelScale;
