@@ -602,6 +602,7 @@ namespace RacesOfValheim
             {
                 damageTickTimer = 0f;
                 wasNight = null;
+                HunterSenses.Clear();
                 if (Player.m_localPlayer != null)
                 {
                     AswidSpectralClaw.PurgeAll(Player.m_localPlayer);
@@ -1411,6 +1412,7 @@ namespace RacesOfValheim
                 // loop.
                 int charMask = LayerMask.GetMask("character", "character_net", "character_ghost");
                 Collider[] colliders = Physics.OverlapSphere(playerPos, auraRadius, charMask);
+                HashSet<Character> drainedChars = new HashSet<Character>();
 
                 bool drained = false;
 
@@ -1419,7 +1421,7 @@ namespace RacesOfValheim
                     Character c = col.GetComponentInParent<Character>();
                     // The local player, dead characters and tamed characters, pets included, are
                     // all skipped.
-                    if (c != null && c != Player.m_localPlayer && !c.IsDead() && !c.IsTamed())
+                    if (c != null && drainedChars.Add(c) && c != Player.m_localPlayer && !c.IsDead() && !c.IsTamed())
                     {
                         // Skip players unless both have PvP enabled
                         if (c.IsPlayer() && (!c.IsPVPEnabled() || !Player.m_localPlayer.IsPVPEnabled()))

@@ -291,6 +291,7 @@ namespace RacesOfValheim
                 if (activeState < 5)
                 {
                     if (hasSuperSenses) seMan.RemoveStatusEffect(senseHash, false);
+                    ClearSuperhumanSenses();
                     return;
                 }
 
@@ -380,6 +381,7 @@ namespace RacesOfValheim
             {
                 damageTickTimer = 0;
                 wasNight = null;
+                ClearSuperhumanSenses();
                 if (Player.m_localPlayer != null)
                     AswidSpectralClaw.PurgeAll(Player.m_localPlayer);
                 return;
@@ -1035,10 +1037,11 @@ namespace RacesOfValheim
                     radius = AswidConfig.AuraRadiusNight.Value;
 
                 int mask = LayerMask.GetMask("character", "character_net", "character_ghost");
+                HashSet<Character> hitTargets = new HashSet<Character>();
                 foreach (Collider collider in Physics.OverlapSphere(playerPos, radius, mask))
                 {
                     Character target = collider.GetComponentInParent<Character>();
-                    if (target == null || target == Player.m_localPlayer || target.IsDead() || target.IsTamed())
+                    if (target == null || !hitTargets.Add(target) || target == Player.m_localPlayer || target.IsDead() || target.IsTamed())
                         continue;
                     if (target.IsPlayer() && !(target.IsPVPEnabled() && Player.m_localPlayer.IsPVPEnabled()))
                         continue;
