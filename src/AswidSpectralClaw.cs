@@ -186,12 +186,22 @@ namespace RacesOfValheim
             if (items == null)
                 return;
 
+            for (int i = 0; i < items.Count; i++)
+            {
+                ItemDrop.ItemData item = items[i];
+                if (item != null && item.m_dropPrefab != null && item.m_dropPrefab.name == CloneName && player.IsItemEquiped(item))
+                    player.UnequipItem(item, false);
+            }
+
             // Null or prefab-less entries are kept here; only entries whose prefab is named
             // CloneName are removed, whatever path added them.
             int removed = items.RemoveAll(item =>
                 item != null && item.m_dropPrefab != null && item.m_dropPrefab.name == CloneName);
             if (removed > 0)
+            {
+                t.Method("Changed").GetValue();
                 Jotunn.Logger.LogInfo($"[Aswid] Purged {removed} spectral claw cop{(removed == 1 ? "y" : "ies")} from inventory.");
+            }
             // Cleared even when nothing was removed, so the next RemoveClaw falls back to the name
             // search.
             activeClaw = null;
