@@ -31,6 +31,15 @@ namespace RacesOfValheim
             public Vector3 LocalUp = Vector3.up;
             public Vector3 LocalRight = Vector3.right;
             public string SourceModel = "";
+            public readonly List<Material> Materials = new();
+
+            private void OnDestroy()
+            {
+                foreach (Material material in Materials)
+                {
+                    if (material != null) Destroy(material);
+                }
+            }
         }
 
         private class EyeBase : MonoBehaviour
@@ -316,6 +325,8 @@ namespace RacesOfValheim
                         Shader flat = ResolveGlowShader();
                         if (flat != null) renderer.material = new Material(flat);
                     }
+
+                    frame.Materials.Add(renderer.material);
                 }
 
                 part.SetActive(true);
