@@ -63,6 +63,13 @@ namespace RacesOfValheim
             public Vector3 LocalRight = Vector3.right;
             // Which source model produced this eye set. Compared on apply so switching the model rebuilds.
             public string SourceModel = "";
+            // Materials created for this eye set; they are released with the holder.
+            public readonly HashSet<Material> Owned = new HashSet<Material>();
+            private void OnDestroy()
+            {
+                foreach (Material m in Owned) if (m) Destroy(m);
+                Owned.Clear();
+            }
         }
 
         /// <summary>
@@ -255,6 +262,7 @@ namespace RacesOfValheim
         private static void PaintEyes(Transform holder, Color glow)
         {
             bool smoke = AswidConfig.EyeSmoke.Value;
+            EyeFrame frame = holder.GetComponent<EyeFrame>();
 
             // Tint every renderer under the holder; writing all glow properties (no-op where absent)
             // reaches whatever shader the eye meshes use.
@@ -262,6 +270,7 @@ namespace RacesOfValheim
             {
                 Material m = r.material; // per-renderer instance, not the shared sharedMaterial
                 if (m == null) continue;
+                if (frame != null) frame.Owned.Add(m);
                 if (m.HasProperty("_Color")) m.SetColor("_Color", glow);
                 if (m.HasProperty("_TintColor")) m.SetColor("_TintColor", glow);
                 if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", glow);
@@ -370,7 +379,7 @@ namespace RacesOfValheim
                     if (AswidConfig.EyeFlatColorShader.Value)
                     {
                         Shader shader = ResolveGlowShader();
-                        if (shader != null) rr.material = new Material(shader);
+                        if (shader != null) { Material flat = new Material(shader); rr.material = flat; frame.Owned.Add(flat); }
                     }
                 }
 
