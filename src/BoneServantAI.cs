@@ -359,7 +359,13 @@ namespace RacesOfValheim
             // Something in hand takes priority.
             if (m_payload.Count > 0)
             {
-                m_job = PlanDelivery(anchor.Value);
+                Job delivery = PlanDelivery(anchor.Value);
+                if (m_job == null || m_job.Kind != delivery.Kind || m_job.Target != delivery.Target)
+                {
+                    m_jobDeadline = Time.time + JobTimeout;
+                }
+
+                m_job = delivery;
                 return;
             }
 
@@ -987,6 +993,7 @@ namespace RacesOfValheim
 
             if (delivered)
             {
+                m_idleSince.Remove(station.Id);
                 ZDOID source = m_nview.GetZDO().GetZDOID(KeySource);
                 if (source != ZDOID.None && station.Nview.IsValid())
                 {
@@ -1310,7 +1317,7 @@ namespace RacesOfValheim
         {
             foreach (Container container in m_chests)
             {
-                if (container == null || container.IsInUse())
+                if (container == null || container.IsInUse() || IsPenalised(ZdoOf(container)))
                 {
                     continue;
                 }
@@ -1367,7 +1374,7 @@ namespace RacesOfValheim
         {
             foreach (Container container in m_chests)
             {
-                if (container == null || container.IsInUse())
+                if (container == null || container.IsInUse() || IsPenalised(ZdoOf(container)))
                 {
                     continue;
                 }
