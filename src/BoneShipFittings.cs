@@ -32,6 +32,8 @@ namespace RacesOfValheim
         private static GameObject s_holder;
         private static bool s_reported;
 
+        private Vector3 m_hullCenter;
+
         public Switch Altar { get; private set; }
         public List<ArcherPost> ArcherPosts { get; private set; }
 
@@ -72,6 +74,9 @@ namespace RacesOfValheim
             System.Random rng = new System.Random(nview.GetZDO().m_uid.GetHashCode());
             float hx = hull.extents.x;
             float hz = hull.extents.z;
+            m_hullCenter = hull.center;
+            float cx = hull.center.x;
+            float cz = hull.center.z;
             int rays = 0;
             int placed = 0;
 
@@ -83,10 +88,10 @@ namespace RacesOfValheim
                 for (int i = 0; i < slots; i++)
                 {
                     float along = slots == 1 ? 0.5f : (float)i / (slots - 1);
-                    float z = Mathf.Lerp(-0.92f * hz, 0.92f * hz, along) + Range(rng, -0.25f, 0.25f);
+                    float z = cz + Mathf.Lerp(-0.92f * hz, 0.92f * hz, along) + Range(rng, -0.25f, 0.25f);
 
                     Vector3 rail;
-                    if (!FindRail(side, z, hx, out rail, ref rays))
+                    if (!FindRail(side, z, hx, cx, out rail, ref rays))
                     {
                         continue;
                     }
@@ -103,7 +108,7 @@ namespace RacesOfValheim
 
             // Skulls over a plank near the bow.
             Vector3 plank;
-            if (FindSurface(new Vector3(0f, RayStartHeight, 0.9f * hz), out plank))
+            if (FindSurface(new Vector3(cx, RayStartHeight, cz + 0.9f * hz), out plank))
             {
                 for (int i = 0; i < 3; i++)
                 {
@@ -119,8 +124,8 @@ namespace RacesOfValheim
             int scatter = Mathf.Max(5, slots / 2);
             for (int i = 0; i < scatter; i++)
             {
-                float x = Range(rng, -0.55f, 0.55f) * hx;
-                float z = Range(rng, -0.8f, 0.8f) * hz;
+                float x = cx + Range(rng, -0.55f, 0.55f) * hx;
+                float z = cz + Range(rng, -0.8f, 0.8f) * hz;
 
                 Vector3 surface;
                 if (NearHatch(x, z) || !FindSurface(new Vector3(x, RayStartHeight, z), out surface))
@@ -150,10 +155,10 @@ namespace RacesOfValheim
         private void FindArcherPosts(float hz)
         {
             ArcherPosts = new List<ArcherPost>();
-            AddPost(0.93f * hz, -1f);
+            AddPost(m_hullCenter.z + 0.93f * hz, -1f);
             if (!BoneShip.IsKarveShip(this))
             {
-                AddPost(-0.88f * hz, 1f);
+                AddPost(m_hullCenter.z - 0.88f * hz, 1f);
             }
         }
 
@@ -164,7 +169,7 @@ namespace RacesOfValheim
             for (float step = 0f; step <= 2.4f; step += 0.3f)
             {
                 Vector3 hit;
-                if (FindSurface(new Vector3(0f, RayStartHeight, z + towardMiddle * step), out hit, -1f))
+                if (FindSurface(new Vector3(m_hullCenter.x, RayStartHeight, z + towardMiddle * step), out hit, -1f))
                 {
                     ArcherPosts.Add(new ArcherPost { Local = hit + Vector3.down * 0.1f, Bust = true });
                     Jotunn.Logger.LogInfo("[BoneShip] '" + name + "': archer post at local "
@@ -254,7 +259,7 @@ namespace RacesOfValheim
             if (hatch == null)
             {
                 where = "(no hatch found, fixed spot behind the middle) of";
-                return FindSurface(new Vector3(0f, RayStartHeight, -0.42f * hz), out spot);
+                return FindSurface(new Vector3(m_hullCenter.x, RayStartHeight, m_hullCenter.z - 0.42f * hz), out spot);
             }
 
             Vector3 hatchPos = hatch.localPosition;
@@ -532,10 +537,16 @@ namespace RacesOfValheim
         // Down from outside the rail at this z, stepping inward until the deck is found.
         internal bool FindRail(int side, float z, float hx, out Vector3 point, ref int rays)
         {
+            return FindRail(side, z, hx, 0f, out point, ref rays);
+        }
+
+        // The same, about a hull whose middle lies at cx across the ship.
+        private bool FindRail(int side, float z, float hx, float cx, out Vector3 point, ref int rays)
+        {
             for (float x = 1.15f * hx; x > 0.3f * hx; x -= 0.12f)
             {
                 rays++;
-                if (FindSurface(new Vector3(side * x, RayStartHeight, z), out point))
+                if (FindSurface(new Vector3(cx + side * x, RayStartHeight, z), out point))
                 {
                     return true;
                 }
