@@ -150,10 +150,10 @@ namespace RacesOfValheim
             // A band around the whole boundary, rough enough to be ragged.
             float edge = Mathf.Min(v, 1f - v);
             float wobble = ValueNoise(u * 22f, v * 3f, seed + 41);
-            alpha = Mathf.Min(alpha, 0.5f + (wobble * 0.16f - edge) * 28f);
+            alpha = Mathf.Min(alpha, 0.5f + (edge - wobble * 0.16f) * 28f);
             float side = Mathf.Min(u, 1f - u);
             float sideWobble = ValueNoise(u * 3f, v * 20f, seed + 53);
-            alpha = Mathf.Min(alpha, 0.5f + (sideWobble * 0.07f - side) * 28f);
+            alpha = Mathf.Min(alpha, 0.5f + (side - sideWobble * 0.07f) * 28f);
 
             // The cloth darkens towards where it has worn through.
             float seam = Mathf.Clamp01((wear - 0.52f) * 8f);
