@@ -69,7 +69,7 @@ namespace RacesOfValheim
                         StopFire();
                     }
 
-                    if (inputAllowed && RaceInput.IsDownIgnoringHeldKeys(FenrirConfig.HowlKey.Value) && !isAttacking)
+                    if (inputAllowed && RaceInput.IsDownIgnoringHeldKeys(FenrirConfig.HowlKey.Value) && !isAttacking && !isShootingFire)
                         StartCoroutine(HowlRoutine());
 
                     if (inputAllowed && RaceInput.AttackDown(0) && !isShootingFire) StartCoroutine(ClawRoutine());
@@ -167,6 +167,7 @@ namespace RacesOfValheim
         {
             isShootingFire = false;
             cultistAnim.ResetTrigger("attack_flames");
+            cultistAnim.SetBool("attack_fire", false);
             FenrirAttackSync.PublishFire(false);
 
             if (fireEffectInstance != null)
