@@ -283,11 +283,16 @@ namespace RacesOfValheim
             {
                 FenrirAttackSync.PublishFire(false);
             }
-            if (isShootingFire)
+            if (isShootingFire || attacking)
             {
                 FenrirForms.LocalAttacking = false;
             }
             LocalBreathing = false;
+            if (fireEffectInstance != null)
+            {
+                UnityEngine.Object.Destroy(fireEffectInstance);
+                fireEffectInstance = null;
+            }
         }
 
         /// <summary>
