@@ -484,7 +484,6 @@ namespace RacesOfValheim
                     if (objGo != null)
                     {
                         if (hitObjects.Contains(objGo)) continue;
-                        hitObjects.Add(objGo);
                     }
 
                     Vector3 hitPos = hitCol.bounds.center;
@@ -496,7 +495,8 @@ namespace RacesOfValheim
                     }
 
                     // Line of sight check against the environment
-                    if (Physics.Linecast(playerPos + Vector3.up * 1.5f, hitPos, out RaycastHit losHit, LayerMask.GetMask("Default", "static_solid", "terrain", "piece")))
+                    if (Physics.Linecast(playerPos + Vector3.up * 1.5f, hitPos, out RaycastHit losHit, LayerMask.GetMask("Default", "static_solid", "terrain", "piece"))
+                        && losHit.collider.GetComponentInParent<IDestructible>() != dest)
                     {
                         continue;
                     }
@@ -514,6 +514,7 @@ namespace RacesOfValheim
                     meleeHit.m_toolTier = 0;
                     meleeHit.SetAttacker(Player.m_localPlayer);
 
+                    if (objGo != null) hitObjects.Add(objGo);
                     dest.Damage(meleeHit);
                 }
             }
