@@ -142,15 +142,18 @@ namespace RacesOfValheim
                         return false;
                     }
 
-                    // Hide matching foods so the original EatFood does not block on them; restored in the postfix.
+                    // A matching slot is refreshed here if it can be eaten again, otherwise eating is refused.
                     for (int i = foods.Count - 1; i >= 0; i--)
                     {
                         object entry = foods[i];
                         var foodItem = Traverse.Create(entry).Field("m_item").GetValue<ItemDrop.ItemData>();
                         if (foodItem != null && foodItem.m_shared.m_name == item.m_shared.m_name)
                         {
-                            hiddenFoods.Add(entry);
-                            foods.RemoveAt(i);
+                            var food = entry as Player.Food;
+                            __result = food != null && food.CanEatAgain();
+                            if (__result)
+                                RaceFoodRefresh.Refresh(__instance, food, item);
+                            return false;
                         }
                     }
                 }

@@ -139,8 +139,11 @@ namespace RacesOfValheim
 
                     if (foodItem != null && foodItem.m_shared.m_name == item.m_shared.m_name)
                     {
-                        hiddenFoods.Add(foodObj);
-                        foods.RemoveAt(i);
+                        var f = foodObj as Player.Food;
+                        __result = f != null && f.CanEatAgain();
+                        if (__result)
+                            RaceFoodRefresh.Refresh(__instance, f, item);
+                        return false;
                     }
                 }
 
