@@ -154,8 +154,12 @@ namespace RacesOfValheim
         [HarmonyPatch(typeof(Player), "OnDeath")]
         public static class Draugh_DeathAura_Patch
         {
+            [HarmonyPriority(Priority.Low)]
             public static void Prefix(Player __instance)
             {
+                if (__instance == Player.m_localPlayer && DraughRace.isUndying && DraughRace.lastUndyingWillTime == Time.time)
+                    return;
+
                 if (BossProgressionManager.GetCurrentProgressionState() >= 4)
                 {
                     bool draughNearby = false;
