@@ -17,6 +17,21 @@ namespace RacesOfValheim
     [HarmonyPatch(typeof(VisEquipment), "UpdateColors")]
     public static class DraughSkinColorPatch
     {
+        private class SavedSkinState
+        {
+            public string renderType;
+            public int srcBlend, dstBlend, zWrite, renderQueue;
+            public bool alphaTest, alphaBlend, alphaPremultiply;
+        }
+
+        private static readonly Dictionary<Material, SavedSkinState> savedSkinStates = new Dictionary<Material, SavedSkinState>();
+
+        private static void SetKeyword(Material mat, string keyword, bool on)
+        {
+            if (on) mat.EnableKeyword(keyword);
+            else mat.DisableKeyword(keyword);
+        }
+
         public static void Postfix(VisEquipment __instance)
         {
             if (!__instance.m_isPlayer) return;
@@ -44,6 +59,20 @@ namespace RacesOfValheim
                 if (DraughRace.isUndying && player == Player.m_localPlayer)
                 {
                     skinColor = new Color(0.2f, 1f, 0.2f, 0.5f);
+                    if (!savedSkinStates.ContainsKey(skinMat))
+                    {
+                        savedSkinStates[skinMat] = new SavedSkinState
+                        {
+                            renderType = skinMat.GetTag("RenderType", false),
+                            srcBlend = skinMat.GetInt("_SrcBlend"),
+                            dstBlend = skinMat.GetInt("_DstBlend"),
+                            zWrite = skinMat.GetInt("_ZWrite"),
+                            renderQueue = skinMat.renderQueue,
+                            alphaTest = skinMat.IsKeywordEnabled("_ALPHATEST_ON"),
+                            alphaBlend = skinMat.IsKeywordEnabled("_ALPHABLEND_ON"),
+                            alphaPremultiply = skinMat.IsKeywordEnabled("_ALPHAPREMULTIPLY_ON")
+                        };
+                    }
                     skinMat.SetOverrideTag("RenderType", "Transparent");
                     skinMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
                     skinMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
@@ -52,6 +81,18 @@ namespace RacesOfValheim
                     skinMat.EnableKeyword("_ALPHABLEND_ON");
                     skinMat.DisableKeyword("_ALPHAPREMULTIPLY_ON");
                     skinMat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
+                }
+                else if (savedSkinStates.TryGetValue(skinMat, out SavedSkinState saved))
+                {
+                    skinMat.SetOverrideTag("RenderType", saved.renderType);
+                    skinMat.SetInt("_SrcBlend", saved.srcBlend);
+                    skinMat.SetInt("_DstBlend", saved.dstBlend);
+                    skinMat.SetInt("_ZWrite", saved.zWrite);
+                    SetKeyword(skinMat, "_ALPHATEST_ON", saved.alphaTest);
+                    SetKeyword(skinMat, "_ALPHABLEND_ON", saved.alphaBlend);
+                    SetKeyword(skinMat, "_ALPHAPREMULTIPLY_ON", saved.alphaPremultiply);
+                    skinMat.renderQueue = saved.renderQueue;
+                    savedSkinStates.Remove(skinMat);
                 }
                 skinMat.SetColor("_SkinColor", skinColor);
             }

@@ -103,6 +103,7 @@ namespace UnityEngine
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
 
         public void SetOverrideTag(string tag, string val) => m_tags[tag] = val;
+        public string GetTag(string tag, bool searchFallbacks) => m_tags.TryGetValue(tag, out string val) ? val : "";
         public void CopyPropertiesFromMaterial(Material mat)
         {
             m_colors = new Dictionary<string, Color>(mat.m_colors);
