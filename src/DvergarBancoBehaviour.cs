@@ -46,6 +46,7 @@ namespace RacesOfValheim
             }
 
             m_nview.Register<string>("RoV_DvergarHire", RPC_Hire);
+            m_nview.Register<string>("RoV_DvergarRefund", RPC_Refund);
             m_nview.Register("RoV_DvergarUpgrade", RPC_Upgrade);
 
             InvokeRepeating(nameof(UpdatePile), 0.5f, 2f);
@@ -221,13 +222,14 @@ namespace RacesOfValheim
             }
 
             DvergarBanco.Troop troop = DvergarBanco.Find(troopId);
-            if (troop == null || CountGroups() >= 5)
+            if (troop == null)
             {
                 return;
             }
 
-            if (troop.NeedsUpgrade && !IsUpgraded())
+            if (CountGroups() >= 5 || (troop.NeedsUpgrade && !IsUpgraded()))
             {
+                m_nview.InvokeRPC(sender, "RoV_DvergarRefund", troopId);
                 return;
             }
 
@@ -276,6 +278,35 @@ namespace RacesOfValheim
             {
                 thrall.Bind(transform.position);
             }
+        }
+
+        /// <summary>The owner turned the contract down: the coins paid at the window go back to the player.</summary>
+        private void RPC_Refund(long sender, string troopId)
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null || player.GetInventory() == null || !m_nview.IsValid() || sender != m_nview.GetZDO().GetOwner())
+            {
+                return;
+            }
+
+            DvergarBanco.Troop troop = DvergarBanco.Find(troopId);
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(CoinsPrefab) : null;
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (troop == null || drop == null)
+            {
+                return;
+            }
+
+            int price = DvergarBanco.PriceFor(troop);
+            ItemDrop.ItemData coins = drop.m_itemData.Clone();
+            coins.m_dropPrefab = prefab;
+            coins.m_stack = price;
+            if (!player.GetInventory().AddItem(coins))
+            {
+                ItemDrop.DropItem(coins, price, player.transform.position, Quaternion.identity);
+            }
+
+            player.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_dvergar_five_contracts_all_ledger_holds"));
         }
 
         private void RPC_Upgrade(long sender)

@@ -32,6 +32,7 @@ namespace RacesOfValheim
             }
 
             m_nview.Register<string>("RoV_TrolHire", RPC_Hire);
+            m_nview.Register<string>("RoV_TrolRefund", RPC_Refund);
             m_nview.Register("RoV_TrolUpgrade", RPC_Upgrade);
 
             InvokeRepeating(nameof(UpdateHeads), 0.5f, 2f);
@@ -178,8 +179,11 @@ namespace RacesOfValheim
 
             TrolTotem.Troop troop = TrolTotem.Find(troopId);
             if (troop == null) return;
-            if (CountGroups() >= TrolTotem.MaxTroops) return;
-            if (troop.NeedsUpgrade && !IsUpgraded()) return;
+            if (CountGroups() >= TrolTotem.MaxTroops || (troop.NeedsUpgrade && !IsUpgraded()))
+            {
+                m_nview.InvokeRPC(sender, "RoV_TrolRefund", troopId);
+                return;
+            }
 
             int group = m_nview.GetZDO().GetInt(KeyNextGroup, 0) + 1;
             m_nview.GetZDO().Set(KeyNextGroup, group);
@@ -203,6 +207,26 @@ namespace RacesOfValheim
                     SpawnOne(prefab, tag);
                 }
             }
+        }
+
+        // The owner turned the warband down: the coins paid at the store go back to the player.
+        private void RPC_Refund(long sender, string troopId)
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null || player.GetInventory() == null || !m_nview.IsValid() || sender != m_nview.GetZDO().GetOwner()) return;
+
+            TrolTotem.Troop troop = TrolTotem.Find(troopId);
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(CoinsPrefab) : null;
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (troop == null || drop == null) return;
+
+            ItemDrop.ItemData coins = drop.m_itemData.Clone();
+            coins.m_dropPrefab = prefab;
+            coins.m_stack = troop.Price;
+            if (!player.GetInventory().AddItem(coins))
+                ItemDrop.DropItem(coins, troop.Price, player.transform.position, Quaternion.identity);
+
+            player.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_trol_five_warbands_all_can_shout"));
         }
 
         private void SpawnOne(GameObject prefab, string group)
