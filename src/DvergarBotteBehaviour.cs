@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace RacesOfValheim;
 
-// Attached to the runebarrel piece. Holds one brew at a time (RPC_Fill drops anything other
+// Attached to the runebarrel piece. Holds one brew at a time (RPC_Fill hands back anything other
 // than the current brew while doses remain) and serves it to raised thralls in range.
 public class DvergarBotteBehaviour : MonoBehaviour
 {
@@ -31,6 +31,20 @@ public class DvergarBotteBehaviour : MonoBehaviour
 
         m_nview.Register<string, int>("RoV_DvergarBotteFill", RPC_Fill);
         m_nview.Register<int>("RoV_DvergarBotteSpend", RPC_Spend);
+        m_nview.Register<string, int>("RoV_DvergarBotteRefund", RPC_Refund);
+    }
+
+    private void RPC_Refund(long sender, string prefabName, int count)
+    {
+        Player player = Player.m_localPlayer;
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
+
+        if (player == null || prefab == null || count < 1)
+        {
+            return;
+        }
+
+        player.GetInventory().AddItem(prefab, count);
     }
 
     private bool OnUse(Switch caller, Humanoid user, ItemDrop.ItemData item)
@@ -144,10 +158,18 @@ public class DvergarBotteBehaviour : MonoBehaviour
         }
         else if (current != prefabName)
         {
+            m_nview.InvokeRPC(sender, "RoV_DvergarBotteRefund", prefabName, count);
             return;
         }
 
-        SetDoses(GetDoses() + count);
+        int accepted = Mathf.Min(count, Mathf.Max(0, 20 - GetDoses()));
+
+        SetDoses(GetDoses() + accepted);
+
+        if (accepted < count)
+        {
+            m_nview.InvokeRPC(sender, "RoV_DvergarBotteRefund", prefabName, count - accepted);
+        }
     }
 
     private bool Serve(Player player)
