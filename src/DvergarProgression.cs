@@ -29,11 +29,25 @@ namespace RacesOfValheim
         // States are ints 1..8, so an array cache is a single index.
         private static readonly DvergarRules[] cache = new DvergarRules[9];
         private static readonly bool[] cached = new bool[9];
+        // Config values the cached entries were built with.
+        private static float cachedDamagePercent;
+        private static float cachedStaminaPercent;
+        private static float cachedElementalPerState;
 
         /// <summary>Resolves the full rule set for one of the eight world states.</summary>
         public static DvergarRules GetRules(int state)
         {
             state = Mathf.Clamp(state, 1, 8);
+            float damagePercent = DvergarConfigManagement.WeaponAffinityDamagePercent.Value;
+            float staminaPercent = DvergarConfigManagement.WeaponAffinityStaminaPercent.Value;
+            float elementalPerState = DvergarConfig.ElementalDamagePerState;
+            if (damagePercent != cachedDamagePercent || staminaPercent != cachedStaminaPercent || elementalPerState != cachedElementalPerState)
+            {
+                System.Array.Clear(cached, 0, cached.Length);
+                cachedDamagePercent = damagePercent;
+                cachedStaminaPercent = staminaPercent;
+                cachedElementalPerState = elementalPerState;
+            }
             if (cached[state])
             {
                 return cache[state];
@@ -45,8 +59,8 @@ namespace RacesOfValheim
                 if (state >= rule.UnlockState)
                 {
                     DvergarConfig.WeaponAffinity scaled = rule;
-                    scaled.DamagePercent = DvergarConfigManagement.WeaponAffinityDamagePercent.Value;
-                    scaled.StaminaPercent = DvergarConfigManagement.WeaponAffinityStaminaPercent.Value;
+                    scaled.DamagePercent = damagePercent;
+                    scaled.StaminaPercent = staminaPercent;
                     affinities.Add(scaled);
                 }
             }
@@ -54,7 +68,7 @@ namespace RacesOfValheim
             DvergarRules rules = new DvergarRules
             {
                 HealthMalus = DvergarConfig.Lookup(DvergarConfig.HealthMalusByState, state),
-                ElementalDamage = DvergarConfig.ElementalDamagePerState * state,
+                ElementalDamage = elementalPerState * state,
                 Affinities = affinities,
                 MiningAffinity = state >= 2,
                 SmithingDiscount = DvergarConfig.Lookup(DvergarConfig.SmithingDiscountByState, state),
