@@ -166,7 +166,17 @@ namespace RacesOfValheim
 
       int payout = entry.Price * sold;
       GameObject coinPrefab = gui.m_coinPrefab.gameObject;
-      inv.AddItem(coinPrefab.name, payout, gui.m_coinPrefab.m_itemData.m_quality, gui.m_coinPrefab.m_itemData.m_variant, 0L, "", false, false);
+      if (inv.AddItem(coinPrefab.name, payout, gui.m_coinPrefab.m_itemData.m_quality, gui.m_coinPrefab.m_itemData.m_variant, 0L, "", false, false) == null)
+      {
+        int remaining = payout;
+        while (remaining > 0)
+        {
+          ItemDrop dropped = UnityEngine.Object.Instantiate(gui.m_coinPrefab, player.transform.position + player.transform.forward + Vector3.up, player.transform.rotation);
+          int amount = Mathf.Min(remaining, Mathf.Max(1, dropped.m_itemData.m_shared.m_maxStackSize));
+          dropped.SetStack(amount);
+          remaining -= amount;
+        }
+      }
 
       Trader workingTrader = FactionMerchantRuntime.GetActiveTrader(gui);
       if (workingTrader != null)

@@ -276,6 +276,12 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         transform.position = at;
     }
 
+    // The drop's stack, at most the item's stack size.
+    public void SetStack(int stack)
+    {
+        m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize);
+    }
+
     public string GetHoverText()
     {
         return m_itemData.m_shared.m_name + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
