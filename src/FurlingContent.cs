@@ -576,7 +576,13 @@ namespace RacesOfValheim
             /// Runs after the original crafting step and adds a second batch of the same recipe
             /// output for consumables, throwables and ammo, from progression 4.
             /// </summary>
-            public static void Postfix(InventoryGui __instance, Player player)
+            public static void Prefix(InventoryGui __instance, Player player, out int __state)
+            {
+                Recipe recipe = Traverse.Create(__instance).Field("m_craftRecipe").GetValue<Recipe>();
+                __state = recipe != null && recipe.m_item != null ? player.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name) : -1;
+            }
+
+            public static void Postfix(InventoryGui __instance, Player player, int __state)
             {
                 if (Player.m_localPlayer != null && FurlingRace.IsFurling() && BossProgressionManager.GetCurrentProgressionState() >= 4)
                 {
@@ -589,6 +595,10 @@ namespace RacesOfValheim
                     }
 
                     ItemDrop recipeItemDrop = craftRecipe.m_item;
+                    if (__state < 0 || player.GetInventory().CountItems(recipeItemDrop.m_itemData.m_shared.m_name) <= __state)
+                    {
+                        return;
+                    }
                     string itemName = recipeItemDrop.gameObject.name.ToLower();
                     ItemDrop.ItemData.ItemType itemType = recipeItemDrop.m_itemData.m_shared.m_itemType;
 
