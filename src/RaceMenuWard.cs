@@ -53,8 +53,8 @@ namespace RacesOfValheim
         public static void TryPlaceAtSpawn()
         {
             if (ZoneSystem.instance == null || ZNetScene.instance == null) return;
-            // Only the server/host owns the authoritative piece spawn.
-            if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
+            // Any peer that spawns may place it; the world-wide global key keeps it to one.
+            if (ZNet.instance == null) return;
             if (ZoneSystem.instance.GetGlobalKey(PlacedKey)) return;
 
             Vector3 start;
