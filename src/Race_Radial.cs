@@ -132,7 +132,7 @@ namespace RacesOfValheim
                     RadialMenuElement option = UnityEngine.Object.Instantiate(RadialData.SO.EmoteElement);
                     Entry captured = entry;
 
-                    string keyLabel = entry.Key().Value.ToString();
+                    string keyLabel = entry.Key().Value.MainKey == KeyCode.None ? "" : entry.Key().Value.ToString();
                     SetName?.Invoke(option, new object[] { string.IsNullOrEmpty(keyLabel) ? entry.Label : entry.Label + " (" + keyLabel + ")" });
 
                     option.Interact = () =>
