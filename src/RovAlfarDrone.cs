@@ -254,6 +254,11 @@ namespace RacesOfValheim
             /// </summary>
             private Transform[] legs;
 
+            /// <summary>
+            /// The material copies Look made for this instance, released in OnDestroy.
+            /// </summary>
+            private Material[] ownMaterials;
+
             private void Awake()
             {
                 var found = new System.Collections.Generic.List<Transform>();
@@ -262,6 +267,16 @@ namespace RacesOfValheim
                 legs = found.ToArray();
                 // Applies the look to this instance's own renderers as well as to the prefab's.
                 Look(gameObject);
+                var mats = new System.Collections.Generic.List<Material>();
+                foreach (Renderer r in GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                    mats.AddRange(r.sharedMaterials);
+                ownMaterials = mats.ToArray();
+            }
+
+            private void OnDestroy()
+            {
+                if (ownMaterials == null) return;
+                foreach (Material m in ownMaterials) if (m != null) Destroy(m);
             }
 
             /// <summary>
