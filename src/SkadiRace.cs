@@ -190,9 +190,9 @@ namespace RacesOfValheim
                         if (currentTimer > 0f)
                         {
                             float regenBoostFactor = rules.EitrRegenMultiplier - 1f;
-                            if (regenBoostFactor > 0f && regenBoostFactor < 1f)
+                            if (regenBoostFactor > 0f)
                             {
-                                float newTimer = currentTimer - (Time.deltaTime * (1f / (1f - regenBoostFactor) - 1f));
+                                float newTimer = currentTimer - (Time.deltaTime * regenBoostFactor);
                                 eitrTimerTraverse.SetValue(newTimer);
                             }
                         }
