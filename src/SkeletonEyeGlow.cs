@@ -18,7 +18,7 @@ namespace RacesOfValheim
 
             // Copies of the same model that are still in place are kept instead of
             // stacking one more on every call; copies of other models are removed.
-            string keepPrefix = Prefix + modelName + "_";
+            string keepPrefix = Prefix + modelName.Length + "_" + modelName + "_";
             if (Sweep(bones, keepPrefix)) return;
 
             GameObject source = PrefabManager.Cache.GetPrefab<GameObject>(modelName);

@@ -37,7 +37,7 @@ namespace RacesOfValheim.Tests
             Assert.Same(source.sharedMesh, worn.sharedMesh);
             Assert.Equal(source.bones.Select(b => b.name), worn.bones.Select(b => b.name));
             Assert.All(worn.bones, b => Assert.Contains(b, Body.bones));
-            Assert.NotNull(Head.Find("SkeletonEyeFX_Skeleton_eye_l"));
+            Assert.NotNull(Head.Find("SkeletonEyeFX_8_Skeleton_eye_l"));
         }
 
         // A worn helmet stays on the helmet joint, hidden by scale while the Skeleton does not show it.
