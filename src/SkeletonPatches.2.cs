@@ -166,7 +166,7 @@ namespace RacesOfValheim
                 if (__instance == Player.m_localPlayer)
                 {
                     // Suppress vanilla eating popups for the Aswid
-                    if (msg == "$msg_eatanother" || msg.ToLower().Contains("eat") || msg.ToLower().Contains("mangiare") || msg.ToLower().Contains("boccone"))
+                    if (msg == "$msg_eatanother" || System.Text.RegularExpressions.Regex.IsMatch(msg, @"\beat\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase) || msg.ToLower().Contains("mangiare") || msg.ToLower().Contains("boccone"))
                     {
                         if (AswidRace.IsAswid())
                         {
