@@ -20,6 +20,7 @@ using HarmonyLib;
 using System.Reflection;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
@@ -234,10 +235,10 @@ namespace RacesOfValheim
             {
                 if (__instance == Player.m_localPlayer)
                 {
-                    // Apart from the vanilla token these are lowercase substring tests, two of
-                    // them localized words, so any message that contains the letters eat anywhere
-                    // also matches.
-                    if (msg == "$msg_eatanother" || msg.ToLower().Contains("eat") || msg.ToLower().Contains("mangiare") || msg.ToLower().Contains("boccone"))
+                    // Apart from the vanilla token these are case-insensitive tests, two of
+                    // them localized words; eat must stand as a whole word or a simple form of
+                    // one, so words that merely contain the letters eat do not match.
+                    if (msg == "$msg_eatanother" || Regex.IsMatch(msg, @"\beat(s|en|ing)?\b", RegexOptions.IgnoreCase) || msg.ToLower().Contains("mangiare") || msg.ToLower().Contains("boccone"))
                     {
                         if (AswidRace.IsAswid())
                         {
