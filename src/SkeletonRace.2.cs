@@ -596,11 +596,12 @@ namespace RacesOfValheim
 
             Collider[] colliders = Physics.OverlapSphere(myPos, auraRadius);
             int hitCount = 0;
+            HashSet<Character> damaged = new HashSet<Character>();
             foreach (var col in colliders)
             {
                 // Damages Character in parent (doesn't hurt the skeleton itself)
                 Character target = col.GetComponentInParent<Character>();
-                if (target != null && target != Player.m_localPlayer && BaseAI.IsEnemy(Player.m_localPlayer, target))
+                if (target != null && target != Player.m_localPlayer && BaseAI.IsEnemy(Player.m_localPlayer, target) && damaged.Add(target))
                 {
                     target.Damage(hit);
                     hitCount++;
