@@ -657,12 +657,13 @@ namespace RacesOfValheim
 
             UnityEngine.Collider[] hits = UnityEngine.Physics.OverlapSphere(center, radius);
             int count = 0;
+            var damaged = new HashSet<Character>();
             foreach (var hitCollider in hits)
             {
                 Character enemy = hitCollider.GetComponentInParent<Character>();
-                // A target's Character is found through its parent, so a creature is hit once per
-                // collider of its own inside the sphere. The player and non-enemies are skipped.
-                if (enemy != null && enemy != Player.m_localPlayer && BaseAI.IsEnemy(Player.m_localPlayer, enemy))
+                // A target's Character is found through its parent, and a creature with several
+                // colliders inside the sphere is hit only once. The player and non-enemies are skipped.
+                if (enemy != null && enemy != Player.m_localPlayer && BaseAI.IsEnemy(Player.m_localPlayer, enemy) && damaged.Add(enemy))
                 {
                     enemy.Damage(hit);
                     count++;
