@@ -605,6 +605,10 @@ namespace RacesOfValheim
                     if (!IsFire(particles.gameObject)) continue;
                     var clone = BorrowEffect(particles.gameObject, m_instance.transform, particles.gameObject.name, false, RaceId);
                     if (clone == null) continue;
+                    // Nested systems are borrowed on their own pass (fire) or not at all (not fire).
+                    foreach (var nested in clone.GetComponentsInChildren<ParticleSystem>(true))
+                        if (nested != null && nested.gameObject != clone)
+                            UnityEngine.Object.DestroyImmediate(nested.gameObject);
                     LogClonedOnce(particles.gameObject);
                     clone.transform.localPosition = Vector3.zero;
                     clone.transform.localRotation = Quaternion.identity;
