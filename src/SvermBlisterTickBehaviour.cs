@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace RacesOfValheim;
@@ -65,6 +66,7 @@ public class SvermBlisterTickBehaviour : MonoBehaviour
         HitData.DamageTypes blast = SvermBlisterTick.BlastFor(stage);
 
         float radius = SvermBlisterTick.BlastRadius;
+        HashSet<Character> struck = new HashSet<Character>();
         foreach (Collider hit in Physics.OverlapSphere(at, radius))
         {
             if (hit == null) continue;
@@ -72,6 +74,7 @@ public class SvermBlisterTickBehaviour : MonoBehaviour
             if (target == null || target == m_character) continue;
             if (target.IsDead() || target.IsPlayer()) continue;
             if (target.IsTamed()) continue;             // tamed creatures are spared
+            if (!struck.Add(target)) continue;
 
             HitData hit2 = new HitData();
             hit2.m_damage = blast;
