@@ -108,8 +108,10 @@ namespace RacesOfValheim
         private void Expire()
         {
             var nview = GetComponent<ZNetView>();
-            if (nview == null || !nview.IsValid() || !nview.IsOwner())
+            if (nview == null || !nview.IsValid())
                 return;
+            if (!nview.IsOwner())
+                nview.ClaimOwnership();
             ZNetScene.instance.Destroy(gameObject);
         }
     }
