@@ -199,8 +199,10 @@ namespace RacesOfValheim
                 if (player != null) player.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_sverm_not_enough_biomass_bank"));
                 return false;
             }
+            var banked = SvermBiomass.Bank(hive.transform);
             good.Deliver?.Invoke(hive);
-            StampCooldown(hive.transform, good.Id);
+            if (SvermBiomass.Bank(hive.transform) <= banked)
+                StampCooldown(hive.transform, good.Id);
             if (player != null) player.Message(MessageHud.MessageType.Center, good.Name);
             return true;
         }
