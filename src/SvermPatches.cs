@@ -209,6 +209,13 @@ namespace RacesOfValheim
 
             private static readonly Dictionary<Player, float> nextCosmeticPass = new Dictionary<Player, float>();
 
+            private static void PruneDestroyed()
+            {
+                var dead = new List<Player>();
+                foreach (var p in nextCosmeticPass.Keys) if (p == null) dead.Add(p);
+                foreach (var p in dead) nextCosmeticPass.Remove(p);
+            }
+
             public static void Postfix(Player __instance)
             {
                 if (__instance == null) return;
@@ -219,7 +226,9 @@ namespace RacesOfValheim
                 SvermVisuals.ApplyScale(__instance, isSverm);
 
                 float due;
-                if (!nextCosmeticPass.TryGetValue(__instance, out due) || Time.time >= due)
+                bool known = nextCosmeticPass.TryGetValue(__instance, out due);
+                if (!known) PruneDestroyed();
+                if (!known || Time.time >= due)
                 {
                     nextCosmeticPass[__instance] = Time.time + CosmeticInterval;
                     SvermVisuals.ApplyEyes(__instance);
@@ -279,6 +288,7 @@ namespace RacesOfValheim
                     // Revert: tear the Ravager's model out and show the body again.
                     if (existing != null)
                     {
+                        existing.gameObject.SetActive(false);
                         UnityEngine.Object.Destroy(existing.gameObject);
                         PlayerVisualHider.Show(visual, "sverm-ravager-remote-revert", false);
                     }
