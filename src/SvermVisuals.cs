@@ -111,12 +111,18 @@ namespace RacesOfValheim
             if (!isSverm)
             {
                 // Only hand back a scale this mod put on.
-                if (Mathf.Abs(visual.transform.localScale.x - SvermConfig.BodyScaleAtQueen) > 0.001f)
+                SvermScaleMark mark = visual.GetComponent<SvermScaleMark>();
+                if (mark == null)
                 {
                     return;
                 }
 
+                UnityEngine.Object.Destroy(mark);
                 target = 1f;
+            }
+            else if (visual.GetComponent<SvermScaleMark>() == null)
+            {
+                visual.AddComponent<SvermScaleMark>();
             }
 
             if (Mathf.Abs(visual.transform.localScale.x - target) > 0.001f)
@@ -215,7 +221,8 @@ namespace RacesOfValheim
 
             // Offsets scale with the body and are converted back through the
             // head bone's lossy scale, so the eyes keep their footprint.
-            float bodyScale = ((Component)player).transform.localScale.x;
+            GameObject visual = Traverse.Create(player).Field("m_visual").GetValue<GameObject>();
+            float bodyScale = visual != null ? visual.transform.localScale.x : 1f;
             Vector3 localTail = frame.LocalForward * (EyeForward * bodyScale * counter)
                               + frame.LocalUp * (EyeHeight * bodyScale * counter);
             float localSize = EyeSize * bodyScale * counter;
@@ -787,5 +794,8 @@ namespace RacesOfValheim
         // Marks a player wearing the carapace, so the restore path knows when
         // to hand the equipped items back.
         private class CarapaceMark : MonoBehaviour { }
+
+        // Marks a Visual whose scale this mod set, so it can be handed back.
+        private class SvermScaleMark : MonoBehaviour { }
     }
 }
