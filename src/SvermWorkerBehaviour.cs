@@ -12,6 +12,7 @@ namespace RacesOfValheim
     public class SvermWorkerBehaviour : MonoBehaviour
     {
         public SvermWorker.Job Trade = SvermWorker.Job.Hauler;
+        private const string TradeKey = "RacesOfValheim_SvermTrade";
         private const float AdoptRange = 40f;
         private const float WorkerHardLeash = 60f;
 
@@ -35,6 +36,15 @@ namespace RacesOfValheim
             m_nview = GetComponent<ZNetView>();
             m_smith = GetComponent<BoneServantAI>();
 
+            if (m_nview != null && m_nview.IsValid())
+            {
+                int stored = m_nview.GetZDO().GetInt(TradeKey, -1);
+                if (stored >= 0)
+                {
+                    Trade = (SvermWorker.Job)stored;
+                }
+            }
+
             SvermWorker.Track(this);
         }
 
@@ -43,6 +53,11 @@ namespace RacesOfValheim
             if (Dead)
             {
                 return;
+            }
+
+            if (m_nview != null && m_nview.IsValid())
+            {
+                SyncTrade();
             }
 
             if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner())
@@ -60,6 +75,24 @@ namespace RacesOfValheim
             {
                 m_nextRepair = Time.time + SvermConfig.WorkerRepairInterval;
                 RepairRound();
+            }
+        }
+
+        // Keeps the trade stored on the worker's ZDO so it survives reloads and ownership changes.
+        private void SyncTrade()
+        {
+            ZDO zdo = m_nview.GetZDO();
+            int stored = zdo.GetInt(TradeKey, -1);
+            if (m_nview.IsOwner())
+            {
+                if (stored != (int)Trade)
+                {
+                    zdo.Set(TradeKey, (int)Trade);
+                }
+            }
+            else if (stored >= 0)
+            {
+                Trade = (SvermWorker.Job)stored;
             }
         }
 
