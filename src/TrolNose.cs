@@ -465,6 +465,9 @@ namespace RacesOfValheim
             var mr = go.AddComponent<MeshRenderer>();
 
             /// Copies of the troll's materials, so tinting this nose leaves the troll's own untouched.
+            if (state.Materials != null)
+                foreach (Material old in state.Materials)
+                    if (old != null) UnityEngine.Object.Destroy(old);
             state.Materials = noseMaterials.Select(m => m != null ? new Material(m) : null).ToArray();
             // One entry per submesh, in the order EnsureCut built them.
             mr.sharedMaterials = state.Materials;
