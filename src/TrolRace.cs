@@ -602,9 +602,9 @@ namespace RacesOfValheim
             if (broken || Time.time < armTime) return;
             broken = true;
 
-            // The log's own Destructible is sent 9999 chop damage. A log without one is only
-            // marked as broken and stays in the world.
-            Destructible destructible = GetComponent<Destructible>();
+            // The log's own IDestructible (such as its TreeLog) is sent 9999 chop damage. A log
+            // without one is only marked as broken and stays in the world.
+            IDestructible destructible = GetComponent<IDestructible>();
             if (destructible != null)
             {
                 HitData hit = new HitData();
