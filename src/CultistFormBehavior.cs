@@ -64,9 +64,14 @@ namespace RacesOfValheim
             if (FormAnimGuard.Stuck(isAttacking, ref busySince))
             {
                 // Stopping every coroutine ends the claw or howl routine that would otherwise
-                // clear the flag later, so the flag is cleared here instead.
+                // clear the flag and its trigger later, so they are cleared here instead.
                 StopAllCoroutines();
                 isAttacking = false;
+                if (cultistAnim != null)
+                {
+                    cultistAnim.ResetTrigger("attack_claw");
+                    cultistAnim.ResetTrigger("attack_claw_double");
+                }
             }
 
 

@@ -375,11 +375,17 @@ public class FenrirFormBehavior : MonoBehaviour
         private void Update()
         {
             // The guard's release stops every coroutine, so the move's own reset never runs; the
-            // flag is cleared here instead.
+            // flag and the triggers are cleared here instead.
             if (FormAnimGuard.Stuck(isAttacking, ref busySince))
             {
                 StopAllCoroutines();
                 isAttacking = false;
+                if (fenrirAnim != null)
+                {
+                    fenrirAnim.ResetTrigger("attack_claw0");
+                    fenrirAnim.ResetTrigger("attack_claw1");
+                    fenrirAnim.ResetTrigger("attack_jump");
+                }
             }
 
             if (playerAnim == null || fenrirAnim == null)

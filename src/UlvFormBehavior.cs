@@ -66,6 +66,8 @@ namespace RacesOfValheim
             {
                 StopAllCoroutines();
                 isAttacking = false;
+                try { ulvAnim.ResetTrigger("attack_bite"); } catch { }
+                try { ulvAnim.ResetTrigger("attack_slash"); } catch { }
             }
 
             if (Player.m_localPlayer == null || playerAnim == null || ulvAnim == null) return;

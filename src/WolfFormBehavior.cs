@@ -53,6 +53,12 @@ namespace RacesOfValheim
             {
                 StopAllCoroutines();
                 isAttacking = false;
+                if (wolfAnim != null)
+                {
+                    try { wolfAnim.ResetTrigger("attack1"); } catch { }
+                    try { wolfAnim.ResetTrigger("attack2"); } catch { }
+                    try { wolfAnim.ResetTrigger("attack3"); } catch { }
+                }
             }
 
 
@@ -177,7 +183,7 @@ namespace RacesOfValheim
             }
             finally
             {
-                // Cleared even when the coroutine is stopped part way through, so
+                // Cleared when the routine ends; Update clears it when it stops the routine, so
                 // the wolf does not get stuck on the attack animation.
                 try { wolfAnim.ResetTrigger(triggerName); } catch { }
 
