@@ -256,6 +256,30 @@ namespace RacesOfValheim.Tests
             Assert.True(player.IsDead());
         }
 
+        // A Ljosstorm strikes a creature once a tick, though the creature has two colliders inside the storm.
+        [Fact]
+        public void TheStormStrikesACreatureWithTwoCollidersOnceATick()
+        {
+            StartAlfar(AlfarPowerConfig.LjosstormState);
+            Eat();
+            AlfarPowerConfig.StormCost.Value = 5f;
+            AlfarPowerConfig.StormDps.Value = 4f;
+            Vector3 ahead = player.transform.position + player.transform.forward * AlfarPowerConfig.StormRange.Value;
+            Character greydwarf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), ahead, Quaternion.identity).GetComponent<Character>();
+            var head = new GameObject("Head");
+            head.transform.SetParent(greydwarf.transform, false);
+            head.transform.localPosition = Vector3.up * 1.8f;
+            head.AddComponent<SphereCollider>();
+            EngineHost.Step();
+            float health = greydwarf.GetHealth();
+
+            EngineHost.PressKey(AlfarPowerConfig.LjosstormKey.Value.MainKey);
+            EngineHost.Step();
+            EngineHost.ReleaseKey(AlfarPowerConfig.LjosstormKey.Value.MainKey);
+            EngineHost.Step(10);
+            Assert.Equal(health - AlfarPowerConfig.StormDps.Value * 0.5f, greydwarf.GetHealth(), 3);
+        }
+
         [Fact]
         public void HeimkallCooldownShortensAsTheBossesFall()
         {
