@@ -162,6 +162,31 @@ namespace RacesOfValheim.Tests
             Assert.Equal(2 * thrown, Count("AlfarGrafvaettir"));
         }
 
+        // A mining list that ends in a comma and a space names no more deposits: a thrown grafvaettir leaves a rock
+        // that is not on it standing.
+        [Fact]
+        public void AGrafvaettirLeavesARockOffItsListStanding()
+        {
+            StartAlfar(AlfarPowerConfig.GrafvaettirState);
+            Eat();
+            AlfarPowerConfig.GrafEitr.Value = 5f;
+            AlfarNexusConfig.MinerDeposits.Value = "MineRock_Copper, ";
+            player.GetInventory().AddItem("Stone", 20, 1, 0, 0L, "");
+            player.GetInventory().AddItem("Flint", 20, 1, 0, 0L, "");
+            var rock = new GameObject("rock4_coast");
+            rock.transform.position = player.transform.position + player.transform.forward * 5f;
+            rock.AddComponent<ZNetView>();
+            rock.AddComponent<MineRock>();
+            new GameObject("area").AddComponent<BoxCollider>().transform.SetParent(rock.transform, false);
+
+            EngineHost.PressKey(AlfarPowerConfig.GrafvaettirKey.Value.MainKey);
+            EngineHost.Step();
+            EngineHost.ReleaseKey(AlfarPowerConfig.GrafvaettirKey.Value.MainKey);
+            EngineHost.Step(150);
+            Assert.Equal(AlfarPowerConfig.GrafCount.Value, Count("AlfarGrafvaettir"));
+            Assert.True(rock != null);
+        }
+
         [Fact]
         public void EitrTakesTheHitInsteadOfHealth()
         {
