@@ -75,5 +75,18 @@ namespace RacesOfValheim.Tests
             Assert.DoesNotContain("[Aswid] Error", printed);
             Assert.NotNull(GameObject.Find("vfx_BloodHit(Clone)"));
         }
+
+        [Fact]
+        public void AswidAuraDrainsACreatureWithTwoCollidersOnlyOnceATick()
+        {
+            Become("Aswid", 1);
+            Character one = Spawn("Greydwarf", 2f).GetComponent<Character>();
+            Character two = Spawn("Greydwarf", -2f).GetComponent<Character>();
+            var head = new GameObject("head", typeof(CapsuleCollider)) { layer = LayerMask.NameToLayer("character") };
+            head.transform.SetParent(two.transform, false);
+            Run("frames 30");
+            Assert.True(one.GetHealth() < one.GetMaxHealth());
+            Assert.Equal(one.GetHealth(), two.GetHealth());
+        }
     }
 }
