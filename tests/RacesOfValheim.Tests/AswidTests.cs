@@ -144,6 +144,18 @@ namespace RacesOfValheim.Tests
         }
 
         [Fact]
+        public void TheSensesLightsGoOutWhenThePlayerIsNoLongerAswid()
+        {
+            StartAswid(5);
+            Character greydwarf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), Vector3.forward * 10f, Quaternion.identity).GetComponent<Character>();
+            EngineHost.Step(100);
+            Assert.NotNull(greydwarf.transform.Find("AswidSensesLight"));
+            RaceWorld.SetRace(player, "Fenrir");
+            EngineHost.Step(2);
+            Assert.Null(greydwarf.transform.Find("AswidSensesLight"));
+        }
+
+        [Fact]
         public void DevouredCorpsesFeedByTheFoodTable()
         {
             StartAswid(1);
