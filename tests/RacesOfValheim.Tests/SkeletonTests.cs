@@ -330,6 +330,25 @@ namespace RacesOfValheim.Tests
         }
 
         [Fact]
+        public void OneAuraTickBurnsACreatureOfTwoCollidersOnce()
+        {
+            StartSkeleton(4);
+            Character troll = UnityEngine.Object.Instantiate(Prefab("G7Troll", typeof(ZNetView), typeof(Humanoid)), new Vector3(2f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            troll.m_faction = Character.Faction.ForestMonsters;
+            troll.SetMaxHealth(500f);
+            troll.SetHealth(500f);
+            troll.gameObject.AddComponent<CapsuleCollider>();
+            var arm = new GameObject("arm");
+            arm.transform.SetParent(troll.transform, false);
+            arm.AddComponent<BoxCollider>();
+
+            // One tick a second: the first comes within these 50 frames. Its fire carries the poison of a skeleton's hits.
+            BossProgressionManager.DebugState = 5;
+            EngineHost.Step(50);
+            Assert.Equal(500f - SkeletonConfig.FireAuraDamagePerTick.Value - SkeletonConfig.PoisonAttackBonus.Value, troll.GetHealth());
+        }
+
+        [Fact]
         public void FromTierSevenKillsRaiseTamedThrallsUpToTheCap()
         {
             StartSkeleton(6, () => Prefab("Skeleton_NoArcher", typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(ZSyncAnimation)));
