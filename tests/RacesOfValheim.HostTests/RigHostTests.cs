@@ -40,6 +40,23 @@ namespace RacesOfValheim.Tests
             Assert.NotNull(Head.Find("SkeletonEyeFX_8_Skeleton_eye_l"));
         }
 
+        // Turned back at the barber from the fire skull to the plain one, the Skeleton wears the plain one's eyes.
+        [Fact]
+        public void ASkeletonTurnedBackToThePlainSkullWearsItsEyesNotTheFireSkulls()
+        {
+            host.Become("Skeleton", 5);
+            host.Run("frames 5");
+            var barber = new GameObject("G7Barber").AddComponent<PlayerCustomizaton>();
+            barber.OnHairRight();
+            host.Run("frames 5");
+            string[] eyes = Head.Cast<Transform>().Select(t => t.name).Where(n => n.StartsWith("SkeletonEyeFX_")).ToArray();
+            player.m_customData.Remove("SkeletonLook");
+            Object.Destroy(barber.gameObject);
+            host.Run("frames 5");
+            Assert.DoesNotContain(eyes, n => n.Contains("Hildir"));
+            Assert.Contains("SkeletonEyeFX_8_Skeleton_eye_l", eyes);
+        }
+
         // A worn helmet stays on the helmet joint, hidden by scale while the Skeleton does not show it.
         [Fact]
         public void ASkeletonsHelmetStaysOnItsJointHiddenByScale()
