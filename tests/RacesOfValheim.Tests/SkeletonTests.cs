@@ -349,6 +349,21 @@ namespace RacesOfValheim.Tests
         }
 
         [Fact]
+        public void TheBoneShipsSailIsMostlyClothInsideItsRaggedEdge()
+        {
+            StartSkeleton(1, () =>
+            {
+                var cloth = new GameObject("Sail");
+                cloth.transform.SetParent(Prefab("Karve", typeof(ZNetView), typeof(Piece)).transform, false);
+                cloth.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Karve_sail", mainTexture = new Texture2D(1, 1) };
+            });
+            var sail = (Texture2D)PrefabManager.Instance.GetPrefab("BoneKarve").transform.Find("Sail").GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
+            Color32[] pixels = sail.GetPixels32();
+            // Holes and the ragged edge together leave less than half of it clear.
+            Assert.True(Array.FindAll(pixels, p => p.a == 0).Length < pixels.Length / 2);
+        }
+
+        [Fact]
         public void FromTierSevenKillsRaiseTamedThrallsUpToTheCap()
         {
             StartSkeleton(6, () => Prefab("Skeleton_NoArcher", typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(ZSyncAnimation)));
