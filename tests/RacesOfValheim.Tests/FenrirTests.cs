@@ -121,6 +121,28 @@ namespace RacesOfValheim.Tests
         }
 
         [Fact]
+        public void TheCultistsFlamesGoWithTheFormWhenItEndsMidBreath()
+        {
+            StartFenrir();
+            BossProgressionManager.DebugState = 6;
+            Night(true);
+            player.EatFood(ObjectDB.instance.GetItemPrefab("MushroomMagecap").GetComponent<ItemDrop>().m_itemData);
+            player.AddEitr(player.GetMaxEitr());
+            Press(KeyCode.J);
+            Assert.Equal("Fenring_Cultist", Form);
+
+            EngineHost.PressKey(KeyCode.Mouse1);
+            EngineHost.Step(80);
+            Assert.NotNull(player.transform.Find("fx_fenring_flames(Clone)"));
+
+            Press(KeyCode.J);
+            EngineHost.ReleaseKey(KeyCode.Mouse1);
+            EngineHost.Step();
+            Assert.Equal("", Form);
+            Assert.Null(player.transform.Find("fx_fenring_flames(Clone)"));
+        }
+
+        [Fact]
         public void DawnRevertsANightFormAndSunSicknessHoldsItOffNightStartEndsADayForm()
         {
             StartFenrir();
