@@ -191,6 +191,30 @@ namespace RacesOfValheim.Tests
         }
 
         [Fact]
+        public void HerEitrRegenDelayShortensByTheRulesMultiplier()
+        {
+            Player player = LocalPlayer("Skadi");
+            new GameObject("plugin").AddComponent<SkadiRace>();
+            player.EatFood(RaceTests.ItemPrefab("Magecap", s =>
+            {
+                s.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+                s.m_foodEitr = 30f;
+                s.m_foodBurnTime = 600f;
+            }).GetComponent<ItemDrop>().m_itemData);
+            player.AddEitr(player.GetMaxEitr());
+            BossProgressionManager.DebugState = 6;
+            EngineHost.Step();
+
+            // The rules' 1.5 runs the 1 s delay out in 2/3 s: not yet after 0.6 s, well before 1 s.
+            player.UseEitr(10f);
+            float used = player.GetEitr();
+            EngineHost.Step(30);
+            Assert.Equal(used, player.GetEitr());
+            EngineHost.Step(10);
+            Assert.True(player.GetEitr() > used);
+        }
+
+        [Fact]
         public void SkadisHitsCarryFrostByProgression()
         {
             Player player = LocalPlayer("Skadi");
