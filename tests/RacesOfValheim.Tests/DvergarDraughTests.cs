@@ -19,6 +19,8 @@ namespace RacesOfValheim.Tests
         public void Dispose()
         {
             BossProgressionManager.DebugState = -1;
+            DraughRace.isUndying = false;
+            DraughRace.lastUndyingWillTime = -1000f;
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
         }
 
@@ -151,6 +153,25 @@ namespace RacesOfValheim.Tests
             player.UseItem(inventory, inventory.GetAllItems().First(), true);
             Assert.Equal(1, Count(DraughHumanMeat.PrefabName));
             Assert.Single(player.GetFoods());
+        }
+
+        [Fact]
+        public void UndyingWillSparesADraughWithoutDroppingItsFlesh()
+        {
+            StartAs("Draugh", 6);
+            // From state 6 the uncooked dishes give eitr; the race sets that within two seconds.
+            EngineHost.Step(101);
+            Inventory inventory = player.GetInventory();
+            inventory.AddItem(ObjectDB.instance.GetItemPrefab("RawMeat"), 1);
+            player.UseItem(inventory, inventory.GetAllItems().First(), true);
+            player.AddEitr(player.GetMaxEitr());
+            Assert.True(player.GetEitr() > 0f);
+
+            var hit = new HitData();
+            hit.m_damage.m_damage = 99999f;
+            player.Damage(hit);
+            Assert.False(player.IsDead());
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), d => d.name.StartsWith(DraughHumanMeat.PrefabName + "("));
         }
 
         [Fact]
