@@ -23,5 +23,22 @@ namespace RacesOfValheim.Tests
             player.AddNoise(20f);
             Assert.Equal(0f, Traverse.Create(player).Field<float>("m_lastNoise").Value);
         }
+
+        [Fact]
+        public void AFurlingsCraftThatMakesNothingGivesNoExtraBatch()
+        {
+            Player player = PluginHost.LocalPlayer;
+            host.Become("Furling", 4);
+            var recipe = UnityEngine.ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = ObjectDB.instance.GetItemPrefab("MeadHealthMinor").GetComponent<ItemDrop>();
+            int before = player.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name);
+
+            // The stand-in's crafting step makes nothing, as the game's does when materials or room are missing.
+            Traverse gui = Traverse.Create(InventoryGui.instance);
+            gui.Field("m_craftRecipe").SetValue(recipe);
+            gui.Method("DoCrafting", player).GetValue();
+            gui.Field("m_craftRecipe").SetValue(null);
+            Assert.Equal(before, player.GetInventory().CountItems(recipe.m_item.m_itemData.m_shared.m_name));
+        }
     }
 }
