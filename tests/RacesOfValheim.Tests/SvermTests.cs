@@ -35,10 +35,12 @@ namespace RacesOfValheim.Tests
             Prefab("CreepProp_pillar01", typeof(ZNetView));
             Prefab("piece_workbench", typeof(ZNetView), typeof(Piece), typeof(WearNTear));
             Prefab("SeekerBrood", typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI));
+            Prefab("Tick", typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI));
             Item("Wood", ItemDrop.ItemData.ItemType.Material, 50);
             Item("ArmorCarapaceChest", ItemDrop.ItemData.ItemType.Chest, 1).m_armor = 20f;
             Item("ArmorCarapaceLegs", ItemDrop.ItemData.ItemType.Legs, 1).m_armor = 20f;
             Item("HelmetCarapace", ItemDrop.ItemData.ItemType.Helmet, 1).m_armor = 20f;
+            Prefab("BombBlob_Poison_projectile", typeof(ZNetView), typeof(Projectile)).GetComponent<Projectile>().m_damage.m_poison = 20f;
             var claw = Item("FistBjornClaw", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
             claw.m_damages.m_slash = 20f;
             claw.m_damagesPerLevel.m_slash = 5f;
@@ -310,6 +312,42 @@ namespace RacesOfValheim.Tests
             Assert.Equal(reference.m_pierce * 0.7f, hit.m_damage.m_pierce, 3);
             Assert.Equal(reference.m_blunt * 0.7f, hit.m_damage.m_blunt, 3);
             Assert.Equal(6f, hit.m_damage.m_poison, 3);
+        }
+
+        [Fact]
+        public void ABlisterTickBurstsOnceOnACreatureWithTwoColliders()
+        {
+            StartSverm(3);
+            Transform hive = Build(SvermHive.PieceName, new Vector3(5f, 0f, 5f)).transform;
+            Character troll = Creature("Troll", new Vector3(5f, 0f, 5f));
+            troll.gameObject.AddComponent<CapsuleCollider>();
+            var arm = new GameObject("Arm");
+            arm.transform.SetParent(troll.transform, false);
+            arm.AddComponent<CapsuleCollider>();
+            float health = troll.GetHealth();
+
+            // The blast is counted once a creature, not once a collider.
+            Assert.True(SvermBlisterTick.Hatch(hive.GetComponent<SvermHiveBehaviour>()));
+            RunSeconds(3f);
+            Assert.Equal(health - 20f, troll.GetHealth(), 3);
+        }
+
+        [Fact]
+        public void AGjallsDaughterExpiresEvenWhenAnotherPeerHoldsIt()
+        {
+            StartSverm(3);
+            Character troop = Build(SvermBrood.PrefabPrefix + "SeekerBrood", new Vector3(5f, 0f, 0f)).GetComponent<Character>();
+            var shot = new GameObject("GjallShot").AddComponent<Projectile>();
+            shot.m_spawnOnHit = ZNetScene.instance.GetPrefab("Tick");
+            shot.Setup(troop, Vector3.down, -1f, null, null, null);
+            shot.OnHit(null, Vector3.zero, false, Vector3.up);
+            Character daughter = Array.Find(UnityEngine.Object.FindObjectsOfType<Character>(), c => c.name == "Tick(Clone)");
+            Assert.NotNull(daughter);
+
+            // Held by another peer when its 45 s run out, it is still taken away.
+            daughter.GetComponent<ZNetView>().GetZDO().SetOwner(ZDOMan.GetSessionID() + 1);
+            RunSeconds(46f);
+            Assert.True(daughter == null);
         }
     }
 }
