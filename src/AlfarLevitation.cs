@@ -126,7 +126,7 @@ namespace RacesOfValheim
                         Vector3 v = flightBody.linearVelocity;
                         // Each physics step moves her vertical speed a quarter of the way toward
                         // the target. Example: −8 m/s toward 4 m/s becomes −8 + 0.25 × 12 = −5.
-                        v.y = Mathf.Lerp(v.y, target, SpendInterval);
+                        v.y = Mathf.Lerp(v.y, target, 0.25f);
                         flightBody.linearVelocity = v;
                     }
                     // So a landing counts its fall from here, not from the top of the climb.
