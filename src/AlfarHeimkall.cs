@@ -62,14 +62,14 @@ namespace RacesOfValheim
             // A missing or unparsable stamp counts as no cooldown, which is also how ResetTimer
             // clears it.
             if (!player.m_customData.TryGetValue(TimerKey, out string text) ||
-                !double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double readyAt))
+                !double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double returnedAt))
             {
                 return 0f;
             }
             // The cooldown is recomputed from the current tier on every read, so defeating a boss
             // shortens a timer that is already running. Example: stamped at 1000 s, now 1600 s,
             // cooldown 1800 s, gives 1200 s left.
-            double elapsed = ZNet.instance.GetTimeSeconds() - readyAt;
+            double elapsed = ZNet.instance.GetTimeSeconds() - returnedAt;
             float cooldown = CooldownSeconds();
             // A timer stamped in the future or implausibly long ago (another world's clock) counts as spent.
             if (elapsed < 0.0 || elapsed > 1e9)
