@@ -110,11 +110,11 @@ namespace RacesOfValheim
             piece.m_icon = icon;
 
             // The workbench's placement effect.
-            Piece forgeSkald = PrefabManager.Cache.GetPrefab<Piece>("piece_workbench");
+            Piece workbench = PrefabManager.Cache.GetPrefab<Piece>("piece_workbench");
             // The table's own effect is kept when the workbench or its effect is not found.
-            if (forgeSkald != null && forgeSkald.m_placeEffect != null)
+            if (workbench != null && workbench.m_placeEffect != null)
             {
-                piece.m_placeEffect = forgeSkald.m_placeEffect;
+                piece.m_placeEffect = workbench.m_placeEffect;
             }
 
             // The piece is registered here with recoverable Bronze and Stone costs. Right after,
