@@ -43,7 +43,7 @@ public static class AswidBloodPotions
             "SE_SuperiorBloodPotion", SuperiorPotionDisplayName, SuperiorHealFraction,
             "SuperiorBloodEssence", "MoltenCore");
 
-        var bloodPotion = CloneItem(
+        var bloodBase = CloneItem(
             BaseName, "MeadBaseHealthMinor",
             "$rov_item_aswid_bloodpotionbase_name", "$rov_item_aswid_bloodpotionbase_desc");
         var blood = CloneItem(
@@ -79,7 +79,7 @@ public static class AswidBloodPotions
             new RequirementConfig("Cloudberry", 5, 0, true),
         });
 
-        AddFermenterConversion(bloodPotion, blood);
+        AddFermenterConversion(bloodBase, blood);
         AddFermenterConversion(superiorBase, superior);
     }
 
