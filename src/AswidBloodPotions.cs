@@ -112,12 +112,12 @@ public static class AswidBloodPotions
 
     private static void AttachEffect(GameObject potion, SE_BloodPotion effect)
     {
-        var shared = potion != null ? potion.GetComponent<ItemDrop>() : null;
-        if (shared == null || effect == null)
+        var drop = potion != null ? potion.GetComponent<ItemDrop>() : null;
+        if (drop == null || effect == null)
         {
             return;
         }
-        shared.m_itemData.m_shared.m_consumeStatusEffect = effect;
+        drop.m_itemData.m_shared.m_consumeStatusEffect = effect;
     }
 
     private static void AddRecipe(string item, RequirementConfig[] requirements)
