@@ -152,7 +152,7 @@ namespace RacesOfValheim
             if (frame == null) return;
             // These starting values are passed by ref, so AdjustEyes can replace them. Below,
             // eyebrowsIn feeds the height and eyesDown feeds the side separation.
-            var eyebrowsIn = 0.183f; var eyesDown = 0.037f; var eyeSizeMultiplier = AlfarConfig.EyeSizeMultiplier.Value;
+            var eyebrowsIn = AlfarConfig.EyeHeight; var eyesDown = AlfarConfig.EyeSeparation; var eyeSizeMultiplier = AlfarConfig.EyeSizeMultiplier.Value;
             PlayerFace.AdjustEyes(player, ref eyebrowsIn, ref eyesDown, ref eyeSizeMultiplier);
 
             // The eye rotation is aligned to the measured face axes, not to the bone's raw axes.
@@ -164,8 +164,8 @@ namespace RacesOfValheim
                 // BuildEyes makes exactly two children: child 0 sits on the negative right side
                 // and child 1 on the positive side.
                 float side = i == 0 ? -1f : 1f;
-                var forward = 0.09f; var height = eyebrowsIn; var separation = eyesDown; var diameterMult = eyeSizeMultiplier;
-                var attackPitch = 20f; var torsionPitch = 22f; var pitchDelta = 0f;
+                var forward = AlfarConfig.EyeForward; var height = eyebrowsIn; var separation = eyesDown; var diameterMult = eyeSizeMultiplier;
+                var attackPitch = AlfarConfig.EyeWrap; var torsionPitch = AlfarConfig.EyeSlant; var pitchDelta = 0f;
                 // per-eye tuning, mirrored by the side sign below
                 var et = RaceEyeTuning.For("Alfar", player, side);
                 if (et != null)
