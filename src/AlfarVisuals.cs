@@ -151,12 +151,12 @@ namespace RacesOfValheim
             // A holder without an EyeFrame gets no placement.
             if (frame == null) return;
             // These starting values are passed by ref, so AdjustEyes can replace them. Below,
-            // eyebrowsIn feeds the height and eyesDown feeds the side separation.
-            var eyebrowsIn = AlfarConfig.EyeHeight; var eyesDown = AlfarConfig.EyeSeparation; var eyeSizeMultiplier = AlfarConfig.EyeSizeMultiplier.Value;
-            PlayerFace.AdjustEyes(player, ref eyebrowsIn, ref eyesDown, ref eyeSizeMultiplier);
+            // baseHeight feeds the height and baseSeparation feeds the side separation.
+            var baseHeight = AlfarConfig.EyeHeight; var baseSeparation = AlfarConfig.EyeSeparation; var eyeSizeMultiplier = AlfarConfig.EyeSizeMultiplier.Value;
+            PlayerFace.AdjustEyes(player, ref baseHeight, ref baseSeparation, ref eyeSizeMultiplier);
 
             // The eye rotation is aligned to the measured face axes, not to the bone's raw axes.
-            var shieldRot = Quaternion.LookRotation(frame.LocalForward, frame.LocalUp);
+            var faceRotation = Quaternion.LookRotation(frame.LocalForward, frame.LocalUp);
 
             for (int i = 0; i < holder.childCount; i++)
             {
@@ -164,14 +164,14 @@ namespace RacesOfValheim
                 // BuildEyes makes exactly two children: child 0 sits on the negative right side
                 // and child 1 on the positive side.
                 float side = i == 0 ? -1f : 1f;
-                var forward = AlfarConfig.EyeForward; var height = eyebrowsIn; var separation = eyesDown; var diameterMult = eyeSizeMultiplier;
-                var attackPitch = AlfarConfig.EyeWrap; var torsionPitch = AlfarConfig.EyeSlant; var pitchDelta = 0f;
+                var forward = AlfarConfig.EyeForward; var height = baseHeight; var separation = baseSeparation; var diameterMult = eyeSizeMultiplier;
+                var wrap = AlfarConfig.EyeWrap; var slant = AlfarConfig.EyeSlant; var pitchDelta = 0f;
                 // per-eye tuning, mirrored by the side sign below
                 var et = RaceEyeTuning.For("Alfar", player, side);
                 if (et != null)
                 {
                     forward += et.Forward; height += et.Height; separation += et.Separation; diameterMult *= et.Size;
-                    pitchDelta = et.RotX; attackPitch += et.RotY; torsionPitch += et.RotZ;
+                    pitchDelta = et.RotX; wrap += et.RotY; slant += et.RotZ;
                 }
                 // Offsets are in centimetres along the face axes. Untuned child 0 gets
                 // forward*0.09 + up*0.183 - right*0.037, which becomes 0.0009, 0.00183 and
@@ -182,7 +182,7 @@ namespace RacesOfValheim
                 eye.localPosition = offsetCm * 0.01f;
                 // Yaw and roll are multiplied by the side sign so the two eyes mirror each other.
                 // Pitch is shared.
-                eye.localRotation = shieldRot * Quaternion.Euler(pitchDelta, attackPitch * side, torsionPitch * side); // per-eye tilt offsets
+                eye.localRotation = faceRotation * Quaternion.Euler(pitchDelta, wrap * side, slant * side); // per-eye tilt offsets
                 // With diameterMult 1 the eye is EyeExtent times 0.01. A multiplier of 2 doubles
                 // that.
                 eye.localScale = AlfarConfig.EyeExtent * (diameterMult * 0.01f);
