@@ -444,10 +444,10 @@ namespace RacesOfValheim
 
             Vector3 spot = SpawnSpot(anchor);
             // The integer overload of Range gives a whole-degree yaw from 0 to 359.
-            GameObject thing = UnityEngine.Object.Instantiate(prefab, spot, Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f));
-            RaisedThrall thrall = thing != null ? thing.GetComponent<RaisedThrall>() : null;
+            GameObject construct = UnityEngine.Object.Instantiate(prefab, spot, Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f));
+            RaisedThrall thrall = construct != null ? construct.GetComponent<RaisedThrall>() : null;
             if (thrall != null) thrall.Bind(anchor);
-            return thing != null;
+            return construct != null;
         }
 
         /// <summary>
