@@ -530,8 +530,8 @@ namespace RacesOfValheim
             {
                 // The private m_firstFrame is read by reflection and shown as null when the field
                 // is not found.
-                object last = FirstFrameField != null ? FirstFrameField.GetValue(__instance) : null;
-                RecordEntry(__instance, $" firstFrame={last}");
+                object firstFrame = FirstFrameField != null ? FirstFrameField.GetValue(__instance) : null;
+                RecordEntry(__instance, $" firstFrame={firstFrame}");
             }
         }
 
