@@ -124,37 +124,37 @@ namespace RacesOfValheim
             // Each key is checked on its own, so several powers can fire in one frame if their
             // keys go down together; the number given to Unlocked is the progression state the
             // power needs.
-            if (Unlocked(2) &&
+            if (Unlocked(AlfarPowerConfig.SkridState) &&
                 RaceInput.IsDownIgnoringHeldKeys(AlfarPowerConfig.SkridKey.Value))
             {
                 Skrid(player);
             }
 
-            if (Unlocked(2) &&
+            if (Unlocked(AlfarPowerConfig.GrafvaettirState) &&
                     RaceInput.IsDownIgnoringHeldKeys(AlfarPowerConfig.GrafvaettirKey.Value))
             {
                 AlfarMiners.Throw(player);
             }
 
-            if (Unlocked(4) &&
+            if (Unlocked(AlfarPowerConfig.KallState) &&
                 RaceInput.IsDownIgnoringHeldKeys(AlfarPowerConfig.KallKey.Value))
             {
                 Kall(player);
             }
 
-            if (Unlocked(5) &&
+            if (Unlocked(AlfarPowerConfig.LjosstormState) &&
                 RaceInput.IsDownIgnoringHeldKeys(AlfarPowerConfig.LjosstormKey.Value))
             {
                 Ljosstorm(player);
             }
 
-            if (Unlocked(7) &&
+            if (Unlocked(AlfarPowerConfig.KyrrState) &&
                 RaceInput.IsDownIgnoringHeldKeys(AlfarPowerConfig.KyrrKey.Value))
             {
                 Kyrr(player);
             }
 
-            if (Unlocked(8) &&
+            if (Unlocked(AlfarPowerConfig.SameiningState) &&
                 RaceInput.IsDownIgnoringHeldKeys(AlfarPowerConfig.SameiningKey.Value))
             {
                 AlfarArchon.TryActivate(player);
@@ -189,7 +189,7 @@ namespace RacesOfValheim
         {
             // While locked, the toggle is refused with a message and UtsogEnabled is left
             // unchanged.
-            if (!Unlocked(3))
+            if (!Unlocked(AlfarPowerConfig.UtsogState))
             {
                 player.Message(MessageHud.MessageType.Center,
                     ModText.Get("rov_msg_alfar_utsog_locked"));
@@ -564,7 +564,7 @@ namespace RacesOfValheim
             // lasts as long as the key or pad button stays down; losing input or dying also counts
             // as letting go.
             var holding = RaceInput.Allowed && !player.IsDead() &&
-                          Unlocked(6) && (
+                          Unlocked(AlfarPowerConfig.GeisliState) && (
                               RaceInput.IsPressedIgnoringHeldKeys(AlfarPowerConfig.GeisliKey.Value) ||
                               PadBeamHeld(player));
             if (!holding)
@@ -894,7 +894,7 @@ namespace RacesOfValheim
                 // reached state 3 and have Utsog switched on; tamed creatures give nothing.
                 if (local == null || __0.GetAttacker() != local ||
                     !AlfarVisuals.IsAlfarPlayer(local) ||
-                    !AlfarPowers.Unlocked(3) ||
+                    !AlfarPowers.Unlocked(AlfarPowerConfig.UtsogState) ||
                     !AlfarPowerConfig.UtsogEnabled.Value ||
                     __instance.IsTamed())
                 {
@@ -928,7 +928,7 @@ namespace RacesOfValheim
                     __instance != Player.m_localPlayer ||
                     !(__instance is Player player) ||
                     !AlfarVisuals.IsAlfarPlayer(player) ||
-                    !AlfarPowers.Unlocked(6) ||
+                    !AlfarPowers.Unlocked(AlfarPowerConfig.GeisliState) ||
                     !AlfarPowers.PadBeamHeld(player))
                 {
                     return true;
