@@ -243,8 +243,8 @@ namespace RacesOfValheim
             // so theirs is just the share.
             b.Shared.m_foodStamina = b.Stamina + staminaTotal;
             // Regen scales with the health left against the base health, never below 1.
-            float hp = b.Health > 0f ? b.Shared.m_food / b.Health : 0f;
-            b.Shared.m_foodRegen = Mathf.Max(1f, b.Regen * hp);
+            float healthRatio = b.Health > 0f ? b.Shared.m_food / b.Health : 0f;
+            b.Shared.m_foodRegen = Mathf.Max(1f, b.Regen * healthRatio);
         }
 
         public static void ApplyAllFoodBalance()
@@ -332,11 +332,11 @@ namespace RacesOfValheim
                 // Create item config
                 ItemConfig itemConfig = new ItemConfig();
                 var prefab = PrefabManager.Cache.GetPrefab<Character>(creatureName);
-                string capitalizedName = prefab?.m_name;
+                string nameToken = prefab?.m_name;
 
                 // The display name is the prefix followed by the creature's m_name token when its
                 // prefab is cached, or else by the raw key.
-                itemConfig.Name = $"{AswidFoodNamePrefix} {(string.IsNullOrEmpty(capitalizedName) ? creatureName : capitalizedName)}";
+                itemConfig.Name = $"{AswidFoodNamePrefix} {(string.IsNullOrEmpty(nameToken) ? creatureName : nameToken)}";
                 itemConfig.Description = "$rov_item_aswid_food_desc";
 
                 CustomItem customItem = null;
@@ -534,8 +534,8 @@ namespace RacesOfValheim
                 Destroy(currentTransformation);
                 currentTransformation = null;
             }
-            var term = player.transform.Find("Visual");
-            PlayerVisualHider.Show(term, "aswid-bat-death-reset");
+            var playerVisual = player.transform.Find("Visual");
+            PlayerVisualHider.Show(playerVisual, "aswid-bat-death-reset");
             if (player.GetSEMan() != null)
                 player.GetSEMan().RemoveStatusEffect("SE_BatForm".GetStableHashCode(), true);
             var znv = player.GetComponent<ZNetView>();
@@ -888,13 +888,13 @@ namespace RacesOfValheim
                 }
 
                 // Combat lock after being hurt
-                float sinceHurt = AswidConfig.BatCombatLock.Value - (Time.time - LastHurtTime);
+                float lockRemaining = AswidConfig.BatCombatLock.Value - (Time.time - LastHurtTime);
                 // Example: with a 10 s lock and a hit 3.4 s ago the remainder is 6.6 and the
                 // message shows 7; once the hit is older than the lock the value is negative and
                 // the check passes.
-                if (sinceHurt > 0f)
+                if (lockRemaining > 0f)
                 {
-                    Player.m_localPlayer.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_aswid_bat_combat_lock", Mathf.CeilToInt(sinceHurt)));
+                    Player.m_localPlayer.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_aswid_bat_combat_lock", Mathf.CeilToInt(lockRemaining)));
                     return;
                 }
 
