@@ -1243,8 +1243,8 @@ namespace RacesOfValheim
             var instance = ZNetScene.instance.FindInstance(m_job.Target);
             if (instance == null) return false;
 
-            var stone = instance.GetComponent<WearNTear>();
-            if (stone != null) return stone.Repair();
+            var piece = instance.GetComponent<WearNTear>();
+            if (piece != null) return piece.Repair();
 
             // The heal is for another drone only.
             var other = instance.GetComponent<Character>();
@@ -1625,11 +1625,11 @@ namespace RacesOfValheim
                 if (m_wood != null && FirstAccepted(station, m_wood) != null) continue;
                 string waiting = WoodElsewhereFor(station);
                 if (waiting == null) continue;
-                Piece st = station.Behaviour.GetComponent<Piece>();
-                string sname = st != null ? st.m_name : "";
+                Piece stationPiece = station.Behaviour.GetComponent<Piece>();
+                string stationName = stationPiece != null ? stationPiece.m_name : "";
                 // The pass ends after the first line that was actually said, so muted lines do not
                 // use up the pass.
-                if (Say("rov_msg_alfar_drone_kiln_wood", waiting, NowhereRepeatSeconds, sname)) return; // one line for the pass is enough
+                if (Say("rov_msg_alfar_drone_kiln_wood", waiting, NowhereRepeatSeconds, stationName)) return; // one line for the pass is enough
             }
         }
 
