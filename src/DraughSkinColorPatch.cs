@@ -97,14 +97,14 @@ namespace RacesOfValheim
                 skinMat.SetColor("_SkinColor", skinColor);
             }
 
-            var player1 = Traverse.Create(__instance);
-            var hairColorVec = player1.Field("m_hairColor").GetValue<Vector3>();
+            var visTraverse = Traverse.Create(__instance);
+            var hairColorVec = visTraverse.Field("m_hairColor").GetValue<Vector3>();
             var chosenColor = new Color(hairColorVec.x, hairColorVec.y, hairColorVec.z);
             float greyscale = 0.299f * chosenColor.r + 0.587f * chosenColor.g + 0.114f * chosenColor.b;
             var grey = Color.Lerp(chosenColor, new Color(greyscale, greyscale, greyscale), 0.75f) * 0.7f;
             grey.a = 1f;
 
-            var hairItemInstance = player1.Field("m_hairItemInstance").GetValue<GameObject>();
+            var hairItemInstance = visTraverse.Field("m_hairItemInstance").GetValue<GameObject>();
             if (hairItemInstance != null)
             {
                 foreach (var hairRenderer in hairItemInstance.GetComponentsInChildren<Renderer>())
@@ -114,7 +114,7 @@ namespace RacesOfValheim
                 }
             }
 
-            var hairItemInstances = player1.Field("m_hairItemInstances").GetValue<List<GameObject>>();
+            var hairItemInstances = visTraverse.Field("m_hairItemInstances").GetValue<List<GameObject>>();
             if (hairItemInstances != null)
             {
                 foreach (var multipleHairInstance in hairItemInstances)
@@ -128,7 +128,7 @@ namespace RacesOfValheim
                 }
             }
 
-            var beardItemInstance = player1.Field("m_beardItemInstance").GetValue<GameObject>();
+            var beardItemInstance = visTraverse.Field("m_beardItemInstance").GetValue<GameObject>();
             if (beardItemInstance != null)
             {
                 foreach (var beardRenderer in beardItemInstance.GetComponentsInChildren<Renderer>())
@@ -138,13 +138,13 @@ namespace RacesOfValheim
                 }
             }
 
-            var beardItemInstances = player1.Field("m_beardItemInstances").GetValue<List<GameObject>>();
+            var beardItemInstances = visTraverse.Field("m_beardItemInstances").GetValue<List<GameObject>>();
             if (beardItemInstances != null)
             {
-                foreach (var beardInlineinst in beardItemInstances)
+                foreach (var multipleBeardInstance in beardItemInstances)
                 {
-                    if (beardInlineinst == null) continue;
-                    foreach (var beardRenderer in beardInlineinst.GetComponentsInChildren<Renderer>())
+                    if (multipleBeardInstance == null) continue;
+                    foreach (var beardRenderer in multipleBeardInstance.GetComponentsInChildren<Renderer>())
                     {
                         if (beardRenderer.material != null && beardRenderer.material.HasProperty("_SkinColor"))
                             beardRenderer.material.SetColor("_SkinColor", grey);
