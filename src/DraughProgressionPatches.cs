@@ -123,7 +123,7 @@ namespace RacesOfValheim
                                             frostHit.m_point = other.GetCenterPoint();
                                             frostHit.SetAttacker(__instance);
                                             frostHit.m_dir = (other.GetCenterPoint() - __instance.GetCenterPoint()).normalized;
-                                            frostHit.m_pushForce = (float)DraughConfig.NorthWindPushForce.Value;
+                                            frostHit.m_pushForce = DraughConfig.NorthWindPushForce.Value;
                                             other.ApplyDamage(frostHit, true, false);
                                         }
                                     }
