@@ -242,7 +242,7 @@ namespace RacesOfValheim
         {
             public static void Prefix(Character __instance, HitData hit)
             {
-                if (__instance == Player.m_localPlayer && DraughRace.IsDraugh() && BossProgressionManager.GetCurrentProgressionState() >= 7)
+                if (__instance == Player.m_localPlayer && DraughRace.IsDraugh() && BossProgressionManager.GetCurrentProgressionState() >= BossProgressionManager.ProgressionState.Queen)
                 {
                     if (hit == null || hit.GetAttacker() == null || hit.m_damage.GetTotalDamage() <= 0f)
                         return;
