@@ -100,15 +100,15 @@ public class BloodRefineryBehaviour : MonoBehaviour
             return false;
         }
         string prefabName = (item.m_dropPrefab != null) ? item.m_dropPrefab.name : null;
-        int num = isMeat ? AswidBloodRefinery.BloodValue(prefabName) : AswidBloodRefinery.BoneValue(prefabName);
-        if (num <= 0)
+        int value = isMeat ? AswidBloodRefinery.BloodValue(prefabName) : AswidBloodRefinery.BoneValue(prefabName);
+        if (value <= 0)
         {
             user.Message(MessageHud.MessageType.Center, "$msg_wontwork", 0, null);
             return false;
         }
-        float num3 = isMeat ? this.GetBlood() : this.GetBone();
-        float num4 = isMeat ? this.m_maxBlood : this.m_maxBone;
-        if (num3 >= num4)
+        float current = isMeat ? this.GetBlood() : this.GetBone();
+        float max = isMeat ? this.m_maxBlood : this.m_maxBone;
+        if (current >= max)
         {
             user.Message(MessageHud.MessageType.Center, "$msg_itsfull", 0, null);
             return false;
@@ -129,8 +129,8 @@ public class BloodRefineryBehaviour : MonoBehaviour
             if (itemData != null && !(itemData.m_dropPrefab == null))
             {
                 string name = itemData.m_dropPrefab.name;
-                int num = isMeat ? AswidBloodRefinery.BloodValue(name) : AswidBloodRefinery.BoneValue(name);
-                if (num > 0)
+                int value = isMeat ? AswidBloodRefinery.BloodValue(name) : AswidBloodRefinery.BoneValue(name);
+                if (value > 0)
                 {
                     return itemData;
                 }
@@ -145,12 +145,12 @@ public class BloodRefineryBehaviour : MonoBehaviour
         {
             return;
         }
-        int num = AswidBloodRefinery.BloodValue(prefabName);
-        if (num <= 0)
+        int bloodValue = AswidBloodRefinery.BloodValue(prefabName);
+        if (bloodValue <= 0)
         {
             return;
         }
-        this.SetBlood(Mathf.Min(this.m_maxBlood, this.GetBlood() + (float)num));
+        this.SetBlood(Mathf.Min(this.m_maxBlood, this.GetBlood() + (float)bloodValue));
         if (this.m_meatAddedEffects != null)
         {
             this.m_meatAddedEffects.Create(base.transform.position, base.transform.rotation, null, 1f, -1, default(ZDOID));
@@ -163,12 +163,12 @@ public class BloodRefineryBehaviour : MonoBehaviour
         {
             return;
         }
-        int num = AswidBloodRefinery.BoneValue(prefabName);
-        if (num <= 0)
+        int boneValue = AswidBloodRefinery.BoneValue(prefabName);
+        if (boneValue <= 0)
         {
             return;
         }
-        this.SetBone(Mathf.Min(this.m_maxBone, this.GetBone() + (float)num));
+        this.SetBone(Mathf.Min(this.m_maxBone, this.GetBone() + (float)boneValue));
         if (this.m_boneAddedEffects != null)
         {
             this.m_boneAddedEffects.Create(base.transform.position, base.transform.rotation, base.transform, 1f, -1, default(ZDOID));
@@ -187,34 +187,34 @@ public class BloodRefineryBehaviour : MonoBehaviour
         {
             return;
         }
-        float num = this.m_nview.GetZDO().GetFloat("RoV_accTime", 0f) + (float)this.GetDeltaTime();
-        if (num > 3600f)
+        float accumulated = this.m_nview.GetZDO().GetFloat("RoV_accTime", 0f) + (float)this.GetDeltaTime();
+        if (accumulated > 3600f)
         {
-            num = 3600f;
+            accumulated = 3600f;
         }
-        while (num >= 1f)
+        while (accumulated >= 1f)
         {
-            num -= 1f;
+            accumulated -= 1f;
             if (this.IsActive())
             {
-                float num2 = this.m_nview.GetZDO().GetFloat("RoV_refineTimer", 0f) + 1f;
-                if (num2 >= this.m_secPerEssence)
+                float refineTimer = this.m_nview.GetZDO().GetFloat("RoV_refineTimer", 0f) + 1f;
+                if (refineTimer >= this.m_secPerEssence)
                 {
-                    num2 = 0f;
+                    refineTimer = 0f;
                     this.SetBlood(this.GetBlood() - this.m_bloodPerEssence);
                     this.SetBone(this.GetBone() - this.m_bonePerEssence);
                     this.Produce();
                 }
-                this.m_nview.GetZDO().Set("RoV_refineTimer", num2);
+                this.m_nview.GetZDO().Set("RoV_refineTimer", refineTimer);
             }
         }
-        this.m_nview.GetZDO().Set("RoV_accTime", num);
+        this.m_nview.GetZDO().Set("RoV_accTime", accumulated);
     }
 
     private void Produce()
     {
-        GameObject gameObject = (ObjectDB.instance != null) ? ObjectDB.instance.GetItemPrefab("BloodEssence") : null;
-        if (gameObject == null || this.m_outputPoint == null)
+        GameObject essencePrefab = (ObjectDB.instance != null) ? ObjectDB.instance.GetItemPrefab("BloodEssence") : null;
+        if (essencePrefab == null || this.m_outputPoint == null)
         {
             return;
         }
@@ -222,7 +222,7 @@ public class BloodRefineryBehaviour : MonoBehaviour
         {
             this.m_produceEffects.Create(base.transform.position, base.transform.rotation, null, 1f, -1, default(ZDOID));
         }
-        ItemDrop component = UnityEngine.Object.Instantiate<GameObject>(gameObject, this.m_outputPoint.position, this.m_outputPoint.rotation).GetComponent<ItemDrop>();
+        ItemDrop component = UnityEngine.Object.Instantiate<GameObject>(essencePrefab, this.m_outputPoint.position, this.m_outputPoint.rotation).GetComponent<ItemDrop>();
         if (component != null)
         {
             component.m_itemData.m_stack = 1;
@@ -236,24 +236,24 @@ public class BloodRefineryBehaviour : MonoBehaviour
         {
             return;
         }
-        int num = Mathf.FloorToInt(this.GetBone());
+        int boneCount = Mathf.FloorToInt(this.GetBone());
         this.SetBone(0f);
         this.SetBlood(0f);
-        if (num <= 0)
+        if (boneCount <= 0)
         {
             return;
         }
-        GameObject gameObject = (ObjectDB.instance != null) ? ObjectDB.instance.GetItemPrefab("BoneFragments") : null;
-        if (gameObject == null)
+        GameObject bonePrefab = (ObjectDB.instance != null) ? ObjectDB.instance.GetItemPrefab("BoneFragments") : null;
+        if (bonePrefab == null)
         {
             return;
         }
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < boneCount; i++)
         {
             Vector3 position = base.transform.position + (Vector3.up * 0.5f) + UnityEngine.Random.insideUnitSphere * 0.3f;
             Quaternion rotation = Quaternion.Euler(0f, (float)UnityEngine.Random.Range(0, 360), 0f);
-            GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(gameObject, position, rotation);
-            ItemDrop.OnCreateNew(gameObject2, false);
+            GameObject bone = UnityEngine.Object.Instantiate<GameObject>(bonePrefab, position, rotation);
+            ItemDrop.OnCreateNew(bone, false);
         }
     }
 
@@ -264,14 +264,14 @@ public class BloodRefineryBehaviour : MonoBehaviour
 
     private void UpdateState()
     {
-        bool flag = this.IsActive();
+        bool active = this.IsActive();
         if (this.m_enabledObject != null)
         {
-            this.m_enabledObject.SetActive(flag);
+            this.m_enabledObject.SetActive(active);
         }
         if (this.m_disabledObject != null)
         {
-            this.m_disabledObject.SetActive(!flag);
+            this.m_disabledObject.SetActive(!active);
         }
         if (this.m_haveBoneObject != null)
         {
@@ -293,8 +293,8 @@ public class BloodRefineryBehaviour : MonoBehaviour
         {
             if (!(animator == null) && animator.gameObject.activeInHierarchy)
             {
-                animator.SetBool("active", flag);
-                animator.SetFloat("activef", flag ? 1f : 0f);
+                animator.SetBool("active", active);
+                animator.SetFloat("activef", active ? 1f : 0f);
             }
         }
     }
@@ -312,9 +312,9 @@ public class BloodRefineryBehaviour : MonoBehaviour
     private double GetDeltaTime()
     {
         DateTime time = ZNet.instance.GetTime();
-        DateTime d = new DateTime(this.m_nview.GetZDO().GetLong("RoV_startTime", time.Ticks));
+        DateTime start = new DateTime(this.m_nview.GetZDO().GetLong("RoV_startTime", time.Ticks));
         this.m_nview.GetZDO().Set("RoV_startTime", time.Ticks);
-        return (time - d).TotalSeconds;
+        return (time - start).TotalSeconds;
     }
 
     private float GetBlood()
