@@ -353,11 +353,11 @@ public static class BoneServant
 
         // Traverse reaches the Player methods AddKnownPiece and UpdateAvailablePiecesList through
         // reflection.
-        Traverse player2 = Traverse.Create(player);
-        LearnPiece(player2, SmithTableName);
-        LearnPiece(player2, CookTableName);
+        Traverse playerTraverse = Traverse.Create(player);
+        LearnPiece(playerTraverse, SmithTableName);
+        LearnPiece(playerTraverse, CookTableName);
         // Refreshed once, after both tables are learned, so the build menu lists them.
-        player2.Method("UpdateAvailablePiecesList").GetValue();
+        playerTraverse.Method("UpdateAvailablePiecesList").GetValue();
     }
 
     private static void LearnPiece(Traverse player, string pieceName)
