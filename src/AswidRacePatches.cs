@@ -294,8 +294,8 @@ namespace RacesOfValheim
             {
                 // The owning player is a private field, read through reflection, so that only the
                 // local player's skills are scaled.
-                var m_player = Traverse.Create(__instance).Field("m_player").GetValue<Player>();
-                if (m_player != null && m_player == Player.m_localPlayer && AswidRace.IsAswid())
+                var player = Traverse.Create(__instance).Field("m_player").GetValue<Player>();
+                if (player != null && player == Player.m_localPlayer && AswidRace.IsAswid())
                 {
                     if (skillType == Skills.SkillType.BloodMagic)
                     {
