@@ -344,14 +344,14 @@ namespace RacesOfValheim
                 float sideSign = e.name.ToLowerInvariant().Contains("_l") ? -1f : 1f; // "_l" leaf = left eye.
                 // For example, with a head lossyScale of 100, BaseEyeForward 0.081 becomes 0.00081
                 // local units, which is back to 0.081 in world space.
-                float inversePlayerScale = 1f / headBone.lossyScale.x;
-                Vector3 offset = frame.LocalForward * (BaseEyeForward * inversePlayerScale)
-                                 + frame.LocalUp * (baseHeight * inversePlayerScale)
-                                 + frame.LocalRight * (sideSign * baseSeparation * inversePlayerScale);
+                float inverseHeadScale = 1f / headBone.lossyScale.x;
+                Vector3 offset = frame.LocalForward * (BaseEyeForward * inverseHeadScale)
+                                 + frame.LocalUp * (baseHeight * inverseHeadScale)
+                                 + frame.LocalRight * (sideSign * baseSeparation * inverseHeadScale);
                 Quaternion rotation = bindDelta;
                 // The clone ends up with baseScale times the source's world scale; for example,
                 // 0.75 makes it three quarters of the source size.
-                Vector3 scale = src.lossyScale * (inversePlayerScale * baseScale);
+                Vector3 scale = src.lossyScale * (inverseHeadScale * baseScale);
                 EyeBase eb = e.AddComponent<EyeBase>();
                 eb.Position = offset;
                 eb.Rotation = rotation;
