@@ -44,12 +44,12 @@ public static class BoneShip
 
     public static int MeleeCapOf(Component ship)
     {
-        return IsKarve(ship) ? 2 : (IsAshlands(ship) ? 6 : 4);
+        return IsKarve(ship) ? KarveMelee : (IsAshlands(ship) ? AshlandsMelee : LongshipMelee);
     }
 
     public static int RangedCapOf(Component ship)
     {
-        return IsKarve(ship) ? 2 : (IsAshlands(ship) ? 6 : 4);
+        return IsKarve(ship) ? KarveRanged : (IsAshlands(ship) ? AshlandsRanged : LongshipRanged);
     }
 
     private static bool IsAshlands(Component ship)
