@@ -110,7 +110,6 @@ namespace RacesOfValheim
             // Clamp keeps the bilinear filter from blending one edge with the opposite one.
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.filterMode = FilterMode.Bilinear;
-            Texture2D t = tex;
 
             Color32[] pixels = new Color32[Size * Size];
             for (int y = 0; y < Size; y++)
@@ -122,10 +121,10 @@ namespace RacesOfValheim
                     pixels[y * Size + x] = Pixel(u, v, seed);
                 }
             }
-            t.SetPixels32(pixels);
+            tex.SetPixels32(pixels);
             // Apply(true, false) builds the mip levels from the new pixels and keeps the texture
             // readable.
-            t.Apply(true, false);
+            tex.Apply(true, false);
             return tex;
         }
 
