@@ -56,7 +56,7 @@ namespace RacesOfValheim
                 BossProgressionManager.DebugState = BossProgressionManager.GetCurrentProgressionState();
             }
 
-            if (BossProgressionManager.DebugState < 8) 
+            if (BossProgressionManager.DebugState < BossProgressionManager.MaxState) 
             {
                 BossProgressionManager.DebugState++;
                 Console.instance.Print($"[DEBUG] Progression state increased to: {BossProgressionManager.DebugState}");
