@@ -269,11 +269,11 @@ public static class DvergarCheapBuilding
         }
 
         // Every cost is rebuilt from the stored original, never from the currently applied array.
-        foreach (var piece in originals)
+        foreach (var original in originals)
         {
-            if (prefabs.TryGetValue(piece.Key, out var prefab) && prefab != null)
+            if (prefabs.TryGetValue(original.Key, out var prefab) && prefab != null)
             {
-                prefab.m_resources = cheap ? BuildCheap(piece.Value, stone, wood) : piece.Value;
+                prefab.m_resources = cheap ? BuildCheap(original.Value, stone, wood) : original.Value;
             }
         }
 
