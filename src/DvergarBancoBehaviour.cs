@@ -103,7 +103,7 @@ namespace RacesOfValheim
                 return true;
             }
 
-            if (BossProgressionManager.GetCurrentProgressionState() < BossProgressionManager.ProgressionState.Queen)
+            if (BossProgressionManager.GetCurrentProgressionState() < DvergarBanco.UpgradeProgressionState)
             {
                 player.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_dvergar_not_while_she_still_sits"));
                 return true;
