@@ -149,7 +149,7 @@ namespace RacesOfValheim
                 return;
             }
 
-            if (CountGroups() >= 5)
+            if (CountGroups() >= DvergarBanco.MaxTroops)
             {
                 player.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_dvergar_five_contracts_all_ledger_holds"));
                 return;
@@ -227,7 +227,7 @@ namespace RacesOfValheim
                 return;
             }
 
-            if (CountGroups() >= 5 || (troop.NeedsUpgrade && !IsUpgraded()))
+            if (CountGroups() >= DvergarBanco.MaxTroops || (troop.NeedsUpgrade && !IsUpgraded()))
             {
                 m_nview.InvokeRPC(sender, "RoV_DvergarRefund", troopId);
                 return;
@@ -358,7 +358,7 @@ namespace RacesOfValheim
         /// <summary>Hover text: live contracts, the trader discount if any, the upgrade hint and how to use the bank.</summary>
         private string Hover()
         {
-            string text = ModText.Get("rov_hover_dvergar_contracts", CountGroups(), 5);
+            string text = ModText.Get("rov_hover_dvergar_contracts", CountGroups(), DvergarBanco.MaxTroops);
 
             float discount = Mathf.Clamp01(DvergarProgression.Current.TraderBuyDiscount);
             if (discount > 0f)

@@ -107,7 +107,7 @@ namespace RacesOfValheim
             _crewList.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(itemListBaseSize, shown * gui.m_itemSpacing));
 
             Jotunn.Logger.LogInfo($"[Dvergar] Contract bank window: {shown} crews on offer, {held} still behind " +
-                                  $"the Queen, {bank.CountGroups()}/{5} contracts live.");
+                                  $"the Queen, {bank.CountGroups()}/{DvergarBanco.MaxTroops} contracts live.");
         }
 
         /// <summary>One contract as a row cloned from the window's list element: icon, name, price, tooltip and a click that hires it.</summary>
