@@ -241,7 +241,7 @@ public static class DvergarBanco
         thrall.m_commandingRace = RaceId;
 
         // No follower cap on the thrall itself.
-        thrall.m_maxFollowers = -1;
+        thrall.m_maxFollowers = MaxFollowers;
         thrall.m_witherSeconds = WitherSeconds;
         thrall.m_homeCheckRange = HomeCheckRange;
         thrall.m_refusalMessage = "$rov_msg_thrall_refusal_dvergar";
