@@ -118,7 +118,7 @@ public class DvergarBotteBehaviour : MonoBehaviour
             return false;
         }
 
-        int room = 20 - GetDoses();
+        int room = DvergarBotte.MaxDoses - GetDoses();
 
         if (room <= 0)
         {
@@ -162,7 +162,7 @@ public class DvergarBotteBehaviour : MonoBehaviour
             return;
         }
 
-        int accepted = Mathf.Min(count, Mathf.Max(0, 20 - GetDoses()));
+        int accepted = Mathf.Min(count, Mathf.Max(0, DvergarBotte.MaxDoses - GetDoses()));
 
         SetDoses(GetDoses() + accepted);
 
@@ -301,7 +301,7 @@ public class DvergarBotteBehaviour : MonoBehaviour
             return;
         }
 
-        m_nview.GetZDO().Set(KeyDoses, Mathf.Clamp(value, 0, 20));
+        m_nview.GetZDO().Set(KeyDoses, Mathf.Clamp(value, 0, DvergarBotte.MaxDoses));
     }
 
     private string Hover()
@@ -309,7 +309,7 @@ public class DvergarBotteBehaviour : MonoBehaviour
         int doses = GetDoses();
         string brew = GetBrew();
 
-        string info = doses <= 0 || string.IsNullOrEmpty(brew) ? ModText.Get("rov_hover_dvergar_empty_pour_brew") : ModText.Get("rov_hover_dvergar_at_barrel_pour_round", DvergarBotte.BrewDisplayName(brew), doses, 20, InRange().Count);
+        string info = doses <= 0 || string.IsNullOrEmpty(brew) ? ModText.Get("rov_hover_dvergar_empty_pour_brew") : ModText.Get("rov_hover_dvergar_at_barrel_pour_round", DvergarBotte.BrewDisplayName(brew), doses, DvergarBotte.MaxDoses, InRange().Count);
 
         return Localization.instance.Localize($"$rov_piece_dvergar_runebarrel_name ({info})");
     }
