@@ -263,7 +263,7 @@ public class DvergarBotteBehaviour : MonoBehaviour
                 continue;
             }
 
-            if (Vector3.SqrMagnitude(each.transform.position - transform.position) > 30f * 30f)
+            if (Vector3.SqrMagnitude(each.transform.position - transform.position) > DvergarBotte.ServeRange * DvergarBotte.ServeRange)
             {
                 continue;
             }
