@@ -60,8 +60,8 @@ namespace RacesOfValheim
         {
             RegisterBone(BoneName, BoneDisplayName, BoneTint, "$rov_item_draugh_cursedbone_desc");
             RegisterBone(GreaterBoneName, GreaterBoneDisplayName, GreaterBoneTint, "$rov_item_draugh_greatercursedbone_desc");
-            RegisterThrall(ThrallName, "Draugr", ThrallDisplayName, KindNormal, 3);
-            RegisterThrall(ThrallEliteName, "Draugr_Elite", ThrallEliteDisplayName, KindElite, 1);
+            RegisterThrall(ThrallName, "Draugr", ThrallDisplayName, KindNormal, MaxFollowers);
+            RegisterThrall(ThrallEliteName, "Draugr_Elite", ThrallEliteDisplayName, KindElite, MaxEliteFollowers);
             RegisterPiece();
             PieceDensityLimit.Register(PieceName, PieceDensityLimit.RadiusForArea(DensityAreaKm2), MaxPilesInRange,
                 "rov_msg_build_limit_draugh_bodypile");
