@@ -113,9 +113,9 @@ namespace RacesOfValheim
 
             RegisterPiece();
 
-            // RadiusForArea turns the 2.59 km² into a radius, and the literal 1 allows a single
+            // RadiusForArea turns the 2.59 km² into a radius, and MaxTroughsInRange allows a single
             // trough within that radius.
-            PieceDensityLimit.Register(PieceName, PieceDensityLimit.RadiusForArea(DensityAreaKm2), 1, "rov_msg_build_limit_fenrir_packtrough");
+            PieceDensityLimit.Register(PieceName, PieceDensityLimit.RadiusForArea(DensityAreaKm2), MaxTroughsInRange, "rov_msg_build_limit_fenrir_packtrough");
         }
 
         private static void RegisterUlvsblod(string prefabName, string displayName, Color tint, string description)

@@ -45,7 +45,7 @@ namespace RacesOfValheim
             var wnt = GetComponent<WearNTear>();
             if (wnt != null) wnt.m_onDestroyed += OnDestroyed;
 
-            InvokeRepeating(nameof(Tick), 5f, 5f);
+            InvokeRepeating(nameof(Tick), FenrirMangiatoia.TickSeconds, FenrirMangiatoia.TickSeconds);
         }
 
         private void OnDestroy()
@@ -78,7 +78,7 @@ namespace RacesOfValheim
                 if (t == null || t.m_nview == null || !t.m_nview.IsValid()) continue;
                 if (Vector3.Distance(t.transform.position, player.transform.position) > 60f) continue;
                 t.m_nview.ClaimOwnership();
-                t.SetFeed(400f);
+                t.SetFeed(FenrirMangiatoia.TankCap);
                 n++;
             }
             Console.instance.Print(n == 0 ? "No troughs within 60m." : $"{n} filled to the brim.");
@@ -105,7 +105,7 @@ namespace RacesOfValheim
 
             if (GetFeed() < cost) return;
 
-            m_timer += 5f;
+            m_timer += FenrirMangiatoia.TickSeconds;
             if (m_timer < wait) return;
 
             m_timer = 0f;
@@ -118,9 +118,9 @@ namespace RacesOfValheim
         {
             Count(out int wolves, out int ulv, out int fenrir);
 
-            if (wolves < WolfCap()) { kind = "FenrirPackWolf"; prefabName = "FenrirPack_Wolf"; wait = 120f; cost = 25f; return true; }
-            if (ulv    < UlvCap())  { kind = "FenrirPackUlv";  prefabName = "FenrirPack_Ulv";  wait = 180f; cost = 50f;   return true; }
-            if (fenrir < FenrirCap()) { kind = "FenrirPackFenrir"; prefabName = "FenrirPack_Fenrir"; wait = 300f; cost = 100f; return true; }
+            if (wolves < WolfCap()) { kind = "FenrirPackWolf"; prefabName = "FenrirPack_Wolf"; wait = FenrirMangiatoia.WolfSeconds; cost = FenrirMangiatoia.WolfCost; return true; }
+            if (ulv    < UlvCap())  { kind = "FenrirPackUlv";  prefabName = "FenrirPack_Ulv";  wait = FenrirMangiatoia.UlvSeconds; cost = FenrirMangiatoia.UlvCost;   return true; }
+            if (fenrir < FenrirCap()) { kind = "FenrirPackFenrir"; prefabName = "FenrirPack_Fenrir"; wait = FenrirMangiatoia.FenrirSeconds; cost = FenrirMangiatoia.FenrirCost; return true; }
 
             kind = null; prefabName = null; wait = 0f; cost = 0f;
             return false;
@@ -145,7 +145,7 @@ namespace RacesOfValheim
             {
                 if (!t.NextShort(out _, out var prefab, out _, out var cost)) break;
 
-                if (t.GetFeed() < cost) t.SetFeed(400f);
+                if (t.GetFeed() < cost) t.SetFeed(FenrirMangiatoia.TankCap);
                 if (!t.Spawn(prefab)) break;
                 t.SetFeed(t.GetFeed() - cost);
                 made++;
@@ -228,14 +228,14 @@ namespace RacesOfValheim
                 return false;
             }
 
-            if (GetFeed() >= 400f)
+            if (GetFeed() >= FenrirMangiatoia.TankCap)
             {
                 user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
                 return false;
             }
 
             // Only the meat the trough still has room for is taken; the rest stays in the inventory.
-            int stack = Mathf.Clamp(Mathf.CeilToInt((400f - GetFeed()) / FenrirMangiatoia.FeedValue(prefabName)), 1, Mathf.Max(1, item.m_stack));
+            int stack = Mathf.Clamp(Mathf.CeilToInt((FenrirMangiatoia.TankCap - GetFeed()) / FenrirMangiatoia.FeedValue(prefabName)), 1, Mathf.Max(1, item.m_stack));
             user.Message(MessageHud.MessageType.Center, $"$msg_added {item.m_shared.m_name} x{stack}");
             inv.RemoveItem(item, stack);
             m_nview.InvokeRPC("RoV_FenrirFeed", prefabName, stack);
@@ -263,7 +263,7 @@ namespace RacesOfValheim
                 user.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_fenrir_has_already_had_one"));
                 return false;
             }
-            if (BossProgressionManager.GetCurrentProgressionState() < 6)
+            if (BossProgressionManager.GetCurrentProgressionState() < FenrirMangiatoia.UpgradeProgressionState)
             {
                 user.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_fenrir_blood_will_not_take_something"));
                 return false;
@@ -319,9 +319,9 @@ namespace RacesOfValheim
 
         public bool IsUpgraded() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(KeyUpgraded, false);
 
-        private int WolfCap()  => IsUpgraded() ? 15 : 10;
-        private int UlvCap()   => IsUpgraded() ? 10 : 6;
-        private int FenrirCap() => IsUpgraded() ? 5 : 0;
+        private int WolfCap()  => IsUpgraded() ? FenrirMangiatoia.WolfSlotsUpgraded : FenrirMangiatoia.WolfSlots;
+        private int UlvCap()   => IsUpgraded() ? FenrirMangiatoia.UlvSlotsUpgraded : FenrirMangiatoia.UlvSlots;
+        private int FenrirCap() => IsUpgraded() ? FenrirMangiatoia.FenrirSlotsUpgraded : FenrirMangiatoia.FenrirSlots;
 
         // ---- the interaction blocks -------------------------------------
 
@@ -334,19 +334,19 @@ namespace RacesOfValheim
         private void SetFeed(float value)
         {
             if (m_nview != null && m_nview.IsValid())
-                m_nview.GetZDO().Set(KeyFeed, Mathf.Clamp(value, 0f, 400f));
+                m_nview.GetZDO().Set(KeyFeed, Mathf.Clamp(value, 0f, FenrirMangiatoia.TankCap));
         }
 
         private string Hover()
         {
             Count(out int wolves, out int ulv, out int fenrir);
-            var lines = ModText.Get("rov_hover_fenrir_meat_wolves_ulv", Mathf.Floor(GetFeed()), 400f, wolves, WolfCap(), ulv, UlvCap());
+            var lines = ModText.Get("rov_hover_fenrir_meat_wolves_ulv", Mathf.Floor(GetFeed()), FenrirMangiatoia.TankCap, wolves, WolfCap(), ulv, UlvCap());
             lines += IsUpgraded() ? ModText.Get("rov_hover_fenrir_fenrir", fenrir, FenrirCap()) : ModText.Get("rov_hover_fenrir_blood_thin_here_raises_no");
 
             if (m_waitingFor != null)
             {
-                float wait = m_waitingFor == "FenrirPackWolf" ? 120f : m_waitingFor == "FenrirPackUlv" ? 180f : 300f;
-                float cost = m_waitingFor == "FenrirPackWolf" ? 25f : m_waitingFor == "FenrirPackUlv" ? 50f : 100f;
+                float wait = m_waitingFor == "FenrirPackWolf" ? FenrirMangiatoia.WolfSeconds : m_waitingFor == "FenrirPackUlv" ? FenrirMangiatoia.UlvSeconds : FenrirMangiatoia.FenrirSeconds;
+                float cost = m_waitingFor == "FenrirPackWolf" ? FenrirMangiatoia.WolfCost : m_waitingFor == "FenrirPackUlv" ? FenrirMangiatoia.UlvCost : FenrirMangiatoia.FenrirCost;
                 lines += GetFeed() < cost
                     ? ModText.Get("rov_hover_fenrir_not_enough_meat_next_one", cost)
                     : ModText.Get("rov_hover_fenrir_next_s", Mathf.Max(1, Mathf.CeilToInt(wait - m_timer)));
