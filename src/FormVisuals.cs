@@ -270,17 +270,17 @@ namespace RacesOfValheim
             m_skeletonHeadFlame.Apply(m_player, false);
             TrentaVisuals.ApplyCrown(m_player);
 
-            Animator anim3 = m_player.GetComponentInChildren<Animator>();
-            if (anim3 != null)
+            Animator animator = m_player.GetComponentInChildren<Animator>();
+            if (animator != null)
             {
-                Transform head = anim3.GetBoneTransform(HumanBodyBones.Head);
+                Transform head = animator.GetBoneTransform(HumanBodyBones.Head);
                 if (head != null)
                 {
-                    Transform dushEyes = head.Find("AswidEyes");
-                    if (dushEyes != null)
+                    Transform aswidEyes = head.Find("AswidEyes");
+                    if (aswidEyes != null)
                     {
                         // The whole eyes object goes, so no part of it is left on the head.
-                        Object.Destroy(dushEyes.gameObject);
+                        Object.Destroy(aswidEyes.gameObject);
                     }
                 }
             }
