@@ -59,8 +59,8 @@ namespace RacesOfValheim
             if (Player.m_localPlayer != null && __instance.gameObject == Player.m_localPlayer.gameObject && FenrirForms.LocalInForm(Player.m_localPlayer))
             {
                 // Attack, swing and punch triggers of the local player are dropped while in a form.
-                string tnm = name.ToLower();
-                if (tnm.Contains("attack") || tnm.Contains("swing") || tnm.Contains("punch")) return false;
+                string lowered = name.ToLower();
+                if (lowered.Contains("attack") || lowered.Contains("swing") || lowered.Contains("punch")) return false;
             }
             return true;
         }
