@@ -57,19 +57,19 @@ namespace RacesOfValheim
 
                     if (!lights.ContainsKey(character))
                     {
-                        GameObject borrow = new GameObject("AswidSensesLight");
-                        borrow.transform.SetParent(character.transform);
+                        GameObject lightObject = new GameObject("AswidSensesLight");
+                        lightObject.transform.SetParent(character.transform);
                         // Parented first and then placed at the creature's centre point, so the
                         // light moves with the creature afterwards.
-                        borrow.transform.position = character.GetCenterPoint();
+                        lightObject.transform.position = character.GetCenterPoint();
 
-                        Light light = borrow.AddComponent<Light>();
+                        Light light = lightObject.AddComponent<Light>();
                         light.type = LightType.Point;
                         light.color = Color.green;
                         light.range = AswidConfig.SensesLightRange.Value;
                         light.intensity = AswidConfig.SensesLightIntensity.Value;
                         light.shadows = LightShadows.None;
-                        lights[character] = borrow;
+                        lights[character] = lightObject;
                     }
                 }
                 catch (Exception ex)
