@@ -118,9 +118,9 @@ namespace RacesOfValheim
             {
                 if (nameHash != BurningHash) return true;
 
-                Character cm = Traverse.Create(__instance)
+                Character character = Traverse.Create(__instance)
                     .Field("m_character").GetValue() as Character;
-                if (cm == null || cm != Player.m_localPlayer) return true;
+                if (character == null || character != Player.m_localPlayer) return true;
                 if (!FurlingRace.IsFurling()) return true;
                 if (BossProgressionManager.GetCurrentProgressionState() < 8) return true;
 
@@ -146,8 +146,8 @@ namespace RacesOfValheim
             {
                 if (__result == null || __result.Count == 0) return;
 
-                Character cm = Traverse.Create(__instance).Field("m_character").GetValue() as Character;
-                if (cm == null || cm != Player.m_localPlayer) return;
+                Character character = Traverse.Create(__instance).Field("m_character").GetValue() as Character;
+                if (character == null || character != Player.m_localPlayer) return;
                 if (!FurlingRace.IsFurling()) return;
                 if (BossProgressionManager.GetCurrentProgressionState() < 8) return;
 
