@@ -296,9 +296,9 @@ namespace RacesOfValheim
 
             // Borrows the workbench's place effect, and keeps the barrel's own when the workbench
             // is missing or has none.
-            Piece stone = PrefabManager.Cache.GetPrefab<Piece>("piece_workbench");
-            if (stone != null && stone.m_placeEffect != null)
-                pieceComponent.m_placeEffect = stone.m_placeEffect;
+            Piece workbench = PrefabManager.Cache.GetPrefab<Piece>("piece_workbench");
+            if (workbench != null && workbench.m_placeEffect != null)
+                pieceComponent.m_placeEffect = workbench.m_placeEffect;
 
             // Registered in the hammer's crafting category. The true flag on each requirement lets
             // its resources be recovered when the piece is removed.

@@ -309,10 +309,10 @@ namespace RacesOfValheim
         {
             if (m_nview == null || !m_nview.IsOwner()) return;
 
-            var hanged = RaisedThrall.BoundTo(transform.position);
-            foreach (var t in hanged) t.MarkOrphaned();
+            var bound = RaisedThrall.BoundTo(transform.position);
+            foreach (var t in bound) t.MarkOrphaned();
 
-            if (hanged.Count > 0 && Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_fenrir_trough_broken_will_not_outlast", hanged.Count));
+            if (bound.Count > 0 && Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_fenrir_trough_broken_will_not_outlast", bound.Count));
 
             SetFeed(0f);
         }
