@@ -204,11 +204,11 @@ namespace RacesOfValheim
         private static void PlayAlertedEffects(string sourcePrefabName, Vector3 position)
         {
             var source = PrefabManager.Cache.GetPrefab<GameObject>(sourcePrefabName);
-            var alert = source != null ? source.GetComponent<BaseAI>() : null;
+            var baseAI = source != null ? source.GetComponent<BaseAI>() : null;
             // A missing BaseAI, effect list or prefab array, or an empty array, all count as
             // having no fallback sound.
-            if (alert == null || alert.m_alertedEffects == null ||
-                alert.m_alertedEffects.m_effectPrefabs == null || alert.m_alertedEffects.m_effectPrefabs.Length == 0)
+            if (baseAI == null || baseAI.m_alertedEffects == null ||
+                baseAI.m_alertedEffects.m_effectPrefabs == null || baseAI.m_alertedEffects.m_effectPrefabs.Length == 0)
             {
                 // This warning shares its key with the message below, so whichever runs first is
                 // the only one ever logged for that creature.
@@ -218,10 +218,10 @@ namespace RacesOfValheim
                 return;
             }
 
-            alert.m_alertedEffects.Create(position, Quaternion.identity);
+            baseAI.m_alertedEffects.Create(position, Quaternion.identity);
             if (logged.Add(sourcePrefabName + "-alerted"))
                 Jotunn.Logger.LogWarning("[FenrirForm] '" + sourcePrefabName + "': fell through to BaseAI.m_alertedEffects " +
-                    string.Format("({0} effect(s)). This route has been ", alert.m_alertedEffects.m_effectPrefabs.Length) +
+                    string.Format("({0} effect(s)). This route has been ", baseAI.m_alertedEffects.m_effectPrefabs.Length) +
                     "silent before - if you hear nothing, that is why.");
         }
     }
