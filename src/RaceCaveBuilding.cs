@@ -146,9 +146,9 @@ namespace RacesOfValheim
             object status = Traverse.Create(player).Field("m_placementStatus").GetValue();
             if (status == null) return;
 
-            string how = status.ToString();
+            string statusName = status.ToString();
 
-            if (how == "Valid")
+            if (statusName == "Valid")
             {
                 lastReport = null;
                 return;
@@ -167,12 +167,12 @@ namespace RacesOfValheim
 
             if (!allowing && distance > ReportRadius) { lastReport = null; return; }
 
-            string key = how + "|" + lastHow;
+            string key = statusName + "|" + lastHow;
             if (key == lastReport) return;
             lastReport = key;
 
             Jotunn.Logger.LogInfo(
-                $"[Races] Placement refused: {how} " +
+                $"[Races] Placement refused: {statusName} " +
                 $"(in troll cave={allowing}, pieces flipped={flipped.Count}). " +
                 $"Detection said: {lastHow}. " +
                 $"Player at {feet}; nearest TrollCave02 mouth {nearest}.");
