@@ -17,7 +17,7 @@ namespace RacesOfValheim
         internal static void ForcePreviewRefresh(FejdStartup instance)
         {
             // 1. Get the dummy preview character using Valheim's native private method
-            var getPreviewPlayerMethod = ((object)instance).GetType().GetMethod("GetPreviewPlayer", 
+            var getPreviewPlayerMethod = instance.GetType().GetMethod("GetPreviewPlayer", 
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             Player previewPlayer = getPreviewPlayerMethod?.Invoke(instance, null) as Player;
 
@@ -28,12 +28,12 @@ namespace RacesOfValheim
             if (visEquipment == null) return;
 
             // 3. Explicitly call UpdateVisuals() to trigger hair/beard visual refresh
-            var updateVisualsMethod = ((object)visEquipment).GetType().GetMethod("UpdateVisuals", 
+            var updateVisualsMethod = visEquipment.GetType().GetMethod("UpdateVisuals", 
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             updateVisualsMethod?.Invoke(visEquipment, null);
 
             // 4. Explicitly call UpdateColors() to trigger your race-based HSV and color shifts on the main menu
-            var updateColorsMethod = ((object)visEquipment).GetType().GetMethod("UpdateColors", 
+            var updateColorsMethod = visEquipment.GetType().GetMethod("UpdateColors", 
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             updateColorsMethod?.Invoke(visEquipment, null);
         }
