@@ -232,7 +232,7 @@ namespace RacesOfValheim
 
             if (rules.NeedsNight && sunSicknessTimer > 0f)
             {
-                ((Character)Player.m_localPlayer).Message((MessageHud.MessageType)2, ModText.Get("rov_msg_fenrir_beast_tired"), 0, (Sprite)null, false);
+                Player.m_localPlayer.Message((MessageHud.MessageType)2, ModText.Get("rov_msg_fenrir_beast_tired"), 0, (Sprite)null, false);
                 return;
             }
 
@@ -244,14 +244,14 @@ namespace RacesOfValheim
 
             if (rules.NeedsNight && !EnvMan.IsNight())
             {
-                ((Character)Player.m_localPlayer).Message((MessageHud.MessageType)2, ModText.Get("rov_msg_fenrir_beast_rests_can_only_transform"), 0, (Sprite)null, false);
+                Player.m_localPlayer.Message((MessageHud.MessageType)2, ModText.Get("rov_msg_fenrir_beast_rests_can_only_transform"), 0, (Sprite)null, false);
                 return;
             }
 
             if (rules.CooldownMinutes > 0f)
             {
                 string cdSpell = rules.Form == FenrirProgression.FormType.Cultist ? "SE_CultistCooldown" : "SE_FenrirCooldown";
-                StatusEffect cdSE = ((Character)Player.m_localPlayer).GetSEMan().GetStatusEffect(cdSpell.GetStableHashCode());
+                StatusEffect cdSE = Player.m_localPlayer.GetSEMan().GetStatusEffect(cdSpell.GetStableHashCode());
                 if (cdSE != null)
                 {
                     float elapsed = Traverse.Create(cdSE).Field<float>("m_time").Value;
@@ -262,7 +262,7 @@ namespace RacesOfValheim
                     string cdForm = rules.Form == FenrirProgression.FormType.Cultist
                         ? "$rov_msg_fenrir_formname_cultist"
                         : "$rov_msg_fenrir_formname_fenrir";
-                    ((Character)Player.m_localPlayer).Message((MessageHud.MessageType)2, ModText.Get("rov_msg_fenrir_form_cooldown", new object[] { cdForm, m, s.ToString("00") }), 0, (Sprite)null, false);
+                    Player.m_localPlayer.Message((MessageHud.MessageType)2, ModText.Get("rov_msg_fenrir_form_cooldown", new object[] { cdForm, m, s.ToString("00") }), 0, (Sprite)null, false);
                     return;
                 }
             }
@@ -412,7 +412,7 @@ namespace RacesOfValheim
             SpawnPoofEffect();
 
             // Howl cue for the reveal
-            FenrirCreatureSound.PlayHowl(CreaturePrefabFor(rules.Form), ((Component)Player.m_localPlayer).transform.position);
+            FenrirCreatureSound.PlayHowl(CreaturePrefabFor(rules.Form), Player.m_localPlayer.transform.position);
 
             // Short delay before hiding original model so particles show first
             yield return new WaitForSeconds(0.1f);
