@@ -232,7 +232,7 @@ namespace RacesOfValheim
 
             if (rules.NeedsNight && sunSicknessTimer > 0f)
             {
-                Player.m_localPlayer.Message((MessageHud.MessageType)2, ModText.Get("rov_msg_fenrir_beast_tired"), 0, (Sprite)null, false);
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_fenrir_beast_tired"), 0, (Sprite)null, false);
                 return;
             }
 
@@ -244,7 +244,7 @@ namespace RacesOfValheim
 
             if (rules.NeedsNight && !EnvMan.IsNight())
             {
-                Player.m_localPlayer.Message((MessageHud.MessageType)2, ModText.Get("rov_msg_fenrir_beast_rests_can_only_transform"), 0, (Sprite)null, false);
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_fenrir_beast_rests_can_only_transform"), 0, (Sprite)null, false);
                 return;
             }
 
@@ -262,7 +262,7 @@ namespace RacesOfValheim
                     string cdForm = rules.Form == FenrirProgression.FormType.Cultist
                         ? "$rov_msg_fenrir_formname_cultist"
                         : "$rov_msg_fenrir_formname_fenrir";
-                    Player.m_localPlayer.Message((MessageHud.MessageType)2, ModText.Get("rov_msg_fenrir_form_cooldown", new object[] { cdForm, m, s.ToString("00") }), 0, (Sprite)null, false);
+                    Player.m_localPlayer.Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_fenrir_form_cooldown", new object[] { cdForm, m, s.ToString("00") }), 0, (Sprite)null, false);
                     return;
                 }
             }
