@@ -323,13 +323,13 @@ namespace RacesOfValheim
                 string seeker = ButlerConfig.SigilItem.Value;
                 // ObjectDB may not exist yet, the configured prefab may not be found, or it may
                 // have no ItemDrop. In any of these cases the raw cfg string stands as the name.
-                GameObject wsigil = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(seeker) : null;
-                ItemDrop wsigilDrop = wsigil != null ? wsigil.GetComponent<ItemDrop>() : null;
+                GameObject sigilPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(seeker) : null;
+                ItemDrop sigilDrop = sigilPrefab != null ? sigilPrefab.GetComponent<ItemDrop>() : null;
                 // The name is replaced only when the item data, its shared data and Localization
                 // all exist.
-                if (wsigilDrop != null)
-                    if (wsigilDrop.m_itemData?.m_shared != null && Localization.instance != null)
-                        seeker = Localization.instance.Localize(wsigilDrop.m_itemData.m_shared.m_name);
+                if (sigilDrop != null)
+                    if (sigilDrop.m_itemData?.m_shared != null && Localization.instance != null)
+                        seeker = Localization.instance.Localize(sigilDrop.m_itemData.m_shared.m_name);
                 sb.AppendLine(ModText.Get("rov_compendium_sverm_seeker_workers_free_always_free", workers, seeker, ButlerConfig.WorkRadius.Value.ToString("0")));
                 sb.AppendLine(ModText.Get("rov_compendium_sverm_blister_tick_buys_slot_forever", SvermConfig.TickPrice.ToString("0"), SvermConfig.TickRespawnSeconds.ToString("0")));
                 sb.AppendLine(ModText.Get("rov_compendium_sverm_surrenal_glands_hyperplasia_everything_hatched"));
