@@ -70,12 +70,12 @@ namespace RacesOfValheim
                 HealthMalus = DvergarConfig.Lookup(DvergarConfig.HealthMalusByState, state),
                 ElementalDamage = elementalPerState * state,
                 Affinities = affinities,
-                MiningAffinity = state >= 2,
+                MiningAffinity = state >= DvergarConfig.MiningAffinityState,
                 SmithingDiscount = DvergarConfig.Lookup(DvergarConfig.SmithingDiscountByState, state),
                 TraderBuyDiscount = DvergarConfig.Lookup(DvergarConfig.TraderBuyDiscountByState, state),
                 TraderSellBonus = DvergarConfig.Lookup(DvergarConfig.TraderSellBonusByState, state),
-                RunicPing = state >= 6,
-                RunicOvercharge = state >= 8,
+                RunicPing = state >= DvergarConfig.RunicPingState,
+                RunicOvercharge = state >= DvergarConfig.RunicOverchargeState,
             };
             cache[state] = rules;
             cached[state] = true;

@@ -42,8 +42,8 @@ namespace RacesOfValheim
         /// </summary>
         public static int GetStarTier(int state)
         {
-            if (state >= 8) return 2;
-            if (state >= 4) return 1;
+            if (state >= DvergarConfig.TwoStarState) return 2;
+            if (state >= DvergarConfig.OneStarState) return 1;
             return 0;
         }
 
