@@ -77,10 +77,10 @@ public class RaisedThrall : MonoBehaviour
     /// </summary>
     private void Awake()
     {
-        this.m_character = (Character)this.gameObject.GetComponent<Character>();
-        this.m_ai = (BaseAI)this.gameObject.GetComponent<BaseAI>();
-        this.m_monsterAI = (MonsterAI)this.gameObject.GetComponent<MonsterAI>();
-        this.m_nview = (ZNetView)this.gameObject.GetComponent<ZNetView>();
+        this.m_character = this.gameObject.GetComponent<Character>();
+        this.m_ai = this.gameObject.GetComponent<BaseAI>();
+        this.m_monsterAI = this.gameObject.GetComponent<MonsterAI>();
+        this.m_nview = this.gameObject.GetComponent<ZNetView>();
         this.m_roamRange = (UnityEngine.Object)this.m_ai != (UnityEngine.Object)null ? this.m_ai.m_randomMoveRange : 0.0f;
         this.InvokeRepeating("TickLeash", RaisedThrall.CheckInterval, RaisedThrall.CheckInterval);
     }
@@ -384,7 +384,7 @@ public class RaisedThrall : MonoBehaviour
         if (!this.MayBeCommandedBy(player))
         {
             if (announce)
-                player.Message(MessageHud.MessageType.Center, (string)this.m_refusalMessage, 0, (Sprite)null);
+                player.Message(MessageHud.MessageType.Center, this.m_refusalMessage, 0, (Sprite)null);
             return false;
         }
 
@@ -442,7 +442,7 @@ public class RaisedThrall : MonoBehaviour
         if (!this.MayBeCommandedBy(player))
         {
             if (announce)
-                player.Message(MessageHud.MessageType.Center, (string)this.m_refusalMessage, 0, (Sprite)null);
+                player.Message(MessageHud.MessageType.Center, this.m_refusalMessage, 0, (Sprite)null);
             return false;
         }
 
