@@ -96,8 +96,8 @@ public class RaisedThrall : MonoBehaviour
         {
             if ((UnityEngine.Object)this.m_nview == (UnityEngine.Object)null || !this.m_nview.IsValid())
                 return new Vector3?();
-            var vec3 = this.m_nview.GetZDO().GetVec3(RaisedThrall.KeyWaitPoint, Vector3.zero);
-            return !(vec3 == Vector3.zero) ? new Vector3?(vec3) : new Vector3?();
+            var point = this.m_nview.GetZDO().GetVec3(RaisedThrall.KeyWaitPoint, Vector3.zero);
+            return !(point == Vector3.zero) ? new Vector3?(point) : new Vector3?();
         }
     }
 
@@ -127,8 +127,8 @@ public class RaisedThrall : MonoBehaviour
         {
             if ((UnityEngine.Object)this.m_nview == (UnityEngine.Object)null || !this.m_nview.IsValid())
                 return new Vector3?();
-            var vec3 = this.m_nview.GetZDO().GetVec3(RaisedThrall.KeyAnchor, Vector3.zero);
-            return !(vec3 == Vector3.zero) ? new Vector3?(vec3) : new Vector3?();
+            var point = this.m_nview.GetZDO().GetVec3(RaisedThrall.KeyAnchor, Vector3.zero);
+            return !(point == Vector3.zero) ? new Vector3?(point) : new Vector3?();
         }
     }
 
@@ -661,9 +661,9 @@ public class RaisedThrall : MonoBehaviour
     /// </summary>
     public static bool IsTauntEmote(string emote)
     {
-        var nullable = RaisedThrall.OrderOfEmote(emote);
+        var emoteOrder = RaisedThrall.OrderOfEmote(emote);
         var order = RaisedThrall.Order.Follow;
-        return nullable.GetValueOrDefault() == order && nullable.HasValue;
+        return emoteOrder.GetValueOrDefault() == order && emoteOrder.HasValue;
     }
 
     /// <summary>
