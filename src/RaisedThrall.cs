@@ -662,8 +662,7 @@ public class RaisedThrall : MonoBehaviour
     public static bool IsTauntEmote(string emote)
     {
         var emoteOrder = RaisedThrall.OrderOfEmote(emote);
-        var order = RaisedThrall.Order.Follow;
-        return emoteOrder.GetValueOrDefault() == order && emoteOrder.HasValue;
+        return emoteOrder.GetValueOrDefault() == RaisedThrall.Order.Follow && emoteOrder.HasValue;
     }
 
     /// <summary>
