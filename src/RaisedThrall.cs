@@ -605,7 +605,7 @@ public class RaisedThrall : MonoBehaviour
             if ((UnityEngine.Object)thrall == (UnityEngine.Object)null || !thrall.MayBeCommandedBy(player))
                 continue;
             // Only thralls within taunt range hear the order.
-            if ((double)Vector3.SqrMagnitude(character.transform.position - player.transform.position) > 30.0 * 30.0)
+            if ((double)Vector3.SqrMagnitude(character.transform.position - player.transform.position) > RaisedThrall.TauntRange * RaisedThrall.TauntRange)
                 continue;
 
             // A thrall following another player reads as not following here. Follow therefore
