@@ -22,12 +22,12 @@ public static class RaisedThrallInteractPatch
         if ((UnityEngine.Object) __instance != (UnityEngine.Object) Player.m_localPlayer)
             return true;
 
-        var anchor = go.GetComponentInParent<RaisedThrall>();
+        var thrall = go.GetComponentInParent<RaisedThrall>();
         // Anything that is not a thrall keeps its own interaction.
-        if ((UnityEngine.Object) anchor == (UnityEngine.Object) null)
+        if ((UnityEngine.Object) thrall == (UnityEngine.Object) null)
             return true;
 
-        anchor.ToggleCommand(__instance);
+        thrall.ToggleCommand(__instance);
         // Returning false stops Harmony from running Player.Interact, so the usual interaction
         // never happens.
         return false;
