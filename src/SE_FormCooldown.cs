@@ -14,7 +14,7 @@ namespace RacesOfValheim
 		{
 			base.Stop();
 			if ((UnityEngine.Object)Player.m_localPlayer != (UnityEngine.Object)null && FenrirConfig.ReadyMessage.Value)
-				((Character)Player.m_localPlayer).Message((MessageHud.MessageType)2, ModText.Get("rov_msg_fenrir_ready", new object[] { m_name }), 0, (Sprite)null);
+				((Character)Player.m_localPlayer).Message(MessageHud.MessageType.Center, ModText.Get("rov_msg_fenrir_ready", new object[] { m_name }), 0, (Sprite)null);
 		}
 	}
 }
