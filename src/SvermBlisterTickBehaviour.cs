@@ -76,12 +76,12 @@ public class SvermBlisterTickBehaviour : MonoBehaviour
             if (target.IsTamed()) continue;             // tamed creatures are spared
             if (!struck.Add(target)) continue;
 
-            HitData hit2 = new HitData();
-            hit2.m_damage = blast;
-            hit2.m_point = target.GetCenterPoint();
-            hit2.m_dir = (target.transform.position - at).normalized;
-            hit2.SetAttacker(m_character);
-            target.Damage(hit2);
+            HitData blastHit = new HitData();
+            blastHit.m_damage = blast;
+            blastHit.m_point = target.GetCenterPoint();
+            blastHit.m_dir = (target.transform.position - at).normalized;
+            blastHit.SetAttacker(m_character);
+            target.Damage(blastHit);
         }
 
         // A bound Tick dies through its thrall; without one its health is simply zeroed.
