@@ -61,7 +61,7 @@ namespace RacesOfValheim
             }
             // The clone keeps the rotate row's layout and key icon, and stays under the same
             // parent with local placement.
-            GameObject row = (GameObject)UnityEngine.Object.Instantiate(
+            GameObject row = UnityEngine.Object.Instantiate(
                 rotate.gameObject, rotate.parent, false);
             row.name = "RoV_scale";
             // The index of the rotate row plus one puts the copy directly after it in the parent's
