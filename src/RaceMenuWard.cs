@@ -23,8 +23,8 @@ namespace RacesOfValheim
                 return;
             }
 
-            var pa = prefab.GetComponent<PrivateArea>();
-            if (pa != null) Object.DestroyImmediate(pa);
+            var privateArea = prefab.GetComponent<PrivateArea>();
+            if (privateArea != null) Object.DestroyImmediate(privateArea);
 
             var piece = prefab.GetComponent<Piece>();
             if (piece != null)
