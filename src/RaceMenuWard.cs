@@ -103,7 +103,7 @@ namespace RacesOfValheim
                 result = p;
                 return true;
             }
-            result = centre + new Vector3(0f, 0f, -14f);
+            result = centre + new Vector3(0f, 0f, -SpawnRadius);
             result.y = ZoneSystem.instance.GetGroundHeight(result);
             return true;
         }
