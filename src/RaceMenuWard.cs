@@ -131,7 +131,7 @@ namespace RacesOfValheim
             var progression = BossProgressionManager.UsePersonalProgression ? ModText.Get("rov_hover_ward_personal") : ModText.Get("rov_hover_ward_world");
             int state = BossProgressionManager.GetCurrentProgressionState();
             string currentBoss = BossProgressionManager.GetBossTokenForState(state);
-            return ModText.Get("rov_hover_ward_race_menu_ward_progression_open", progression, currentBoss, state, 8);
+            return ModText.Get("rov_hover_ward_race_menu_ward_progression_open", progression, currentBoss, state, BossProgressionManager.MaxState);
         }
 
         public bool Interact(Humanoid user, bool hold, bool alt)

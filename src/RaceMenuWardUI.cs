@@ -99,9 +99,9 @@ namespace RacesOfValheim
             bool usingPersonal = BossProgressionManager.UsePersonalProgression;
 
             string worldText = string.Format("World: {0} ({1}/{2})",
-                BossProgressionManager.GetBossNameForState(world), world, 8);
+                BossProgressionManager.GetBossNameForState(world), world, BossProgressionManager.MaxState);
             string personalText = string.Format("Personal: {0} ({1}/{2})",
-                BossProgressionManager.GetBossNameForState(personal), personal, 8);
+                BossProgressionManager.GetBossNameForState(personal), personal, BossProgressionManager.MaxState);
 
             if (usingPersonal)
                 personalText = "> " + personalText + " <";

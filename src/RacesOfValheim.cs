@@ -212,7 +212,7 @@ namespace RacesOfValheim
 
             int progressionState = BossProgressionManager.GetCurrentProgressionState();
             string defeatedToken = BossProgressionManager.GetBossTokenForState(progressionState);
-            const int maxState = 8;
+            const int maxState = BossProgressionManager.MaxState;
             if (clearedPersonal)
                 summary = ModText.Get("rov_msg_core_progression_reset", defeatedToken, progressionState, maxState);
             else if (BossProgressionManager.UsePersonalProgression)

@@ -297,8 +297,8 @@ namespace RacesOfValheim
         {
             // State 0 is treated as state 1, so even the weakest skeleton gets the 25 health meal
             // set.
-            if (state < 1) state = 1;
-            if (state > 8) state = 8;
+            if (state < BossProgressionManager.MinState) state = BossProgressionManager.MinState;
+            if (state > BossProgressionManager.MaxState) state = BossProgressionManager.MaxState;
             if (cachedRealFoods[state] != null) return cachedRealFoods[state];
 
             // Called before the item database exists, this returns null without caching, so the

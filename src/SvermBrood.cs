@@ -437,7 +437,7 @@ namespace RacesOfValheim
 
         public static float GetArmor(int state)
         {
-            state = Mathf.Clamp(state, 1, 8);
+            state = Mathf.Clamp(state, BossProgressionManager.MinState, BossProgressionManager.MaxState);
             if (armorCached[state])
             {
                 return armorCache[state];
@@ -543,7 +543,7 @@ namespace RacesOfValheim
 
         public static Color GetTint(int state)
         {
-            state = Mathf.Clamp(state, 1, 8);
+            state = Mathf.Clamp(state, BossProgressionManager.MinState, BossProgressionManager.MaxState);
             return SvermConfig.CarapaceTintByState[state];
         }
     }
@@ -642,7 +642,7 @@ namespace RacesOfValheim
 
         public static float GetDamagePercent(int state)
         {
-            state = Mathf.Clamp(state, 1, 8);
+            state = Mathf.Clamp(state, BossProgressionManager.MinState, BossProgressionManager.MaxState);
             return SvermConfig.ClawDamagePercentByState[state];
         }
 
