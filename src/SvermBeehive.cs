@@ -74,11 +74,11 @@ public static class SvermBeehive
         float faster = originalSecPerUnit[hive] / SvermConfig.BeehiveSpeedMultiplier;
         if (!Mathf.Approximately(hive.m_secPerUnit, faster)) hive.m_secPerUnit = faster;
 
-        int bigger = Mathf.RoundToInt(4f * SvermConfig.BeehiveCapacityMultiplier);
+        int bigger = Mathf.RoundToInt(SvermConfig.BeehiveBaseMaxHoney * SvermConfig.BeehiveCapacityMultiplier);
         if (hive.m_maxHoney != bigger) hive.m_maxHoney = bigger;
 
         // Royal jelly from progression state six on, honey before that.
-        string wanted = BossProgressionManager.GetCurrentProgressionState() >= 6 ? "RoyalJelly" : "Honey";
+        string wanted = BossProgressionManager.GetCurrentProgressionState() >= SvermConfig.RoyalJellyHiveState ? "RoyalJelly" : "Honey";
         if (hive.m_honeyItem == null || hive.m_honeyItem.gameObject.name != wanted)
         {
             ItemDrop honey = PrefabManager.Cache.GetPrefab<ItemDrop>(wanted);

@@ -103,7 +103,7 @@ public static class SvermBlisterTick
     }
 
     /// <summary>What a Blister Tick's blast is, for the nest's building stage - read once from the two vanilla blob blasts.</summary>
-    public static HitData.DamageTypes BlastFor(int stage) => stage < 3 ? earlyDamage : lateDamage;
+    public static HitData.DamageTypes BlastFor(int stage) => stage < SvermConfig.TickLateBlastStage ? earlyDamage : lateDamage;
 
     /// <summary>
     /// The metres from the Tick's centre a burst spreads - the vanilla blob's blasts' own radius,

@@ -286,7 +286,7 @@ namespace RacesOfValheim
 
         public static int Cap(Transform nest)
         {
-            return 5 + SvermHiveStage.Of(nest);
+            return SvermConfig.EggCapBase + SvermHiveStage.Of(nest);
         }
 
         public static int Count(Transform nest)
@@ -496,7 +496,7 @@ namespace RacesOfValheim
         /// </summary>
         public static float GetEitrRegenBonus(int state)
         {
-            if (state < 6)
+            if (state < SvermConfig.EitrSacsState)
             {
                 return 0f;
             }

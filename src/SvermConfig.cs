@@ -354,7 +354,7 @@ namespace RacesOfValheim
                 "Metres around a nest that count as its aura. It is one circle doing three jobs: which beehives get taken over, how far a Hive Market may " +
                 "stand from its nest, and how far a market looks to find one. Takes effect immediately - beehives that fall outside a shrunk aura simply " +
                 "stop being swept, but a market already built stays where it is.");
-            NestMaxValue = config.Bind("Sverm - Colony Caps", "Nests per Radius", 2,
+            NestMaxValue = config.Bind("Sverm - Colony Caps", "Nests per Radius", SvermConfig.HiveDensityMax,
                 "How many Brood Mounds may stand within 'Nest Spacing Radius' of each other. The default pair, over the default radius, is two nests per square mile. " +
                 "Minimum 1 - for practical purposes 'no limit' is a large number here, not zero. Only checked when a nest is PLACED: lowering it leaves nests already standing where they are.");
             NestRadiusValue = config.Bind("Sverm - Colony Caps", "Nest Spacing Radius", SvermConfig.HiveDensityRadius,
@@ -421,7 +421,7 @@ namespace RacesOfValheim
         }
         public static int NestMax
         {
-            get { int v = NestMaxValue?.Value ?? 2; return v < 1 ? 1 : v; }
+            get { int v = NestMaxValue?.Value ?? SvermConfig.HiveDensityMax; return v < 1 ? 1 : v; }
         }
         public static float ChestRange => WorkerChestRangeValue?.Value ?? SvermConfig.WorkerChestRange;
         public static bool WorkerDebug => WorkerDebugValue?.Value ?? false;

@@ -159,7 +159,7 @@ namespace RacesOfValheim
             string prefab = item.m_dropPrefab != null ? item.m_dropPrefab.name : null;
             if (string.IsNullOrEmpty(prefab))
                 return null;
-            if (gatedSeeds.Contains(prefab) && state < 3)
+            if (gatedSeeds.Contains(prefab) && state < SvermConfig.SeedsEdibleState)
                 return null;
 
             return meals.TryGetValue(prefab, out string clone) ? clone : null;

@@ -130,7 +130,7 @@ namespace RacesOfValheim
                         ModText.Get("rov_msg_sverm_only_sverm_can_raise_hive"), 0, null);
                     return false;
                 }
-                if (BossProgressionManager.GetCurrentProgressionState() < 3)
+                if (BossProgressionManager.GetCurrentProgressionState() < SvermConfig.HiveUnlockState)
                 {
                     player.Message(MessageHud.MessageType.Center,
                         ModText.Get("rov_msg_sverm_colony_will_not_wake_until"), 0, null);
