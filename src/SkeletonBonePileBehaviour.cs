@@ -92,7 +92,7 @@ namespace RacesOfValheim
             }
             else if (name == "BoneFragments")
             {
-                capacity = (TotalCap() - PaidSlots()) * 20
+                capacity = (TotalCap() - PaidSlots()) * SkeletonBonePile.BonesPerSlot
                          - m_nview.GetZDO().GetInt(KeyBones, 0);
             }
             else
@@ -165,7 +165,7 @@ namespace RacesOfValheim
                 return false;
             }
 
-            if (BossProgressionManager.GetCurrentProgressionState() < 4)
+            if (BossProgressionManager.GetCurrentProgressionState() < SkeletonBonePile.UpgradeProgressionState)
             {
                 player.Message(MessageHud.MessageType.Center, ModText.Get(
                     "rov_msg_skeleton_skull_will_not_wake_something"));
@@ -195,9 +195,9 @@ namespace RacesOfValheim
 
             int bones = m_nview.GetZDO().GetInt(KeyBones, 0) + count;
             // A slot pays out once a full 20 bones go in; leftover carries toward the next.
-            while (bones >= 20 && PaidSlots() < TotalCap())
+            while (bones >= SkeletonBonePile.BonesPerSlot && PaidSlots() < TotalCap())
             {
-                bones -= 20;
+                bones -= SkeletonBonePile.BonesPerSlot;
                 // Melee first, then the bows.
                 if (GetSlots("SkeletonMelee") < MeleeCap()) SetSlots("SkeletonMelee", GetSlots("SkeletonMelee") + 1);
                 else SetSlots("SkeletonRanged", GetSlots("SkeletonRanged") + 1);
@@ -295,10 +295,10 @@ namespace RacesOfValheim
 
         public bool IsUpgraded() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(KeyUpgraded, false);
 
-        int MeleeCap()         => IsUpgraded() ? 5 : 4;
-        int RangedCap()        => IsUpgraded() ? 5 : 4;
-        int RancidCap()        => IsUpgraded() ? 2 : 0;
-        float RespawnSeconds() => IsUpgraded() ? 15f : 20f;
+        int MeleeCap()         => IsUpgraded() ? SkeletonBonePile.MeleeSlotsUpgraded : SkeletonBonePile.MeleeSlots;
+        int RangedCap()        => IsUpgraded() ? SkeletonBonePile.RangedSlotsUpgraded : SkeletonBonePile.RangedSlots;
+        int RancidCap()        => IsUpgraded() ? SkeletonBonePile.RancidSlotsUpgraded : SkeletonBonePile.RancidSlots;
+        float RespawnSeconds() => IsUpgraded() ? SkeletonBonePile.RespawnSecondsUpgraded : SkeletonBonePile.RespawnSeconds;
 
         /// <summary>Slots the Skeleton has paid for.</summary>
         int PaidSlots() => GetSlots("SkeletonMelee") + GetSlots("SkeletonRanged");
@@ -319,7 +319,7 @@ namespace RacesOfValheim
             int bones = m_nview.GetZDO().GetInt(KeyBones, 0);
             int toNextSlot = TotalCap() - PaidSlots();
             text += toNextSlot > 0
-                ? ModText.Get("rov_hover_skeleton_bone_toward_next_places", bones, 20, toNextSlot)
+                ? ModText.Get("rov_hover_skeleton_bone_toward_next_places", bones, SkeletonBonePile.BonesPerSlot, toNextSlot)
                 : ModText.Get("rov_hover_skeleton_every_place_bought");
 
             if (m_respawnTimer > 0f)
