@@ -81,14 +81,14 @@ namespace RacesOfValheim
             new Entry { Race = "Dvergar", Label = "Runic Ping", Key = () => DvergarConfigManagement.RunicPingKey, Icon = "TrophyDvergr" },
             new Entry { Race = "Dvergar", Label = "Runic Overcharge", Key = () => DvergarConfigManagement.RunicOverchargeKey, Icon = "Eitr" },
 
-            new Entry { Race = "Alfar", Label = "Skrid (Blink)", Key = () => AlfarPowerConfig.SkridKey, Icon = "Eitr", Available = p => BossProgressionManager.GetCurrentProgressionState() >= 2 },
-            new Entry { Race = "Alfar", Label = "Mining Drones", Key = () => AlfarPowerConfig.GrafvaettirKey, Icon = "TrophyDeathsquito", Available = p => BossProgressionManager.GetCurrentProgressionState() >= 2 },
-            new Entry { Race = "Alfar", Label = "Kall (Telekinesis)", Key = () => AlfarPowerConfig.KallKey, Icon = "Thunderstone", Available = p => BossProgressionManager.GetCurrentProgressionState() >= 4 },
-            new Entry { Race = "Alfar", Label = "Ljosstorm", Key = () => AlfarPowerConfig.LjosstormKey, Icon = "OrbThunderBlood", Available = p => BossProgressionManager.GetCurrentProgressionState() >= 5 },
-            new Entry { Race = "Alfar", Label = "Kyrr (Stasis)", Key = () => AlfarPowerConfig.KyrrKey, Icon = "FreezeGland", Available = p => BossProgressionManager.GetCurrentProgressionState() >= 7 },
-            new Entry { Race = "Alfar", Label = "Sameining (Archon)", Key = () => AlfarPowerConfig.SameiningKey, Icon = "TrophyFader", Available = p => BossProgressionManager.GetCurrentProgressionState() >= 8 },
+            new Entry { Race = "Alfar", Label = "Skrid (Blink)", Key = () => AlfarPowerConfig.SkridKey, Icon = "Eitr", Available = p => BossProgressionManager.GetCurrentProgressionState() >= AlfarPowerConfig.SkridState },
+            new Entry { Race = "Alfar", Label = "Mining Drones", Key = () => AlfarPowerConfig.GrafvaettirKey, Icon = "TrophyDeathsquito", Available = p => BossProgressionManager.GetCurrentProgressionState() >= AlfarPowerConfig.GrafvaettirState },
+            new Entry { Race = "Alfar", Label = "Kall (Telekinesis)", Key = () => AlfarPowerConfig.KallKey, Icon = "Thunderstone", Available = p => BossProgressionManager.GetCurrentProgressionState() >= AlfarPowerConfig.KallState },
+            new Entry { Race = "Alfar", Label = "Ljosstorm", Key = () => AlfarPowerConfig.LjosstormKey, Icon = "OrbThunderBlood", Available = p => BossProgressionManager.GetCurrentProgressionState() >= AlfarPowerConfig.LjosstormState },
+            new Entry { Race = "Alfar", Label = "Kyrr (Stasis)", Key = () => AlfarPowerConfig.KyrrKey, Icon = "FreezeGland", Available = p => BossProgressionManager.GetCurrentProgressionState() >= AlfarPowerConfig.KyrrState },
+            new Entry { Race = "Alfar", Label = "Sameining (Archon)", Key = () => AlfarPowerConfig.SameiningKey, Icon = "TrophyFader", Available = p => BossProgressionManager.GetCurrentProgressionState() >= AlfarPowerConfig.SameiningState },
             new Entry { Race = "Alfar", Label = "Eitr Shield", Key = () => AlfarPowerConfig.ToggleShieldKey, Icon = "Eitr", Run = AlfarPowers.ToggleShield, State = () => AlfarPowerConfig.ShieldEnabled.Value },
-            new Entry { Race = "Alfar", Label = "Utsog", Key = () => AlfarPowerConfig.ToggleUtsogKey, Icon = "Eitr", Run = AlfarPowers.ToggleUtsog, State = () => AlfarPowerConfig.UtsogEnabled.Value, Available = p => BossProgressionManager.GetCurrentProgressionState() >= 3 },
+            new Entry { Race = "Alfar", Label = "Utsog", Key = () => AlfarPowerConfig.ToggleUtsogKey, Icon = "Eitr", Run = AlfarPowers.ToggleUtsog, State = () => AlfarPowerConfig.UtsogEnabled.Value, Available = p => BossProgressionManager.GetCurrentProgressionState() >= AlfarPowerConfig.UtsogState },
 
             new Entry { Race = "Sverm", Label = "Ravager Strain", Key = () => SvermConfigManagement.RavagerKey, Icon = "TrophySeekerBrute" },
 
