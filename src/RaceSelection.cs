@@ -111,8 +111,8 @@ namespace RacesOfValheim
         /// </summary>
         public static void AddGroup(IRadialConfig back, RadialBase radial, List<RadialMenuElement> elements)
         {
-            Player m_localPlayer = Player.m_localPlayer;
-            if (m_localPlayer == null || radial == null || elements == null)
+            Player localPlayer = Player.m_localPlayer;
+            if (localPlayer == null || radial == null || elements == null)
             {
                 return;
             }
@@ -123,8 +123,8 @@ namespace RacesOfValheim
 
             // "Human" matches no race-specific entry, so only the shared claw entry can appear for
             // it.
-            string race = RaceOf(m_localPlayer);
-            List<Entry> shown = For(m_localPlayer, race);
+            string race = RaceOf(localPlayer);
+            List<Entry> shown = For(localPlayer, race);
             if (shown.Count == 0)
             {
                 return;
