@@ -161,10 +161,10 @@ namespace RacesOfValheim
             // Remove permanent Furling burning
             FurlingFireAbility.RemovePermanentBurning(localPlayer);
 
-            ZNetView nzview = localPlayer.GetComponent<ZNetView>();
-            if (nzview != null && nzview.IsValid())
+            ZNetView nview = localPlayer.GetComponent<ZNetView>();
+            if (nview != null && nview.IsValid())
             {
-                nzview.GetZDO().Set("RacesOfValheim_Race", "Human");
+                nview.GetZDO().Set("RacesOfValheim_Race", "Human");
             }
 
             RaceItemCleanup.PurgeForeignRaceItems(localPlayer);
@@ -408,10 +408,10 @@ namespace RacesOfValheim
 
         private Sprite GetHumanIcon()
         {
-            var cluboObj = PrefabManager.Cache.GetPrefab<ItemDrop>("Club")?.gameObject;
-            if (cluboObj != null)
+            var clubObj = PrefabManager.Cache.GetPrefab<ItemDrop>("Club")?.gameObject;
+            if (clubObj != null)
             {
-                ItemDrop itemDrop = cluboObj.GetComponent<ItemDrop>();
+                ItemDrop itemDrop = clubObj.GetComponent<ItemDrop>();
                 if (itemDrop != null && itemDrop.m_itemData.m_shared.m_icons.Length > 0) return itemDrop.m_itemData.m_shared.m_icons[0];
             }
             return null;
