@@ -58,17 +58,17 @@ namespace RacesOfValheim
 
             harmony.PatchAll();
 
-            FenrirRace gameObject = base.gameObject.AddComponent<FenrirRace>();
-            SkadiRace gameObject2 = base.gameObject.AddComponent<SkadiRace>();
-            SkeletonRace gameObject3 = base.gameObject.AddComponent<SkeletonRace>();
-            AswidRace gameObject4 = base.gameObject.AddComponent<AswidRace>();
-            FurlingRace gameObject5 = base.gameObject.AddComponent<FurlingRace>();
-            TrolRace gameObject6 = base.gameObject.AddComponent<TrolRace>();
-            DraughRace gameObject7 = base.gameObject.AddComponent<DraughRace>();
-            DvergarRace gameObject8 = base.gameObject.AddComponent<DvergarRace>();
-            TrentaRace gameObject9 = base.gameObject.AddComponent<TrentaRace>();
-            SvermRace gameObject10 = base.gameObject.AddComponent<SvermRace>();
-            RaceCaveBuilding gameObject11 = base.gameObject.AddComponent<RaceCaveBuilding>();
+            base.gameObject.AddComponent<FenrirRace>();
+            base.gameObject.AddComponent<SkadiRace>();
+            base.gameObject.AddComponent<SkeletonRace>();
+            base.gameObject.AddComponent<AswidRace>();
+            base.gameObject.AddComponent<FurlingRace>();
+            base.gameObject.AddComponent<TrolRace>();
+            base.gameObject.AddComponent<DraughRace>();
+            base.gameObject.AddComponent<DvergarRace>();
+            base.gameObject.AddComponent<TrentaRace>();
+            base.gameObject.AddComponent<SvermRace>();
+            base.gameObject.AddComponent<RaceCaveBuilding>();
 
             PrefabManager.OnVanillaPrefabsAvailable += CreateAllModAssets;
 
