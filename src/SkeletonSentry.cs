@@ -193,9 +193,9 @@ namespace RacesOfValheim
             GameObject sentry = Instantiate(sentryPrefab, transform.position, transform.rotation);
 
             // Tamed so it stays friendly to players.
-            MonsterAI sandboxed = sentry.GetComponent<MonsterAI>();
-            if (sandboxed != null)
-                sandboxed.MakeTame();
+            MonsterAI monsterAI = sentry.GetComponent<MonsterAI>();
+            if (monsterAI != null)
+                monsterAI.MakeTame();
 
             Character character = sentry.GetComponent<Character>();
             if (character != null)
