@@ -221,8 +221,8 @@ namespace RacesOfValheim
             piece.m_icon = BorrowIcon("TrophySkeleton");
 
             // The workbench's placement effect replaces the cloned one.
-            var chant = PrefabManager.Cache.GetPrefab<Piece>("piece_workbench");
-            if (chant != null && chant.m_placeEffect != null) piece.m_placeEffect = chant.m_placeEffect;
+            var workbench = PrefabManager.Cache.GetPrefab<Piece>("piece_workbench");
+            if (workbench != null && workbench.m_placeEffect != null) piece.m_placeEffect = workbench.m_placeEffect;
 
             PieceManager.Instance.AddPiece(new CustomPiece(pile, fixReference: false, new PieceConfig
             {
