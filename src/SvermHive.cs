@@ -202,9 +202,9 @@ namespace RacesOfValheim
                 new Vector3(0f, height, 0f), Quaternion.identity, size, "Sverm");
             holder.layer = prefab.layer;
 
-            var center = holder.AddComponent<SphereCollider>();
-            center.center = new Vector3(0f, size * 0.5f, 0f);
-            center.radius = size * 0.5f;
+            var collider = holder.AddComponent<SphereCollider>();
+            collider.center = new Vector3(0f, size * 0.5f, 0f);
+            collider.radius = size * 0.5f;
 
             holder.AddComponent<T>();
         }
