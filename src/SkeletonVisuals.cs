@@ -54,8 +54,8 @@ namespace RacesOfValheim
                 string race = zNetView.GetZDO().GetString("RacesOfValheim_Race", "");
                 if (!string.IsNullOrEmpty(race)) return race;
             }
-            if (player.m_customData != null && player.m_customData.TryGetValue("Race", out string loc))
-                return loc;
+            if (player.m_customData != null && player.m_customData.TryGetValue("Race", out string savedRace))
+                return savedRace;
             return "Human";
         }
 
