@@ -281,9 +281,9 @@ namespace RacesOfValheim
 
             int state = BossProgressionManager.GetCurrentProgressionState();
 
-            TrentaAbilities.TickHornetsNest(player, IsTrenta() && !player.IsDead() && state >= 7);
+            TrentaAbilities.TickHornetsNest(player, IsTrenta() && !player.IsDead() && state >= TrentaConfig.HornetsNestUnlockState);
 
-            if (!IsTrenta() || player.IsDead() || state < 8)
+            if (!IsTrenta() || player.IsDead() || state < TrentaConfig.MuspellUnlockState)
             {
                 TrentaMuspell.ForceRevert(player);
             }

@@ -26,11 +26,11 @@ namespace RacesOfValheim
             if (!RaceInput.Allowed)
                 return;
 
-            if (state >= 3 && RaceInput.IsDownIgnoringHeldKeys(TrentaConfigManagement.PurpleRainKey.Value))
+            if (state >= TrentaConfig.PurpleRainUnlockState && RaceInput.IsDownIgnoringHeldKeys(TrentaConfigManagement.PurpleRainKey.Value))
                 TryPurpleRain(player);
-            if (state >= 6 && RaceInput.IsDownIgnoringHeldKeys(TrentaConfigManagement.PortalKey.Value))
+            if (state >= TrentaConfig.PortalUnlockState && RaceInput.IsDownIgnoringHeldKeys(TrentaConfigManagement.PortalKey.Value))
                 TryOpenPortal(player);
-            if (state >= 8 && RaceInput.IsDownIgnoringHeldKeys(TrentaConfigManagement.MuspellKey.Value))
+            if (state >= TrentaConfig.MuspellUnlockState && RaceInput.IsDownIgnoringHeldKeys(TrentaConfigManagement.MuspellKey.Value))
                 TrentaMuspell.Toggle(player);
         }
 

@@ -246,7 +246,7 @@ namespace RacesOfValheim
             }
 
             // Only progression state 3 - the fall - allows placing it.
-            if (BossProgressionManager.GetCurrentProgressionState() < 3)
+            if (BossProgressionManager.GetCurrentProgressionState() < TrentaConfig.ElderRootUnlockState)
             {
                 __instance.Message(MessageHud.MessageType.Center,
                     ModText.Get("rov_msg_trenta_elder_has_not_fallen_yet"), 0, null);
