@@ -24,7 +24,7 @@ namespace RacesOfValheim
 
                 if (TrentaConfig.AwakenedSeedFoodByRawPrefab.TryGetValue(name, out var seedData))
                 {
-                    if (BossProgressionManager.GetCurrentProgressionState() < 2) return true;
+                    if (BossProgressionManager.GetCurrentProgressionState() < TrentaConfig.EikthyrDefeatedState) return true;
 
                     GameObject awakenedPrefab = ObjectDB.instance.GetItemPrefab(seedData.AwakenedPrefabName);
                     if (awakenedPrefab == null)

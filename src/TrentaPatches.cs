@@ -84,7 +84,7 @@ namespace RacesOfValheim
                     return;
                 }
 
-                swimStaminaWaived = TrentaRace.IsTrenta() && BossProgressionManager.GetCurrentProgressionState() >= 4;
+                swimStaminaWaived = TrentaRace.IsTrenta() && BossProgressionManager.GetCurrentProgressionState() >= TrentaConfig.BonemassDefeatedState;
             }
 
             public static void Postfix(Player __instance)
@@ -135,7 +135,7 @@ namespace RacesOfValheim
                     return true;
                 }
 
-                if (BossProgressionManager.GetCurrentProgressionState() < 4)
+                if (BossProgressionManager.GetCurrentProgressionState() < TrentaConfig.BonemassDefeatedState)
                 {
                     return true;
                 }
@@ -159,7 +159,7 @@ namespace RacesOfValheim
                     return;
                 }
 
-                if (BossProgressionManager.GetCurrentProgressionState() < 5)
+                if (BossProgressionManager.GetCurrentProgressionState() < TrentaConfig.ModerDefeatedState)
                 {
                     return;
                 }

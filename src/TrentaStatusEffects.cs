@@ -38,7 +38,7 @@ namespace RacesOfValheim
                 }
             };
 
-            if (BossProgressionManager.GetCurrentProgressionState() >= 4)
+            if (BossProgressionManager.GetCurrentProgressionState() >= TrentaConfig.BonemassDefeatedState)
             {
                 m_mods.Add(new HitData.DamageModPair
                 {
@@ -64,7 +64,7 @@ namespace RacesOfValheim
                 return;
             }
 
-            if (BossProgressionManager.GetCurrentProgressionState() < 5)
+            if (BossProgressionManager.GetCurrentProgressionState() < TrentaConfig.ModerDefeatedState)
             {
                 return;
             }
