@@ -160,9 +160,9 @@ public static class TrentaComposter
             comps.m_addedEffects = fermenterI.m_addedEffects;
             comps.m_tapEffects = fermenterI.m_tapEffects;
             comps.m_spawnEffects = fermenterI.m_spawnEffects;
-            comps.m_capacity = 100f;
-            comps.m_compostSeconds = 2400f;
-            comps.m_yield = 20;
+            comps.m_capacity = TrentaConfig.ComposterCapacity;
+            comps.m_compostSeconds = TrentaConfig.ComposterCompostSeconds;
+            comps.m_yield = TrentaConfig.ComposterYield;
             // Every Switch in the clone goes.
             foreach (var s in clone.GetComponentsInChildren<Switch>(includeInactive: true))
                 if (s != null) UnityEngine.Object.DestroyImmediate(s);
@@ -171,7 +171,7 @@ public static class TrentaComposter
             comps.m_switch.m_name = "$rov_piece_trenta_composter_name";
         }
         AswidBloodRefinery.StripOffensive(clone, "TrentaComposter");
-        clone.transform.localScale = Vector3.one * 0.85f;
+        clone.transform.localScale = Vector3.one * TrentaConfig.ComposterScale;
         BuildRotVfx(clone.transform);
         var piece = clone.GetComponent<Piece>();
         if (piece != null)
