@@ -42,7 +42,7 @@ namespace RacesOfValheim
             if (model != null)
             {
                 ModelBorrow.Attach(root.transform, "RootModel", model,
-                    Vector3.zero, Quaternion.identity, 2.7f, "Trenta");
+                    Vector3.zero, Quaternion.identity, TrentaConfig.ElderRootModelSize, "Trenta");
             }
 
             // StripLife runs after the model is attached, and before our own behaviour is added.
@@ -85,8 +85,8 @@ namespace RacesOfValheim
                 Icon = icon,
                 Requirements = new[]
                 {
-                    new RequirementConfig("Guck", 5, 0, true),
-                    new RequirementConfig("FineWood", 10, 0, true),
+                    new RequirementConfig("Guck", TrentaConfig.ElderRootRecipeGuckAmount, 0, true),
+                    new RequirementConfig("FineWood", TrentaConfig.ElderRootRecipeFineWoodAmount, 0, true),
                 },
             };
             PieceManager.Instance.AddPiece(new CustomPiece(root, false, config));
