@@ -20,8 +20,8 @@ namespace RacesOfValheim
             RegisterPiece();
 
             PieceDensityLimit.Register("TrentaHeartwoodGrove",
-                PieceDensityLimit.RadiusForArea(1.6f),
-                10, "rov_msg_build_limit_trenta_grove");
+                PieceDensityLimit.RadiusForArea(TrentaConfig.GroveDensityAreaKm2),
+                TrentaConfig.GroveMaxInRange, "rov_msg_build_limit_trenta_grove");
         }
 
         private static void RegisterSeed()
@@ -54,7 +54,7 @@ namespace RacesOfValheim
             seedRecipe.CraftingStation = "piece_preptable";
             seedRecipe.Requirements = new[]
             {
-                new RequirementConfig("Fertilizer", 20, 0, true),
+                new RequirementConfig("Fertilizer", TrentaConfig.GroveSeedFertilizerCost, 0, true),
                 new RequirementConfig("RotSeed", 1, 0, true),
                 new RequirementConfig("YggdrasilWood", 10, 0, true),
             };
@@ -81,7 +81,7 @@ namespace RacesOfValheim
             GroveBehaviour grove = pieceObject.AddComponent<GroveBehaviour>();
             grove.m_container = container;
             grove.m_youngModel = BuildModel(pieceObject.transform, "GroveYoung", "Beech_Sapling", 1f);
-            grove.m_grownModel = BuildModel(pieceObject.transform, "GroveGrown", "YggaShoot_small1", 1f);
+            grove.m_grownModel = BuildModel(pieceObject.transform, "GroveGrown", "YggaShoot_small1", TrentaConfig.GroveModelScale);
             grove.m_switch = BuildTroughSwitch(grove.m_grownModel, grove.m_youngModel);
 
             Piece piece = pieceObject.GetComponent<Piece>();
