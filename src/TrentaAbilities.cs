@@ -141,7 +141,7 @@ namespace RacesOfValheim
         private static float lastPurpleRainTime = -1000f;
         private static void TryPurpleRain(Player player)
         {
-            float cooldown = TrentaMuspell.IsTransformed ? 10f : TrentaConfig.PurpleRainCooldown;
+            float cooldown = TrentaMuspell.IsTransformed ? TrentaConfig.MuspellPurpleRainCooldown : TrentaConfig.PurpleRainCooldown;
             if (Time.time - lastPurpleRainTime < cooldown)
                 return;
             lastPurpleRainTime = Time.time;

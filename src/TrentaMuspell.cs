@@ -474,7 +474,7 @@ namespace RacesOfValheim
             TrySet(() => formAnim.SetFloat("sideway_speed", 0f));
 
             // Picks one of the form's two stomp triggers at random.
-            string slamTrigger = "stomp" + Random.Range(0, 2);
+            string slamTrigger = "stomp" + Random.Range(0, TrentaConfig.MuspellStompTriggerVariants);
             TrySet(() => formAnim.SetTrigger(slamTrigger));
 
             // Damage half a second in, then hold another half second before releasing.
