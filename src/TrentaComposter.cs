@@ -146,29 +146,29 @@ public static class TrentaComposter
             return;
         }
         {
-            var fermenterI = clone.GetComponentInChildren<Fermenter>(includeInactive: true);
-            if (fermenterI == null)
+            var fermenter = clone.GetComponentInChildren<Fermenter>(includeInactive: true);
+            if (fermenter == null)
             {
                 Logger.LogWarning("[Trenta] fermenter clone has no Fermenter; Composter not registered.");
                 return;
             }
-            var comps = fermenterI.gameObject.AddComponent<ComposterBehaviour>();
-            comps.m_topObject = fermenterI.m_topObject;
-            comps.m_fermentingObject = fermenterI.m_fermentingObject;
-            comps.m_readyObject = fermenterI.m_readyObject;
-            comps.m_outputPoint = fermenterI.m_outputPoint;
-            comps.m_addedEffects = fermenterI.m_addedEffects;
-            comps.m_tapEffects = fermenterI.m_tapEffects;
-            comps.m_spawnEffects = fermenterI.m_spawnEffects;
-            comps.m_capacity = TrentaConfig.ComposterCapacity;
-            comps.m_compostSeconds = TrentaConfig.ComposterCompostSeconds;
-            comps.m_yield = TrentaConfig.ComposterYield;
+            var composter = fermenter.gameObject.AddComponent<ComposterBehaviour>();
+            composter.m_topObject = fermenter.m_topObject;
+            composter.m_fermentingObject = fermenter.m_fermentingObject;
+            composter.m_readyObject = fermenter.m_readyObject;
+            composter.m_outputPoint = fermenter.m_outputPoint;
+            composter.m_addedEffects = fermenter.m_addedEffects;
+            composter.m_tapEffects = fermenter.m_tapEffects;
+            composter.m_spawnEffects = fermenter.m_spawnEffects;
+            composter.m_capacity = TrentaConfig.ComposterCapacity;
+            composter.m_compostSeconds = TrentaConfig.ComposterCompostSeconds;
+            composter.m_yield = TrentaConfig.ComposterYield;
             // Every Switch in the clone goes.
             foreach (var s in clone.GetComponentsInChildren<Switch>(includeInactive: true))
                 if (s != null) UnityEngine.Object.DestroyImmediate(s);
-            UnityEngine.Object.DestroyImmediate(fermenterI);
-            comps.m_switch = comps.gameObject.AddComponent<Switch>();
-            comps.m_switch.m_name = "$rov_piece_trenta_composter_name";
+            UnityEngine.Object.DestroyImmediate(fermenter);
+            composter.m_switch = composter.gameObject.AddComponent<Switch>();
+            composter.m_switch.m_name = "$rov_piece_trenta_composter_name";
         }
         AswidBloodRefinery.StripOffensive(clone, "TrentaComposter");
         clone.transform.localScale = Vector3.one * TrentaConfig.ComposterScale;
@@ -212,20 +212,20 @@ public static class TrentaComposter
         var go = new GameObject("ComposterVFX");
         go.transform.SetParent(root, false);
         go.transform.localPosition = TrentaConfig.ComposterVfxLocalPosition;
-        foreach (var psh in src.GetComponentsInChildren<ParticleSystem>(true))
+        foreach (var sourceSystem in src.GetComponentsInChildren<ParticleSystem>(true))
         {
-            if (psh == null) continue;
-            bool loop = psh.main.loop;   // only the looping cores — one-shot systems play once
+            if (sourceSystem == null) continue;
+            bool loop = sourceSystem.main.loop;   // only the looping cores — one-shot systems play once
             if (!loop) continue;
-            string lowerName = psh.gameObject.name.ToLowerInvariant();
+            string lowerName = sourceSystem.gameObject.name.ToLowerInvariant();
             if (lowerName.Contains("drip") || lowerName.Contains("drop") ||
                 lowerName.Contains("rain") || lowerName.Contains("splash"))
                 continue;
-            var ps = Object.Instantiate(psh.gameObject, go.transform);
-            ps.name = psh.gameObject.name;
-            ps.SetActive(true);
-            ps.transform.localPosition = Vector3.zero;
-            ps.transform.localRotation = psh.transform.localRotation;
+            var emitter = Object.Instantiate(sourceSystem.gameObject, go.transform);
+            emitter.name = sourceSystem.gameObject.name;
+            emitter.SetActive(true);
+            emitter.transform.localPosition = Vector3.zero;
+            emitter.transform.localRotation = sourceSystem.transform.localRotation;
         }
     }
 
