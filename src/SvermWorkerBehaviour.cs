@@ -22,7 +22,7 @@ namespace RacesOfValheim
         private Character m_character;
         private MonsterAI m_ai;
         private ZNetView m_nview;
-        private BoneServantAI m_smith;
+        private BoneServantAI m_servant;
 
         private float m_nextHomeCheck;
         private float m_nextRepair;
@@ -34,7 +34,7 @@ namespace RacesOfValheim
             m_character = GetComponent<Character>();
             m_ai = GetComponent<MonsterAI>();
             m_nview = GetComponent<ZNetView>();
-            m_smith = GetComponent<BoneServantAI>();
+            m_servant = GetComponent<BoneServantAI>();
 
             if (m_nview != null && m_nview.IsValid())
             {
@@ -105,12 +105,12 @@ namespace RacesOfValheim
                 m_ai.SetFollowTarget(null);
             }
 
-            if (m_smith == null)
+            if (m_servant == null)
             {
                 return;
             }
 
-            Vector3? anchor = m_smith.Anchor;
+            Vector3? anchor = m_servant.Anchor;
             SvermHiveBehaviour hive = anchor.HasValue
                 ? SvermHive.NearestNest(anchor.Value, 1f)
                 : SvermHive.NearestNest(transform.position, AdoptRange);
@@ -121,11 +121,11 @@ namespace RacesOfValheim
 
             if (!anchor.HasValue)
             {
-                m_smith.Bind(hive.transform.position);
+                m_servant.Bind(hive.transform.position);
             }
             float radius = SvermBrood.RingRadius(hive);
-            m_smith.m_homeDistance = radius;
-            m_smith.m_radiusBonus = radius;
+            m_servant.m_homeDistance = radius;
+            m_servant.m_radiusBonus = radius;
 
             Leash(hive.transform.position);
         }
