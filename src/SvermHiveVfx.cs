@@ -116,9 +116,9 @@ namespace RacesOfValheim
                     {
                         continue;
                     }
-                    var itsName = ps.gameObject.name.ToLowerInvariant();
-                    if (itsName.Contains("flies") || itsName.Contains("drip") || itsName.Contains("drop")
-                        || itsName.Contains("rain") || itsName.Contains("splash"))
+                    var lowerName = ps.gameObject.name.ToLowerInvariant();
+                    if (lowerName.Contains("flies") || lowerName.Contains("drip") || lowerName.Contains("drop")
+                        || lowerName.Contains("rain") || lowerName.Contains("splash"))
                     {
                         continue;
                     }
