@@ -223,7 +223,7 @@ namespace RacesOfValheim
                 }
             }
             
-            bool trulAwake = BossProgressionManager.GetCurrentProgressionState() >= 6;
+            bool fifthSlotUnlocked = BossProgressionManager.GetCurrentProgressionState() >= 6;
             bool hasExtra = TrolFoodManager.ExtraFoods.TryGetValue(player, out Player.Food extraFood) && extraFood != null;
             bool extraHalf = hasExtra && extraFood.m_time >= extraFood.m_item.m_shared.m_foodBurnTime * 0.5f;
             
@@ -231,11 +231,11 @@ namespace RacesOfValheim
             bool extraHalf5 = hasExtra5 && extraFood5.m_time >= extraFood5.m_item.m_shared.m_foodBurnTime * 0.5f;
 
             if (hasExtra && extraFood.m_item.m_shared.m_name == item.m_shared.m_name) return extraHalf;
-            if (hasExtra5 && extraFood5.m_item.m_shared.m_name == item.m_shared.m_name) return trulAwake && extraHalf5;
+            if (hasExtra5 && extraFood5.m_item.m_shared.m_name == item.m_shared.m_name) return fifthSlotUnlocked && extraHalf5;
             
             if (foods != null && foods.Count < 3) return true;
             if (!hasExtra || extraHalf) return true;
-            if (trulAwake && (!hasExtra5 || extraHalf5)) return true;
+            if (fifthSlotUnlocked && (!hasExtra5 || extraHalf5)) return true;
 
             return false;
         }
@@ -279,7 +279,7 @@ namespace RacesOfValheim
                 }
             }
 
-            bool trulAwake = BossProgressionManager.GetCurrentProgressionState() >= 6;
+            bool fifthSlotUnlocked = BossProgressionManager.GetCurrentProgressionState() >= 6;
             bool hasExtra = TrolFoodManager.ExtraFoods.TryGetValue(__instance, out Player.Food extraFood) && extraFood != null;
             bool extraHalf = hasExtra && extraFood.m_time >= extraFood.m_item.m_shared.m_foodBurnTime * 0.5f;
             
@@ -294,7 +294,7 @@ namespace RacesOfValheim
             
             if (hasExtra5 && extraFood5.m_item.m_shared.m_name == item.m_shared.m_name)
             {
-                if (trulAwake && extraHalf5) { TrolFoodManager.SetExtraFood5(__instance, item); ConsumeItemEffect(__instance, item); __result = true; return false; }
+                if (fifthSlotUnlocked && extraHalf5) { TrolFoodManager.SetExtraFood5(__instance, item); ConsumeItemEffect(__instance, item); __result = true; return false; }
                 else { __instance.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$msg_nomore", item.m_shared.m_name)); __result = false; return false; }
             }
 
@@ -306,7 +306,7 @@ namespace RacesOfValheim
                 __result = true;
                 return false;
             }
-            else if (trulAwake && (!hasExtra5 || extraHalf5))
+            else if (fifthSlotUnlocked && (!hasExtra5 || extraHalf5))
             {
                 TrolFoodManager.SetExtraFood5(__instance, item);
                 ConsumeItemEffect(__instance, item);
