@@ -43,7 +43,7 @@ namespace RacesOfValheim
             state = Mathf.Clamp(state, 1, 8);
             if (cached[state]) return cache[state];
 
-            bool hot = state >= 8;
+            bool hot = state >= SvermConfig.AnnealedChitinState;
 
             SvermRules r = new SvermRules
             {
@@ -52,26 +52,26 @@ namespace RacesOfValheim
 
                 ClawDamagePercent = SvermConfig.ClawDamagePercentByState[state],
 
-                MetabolicSurge = state >= 2,
-                CarryWeightBonus = state >= 2 ? SvermConfig.CarryWeightBonus : 0f,
+                MetabolicSurge = state >= SvermConfig.MetabolicSurgeState,
+                CarryWeightBonus = state >= SvermConfig.VentralPouchesState ? SvermConfig.CarryWeightBonus : 0f,
 
-                SeedsEdible = state >= 3,
+                SeedsEdible = state >= SvermConfig.SeedsEdibleState,
 
-                SensoryAntennae = state >= 3,
+                SensoryAntennae = state >= SvermConfig.SensoryAntennaeState,
 
-                VenomOnHit = state >= 4 ? SvermConfig.VenomPerState * (state - 4 + 1) : 0f,
+                VenomOnHit = state >= SvermConfig.VenomGlandsState ? SvermConfig.VenomPerState * (state - SvermConfig.VenomGlandsState + 1) : 0f,
 
-                AcidHemolymph = state >= 4 ? SvermConfig.HemolymphPerState * (state - 4 + 1) : 0f,
+                AcidHemolymph = state >= SvermConfig.AcidHemolymphState ? SvermConfig.HemolymphPerState * (state - SvermConfig.AcidHemolymphState + 1) : 0f,
 
-                FallDamageModifier = state >= 5 ? -1f : 0f,
+                FallDamageModifier = state >= SvermConfig.VestigialWingsState ? -1f : 0f,
 
-                SpineSize = state >= 7 ? SvermConfig.SpineSizeFull : state >= 5 ? SvermConfig.SpineSizeSmall : 0f,
+                SpineSize = state >= SvermConfig.FullWingspanState ? SvermConfig.SpineSizeFull : state >= SvermConfig.VestigialWingsState ? SvermConfig.SpineSizeSmall : 0f,
 
-                RavagerForm = state >= 6,
+                RavagerForm = state >= SvermConfig.RavagerFormState,
 
-                BodyScale = state >= 7 ? SvermConfig.BodyScaleAtQueen : 1f,
+                BodyScale = state >= SvermConfig.SurrenalGlandsState ? SvermConfig.BodyScaleAtQueen : 1f,
 
-                CarapaceRegenPerSecond = state >= 8 ? SvermConfig.CarapaceRegenPerSecond : 0f,
+                CarapaceRegenPerSecond = state >= SvermConfig.CarapaceRegenState ? SvermConfig.CarapaceRegenPerSecond : 0f,
 
                 Emberform = hot
             };
