@@ -120,7 +120,7 @@ namespace RacesOfValheim
             nextSweep = Time.time + SvermConfig.HiveAuraSweepInterval;
             SvermBeehive.SweepAura(transform.position);
             Haul();
-            if (BossProgressionManager.GetCurrentProgressionState() >= 4
+            if (BossProgressionManager.GetCurrentProgressionState() >= SvermConfig.HaulerUnlockState
                 && Time.time >= nextHauler && SvermWorker.HasRoom(SvermWorker.Job.Hauler))
             {
                 nextHauler = Time.time + SvermConfig.WorkerSpawnInterval;
