@@ -365,7 +365,7 @@ namespace RacesOfValheim
             float desired = 0f;
             if (SvermConfigManagement.Spines && IsSvermPlayer(player) && !player.IsDead() && SvermProgression.GetRules(state).SpineSize > 0f)
             {
-                desired = state >= 7
+                desired = state >= SvermConfig.FullWingspanState
                     ? SvermConfigManagement.SizeFull
                     : SvermConfigManagement.SizeSmall;
             }
