@@ -88,7 +88,7 @@ namespace RacesOfValheim
 
             Jotunn.Logger.LogInfo(
                 string.Format("[Trol] War totem window: {0} warbands on offer, {1} still behind ", shown, locked) +
-                string.Format("the king's head, {0}/{1} bands alive.", totem.CountGroups(), 5));
+                string.Format("the king's head, {0}/{1} bands alive.", totem.CountGroups(), TrolTotem.MaxTroops));
         }
 
         private static void BuildRow(StoreGui gui, TrolTotemBehaviour totem, TrolTotem.Troop troop, int rowIndex)
