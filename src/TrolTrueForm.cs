@@ -986,15 +986,15 @@ namespace RacesOfValheim
         {
             // Measured before CrossFade retargets the layer.
             float clipLength = anim.GetCurrentAnimatorStateInfo(0).length;
-            float iteration;
+            float fadeShare;
             // The fade's share of the stored clip length. For example, a 2 s clip gives 0.2 / 2 =
             // 0.1, so a target of 0.13 starts the fade at 0.03. With no stored length, the fade
             // starts right at the target.
-            iteration = lengths.TryGetValue(state, out float seeded) && seeded > 0f ? Fade / seeded : 0f;
+            fadeShare = lengths.TryGetValue(state, out float storedLength) && storedLength > 0f ? Fade / storedLength : 0f;
             anim.speed = 1f;
             // The transition length is given in normalized time of the current clip, so Fade /
             // clipLength is about Fade seconds. Max keeps the start time at or above 0.
-            anim.CrossFade(state, clipLength > 0f ? Fade / clipLength : Fade, 0, Mathf.Max(0f, target - iteration));
+            anim.CrossFade(state, clipLength > 0f ? Fade / clipLength : Fade, 0, Mathf.Max(0f, target - fadeShare));
             fadeStarted = Time.time;
             fading = true;
         }
