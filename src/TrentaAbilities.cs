@@ -64,7 +64,7 @@ namespace RacesOfValheim
         private static void TickPhotosynthesis(Player player, int state)
         {
             Vector3 vel = player.GetVelocity();
-            bool moving = vel.magnitude > 0.01f;
+            bool moving = vel.magnitude > TrentaConfig.PhotosynthesisVelocityEpsilon;
 
             // ---- The self-heal phase -----------------------------------------------
             // Runs after a Photosynthesis trigger; ends after the configured number of ticks (or
