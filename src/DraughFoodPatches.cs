@@ -13,8 +13,6 @@ namespace RacesOfValheim
     [HarmonyPatch]
     public static class DraughFoodPatches
     {
-        private static List<object> hiddenFoods = new List<object>();
-
         public static readonly Dictionary<string, string> rawToCookedMapping = new Dictionary<string, string>
         {
             { "RawMeat", "CookedMeat" },
@@ -107,7 +105,6 @@ namespace RacesOfValheim
         [HarmonyPrefix]
         public static bool EatFood_Prefix(Player __instance, ItemDrop.ItemData item, ref bool __result)
         {
-            hiddenFoods.Clear();
             if (__instance != Player.m_localPlayer || !DraughRace.IsDraugh())
                 return true;
             if (item == null || item.m_shared == null)
@@ -159,22 +156,6 @@ namespace RacesOfValheim
                 }
             }
             return true;
-        }
-
-        [HarmonyPatch(typeof(Player), "EatFood")]
-        [HarmonyPostfix]
-        public static void EatFood_Postfix(Player __instance, ItemDrop.ItemData item, ref bool __result)
-        {
-            if (hiddenFoods.Count > 0)
-            {
-                var foods = Traverse.Create(__instance).Field("m_foods").GetValue<IList>();
-                if (foods != null)
-                {
-                    foreach (object entry in hiddenFoods)
-                        foods.Add(entry);
-                }
-                hiddenFoods.Clear();
-            }
         }
     }
 }

@@ -6,8 +6,6 @@ namespace RacesOfValheim
 {
     public static class TrentaFoodPatches
     {
-        private static List<object> hiddenFoods = new List<object>();
-
         [HarmonyPatch(typeof(Humanoid), "UseItem")]
         public static class Trenta_Humanoid_UseItem_Patch
         {
@@ -103,8 +101,6 @@ namespace RacesOfValheim
         {
             public static bool Prefix(Player __instance, ItemDrop.ItemData item, ref bool __result)
             {
-                hiddenFoods.Clear();
-
                 if (__instance != Player.m_localPlayer || !TrentaRace.IsTrenta()) return true;
                 if (item == null || item.m_dropPrefab == null) return true;
 
@@ -148,22 +144,6 @@ namespace RacesOfValheim
                 }
 
                 return true;
-            }
-
-            public static void Postfix(Player __instance)
-            {
-                if (hiddenFoods.Count == 0) return;
-
-                var foodsTraverse = Traverse.Create(__instance).Field("m_foods");
-                var foods = foodsTraverse.GetValue<System.Collections.IList>();
-                if (foods != null)
-                {
-                    foreach (var food in hiddenFoods)
-                    {
-                        foods.Add(food);
-                    }
-                }
-                hiddenFoods.Clear();
             }
         }
     }
