@@ -265,7 +265,7 @@ namespace RacesOfValheim
             if (Player.m_localPlayer.m_customData.TryGetValue("AswidEnslaveTime", out string storedTicks) && long.TryParse(storedTicks, out long ticks))
             {
                 DateTime startTime = new DateTime(ticks);
-                float elapsed = (float)(DateTime.Now - startTime).TotalSeconds;
+                float elapsed = (float)(DateTime.UtcNow - startTime).TotalSeconds;
                 float remaining = AswidConfig.EnslaveCooldown.Value - elapsed;
                 return Mathf.Max(0f, remaining);
             }
@@ -275,7 +275,7 @@ namespace RacesOfValheim
         public static void StartEnslaveCooldown()
         {
             if (Player.m_localPlayer != null)
-                Player.m_localPlayer.m_customData["AswidEnslaveTime"] = DateTime.Now.Ticks.ToString();
+                Player.m_localPlayer.m_customData["AswidEnslaveTime"] = DateTime.UtcNow.Ticks.ToString();
         }
 
         private void UpdateSuperhumanSenses()

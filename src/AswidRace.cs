@@ -260,7 +260,7 @@ namespace RacesOfValheim
             // Without a local player there is no stored start, so the cooldown reads as ready.
             if (Player.m_localPlayer == null) return 0f;
 
-            // The start is kept as DateTime ticks in the player's custom data; a missing or
+            // The start is kept as UTC DateTime ticks in the player's custom data; a missing or
             // unparseable value also reads as ready.
             if (Player.m_localPlayer.m_customData.TryGetValue("AswidEnslaveTime", out string timeStr) &&
                 long.TryParse(timeStr, out long ticks))
@@ -268,7 +268,7 @@ namespace RacesOfValheim
                 DateTime lastStart = new DateTime(ticks);
                 // Elapsed time comes from the system clock, not game time. With a 300 s cooldown
                 // started 120 s ago this returns 180; once past the cooldown it stays at 0.
-                float elapsed = (float)(DateTime.Now - lastStart).TotalSeconds;
+                float elapsed = (float)(DateTime.UtcNow - lastStart).TotalSeconds;
                 float remaining = AswidConfig.EnslaveCooldown.Value - elapsed;
                 return Mathf.Max(0f, remaining);
             }
@@ -282,7 +282,7 @@ namespace RacesOfValheim
             {
                 // Overwrites any earlier start, so calling it again restarts the full cooldown;
                 // without a local player nothing is stored.
-                Player.m_localPlayer.m_customData["AswidEnslaveTime"] = DateTime.Now.Ticks.ToString();
+                Player.m_localPlayer.m_customData["AswidEnslaveTime"] = DateTime.UtcNow.Ticks.ToString();
             }
         }
 

@@ -1,7 +1,7 @@
 /*
  * Lets the race's local player dominate a creature by interacting, toggle its following
  * afterwards, and lose it after a configured lifetime. The state sits in the creature's ZDO as the
- * AswidEnslaved flag and the AswidEnslaveTime tick count, so every client's Update reads it, while
+ * AswidEnslaved flag and the AswidEnslaveTime world-time tick count, so every client's Update reads it, while
  * two local flags make taming and the consume call happen once per instance. Dominating needs
  * progression state 6 and a finished cooldown from AswidRace; hover text follows the same checks.
  */
@@ -59,7 +59,7 @@ namespace RacesOfValheim
                         DateTime enslaveTime = new DateTime(enslaveTimeTicks);
                         // Only the owner checks the lifetime: with ThrallLifetime 300, the first
                         // Update 300 seconds after domination applies the killing hit.
-                        if ((System.DateTime.Now - enslaveTime).TotalSeconds >= AswidConfig.ThrallLifetime.Value)
+                        if ((ZNet.instance.GetTime() - enslaveTime).TotalSeconds >= AswidConfig.ThrallLifetime.Value)
                         {
                             HitData hit = new HitData();
                             // A single generic damage value far above normal health, applied
@@ -129,7 +129,7 @@ namespace RacesOfValheim
                 // Enslave logic
                 m_nview.ClaimOwnership();
                 m_nview.GetZDO().Set("AswidEnslaved", true);
-                m_nview.GetZDO().Set("AswidEnslaveTime", System.DateTime.Now.Ticks);
+                m_nview.GetZDO().Set("AswidEnslaveTime", ZNet.instance.GetTime().Ticks);
         
                 m_character.SetTamed(true); // Use SetTamed instead of direct m_tamed access
 

@@ -258,7 +258,7 @@ namespace RacesOfValheim.Tests
             AswidThrall thrall = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf")).GetComponent<AswidThrall>();
             Assert.NotNull(thrall);
             Localization.instance.AddWord("rov_msg_aswid_dominate_cooldown_m_s", "{0} m {1} s");
-            player.m_customData["AswidEnslaveTime"] = DateTime.Now.AddSeconds(89.5 - AswidConfig.EnslaveCooldown.Value).Ticks.ToString();
+            player.m_customData["AswidEnslaveTime"] = DateTime.UtcNow.AddSeconds(89.5 - AswidConfig.EnslaveCooldown.Value).Ticks.ToString();
             var output = new StringWriter();
             TextWriter before = System.Console.Out;
             System.Console.SetOut(output);
@@ -278,6 +278,12 @@ namespace RacesOfValheim.Tests
             Assert.True(thrall.GetComponent<Character>().IsTamed());
             Assert.Equal(player.gameObject, thrall.GetComponent<MonsterAI>().GetFollowTarget());
             Assert.True(AswidRace.GetEnslaveCooldown() > 0f);
+
+            // The thrall's lifetime runs on world time: ten seconds of frames end a ten-second thrall.
+            Character body = thrall.GetComponent<Character>();
+            AswidConfig.ThrallLifetime.Value = 10f;
+            for (int i = 0; i < 510; i++) EngineHost.Step();
+            Assert.True(body.IsDead());
         }
 
         [Fact]
